@@ -417,7 +417,7 @@ public static class Rig {
             o.MV = (double[])m.Clone();
         }
         if (sc.Bones.Count == 0) return;
-        var wp = Worlds(sc.Bones, true), wr = Worlds(sc.Bones, false);
+        var wp = Worlds(sc.Bones, true); var wr = Worlds(sc.Bones, false);
         var M = new double[wp.Length][];
         // Posed world times inverse rest world moves a rest-space vertex into the bone frame and
         // then out to the posed pose. An unposed bone gives the identity.

@@ -113,7 +113,7 @@ public partial class MainForm : Form {
 	List<Control> capCtrls = new List<Control>();
 	CapPreview preview;
 	static readonly string ModelBase;
-	static readonly string[] ModelUrls;
+	static readonly string[][] ModelUrls;
 	Panel animBar;
 	IconButton animBtn, animPlayBtn, animAutoBtn, animLoopBtn, animNameBtn;
 	AnimStrip animStrip;

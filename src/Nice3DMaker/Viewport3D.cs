@@ -1,4 +1,3 @@
-namespace Nice3DMaker;
 
 using System;
 using System.Collections.Generic;
