@@ -1830,8 +1830,9 @@ public static class Importers
         }
         if (best != null) return best;
         // Oppure il PATH
-        foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(';'))
-            try { string exe = Path.Combine(dir.Trim(), "blender.exe"); if (File.Exists(exe)) return exe; } catch { }
+        foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
+            foreach (string name in new[] { "blender.exe", "blender" })
+                try { string exe = Path.Combine(dir.Trim(), name); if (File.Exists(exe)) return exe; } catch { }
         return null;
     }
 

@@ -7,6 +7,8 @@ public partial class MainForm : Form
 {
     private sealed partial class dm
     {
+        public MainForm agb;
+        public Anim oo;
         /// <summary>
         /// Appends the keys of oo after the end of the current animation, shifting each one by the
         /// current length. With a length of 120, a key at frame 10 lands on frame 130.

@@ -322,7 +322,7 @@ public partial class MainForm : Form {
   void AddPrimitive(string s, PrimitiveKind k, string tip) {
     IconButton b = new IconButton(s, tip, tips) { Width = 38, Height = 30, Margin = new Padding(2, 1, 2, 1) };
     primBtns.Add(b);
-    b.Click += delegate { AddPrim(k); };
+    b.Click += delegate { Add(k); };
     left.Controls.Add(b);
   }
   void SetMode(ToolMode m) {

@@ -205,6 +205,19 @@ public partial class MainForm : Form {
 		get { CreateParams cp = base.CreateParams; if (QuietWindow) cp.ExStyle |= 0x08000080; return cp; }
 	}
 
+	static MainForm() {
+		// I cinque modelli di volto e corpo in models/mocap (le mani sono a parte, HandModelUrl e PalmModelUrl).
+		MocapFiles = new[] { "face_detector.onnx", "face_landmarks.onnx", "face_blendshapes.onnx", "pose_detector.onnx", "pose_landmarks.onnx" };
+		ModelBase = "https://huggingface.co/";
+		ModelUrls = new[] {
+			new[] { "face_detector.onnx", ModelBase + "onnx-community/mediapipe-face/resolve/main/face_detector.onnx" },
+			new[] { "face_landmarks.onnx", ModelBase + "onnx-community/mediapipe-face/resolve/main/face_landmarks_detector.onnx" },
+			new[] { "face_blendshapes.onnx", ModelBase + "onnx-community/mediapipe-face/resolve/main/face_blendshapes.onnx" },
+			new[] { "pose_detector.onnx", ModelBase + "opencv/person_detection_mediapipe/resolve/main/person_detection_mediapipe_2023mar.onnx" },
+			new[] { "pose_landmarks.onnx", ModelBase + "opencv/pose_estimation_mediapipe/resolve/main/pose_estimation_mediapipe_2023mar.onnx" }
+		};
+	}
+
 	public MainForm() {
 		Text = "Nice 3D Maker — Senza titolo";
 		Width = 1280;
@@ -224,7 +237,7 @@ public partial class MainForm : Form {
 		DragEnter += (s, e) => { if (e.Data.GetDataPresent(DataFormats.FileDrop)) e.Effect = DragDropEffects.Copy; };
 		DragDrop += (s, e) => {
 			string[] fs = e.Data.GetData(DataFormats.FileDrop) as string[];
-			if (fs != null) BeginInvoke(new Action(() => ImportFiles(fs)));
+			if (fs != null) BeginInvoke(new Action(() => DropFiles(fs)));
 		};
 		BuildMenu();
 		BuildShell();

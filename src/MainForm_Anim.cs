@@ -367,7 +367,7 @@ public partial class MainForm {
             m.Items.Add(new ToolStripSeparator());
             var del = new ToolStripMenuItem("Elimina posa");
             foreach (var ps in scene.Poses) { PoseSnap p = ps;
-                del.DropDownItems.Add(p.Name, null, (s, e) => { scene.Poses.Remove(p); }); }
+                del.DropDownItems.Add(p.Name, null, new dr { pp = p, agj = this }.agk); }
             m.Items.Add(del);
         }
         m.Show(Cursor.Position);
@@ -432,7 +432,7 @@ public partial class MainForm {
         int cur = view.Selected.Smooth;
         string[] ns = { "Nessuna (forma di partenza)", "Livello 1", "Livello 2", "Livello 3" };
         for (int i = 0; i < 4; i++) { int lv = i;
-            var it = (ToolStripMenuItem)m.Items.Add(ns[i], null, (s, e) => { view.Selected.Smooth = lv; view.Invalidate(); });
+            var it = (ToolStripMenuItem)m.Items.Add(ns[i], null, (s, e) => { view.SetSmooth(lv); dirty = true; UpdateTitle(); UpdateSmoothBtn(); });
             it.Checked = (cur == i); }
         m.Items.Add(new ToolStripSeparator());
         var apply = m.Items.Add("Applica alla mesh (la forma liscia diventa definitiva)", null, (s, e) => { view.ApplySmooth(); dirty = true; UpdateTitle(); UpdateSmoothBtn(); });

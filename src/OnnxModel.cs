@@ -11,7 +11,7 @@ public sealed class OnnxModel : IDisposable {
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)] delegate IntPtr GetApiD(uint v);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr CreateEnvD(int level, [MarshalAs(UnmanagedType.LPStr)] string id, out IntPtr env);
-    [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Unicode)] delegate IntPtr CreateSessionD(IntPtr env, string path, IntPtr opts, out IntPtr session);
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr CreateSessionD(IntPtr env, byte[] path, IntPtr opts, out IntPtr session);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr RunD(IntPtr s, IntPtr ro, IntPtr[] inNames, IntPtr[] ins, nuint nIn, IntPtr[] outNames, nuint nOut, IntPtr[] outs);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr GetCountD(IntPtr s, out nuint n);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr GetNameD(IntPtr s, nuint i, IntPtr alloc, out IntPtr name);
@@ -90,7 +90,8 @@ public sealed class OnnxModel : IDisposable {
             // Thread count is clamped to 1..8, so 0 becomes 1 and 16 becomes 8.
             Check(Fn<SetIntD>(24)(opts, Math.Max(1, Math.Min(8, threads)))); // intra-op threads
             Check(Fn<SetIntD>(23)(opts, 99));                               // ORT_ENABLE_ALL
-            Check(Fn<CreateSessionD>(7)(env, path, opts, out session));
+            // Il percorso e' wchar_t (UTF-16) su Windows, char (UTF-8) altrove.
+            Check(Fn<CreateSessionD>(7)(env, (Environment.OSVersion.Platform == PlatformID.Win32NT ? System.Text.Encoding.Unicode : System.Text.Encoding.UTF8).GetBytes(path + "\0"), opts, out session));
         } finally {
             // The options are released whether or not session creation succeeded.
             Fn<ReleaseD>(100)(opts);

@@ -141,6 +141,8 @@ public class SceneObject {
         return c;
     }
     static T[] Copy<T>(T[] a) { return a == null ? null : (T[])a.Clone(); }
+    /// <summary>The scene list shows each object by its name.</summary>
+    public override string ToString() { return Name; }
 }
 
 public class SceneData {

@@ -160,7 +160,7 @@ public partial class MainForm : Form {
     add.DropDownItems.Add("Mostra tutto   Alt+H", null, (o, e) => view.ShowAll());
     add.DropDownItems.Add(new ToolStripSeparator());
     foreach (PrimitiveKind k in Enum.GetValues(typeof(PrimitiveKind))) { var kk = k;
-      add.DropDownItems.Add("Aggiungi " + k, null, (o, e) => AddPrimitive(kk)); }
+      add.DropDownItems.Add("Aggiungi " + k, null, (o, e) => Add(kk)); }
     var vw = new ToolStripMenuItem("Vista");
     vw.DropDownItems.Add("Luci e sfondo…", null, (o, e) => ShowLights());
     vw.DropDownItems.Add("Inquadra selezione   F", null, (o, e) => view.FrameSelection());

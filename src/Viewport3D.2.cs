@@ -384,12 +384,12 @@ public partial class Viewport3D : Control
 
     void Start()
     {
-        if (gt != null) gt(this, EventArgs.Empty);
+        if (EditStarted != null) EditStarted(this, EventArgs.Empty);
     }
 
     void Changed()
     {
-        if (gs != null) gs(this, EventArgs.Empty);
+        if (SceneChanged != null) SceneChanged(this, EventArgs.Empty);
         Invalidate();
     }
 

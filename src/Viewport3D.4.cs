@@ -22,7 +22,7 @@ public partial class Viewport3D : Control {
         if (r.Width < 3 && r.Height < 3) {
             if (!marqAdd && Multi.Count > 0) {
                 Multi.Clear(); _sel = null;
-                if (gr != null) gr(this, EventArgs.Empty);
+                if (SelectionChanged != null) SelectionChanged(this, EventArgs.Empty);
             }
             Invalidate();
             return;
@@ -173,8 +173,8 @@ public partial class Viewport3D : Control {
 
     // ===================== RIG: setup dello scheletro =====================
     // In modalità Rig le tecniche di selezione/spostamento lavorano sulle ossa.
-    public event EventHandler RigChanged { add { hb += value; } remove { hb -= value; } }      // qualsiasi modifica della posa
-    public event EventHandler RigSelection { add { hc += value; } remove { hc -= value; } }
+    public event EventHandler RigChanged;      // qualsiasi modifica della posa
+    public event EventHandler RigSelection;
     // ha senso agire sulle ossa adesso? (mappa pesi/assegna usano il pennello)
     bool NeedRig() { return Scene != null && RigMode; }
 
@@ -195,9 +195,9 @@ public partial class Viewport3D : Control {
         // case.
         SelBone = (Scene != null && i >= 0 && i < Scene.Bones.Count) ? i : -1;
         Invalidate();
-        if (hc != null) hc(this, EventArgs.Empty);
+        if (RigSelection != null) RigSelection(this, EventArgs.Empty);
     }
-    void RigNotify() { if (hb != null) hb(this, EventArgs.Empty); }
+    void RigNotify() { if (RigChanged != null) RigChanged(this, EventArgs.Empty); }
     /// <summary>
     /// The translation sits in elements 12 to 14 of the 16-element matrix.
     /// </summary>
@@ -561,7 +561,7 @@ public partial class Viewport3D : Control {
         rigRing = 0;
         rigDrag = false;
         Capture = false;
-        if (gs != null) gs(this, EventArgs.Empty);
+        if (SceneChanged != null) SceneChanged(this, EventArgs.Empty);
         Invalidate();
         RigNotify();
     }
@@ -597,6 +597,6 @@ public partial class Viewport3D : Control {
     { Start(); Rig.BakePose(Scene); Changed(); RigNotify(); }
 
     // ===================== PESI vertici (mappa di calore) =====================
-    public event EventHandler BonesChanged { add { hd += value; } remove { hd -= value; } }
-    void BonesNotify() { if (hd != null) hd(this, EventArgs.Empty); RigNotify(); }
+    public event EventHandler BonesChanged;
+    void BonesNotify() { if (BonesChanged != null) BonesChanged(this, EventArgs.Empty); RigNotify(); }
 }

@@ -126,12 +126,12 @@ public partial class Viewport3D : Control
 	  if(any){ Rig.Skin(Scene); Invalidate(); Update(); } }
 	private void WeightEnd()
 	{ wPaint=false; rigDrag=false; Capture=false;
-	  if(gs!=null) gs(this,EventArgs.Empty); Invalidate(); }
+	  if(SceneChanged!=null) SceneChanged(this,EventArgs.Empty); Invalidate(); }
 	public void SimWeight(int x1,int y1,int x2,int y2)
 	{ if(Selected==null) return; wNormals=EMesh.From(Selected).VertexNormals(); Start();
 	  // Seven samples including both ends, with integer steps: 0 to 60 gives 0, 10, … 60.
 	  int steps=6; for(int i=0;i<=steps;i++) WeightApply(new Point(x1+(x2-x1)*i/steps,y1+(y2-y1)*i/steps));
-	  if(gs!=null) gs(this,EventArgs.Empty); }
+	  if(SceneChanged!=null) SceneChanged(this,EventArgs.Empty); }
 	private void DrawWeights(Graphics g)
 	{ var o=Selected; if(!WeightMode||SelBone<0||o==null||!Rig.IsRigged(o)) return;
 	  int n=o.MV.Length/3; var proj=MakeProj(); var xf=Meshes.MakeXf(o);

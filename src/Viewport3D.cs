@@ -150,7 +150,7 @@ public partial class Viewport3D : Control
     V3 rigHeadW, rigTip;
     double rigDepth;
     double[][] rigWorldStart;
-    static readonly Color[] RingCol;
+    static readonly Color[] RingCol = { Color.FromArgb(224, 70, 70), Color.FromArgb(75, 205, 110), Color.FromArgb(70, 130, 245) };
     public bool WeightMode, RigIK;
     public int IKLen = 2;
     bool wPaint;
@@ -394,7 +394,7 @@ public partial class Viewport3D : Control
             Invalidate();
             if (Selected != null && Rig.IsRigged(Selected))
                 Say("Questa figura ha uno scheletro: si muove dalla modalità rig (osso radice).");
-            if (Selected != null && Mode != ToolMode.None && !Rig.IsRigged(Selected))
+            if (Selected != null && Mode != ToolMode.Select && !Rig.IsRigged(Selected))
             {
                 dragCommitted = false;
                 drag = true;

@@ -319,8 +319,8 @@ public partial class MainForm : Form {
 
     void AddPb(string icon, string tip, int mode) {
         var b = new PbIconButton(icon, tip, tips);
-        // Mode 0 joins the objects. Modes 1 to 3 are boolean operations and go to DoBoolean.
-        b.Click += (s, e) => { if (mode == 0) DoJoin(); else DoBoolean(mode); };
+        // Mode 0 joins the objects. Modes 1 to 3 are boolean operations; ApplyCsg does both.
+        b.Click += (s, e) => ApplyCsg(mode);
         top.Controls.Add(b);
     }
 
@@ -331,7 +331,7 @@ public partial class MainForm : Form {
         b.Visible = false;
         // idx is cast straight to EditMode. 0, 1 and 2 go with vertices, edges and faces, as in
         // the buttons created above.
-        b.Click += (s2, e2) => view.EditSelect((EditMode)idx);
+        b.Click += (s2, e2) => SetElem(idx);
         elemBtns[idx] = b; editCtrls.Add(b);
         top.Controls.Add(b);
     }

@@ -7,7 +7,7 @@ dotnet build tests/Nice3DMaker.Tests.csproj -c Release -nologo -v q || { echo "0
 runner=$(ls ~/.nuget/packages/xunit.runner.console/*/tools/net48/xunit.console.exe | tail -n 1)
 out=tests/bin/Release/net48
 export MONO_IOMAP=all
-xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner" "$out/Nice3DMaker.Tests.dll" -noshadow -xml "$out/results.xml" "$@"
+xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner" "$out/Nice3DMaker.Tests.dll" -noshadow -parallel none -xml "$out/results.xml" "$@"
 rc=$?
 total=$(grep -o 'total="[0-9]*"' "$out/results.xml" 2>/dev/null | head -n 1 | grep -o '[0-9]*')
 failed=$(grep -o 'failed="[0-9]*"' "$out/results.xml" 2>/dev/null | head -n 1 | grep -o '[0-9]*')

@@ -15,7 +15,7 @@ public partial class Viewport3D : Control
         EMesh em = EMesh.From(Selected);
         int done;
         if (Elem == EditElem.Edge && selE.Count > 0) done = em.DissolveEdges(new HashSet<long>(selE));
-        else if (Elem == EditElem.V && selV.Count > 0) done = em.DissolveVertices(new HashSet<int>(selV));
+        else if (Elem == EditElem.Vertex && selV.Count > 0) done = em.DissolveVertices(new HashSet<int>(selV));
         else { Say("Dissolvi: scegli dei punti o degli spigoli (le facce non si dissolvono)."); return; }
         // When nothing was dissolved, no undo point is taken and the selection is kept.
         if (done == 0) { Say("Niente da dissolvere (uno spigolo deve avere due facce)."); return; }
@@ -101,11 +101,7 @@ public partial class Viewport3D : Control
         }
     }
 
-    public event EventHandler ObjectListChanged
-    {
-        add { gx += value; }
-        remove { gx -= value; }
-    }
+    public event EventHandler ObjectListChanged;
     private double OpAmount(EMesh em)
     {
         // The amount is a percentage of the mesh diagonal, so the same setting suits small and
@@ -358,7 +354,7 @@ public partial class Viewport3D : Control
         Scene.Objects.Add(ns);
         ClearEditSel();
         Changed();
-        if (gx != null) gx(this, EventArgs.Empty);
+        if (ObjectListChanged != null) ObjectListChanged(this, EventArgs.Empty);
         Say("Parte separata in un nuovo oggetto: «" + ns.Name + "»");
     }
 
@@ -404,9 +400,9 @@ public partial class Viewport3D : Control
         Multi.Clear();
         // Hidden objects cannot stay selected.
         Selected = null;
-        if (gr != null) gr(this, EventArgs.Empty);
+        if (SelectionChanged != null) SelectionChanged(this, EventArgs.Empty);
         Changed();
-        if (gx != null) gx(this, EventArgs.Empty);
+        if (ObjectListChanged != null) ObjectListChanged(this, EventArgs.Empty);
         Say(targets.Count + " oggetti nascosti (Alt+H li rimostra)");
     }
     /// <summary>Rimostra tutti gli oggetti nascosti.</summary>
@@ -416,7 +412,7 @@ public partial class Viewport3D : Control
         Start();
         foreach (var o in Scene.Objects) o.Hidden = false;
         Changed();
-        if (gx != null) gx(this, EventArgs.Empty);
+        if (ObjectListChanged != null) ObjectListChanged(this, EventArgs.Empty);
         Say("Tutti gli oggetti sono visibili");
     }
     /// <summary>Nasconde tutto tranne quello (o quelli) selezionati: isola.</summary>
@@ -428,7 +424,7 @@ public partial class Viewport3D : Control
         var keep = new HashSet<SceneObject>(Multi.Count > 0 ? Multi.ToList() : new List<SceneObject> { Selected });
         foreach (var o in Scene.Objects) o.Hidden = !keep.Contains(o);
         Changed();
-        if (gx != null) gx(this, EventArgs.Empty);
+        if (ObjectListChanged != null) ObjectListChanged(this, EventArgs.Empty);
         Say("Isolati " + keep.Count + " oggetti (Alt+H rimostra tutto)");
     }
     /// <summary>Nasconde o rimostra un oggetto preciso (voce Mostra oggetti).</summary>
@@ -441,7 +437,7 @@ public partial class Viewport3D : Control
         // takes its place, or null.
         if (o.Hidden && Multi.Contains(o)) { Multi.Remove(o); if (ReferenceEquals(Selected, o)) Selected = Multi.LastOrDefault(); }
         Changed();
-        if (gx != null) gx(this, EventArgs.Empty);
+        if (ObjectListChanged != null) ObjectListChanged(this, EventArgs.Empty);
     }
     /// <summary>Aggancia lo spostamento a griglia o a vertice.</summary>
     private V3 SnapDelta(V3 dw, Point pt)
@@ -499,16 +495,12 @@ public partial class Viewport3D : Control
     }
 
     // Forme.
-    public event EventHandler MorphsChanged
-    {
-        add { gy += value; }
-        remove { gy -= value; }
-    }
+    public event EventHandler MorphsChanged;
     /// <summary>Il nome della forma che si sta salvando.</summary>
     public string ShapeCapturingName { get { return shapeName; } }
     private void MorphsNotify()
     {
-        if (gy != null) gy(this, EventArgs.Empty);
+        if (MorphsChanged != null) MorphsChanged(this, EventArgs.Empty);
         ToolsNotify();
     }
     /// <summary>Azzera le forme dell'oggetto, così la forma salvata e' quella base.</summary>
@@ -637,11 +629,7 @@ public partial class Viewport3D : Control
     }
 
     // UV.
-    public event EventHandler UvChanged
-    {
-        add { gz += value; }
-        remove { gz -= value; }
-    }
+    public event EventHandler UvChanged;
     /// <summary>Le facce interessate dalla selezione, se c'e' qualcosa da srotolare.</summary>
     private HashSet<int> UvFaces(EMesh em)
     {
@@ -656,7 +644,7 @@ public partial class Viewport3D : Control
         Start();
         em.To(Selected);
         Changed();
-        if (gz != null) gz(this, EventArgs.Empty);
+        if (UvChanged != null) UvChanged(this, EventArgs.Empty);
         Say(msg);
     }
     /// <summary>Srotola con le regole dei programmi veri: le cuciture segnate, e a mancanza degli spigoli oltre l'angolo di taglio.</summary>
@@ -748,7 +736,7 @@ public partial class Viewport3D : Control
     /// <summary>Avvisa che le UV sono cambiate dall'editor (la scena e' gia' segnata).</summary>
     public void NotifyUvEdited()
     {
-        if (gz != null) gz(this, EventArgs.Empty);
+        if (UvChanged != null) UvChanged(this, EventArgs.Empty);
     }
     /// <summary>La figura da aprire nell'editor UV.</summary>
     public SceneObject UvTarget { get { return Selected; } }

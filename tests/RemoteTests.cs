@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+/// <summary>
+/// The remote control of the running program (--control): /cmd, /state, /screenshot.
+/// </summary>
+public class RemoteTests : IClassFixture<ProgramRunner>
+{
+    readonly ProgramRunner p;
+    public RemoteTests(ProgramRunner runner) { p = runner; }
+
+    static object[] Objects(Dictionary<string, object> st) { return (object[])st["oggetti"]; }
+    static Dictionary<string, object> Obj(Dictionary<string, object> st, int i) { return (Dictionary<string, object>)Objects(st)[i]; }
+    static double[] Vec(Dictionary<string, object> o, string k) { return ((object[])o[k]).Select(Convert.ToDouble).ToArray(); }
+    static string Tmp(string ext) { return Path.Combine(Path.GetTempPath(), "n3d-remote-" + Guid.NewGuid().ToString("N") + ext); }
+
+    [Fact]
+    public void SphereIsAddedMovedColouredExportedAndUndone()
+    {
+        Assert.Equal("ok scena nuova", p.Cmd("new"));
+        Assert.Equal("ok Sfera 1", p.Cmd("add sfera"));
+        var st = p.State();
+        Assert.Equal(2, Objects(st).Length);
+        var s = Obj(st, 1);
+        Assert.Equal("Sfera", s["tipo"]); Assert.True((bool)s["attivo"]);
+        // il nuovo oggetto si sposta di 0.25 per ogni oggetto già presente
+        Assert.Equal(new[] { 0.25, 1, 0 }, Vec(s, "pos"));
+
+        Assert.StartsWith("ok", p.Cmd("move 1 2 3.5"));
+        Assert.Equal(new[] { 1, 2, 3.5 }, Vec(Obj(p.State(), 1), "pos"));
+        Assert.StartsWith("ok", p.Cmd("color \"Sfera 1\" #336699"));
+        st = p.State();
+        Assert.Equal("#336699", Obj(st, 1)["colore"]); Assert.True((bool)st["modificato"]);
+
+        string glb = Tmp(".glb");
+        try
+        {
+            Assert.StartsWith("ok", p.Cmd("glbexport " + glb));
+            Assert.Equal("glTF", Encoding.ASCII.GetString(File.ReadAllBytes(glb), 0, 4));
+        }
+        finally { File.Delete(glb); }
+
+        Assert.StartsWith("ok", p.Cmd("undo"));
+        s = Obj(p.State(), 1);
+        Assert.Equal("#4084E2", s["colore"]); Assert.Equal(new[] { 1, 2, 3.5 }, Vec(s, "pos"));
+        p.Cmd("undo; undo");
+        Assert.Single(Objects(p.State()));
+    }
+
+    [Fact]
+    public void ScreenshotsHaveTheSizeOfTheWindowAndOfTheView()
+    {
+        p.Cmd("new");
+        using (var win = new Bitmap(new MemoryStream(p.Screenshot(false))))
+            Assert.Equal(new Size(1280, 720), win.Size);
+        double[] vp = ((object[])p.State()["viewport"]).Select(Convert.ToDouble).ToArray();
+        using (var v = new Bitmap(new MemoryStream(p.Screenshot(true))))
+            Assert.Equal(new Size((int)vp[0], (int)vp[1]), v.Size);
+    }
+
+    [Fact]
+    public void WrongKeyIsRefusedAndUnknownCommandAnswersTheList()
+    {
+        byte[] body;
+        Assert.Equal(401, p.Get("/state", "chiave-sbagliata", out body));
+        string r = p.Cmd("frobnica 1 2");
+        Assert.StartsWith("ERRORE: comando sconosciuto", r);
+        Assert.Contains(" glbexport ", r); Assert.Contains(" printfit ", r); Assert.Contains(" addbone ", r);
+        // una riga si ferma al primo errore
+        p.Cmd("new");
+        Assert.StartsWith("ERRORE", p.Cmd("add cubo; frobnica; add sfera").Split('\n').Last());
+        Assert.Equal(2, Objects(p.State()).Length);
+    }
+
+    [Fact]
+    public void JoinAndBooleansMergeTheChosenObjectsWithoutWaitingOnADialog()
+    {
+        p.Cmd("new; add sfera; select #0 #1");
+        Assert.StartsWith("ok", p.Cmd("union"));
+        Assert.Single(Objects(p.State()));
+        p.Cmd("undo");
+        Assert.StartsWith("ok", p.Cmd("select #0 #1; join").Split('\n').Last());
+        Assert.Single(Objects(p.State()));
+        // con un solo oggetto: l'errore torna subito nella risposta, nessun avviso resta aperto
+        string r = p.Cmd("intersect");
+        Assert.StartsWith("ERRORE: Scegli almeno due oggetti", r);
+        Assert.Equal("ok scena nuova", p.Cmd("new"));
+    }
+
+    [Fact]
+    public void DroppedProjectReplacesTheSceneAndDroppedModelIsAdded()
+    {
+        string n3d = Tmp(".n3d"), glb = Tmp(".glb");
+        try
+        {
+            p.Cmd("new; add cilindro; save " + n3d + "; glbexport " + glb + "; add sfera; add piano");
+            Assert.Equal(4, Objects(p.State()).Length);
+            Assert.StartsWith("ok", p.Cmd("drop " + n3d));
+            var st = p.State();
+            Assert.Equal(n3d, st["file"]); Assert.False((bool)st["modificato"]);
+            Assert.Equal(new[] { "Cubo", "Cilindro 1" }, Objects(st).Select(o => (string)((Dictionary<string, object>)o)["nome"]).ToArray());
+            Assert.StartsWith("ok", p.Cmd("drop " + glb));
+            Assert.Equal(4, Objects(p.State()).Length);
+            Assert.StartsWith("ERRORE: file non trovato", p.Cmd("drop " + glb + ".manca"));
+        }
+        finally { File.Delete(n3d); File.Delete(glb); p.Cmd("new"); }
+    }
+}
