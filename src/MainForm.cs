@@ -211,7 +211,7 @@ public partial class MainForm : Form {
 		ModelBase = "https://huggingface.co/";
 		ModelUrls = new[] {
 			new[] { "face_detector.onnx", ModelBase + "onnx-community/mediapipe-face/resolve/main/face_detector.onnx" },
-			new[] { "face_landmarks.onnx", ModelBase + "onnx-community/mediapipe-face/resolve/main/face_landmarks_detector.onnx" },
+			new[] { "face_landmarks.onnx", ModelBase + "naklitechie/face-landmarks-onnx/resolve/main/face_landmarks.onnx" },
 			new[] { "face_blendshapes.onnx", ModelBase + "onnx-community/mediapipe-face/resolve/main/face_blendshapes.onnx" },
 			new[] { "pose_detector.onnx", ModelBase + "opencv/person_detection_mediapipe/resolve/main/person_detection_mediapipe_2023mar.onnx" },
 			new[] { "pose_landmarks.onnx", ModelBase + "opencv/pose_estimation_mediapipe/resolve/main/pose_estimation_mediapipe_2023mar.onnx" }
