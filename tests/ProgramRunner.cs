@@ -40,8 +40,11 @@ public sealed class ProgramRunner : IDisposable
             if (now.Length > 0 && now != old && now.EndsWith("}"))
             {
                 var d = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(now);
-                Port = (int)d["port"]; Token = (string)d["token"]; Pid = (int)d["pid"];
-                return;
+                // another copy of the program started meanwhile writes the same file: only this exe counts
+                string cmd = "";
+                try { cmd = File.ReadAllText("/proc/" + d["pid"] + "/cmdline"); } catch (IOException) { }
+                if (cmd.Contains(Exe)) { Port = (int)d["port"]; Token = (string)d["token"]; Pid = (int)d["pid"]; return; }
+                old = now;
             }
             if (xvfb.HasExited) break;
             Thread.Sleep(200);
