@@ -455,7 +455,8 @@ public static class GlbExport
     }
 
     /// <summary>
-    /// The alpha byte is ignored; each channel maps 0..255 to 0..1.
+    /// The alpha byte is ignored; each sRGB channel 0..255 becomes a linear 0..1 value, as glTF
+    /// factors are linear (the importer turns them back to sRGB).
     /// </summary>
-    struct Color4 { public double R, G, B; public static Color4 From(int argb) { return new Color4 { R = ((argb >> 16) & 255) / 255.0, G = ((argb >> 8) & 255) / 255.0, B = (argb & 255) / 255.0 }; } }
+    struct Color4 { public double R, G, B; public static Color4 From(int argb) { return new Color4 { R = Math.Pow(((argb >> 16) & 255) / 255.0, 2.2), G = Math.Pow(((argb >> 8) & 255) / 255.0, 2.2), B = Math.Pow((argb & 255) / 255.0, 2.2) }; } }
 }

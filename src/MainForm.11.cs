@@ -10,9 +10,9 @@ using System.Windows.Forms;
 /// <summary>Remote control: the commands of /cmd and the picture of /screenshot.</summary>
 public partial class MainForm : Form {
     // RigRemote risponde a ogni comando fuori dal modo rig, quindi riceve solo i suoi
-    const string RigWords = "addbone delbone renamebone mirrorbone humanoid autoweights weightsfrom attachrigid smoothweights normweights weightmode weightpaint weightof ik";
-    const string OtherWords = "printset printscale printshow printopts printwin printfit printdrop printarrange printfix printcheck printexport animimport fbxexport objexport animexport anim aframe akey delkey dupkey animplay animstop animlen animfps animnew posepreset posesave poseapply animlist animselect animstate";
-    const string BaseWords = "new open save import glbexport drop add shape resetshape select tool move rotate scale color name duplicate delete undo redo hide isolate showall view frame realistic gpu edit elem brush selverts seledges selfaces marquee knife mouse lookat project smooth join union subtract intersect material lights rig mocapimage";
+    const string RigWords = "addbone delbone renamebone mirrorbone humanoid autoweights weightsfrom attachrigid smoothweights normweights weightmode weightpaint weightof ik bone rigrest";
+    const string OtherWords = "printset printscale printshow printopts printwin printfit printdrop printarrange printfix printcheck printexport animimport fbxexport objexport animexport anim aframe akey delkey dupkey animplay animstop animlen animfps animnew animmenu posepreset posesave poseapply animlist animselect animstate";
+    const string BaseWords = "new open save import glbexport drop add shape resetshape select tool move rotate scale color name duplicate delete undo redo hide isolate showall view frame realistic gpu edit elem brush selverts seledges selfaces marquee knife mouse lookat project smooth join union subtract intersect material lights rig morph mocapimage";
     // le operazioni della barra di modifica che segnano il documento come modificato
     const string DirtyOps = " bevel inset bridge merge weld fill dissolve paste duppart separate paintfill uvunwrap uvbox uvcylinder uvsphere uvview seam unseam clearseams ";
     const string NoEdit = "ERRORE: entra prima in modifica forma (edit on)";
@@ -315,6 +315,26 @@ public partial class MainForm : Form {
             bool on = t.Length < 2 || t[1] == "on";
             if (on != view.RigMode) { if (on) ToggleRig(); else EndRigUI(); }
             return on == view.RigMode ? "ok rig " + (on ? "attivo" : "spento") : "ERRORE: " + hint.Text;
+        }
+        case "morph": {
+            // come la scheda Espressioni: morph [new [nome] | save | cancel | delete nome | rename nome nuovo | reset | value nome %]
+            string p = t.Length < 2 ? "" : t[1].ToLowerInvariant();
+            int k = Array.IndexOf(new[] { "", "new", "save", "cancel", "delete", "rename", "reset", "value" }, p);
+            if (k < 0 || t.Length < 1 + new[] { 0, 1, 1, 1, 2, 3, 1, 3 }[k]) return "ERRORE: uso: morph [new [nome] | save | cancel | delete nome | rename nome nuovo | reset | value nome %]";
+            if (!view.EditMode) return NoEdit;
+            ShowEditTab(3);
+            if (k == 4 || k == 5 || k == 7) { if (!view.ObjectMorphs().Contains(t[2])) return "ERRORE: forma non trovata: " + t[2]; }
+            view.EditMessage = "";
+            if (k == 1) view.ShapeBegin(t.Length > 2 ? t[2] : "Forma " + (view.ObjectMorphs().Count + 1));
+            else if (k == 2) { view.ShapeCommit(); dirty = true; UpdateTitle(); }
+            else if (k == 3) view.ShapeCancel();
+            else if (k == 4) { view.MorphDelete(t[2]); dirty = true; UpdateTitle(); }
+            else if (k == 5) { view.MorphRename(t[2], t[3]); dirty = true; UpdateTitle(); }
+            else if (k == 6) view.MorphZeroAll();
+            else if (k == 7) { morphCombo.SelectedItem = t[2]; morphNum.Value = Math.Max(morphNum.Minimum, Math.Min(morphNum.Maximum, (decimal)Num(t[3]))); }
+            RefreshMorphUi();
+            var ms = view.ObjectMorphs();
+            return ("ok " + view.EditMessage).Trim() + " · forme: " + (ms.Count == 0 ? "nessuna" : string.Join(", ", ms.Select(n => n + " " + (view.MorphValue(n) * 100).ToString("0", inv) + "%").ToArray()));
         }
         case "mocapimage":
             // mocapimage percorso [specchio on|off] [corpo on|off] [volto on|off]

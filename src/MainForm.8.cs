@@ -189,6 +189,34 @@ public partial class MainForm : Form
                 // Checked after converting the 1-based input to an index.
                 if (ai < 0 || ai >= scene.Anims.Count) return "ERRORE: animazione non trovata";
                 AnimStop(); curAnim = scene.Anims[ai]; curFrame = 0; AnimApplyFrame(); AnimRefreshUi(); return "ok " + curAnim.Name;
+            case "animmenu":
+                {
+                    // animmenu anim|pose|key|bar voce [sottovoce|testo]: la stessa voce del menu (o il pulsante
+                    // della barra) cliccata; il testo risponde alla domanda che la voce fa
+                    string w = t.Length > 2 ? t[1].ToLowerInvariant() : "";
+                    if (!animOn || Array.IndexOf(new[] { "anim", "pose", "key", "bar" }, w) < 0)
+                        return "ERRORE: uso: animmenu anim|pose|key|bar voce [sottovoce|testo] (con anim on)";
+                    if (w == "bar")
+                    {
+                        var bs = animBar.Controls.OfType<FlowLayoutPanel>().First().Controls.OfType<Button>().ToList();
+                        var bt = bs.FirstOrDefault(x => x.Text == t[2]) ?? bs.FirstOrDefault(x => x.Text.StartsWith(t[2], StringComparison.OrdinalIgnoreCase));
+                        if (bt == null) return "ERRORE: pulsante non trovato: " + t[2];
+                        bt.PerformClick();
+                    }
+                    else using (var m = w == "anim" ? AnimMenu() : w == "pose" ? PoseMenu() : KeyMenu())
+                    {
+                        Func<ToolStripItemCollection, string, ToolStripMenuItem> find = (c, v) => {
+                            var ms = c.OfType<ToolStripMenuItem>().ToList();
+                            return ms.FirstOrDefault(x => x.Text == v) ?? ms.FirstOrDefault(x => x.Text.StartsWith(v, StringComparison.OrdinalIgnoreCase)); };
+                        var mi = find(m.Items, t[2]);
+                        if (mi != null && mi.DropDownItems.Count > 0) mi = t.Length > 3 ? find(mi.DropDownItems, t[3]) : null;
+                        else remoteAsk = t.Length > 3 ? t[3] : null;
+                        if (mi == null || !mi.Enabled) { remoteAsk = null; return "ERRORE: voce non trovata o non attiva: " + string.Join(" ", t.Skip(2).ToArray()); }
+                        mi.PerformClick();
+                        remoteAsk = null;
+                    }
+                    return curAnim == null ? "ok" : "ok " + curAnim.Name + " (" + curAnim.Keys.Count + " chiavi, " + curAnim.Length + " fotogrammi)";
+                }
             case "animstate":
                 if (curAnim == null) return "nessuna animazione";
                 {
@@ -384,6 +412,25 @@ public partial class MainForm : Form
                     return wgt.HasValue ? wgt.Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)
                                         : "ERRORE: osso o figura non validi";
                 }
+            case "bone":
+                {
+                    // bone nome|#n [x y z rx ry rz [scala]]: l'osso scelto nell'elenco, poi i numeri del pannello Osso
+                    if (t.Length < 2) return "ERRORE: uso: bone nome|#n [x y z rx ry rz [scala]]";
+                    int bi = t[1].StartsWith("#") ? (int)Num(t[1].Substring(1)) : scene.Bones.FindIndex(b => b.Name == t[1]);
+                    if (bi < 0 || bi >= tree.Items.Count) return "ERRORE: osso non trovato: " + t[1];
+                    tree.ClearSelected(); tree.SelectedIndex = bi;
+                    if (t.Length > 7)
+                    {
+                        if (view.RigRest) return "ERRORE: la posa si cambia nel modo Posa";
+                        Touch();
+                        for (int i = 0; i < 7 && i + 2 < t.Length; i++)
+                            rigNums[i].Value = Math.Max(rigNums[i].Minimum, Math.Min(rigNums[i].Maximum, (decimal)Num(t[i + 2])));
+                    }
+                    return "ok " + scene.Bones[view.SelBone].Name;
+                }
+            case "rigrest":
+                SetRigRest(t.Length < 2 || t[1] == "on");
+                return (view.RigRest == (t.Length < 2 || t[1] == "on") ? "ok modo " : "ERRORE: " + hint.Text + " · modo ") + (view.RigRest ? "scheletro" : "posa");
             case "ik":
                 view.SetIK(t.Length > 1 && t[1] == "on");
                 if (t.Length > 2) view.IKLen = (int)Num(t[2]);

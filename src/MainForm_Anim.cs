@@ -209,7 +209,9 @@ public partial class MainForm {
         return new ContextMenuStrip { Renderer = new DarkMenuRenderer(),
             BackColor = Th3.Bg2, ForeColor = Th3.Text, ShowImageMargin = false };
     }
-    void ShowAnimContext(Point p) {
+    void ShowAnimContext(Point p) { KeyMenu().Show(animStrip, p); }
+    // menu della striscia dei fotogrammi (chiavi, interpolazione, fotogrammi)
+    ContextMenuStrip KeyMenu() {
         var m = DarkMenu();
         m.Items.Add("Salva chiave qui", null, (s, e) => AnimSetKey(true));
         m.Items.Add("Duplica nel fotogramma successivo", null, (s, e) => AnimDuplicate());
@@ -250,11 +252,12 @@ public partial class MainForm {
         m.Items.Add(new ToolStripSeparator());
         m.Items.Add("Inserisci un fotogramma", null, (s, e) => AnimInsertFrame());
         m.Items.Add("Elimina questo fotogramma", null, (s, e) => AnimDeleteFrame());
-        m.Show(animStrip, p);
+        return m;
     }
 
     // menu delle animazioni (scelta, nuova, duplica, importa, esporta, specchia, ripeti…)
-    void ShowAnimMenu() {
+    void ShowAnimMenu() { AnimMenu().Show(animNameBtn, new Point(0, animNameBtn.Height)); }
+    ContextMenuStrip AnimMenu() {
         var m = DarkMenu();
         foreach (var a in scene.Anims) {
             var x = (ToolStripMenuItem)m.Items.Add(a.Name, null, (s, e) => {
@@ -341,11 +344,12 @@ public partial class MainForm {
             curAnim = scene.Anims[0]; curFrame = 0;
             AnimApplyFrame(); AnimRefreshUi(); });
         del.Enabled = scene.Anims.Count > 1;
-        m.Show(animNameBtn, new Point(0, animNameBtn.Height));
+        return m;
     }
 
     // menu delle pose predefinite e delle pose salvate
-    void ShowPoseMenu() {
+    void ShowPoseMenu() { PoseMenu().Show(Cursor.Position); }
+    ContextMenuStrip PoseMenu() {
         var m = DarkMenu();
         m.Items.Add("Salva la posa attuale…", null, (s, e) => {
             string n = AskText("Salva posa", "Posa " + (scene.Poses.Count + 1));
@@ -370,7 +374,7 @@ public partial class MainForm {
                 del.DropDownItems.Add(p.Name, null, new dr { pp = p, agj = this }.agk); }
             m.Items.Add(del);
         }
-        m.Show(Cursor.Position);
+        return m;
     }
 
     // applica una posa predefinita (true se applicata, false se lo scheletro non è umano)
@@ -401,8 +405,11 @@ public partial class MainForm {
         AnimOnRigChanged();
     }
 
+    // risposta data da remoto (animmenu) al posto della finestra: nessuna domanda resta ad aspettare
+    string remoteAsk;
     // chiede un testo
     string AskText(string title, string def) {
+        if (remoteBusy) { string ra = remoteAsk; remoteAsk = null; return ra; }
         var f = new Form { Text = title, Width = 340, Height = 130,
             StartPosition = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,

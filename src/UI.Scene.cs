@@ -15,7 +15,7 @@ public partial class MainForm : Form {
       Application.DoEvents();
       List<TexImg> texj = null;
       try { objs = Importers.Load(p, out note, out texj); }
-      catch (Exception ex) { MessageBox.Show(this, ex.Message, "Impossibile importare " + Path.GetFileName(p), MessageBoxButtons.OK, MessageBoxIcon.Error); }
+      catch (Exception ex) { hint.Text = "Impossibile importare " + Path.GetFileName(p) + ": " + ex.Message; if (!remoteBusy) MessageBox.Show(this, ex.Message, "Impossibile importare " + Path.GetFileName(p), MessageBoxButtons.OK, MessageBoxIcon.Error); }
       finally { Cursor = Cursors.Default; }
       // Load threw and its error was already shown, so this file is skipped.
       if (objs == null) continue;

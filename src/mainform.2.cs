@@ -329,7 +329,7 @@ public partial class MainForm : Form {
         // The button starts hidden and is listed in editCtrls, which is shown or hidden together
         // in edit mode.
         b.Visible = false;
-        // idx is cast straight to EditMode. 0, 1 and 2 go with vertices, edges and faces, as in
+        // SetElem takes idx as the EditElem: 0, 1 and 2 go with vertices, edges and faces, as in
         // the buttons created above.
         b.Click += (s2, e2) => SetElem(idx);
         elemBtns[idx] = b; editCtrls.Add(b);
