@@ -239,10 +239,16 @@ public class MocapTests
             Call(f, "RunCommand", "autoweights");
             var scene = (SceneData)typeof(MainForm).GetField("scene", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(f);
             Assert.True(Rig.IsRigged(scene.Objects.Find(o => o.Name == cube)));
+            // Un'immagine sola dal controllo remoto (mocapimage) muove gia' la figura.
+            string png = Path.Combine(tmp, "a.png");
+            using (var b = new System.Drawing.Bitmap(640, 480)) b.Save(png);
+            int up = scene.Bones.FindIndex(b => b.Name == "L_Upperarm");
+            Assert.Contains("corpo ok", (string)Call(f, "RunCommand", "mocapimage " + png));
+            Assert.True(Math.Abs(scene.Bones[up].PoseR[3]) < 0.99, "mocapimage non ha mosso il braccio");
+            scene.Bones[up].PoseR = new double[] { 0, 0, 0, 1 };
             // Sorgente ▾ → Da un file video…
             Call(f, "RestartCapture", VideoSource.File_(clip));
             Pump(800);
-            int up = scene.Bones.FindIndex(b => b.Name == "L_Upperarm");
             Assert.True(Math.Abs(scene.Bones[up].PoseR[3]) < 0.99, "il braccio non si e' mosso");
             Call(f, "ToggleRecord");
             Pump(1000);
