@@ -325,7 +325,7 @@ public partial class MainForm : Form
 
     bool EditingValue()
     {
-        return (nameBox != null && nameBox.ContainsFocus) || nums.Any(n => n != null && n.ContainsFocus);
+        return (nameBox != null && nameBox.ContainsFocus) || nums.Concat(rigNums).Concat(new[] { segBox, ringBox, subBox, animFps, animLen }).Any(n => n != null && n.ContainsFocus);
     }
 
     void OnKeys(object sender, KeyEventArgs e)
@@ -359,7 +359,7 @@ public partial class MainForm : Form
             if (e.KeyCode == Keys.D3) { SetElem(2); return; }
             if (e.KeyCode == Keys.Escape) { LeaveEdit(); return; }
         }
-        if (e.Control && e.KeyCode == Keys.I) { ImportModel(); e.Handled = true; }
+        if (e.Control && e.KeyCode == Keys.I && !view.EditMode) { ImportModel(); e.Handled = true; }
         else if (e.Control && e.KeyCode == Keys.S) { Save(e.Shift); e.Handled = true; }
         else if (e.Control && e.KeyCode == Keys.O) { Open(); e.Handled = true; }
         else if (e.Control && e.KeyCode == Keys.N) { NewScene(); e.Handled = true; }
@@ -367,7 +367,7 @@ public partial class MainForm : Form
         else if (e.Control && e.KeyCode == Keys.Z) { Undo(); e.Handled = true; }
         else if (e.Control && e.KeyCode == Keys.Y) { Redo(); e.Handled = true; }
         else if (e.Control && e.KeyCode == Keys.D) { Duplicate(); e.Handled = true; }
-        else if (e.KeyCode == Keys.Delete) { Delete(); e.Handled = true; }
+        else if (e.KeyCode == Keys.Delete && !(animStrip != null && animStrip.Focused)) { Delete(); e.Handled = true; }
         else if (e.KeyCode == Keys.Q) SetMode(ToolMode.Move);
         else if (e.KeyCode == Keys.W) SetMode(ToolMode.Move);
         else if (e.KeyCode == Keys.E) SetMode(ToolMode.Rotate);

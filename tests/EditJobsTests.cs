@@ -198,4 +198,54 @@ public class EditJobsTests
             Assert.True(ball.Hidden);
         }
     }
+
+    [Fact]
+    public void KeysTypedInNumberFieldsAndOnTheKeyStripStayThere()
+    {
+        using (var w = new Win())
+        {
+            // tasti veri sullo schermo (xdotool): un clic sul campo, poi i tasti; prima li vede la finestra (KeyPreview)
+            w.F.Location = Point.Empty; Application.DoEvents();
+            Action<string> xdo = a =>
+            {
+                // il ciclo dei messaggi del programma (Application.Run), che dà Tab e le scorciatoie alla finestra
+                var x = System.Diagnostics.Process.Start("xdotool", a);
+                var ctx = new ApplicationContext();
+                var t = new Timer { Interval = 50 };
+                int after = 0;
+                t.Tick += delegate
+                {
+                    if (!x.HasExited || ++after <= 8) return;
+                    // una finestra aperta da un tasto sbagliato (Importa) si chiude, il test va avanti e fallisce
+                    Form[] open = Application.OpenForms.Cast<Form>().Where(d => d != w.F).ToArray();
+                    foreach (Form d in open) d.Close();
+                    if (open.Length == 0) { t.Dispose(); ctx.ExitThread(); }
+                };
+                t.Start(); Application.Run(ctx);
+            };
+            Action<Control, string> type = (c, keys) =>
+            {
+                Point q = c.PointToScreen(new Point(c.Width / 3, c.Height / 2));
+                xdo("mousemove " + q.X + " " + q.Y + " click 1 sleep 0.3" + (keys == null ? "" : " key --delay 100 " + keys));
+            };
+            w.Run("new; add sfera");
+            type(Get<NumericUpDown>(w.F, "segBox"), "ctrl+a Delete 8 Tab");
+            Assert.Equal(2, w.View.Scene.Objects.Count);
+            Assert.False(w.View.EditMode);
+            Assert.Equal(8, w.View.Selected.Seg);
+            w.Run("new; rig on; humanoid");
+            w.Run("anim on; aframe 1; akey; aframe 5; akey; aframe 9; akey");
+            foreach (Control c in new Control[] { Get<NumericUpDown[]>(w.F, "rigNums")[3], Get<NumericUpDown>(w.F, "animFps"), Get<NumericUpDown>(w.F, "animLen") })
+                type(c, "Delete Tab");
+            Assert.Single(w.View.Scene.Objects);
+            Assert.True(w.View.RigMode);
+            // la striscia delle chiavi scelta con un clic, poi Canc nel fotogramma 5
+            type(Get<Control>(w.F, "animStrip"), null);
+            w.Run("aframe 5"); xdo("key Delete");
+            Assert.EndsWith("chiavi: 1 9 | pose salvate: 0", w.Run("animstate"));
+            w.Run("anim off; rig off; edit on; elem face; selfaces 0");
+            w.View.Focus(); xdo("key ctrl+i");
+            Assert.Equal("5 facce", w.View.SelSummary());
+        }
+    }
 }
