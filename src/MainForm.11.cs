@@ -83,7 +83,7 @@ public partial class MainForm : Form {
         case "save":
             if (t.Length > 1) path = t[1];
             if (string.IsNullOrEmpty(path)) return "ERRORE: uso: save percorso.n3d";
-            Save(false); return dirty ? "ERRORE: " + hint.Text : "ok salvato " + path;
+            return Save(false) ? "ok salvato " + path : "ERRORE: " + hint.Text;
         case "import": case "drop": {
             if (t.Length < 2) return "ERRORE: uso: " + cmd + " percorso [percorso…]";
             string[] fs = t.Skip(1).ToArray();
@@ -222,7 +222,7 @@ public partial class MainForm : Form {
         }
         case "marquee":
             if (t.Length < 5) return "ERRORE: uso: marquee x1 y1 x2 y2 [add]";
-            view.SimObjMarquee((int)Num(t[1]), (int)Num(t[2]), (int)Num(t[3]), (int)Num(t[4]), t.Length > 5 && t[5] == "add");
+            LeaveEdit(); view.SimObjMarquee((int)Num(t[1]), (int)Num(t[2]), (int)Num(t[3]), (int)Num(t[4]), t.Length > 5 && t[5] == "add");
             return "ok " + view.Multi.Count + " scelti";
         case "knife":
             if (t.Length < 5) return "ERRORE: uso: knife x1 y1 x2 y2";
@@ -280,7 +280,7 @@ public partial class MainForm : Form {
                 else if (pi == 2) x.Metallic = v;
                 else if (pi == 3) x.Roughness = v;
                 else if (pi == 4) x.EmissiveStrength = v;
-                else x.Opacity = v;
+                else { x.Opacity = v; if (v < 1) x.AlphaMode = 2; }
             }
             RefreshProps(); view.Invalidate();
             return "ok " + tg.Count + " oggetti";

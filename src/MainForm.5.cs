@@ -312,15 +312,15 @@ public partial class MainForm : Form
             if (d.ShowDialog(this) == DialogResult.OK) { try { OpenProject(d.FileName); } catch (Exception ex) { MessageBox.Show(ex.Message, "Impossibile aprire", MessageBoxButtons.OK, MessageBoxIcon.Error); } }
     }
 
-    void Save(bool asNew)
+    bool Save(bool asNew)
     {
         if (asNew || string.IsNullOrEmpty(path))
         {
             using (var d = new SaveFileDialog { Filter = "Progetti Nice 3D Maker (*.n3d)|*.n3d", DefaultExt = "n3d", FileName = "Scena.n3d" })
-                if (d.ShowDialog(this) == DialogResult.OK) path = d.FileName; else return;
+                if (d.ShowDialog(this) == DialogResult.OK) path = d.FileName; else return false;
         }
-        try { SceneIO.Save(path, scene); dirty = false; UpdateTitle(); hint.Text = "Progetto salvato"; }
-        catch (Exception ex) { MessageBox.Show(ex.Message, "Impossibile salvare", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+        try { SceneIO.Save(path, scene); dirty = false; UpdateTitle(); hint.Text = "Progetto salvato"; return true; }
+        catch (Exception ex) { hint.Text = "Impossibile salvare: " + ex.Message; if (!remoteBusy) MessageBox.Show(ex.Message, "Impossibile salvare", MessageBoxButtons.OK, MessageBoxIcon.Error); return false; }
     }
 
     bool EditingValue()

@@ -21,7 +21,8 @@ public partial class MainForm : Form {
       if (objs == null) continue;
       int n = 0; foreach (var o in objs) n += Meshes.For(o).F.Length;
       // Answering anything but Yes skips only this file.
-      if (n > 60000 && MessageBox.Show(this, "Il modello ha " + n + " facce: la vista potrebbe diventare lenta. Importarlo comunque?",
+      if (n > 60000 && remoteBusy) note += " · Il modello ha " + n + " facce: la vista potrebbe diventare lenta.";
+      else if (n > 60000 && MessageBox.Show(this, "Il modello ha " + n + " facce: la vista potrebbe diventare lenta. Importarlo comunque?",
         "Nice 3D Maker", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) continue;
       AddImported(objs, texj, p, note);
     }
@@ -80,7 +81,7 @@ public partial class MainForm : Form {
       // happens if the discard prompt is cancelled.
       if (string.Equals(Path.GetExtension(f), ".n3d", StringComparison.OrdinalIgnoreCase)) {
         if (!ConfirmDiscard()) return;
-        try { OpenProject(f); } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Impossibile aprire " + Path.GetFileName(f), MessageBoxButtons.OK, MessageBoxIcon.Error); }
+        try { OpenProject(f); } catch (Exception ex) { hint.Text = "Impossibile aprire " + Path.GetFileName(f) + ": " + ex.Message; if (!remoteBusy) MessageBox.Show(this, ex.Message, "Impossibile aprire " + Path.GetFileName(f), MessageBoxButtons.OK, MessageBoxIcon.Error); }
         return;
       }
       models.Add(f);

@@ -110,4 +110,27 @@ public class RemoteTests : IClassFixture<ProgramRunner>
         }
         finally { File.Delete(n3d); File.Delete(glb); p.Cmd("new"); }
     }
+
+    [Fact]
+    public void ImportSaveAndDropAnswerInsteadOfWaitingOnAMessageBox()
+    {
+        string stl = Tmp(".stl"), bad = Tmp(".n3d"), nowhere = Path.Combine(Tmp(""), "scena.n3d");
+        // un STL di 60001 triangoli: sopra i 60000 la finestra chiederebbe se importarlo
+        using (var w = new BinaryWriter(File.Create(stl)))
+        {
+            w.Write(new byte[80]); w.Write(60001);
+            for (int i = 0; i < 60001; i++) { foreach (float f in new float[] { 0, 0, 1, i, 0, 0, i + 1, 0, 0, i, 1, 0 }) w.Write(f); w.Write((short)0); }
+        }
+        File.WriteAllText(bad, "non è un progetto");
+        try
+        {
+            // scena appena creata, quindi non modificata: il salvataggio fallito resta un errore
+            Assert.StartsWith("ERRORE: Impossibile salvare", p.Cmd("new; save " + nowhere).Split('\n').Last());
+            Assert.EndsWith("Il modello ha 60001 facce: la vista potrebbe diventare lenta.", p.Cmd("import " + stl));
+            Assert.Equal(2, Objects(p.State()).Length);
+            Assert.StartsWith("ERRORE: Impossibile aprire " + Path.GetFileName(bad), p.Cmd("drop " + bad));
+            Assert.Equal(2, Objects(p.State()).Length);
+        }
+        finally { File.Delete(stl); File.Delete(bad); p.Cmd("new"); }
+    }
 }
