@@ -14,10 +14,12 @@ public partial class MainForm : Form {
 	const string HandModelUrl = "https://huggingface.co/opencv/handpose_estimation_mediapipe/resolve/main/handpose_estimation_mediapipe_2023feb.onnx";
 	const string PalmModelUrl = "https://huggingface.co/opencv/palm_detection_mediapipe/resolve/main/palm_detection_mediapipe_2023feb.onnx";
 	PrintForm printForm;
-	PrintOps PrintOpsObj { get { return new PrintOps(view, () => scene, Touch); } }
+	PrintOps PrintOpsObj { get { return new PrintOps(view, () => scene, PrintTouch); } }
+	// la stampa sposta gli oggetti dopo Touch: il pannello delle proprietà si rilegge appena ha finito
+	void PrintTouch() { Touch(); BeginInvoke((Action)RefreshPropsValues); }
 	void ShowPrint() {
 		if (printForm != null && !printForm.IsDisposed) { printForm.Activate(); return; }
-		printForm = new PrintForm(view, () => scene, Touch) { Owner = this, Location = new Point(Left + 80, Top + 80) };
+		printForm = new PrintForm(view, () => scene, PrintTouch) { Owner = this, Location = new Point(Left + 80, Top + 80) };
 		printForm.Show();
 	}
 	[DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);

@@ -328,8 +328,8 @@ public partial class Viewport3D : Control
                             && Project(RefPoint(ri, -w / 2 + w * (col + 1) / n, h / 2 - h * row / n), out p, out z)
                             && Project(RefPoint(ri, -w / 2 + w * col / n, h / 2 - h * (row + 1) / n), out q, out z)))
                             continue;
-                        // si allarga un poco ogni riquadro per non lasciare fessure tra i pezzi
-                        const float pad = 1.5f;
+                        // si allarga un poco ogni riquadro per non lasciare fessure tra i pezzi (se sono più di uno)
+                        float pad = n > 1 ? 1.5f : 0f;
                         var du = new PointF(p.X - o.X, p.Y - o.Y);
                         var dv = new PointF(q.X - o.X, q.Y - o.Y);
                         float lu = (float)Math.Sqrt(du.X * du.X + du.Y * du.Y);

@@ -167,7 +167,7 @@ public partial class Viewport3D : Control
     const float GzL = 22f, GzDot = 8f;
     static readonly Color[] gzCol = { Color.FromArgb(255, 140, 45), Color.FromArgb(45, 165, 225),
         Color.FromArgb(225, 55, 100), Color.FromArgb(55, 205, 120) };
-    static readonly string[] gzTxt = { "Tavola", "Fronte", "Lato", "Spalle" };
+    static readonly string[] gzTxt = { "Lato", "Alto", "Fronte", "Spalle" };
     static readonly string[] gzView = { "Front", "Front(R)", "Lato", "Lato(R)", "Libera" };
     Bitmap refBmp; string refKey; V3 refR, refU;   // plane the image is projected onto
 

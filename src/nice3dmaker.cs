@@ -50,7 +50,7 @@ public class MaterialForm : ToolForm
         Controls.Add(new Label { Text = "Mappa colore", Left = 14, Top = y + 5, Width = 110, Height = 20, ForeColor = Th3.Dim });
         Controls.Add(colLbl);
         y += 30;
-        normLbl = new Label { Left = 124, Top = y + 5, Width = 240, Height = 20, ForeColor = Th3.Dim };
+        normLbl = new Label { Left = 124, Top = y + 5, Width = 100, Height = 20, ForeColor = Th3.Dim };
         Controls.Add(new Label { Text = "Mappa normali", Left = 14, Top = y + 5, Width = 110, Height = 20, ForeColor = Th3.Dim });
         Controls.Add(normLbl);
         Btn("Carica…", 230, 70, delegate { LoadNormal(Apply); }).Top = y;

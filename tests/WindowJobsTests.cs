@@ -219,14 +219,15 @@ public class WindowJobsTests : IClassFixture<ProgramRunner>
             SceneData sc = Field<SceneData>(f, "scene");
             RefImg ri = sc.RefFor(0, false);
             Assert.True(ri != null && ri.Image != null && ri.Size == 4 && ri.Show);
-            // bianca nella vista di fronte, assente dall'alto
-            PointF q;
-            Assert.True(view.ProjectPoint(new V3(1.6, 0.4, 0), out q));
-            Func<Color> at = () => { using (var b = new Bitmap(view.Width, view.Height)) { view.DrawToBitmap(b, new Rectangle(Point.Empty, b.Size)); return b.GetPixel((int)q.X, (int)q.Y); } };
-            Color front = at();
+            // bianca nella vista di fronte nel suo quadrato di lato 4 e non oltre (a destra, sotto), assente dall'alto
+            Func<double, double, Point> px = (x, y) => { PointF q; Assert.True(view.ProjectPoint(new V3(x, y, 0), out q)); return Point.Truncate(q); };
+            Point[] pts = { px(1.6, 0.4), px(2.4, 0.4), px(-1.6, -2.4) };
+            Func<Color[]> at = () => { using (var b = new Bitmap(view.Width, view.Height)) { view.DrawToBitmap(b, new Rectangle(Point.Empty, b.Size)); return pts.Select(q => b.GetPixel(q.X, q.Y)).ToArray(); } };
+            Color[] front = at();
             Menu(f, "Vista", "Dall'alto");
-            Color top = at();
-            Assert.True(front.R > top.R + 40, front + " / " + top);
+            Color[] top = at();
+            Assert.True(front[0].R > top[0].R + 40, front[0] + " / " + top[0]);
+            Assert.True(front[1] == top[1] && front[2] == top[2], front[1] + " " + front[2] + " / " + top[1] + " " + top[2]);
             AnswerFileDialog(n3d);
             Menu(f, "File", "Salva con nome");
             Assert.True(File.Exists(n3d));
