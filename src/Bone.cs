@@ -355,8 +355,9 @@ public static class Rig {
     public static bool RenameMorph(SceneObject o, string name, string nn) {
         if (!HasMorphs(o)) return false;
         int k = Array.IndexOf(o.MorphNames, name); if (k < 0) return false;
-        // A new array is assigned instead of writing into the shared one.
-        var names = (string[])o.MorphNames.Clone(); names[k] = nn; o.MorphNames = names;
+        // A new array is assigned instead of writing into the shared one. MorphData gets a new
+        // array too, so the shape cache keyed by it is rebuilt under the new name.
+        var names = (string[])o.MorphNames.Clone(); names[k] = nn; o.MorphNames = names; o.MorphData = (string[])o.MorphData.Clone();
         return true;
     }
     public static bool MorphDeltas(SceneObject o, string name, out int[] idx, out float[] d) {

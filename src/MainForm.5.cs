@@ -205,7 +205,7 @@ public partial class MainForm : Form
         // When the change came from the list itself, its selection is left alone so the user's
         // click is not rewritten.
         if (!treeDriven) SyncTreeSel();
-        RefreshProps(); UpdateStats();
+        RefreshProps(); RefreshMorphUi(); UpdateStats();
     }
 
     void UpdateStats()
@@ -288,7 +288,8 @@ public partial class MainForm : Form
         // Edit mode survives only if an object is still selected. Its element selection is cleared
         // because it may not match the restored mesh.
         if (wasEdit) { if (view.Selected == null) LeaveEdit(); else view.ClearEditSel(); }
-        RefreshTree(); RefreshProps(); view.Invalidate();
+        RefreshTree(); RefreshProps(); RefreshMorphUi(); view.Invalidate();
+        if (uvForm != null && !uvForm.IsDisposed) uvForm.Reload();
         AnimRebind();
     }
 

@@ -188,8 +188,8 @@ public partial class Viewport3D : Control
         if (t < 0) t = 0;
         switch (BrushFalloff)
         {
-            case 0: return 1;
-            case 2: return Math.Sqrt(1 - t * t);
+            case 1: return 1 - t;
+            case 2: return 1;
             case 3: return (1 - t) * (1 - t);
             case 4: return Math.Sqrt(1 - t);
             default: return 1 - t * t * (3 - 2 * t);

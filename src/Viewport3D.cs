@@ -83,7 +83,7 @@ public partial class Viewport3D : Control
     public SelStyle SelectStyle = SelStyle.Rect;
     public BrushKind Brush = BrushKind.None;
     public double BrushRadius = 70, BrushStrength = 0.5;   // raggio in pixel
-    public int BrushFalloff = 0;                           // 0 piatto,1 liscio,2 sfera,3 punta,4 radice
+    public int BrushFalloff = 0;                           // come la tendina Caduta: 0 morbida,1 lineare,2 piatta; 3 punta,4 radice
     public bool SelVisibleOnly;                            // X-ray OFF: muovi solo ciò che è visibile
     public bool BrushBack;                                 // X-ray ON: il brush penetra anche dietro
     bool marq, marqAdd, marqSub;

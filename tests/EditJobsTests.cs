@@ -107,6 +107,9 @@ public class EditJobsTests
             Assert.EndsWith("forme: Su 50%", w.Run("morph value Su 50"));
             for (int i = 0; i < bas.Length; i++) Assert.Equal((bas[i] + edited[i]) / 2, o.MV[i], 5);
             Assert.EndsWith("forme: Giu 50%", w.Run("morph rename Su Giu"));
+            // col nome nuovo la forma muove ancora la figura
+            w.Run("morph value Giu 100");
+            for (int i = 0; i < bas.Length; i++) Assert.Equal(edited[i], o.MV[i], 5);
             Assert.EndsWith("forme: Giu 0%", w.Run("morph reset"));
             Assert.Equal(bas, o.MV);
             Assert.EndsWith("forme: nessuna", w.Run("morph delete Giu"));
@@ -158,6 +161,9 @@ public class EditJobsTests
             for (int i = 0; i < before.Length; i += 2) { Assert.Equal(sum, before[i] + after[i], 9); Assert.Equal(before[i + 1], after[i + 1], 9); }
             w.Run("undo");
             Assert.Equal(before, EMesh.From(w.View.Selected).FUV.SelectMany(a => a).ToArray());
+            // l'editor aperto segue l'oggetto tornato indietro: la sua modifica resta nella scena
+            mirror.PerformClick();
+            Assert.Equal(after, EMesh.From(w.View.Selected).FUV.SelectMany(a => a).ToArray());
             Assert.Equal("ok Cuciture tolte", w.Run("clearseams"));
             Assert.Empty(w.View.SeamSet(w.View.Selected));
         }
@@ -196,6 +202,32 @@ public class EditJobsTests
             Assert.InRange(c[0], w.View.Width / 2 - 1, w.View.Width / 2 + 1); Assert.InRange(c[1], w.View.Height / 2 - 1, w.View.Height / 2 + 1);
             w.Key(Keys.H);
             Assert.True(ball.Hidden);
+        }
+    }
+
+    [Fact]
+    public void FalloffChoicesGiveSmoothLinearAndFlatBrushesInTheirOrder()
+    {
+        using (var w = new Win())
+        {
+            SceneObject o = Plane(w, 8);
+            ComboBox fall = Get<ComboBox>(w.F, "fallCombo");
+            Assert.Equal(new[] { "Morbida", "Lineare", "Piatta" }, fall.Items.Cast<string>().ToArray());
+            Func<double, double>[] curve = { t => 1 - t * t * (3 - 2 * t), t => 1 - t, t => 1 };
+            Point c = w.Scr(o, At(o, 0, 0, 0));
+            for (int k = 0; k < 3; k++)
+            {
+                // una sola pennellata di maschera a metà forza: la maschera di ogni punto è metà della curva
+                fall.SelectedIndex = k;
+                w.Run("maskclear; brush mask 100 50; mouse down " + c.X + " " + c.Y + "; mouse up " + c.X + " " + c.Y);
+                float[] m = (float[])typeof(Viewport3D).GetMethod("MaskOf", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(w.View, new object[] { o });
+                for (int i = 0; i < m.Length; i++)
+                {
+                    Point s = w.Scr(o, i);
+                    double d = Math.Sqrt((s.X - c.X) * (s.X - c.X) + (s.Y - c.Y) * (s.Y - c.Y)) / 100;
+                    if (Math.Abs(d - 1) > 0.02) Assert.True(Math.Abs(m[i] - (d < 1 ? curve[k](d) / 2 : 0)) < 0.02, fall.Text + ": punto " + i + " a " + d + " ha " + m[i]);
+                }
+            }
         }
     }
 

@@ -109,7 +109,7 @@ public class ViewportTests
         // The front point nearest the view's centre gets a full mask with a small flat brush.
         int masked = Enumerable.Range(0, n).OrderBy(i => (before[i] - new V3(0, 0, 1)).Length).First();
         Point c = Scr(v, o, before[masked]);
-        v.BrushFalloff = 0; v.BrushStrength = 1; v.BrushRadius = 8;
+        v.BrushFalloff = 2; v.BrushStrength = 1; v.BrushRadius = 8;
         v.SetBrush(BrushKind.Mask);
         Drag(v, c);
         v.SetBrush(BrushKind.Inflate);
