@@ -358,7 +358,7 @@ public partial class MainForm : Form {
     /// it is missing or fails, the picture comes from DrawToBitmap, or on Mono (which draws no child
     /// controls there) from the screen.
     /// </summary>
-    byte[] Screenshot(bool onlyView, bool pw) {
+    internal byte[] Screenshot(bool onlyView, bool pw) {
         Control c = onlyView ? (Control)view : this;
         // i disegni in attesa finiscono prima della foto
         Application.DoEvents();

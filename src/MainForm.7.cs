@@ -196,7 +196,8 @@ public partial class MainForm
             if (src == null)
             {
                 List<string> cams = VideoSource.ListCameras();
-                if (cams.Count == 0) { hint.Text = "Nessuna telecamera trovata."; return false; }
+                // senza telecamera si apre il menù Sorgente, da cui si sceglie un file video
+                if (cams.Count == 0) { hint.Text = "Nessuna telecamera trovata."; ShowSourceMenu(); return false; }
                 src = VideoSource.Camera(cams[0]);
             }
             LeaveEdit();
@@ -499,7 +500,8 @@ public partial class MainForm
                 if (!f.IsDisposed) f.Invoke((Action)delegate { bar.Value = bar.Maximum; f.Close(); });
             });
             th.IsBackground = true;
-            th.Start();
+            // The worker starts once the dialog exists, so its Invoke always has a window to reach.
+            f.Shown += delegate { th.Start(); };
             f.ShowDialog(this);
         }
         finally { f.Dispose(); }

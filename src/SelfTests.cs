@@ -456,24 +456,21 @@ internal static class SelfTests
     }
 
     /// <summary>
-    /// Mostra la finestra fuori dallo schermo, la prepara e ne salva un'immagine nel file indicato.
+    /// Mostra la finestra fuori dallo schermo (sotto Mono sullo schermo, da cui si prende la foto),
+    /// la prepara e ne salva un'immagine nel file indicato.
     /// </summary>
     public static int Shot(string outFile)
     {
         MainForm form = new MainForm();
         form.StartPosition = FormStartPosition.Manual;
-        form.Location = new Point(-5000, 0);
+        form.Location = new Point(Type.GetType("Mono.Runtime") != null ? 0 : -5000, 0);
         form.Show();
         // The first DoEvents lets the form appear. The second, after ShotPrepare, lets its changes
         // be laid out and painted before the capture.
         Application.DoEvents();
         form.ShotPrepare();
         Application.DoEvents();
-        using (Bitmap bmp = new Bitmap(form.Width, form.Height))
-        {
-            form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height));
-            bmp.Save(outFile);
-        }
+        File.WriteAllBytes(outFile, form.Screenshot(false, true));
         return 0;
     }
 

@@ -62,7 +62,14 @@ public class CheckModeTests
             Assert.NotEqual("", output.Trim());
             string png = Path.Combine(dir, "shot.png");
             Assert.Equal(0, Exec(out output, 120000, "--shot", png));
-            using (var b = new System.Drawing.Bitmap(png)) Assert.True(b.Width > 100 && b.Height > 100);
+            // la finestra con i suoi pannelli, non un colore solo
+            var colours = new System.Collections.Generic.HashSet<int>();
+            using (var b = new System.Drawing.Bitmap(png))
+            {
+                Assert.True(b.Width > 100 && b.Height > 100);
+                for (int y = 0; y < b.Height; y += 4) for (int x = 0; x < b.Width; x += 4) colours.Add(b.GetPixel(x, y).ToArgb());
+            }
+            Assert.True(colours.Count > 20, colours.Count + " colori");
         }
         finally { try { Directory.Delete(dir, true); } catch { } }
     }

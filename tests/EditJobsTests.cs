@@ -238,23 +238,7 @@ public class EditJobsTests
         {
             // tasti veri sullo schermo (xdotool): un clic sul campo, poi i tasti; prima li vede la finestra (KeyPreview)
             w.F.Location = Point.Empty; Application.DoEvents();
-            Action<string> xdo = a =>
-            {
-                // il ciclo dei messaggi del programma (Application.Run), che dà Tab e le scorciatoie alla finestra
-                var x = System.Diagnostics.Process.Start("xdotool", a);
-                var ctx = new ApplicationContext();
-                var t = new Timer { Interval = 50 };
-                int after = 0;
-                t.Tick += delegate
-                {
-                    if (!x.HasExited || ++after <= 8) return;
-                    // una finestra aperta da un tasto sbagliato (Importa) si chiude, il test va avanti e fallisce
-                    Form[] open = Application.OpenForms.Cast<Form>().Where(d => d != w.F).ToArray();
-                    foreach (Form d in open) d.Close();
-                    if (open.Length == 0) { t.Dispose(); ctx.ExitThread(); }
-                };
-                t.Start(); Application.Run(ctx);
-            };
+            Action<string> xdo = a => ProgramRunner.Xdo(w.F, a);
             Action<Control, string> type = (c, keys) =>
             {
                 Point q = c.PointToScreen(new Point(c.Width / 3, c.Height / 2));

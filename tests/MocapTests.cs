@@ -246,8 +246,15 @@ public class MocapTests
             Assert.Contains("corpo ok", (string)Call(f, "RunCommand", "mocapimage " + png));
             Assert.True(Math.Abs(scene.Bones[up].PoseR[3]) < 0.99, "mocapimage non ha mosso il braccio");
             scene.Bones[up].PoseR = new double[] { 0, 0, 0, 1 };
-            // Sorgente ▾ → Da un file video…
-            Call(f, "RestartCapture", VideoSource.File_(clip));
+            // Senza telecamera il pulsante apre il menù Sorgente al puntatore: «Da un file video…» è la
+            // seconda voce, poi il nome del video nella finestra dei file (clic e tasti veri, xdotool).
+            f.Location = System.Drawing.Point.Empty; System.Windows.Forms.Application.DoEvents();
+            var cam = (System.Windows.Forms.Control)typeof(MainForm).GetField("camBtn", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(f);
+            System.Drawing.Point b0 = cam.PointToScreen(new System.Drawing.Point(cam.Width / 2, cam.Height / 2));
+            string xdo = Path.Combine(tmp, "sorgente.xdo");
+            File.WriteAllText(xdo, "mousemove " + b0.X + " " + b0.Y + " click 1\nsleep 1.5\nmousemove_relative 70 40 click 1\n"
+                + "search --sync --name \"Video da cui\"\nmousemove --window %1 40 40\nsleep 0.5\ntype --delay 10 " + clip + "\nkey Return\n");
+            ProgramRunner.Xdo(f, xdo);
             Pump(800);
             Assert.True(Math.Abs(scene.Bones[up].PoseR[3]) < 0.99, "il braccio non si e' mosso");
             Call(f, "ToggleRecord");

@@ -66,6 +66,29 @@ public sealed class ProgramRunner : IDisposable
         return new MainForm { StartPosition = System.Windows.Forms.FormStartPosition.Manual, Location = new System.Drawing.Point(-5000, 0) };
     }
 
+    /// <summary>
+    /// Real clicks and keys on this process's display (xdotool), handled by the program's message
+    /// loop (Application.Run), which gives Tab and the shortcuts to the window as the program does.
+    /// A window that a wrong key opened meanwhile (Importa) is closed, so the test goes on and fails.
+    /// </summary>
+    public static void Xdo(System.Windows.Forms.Form main, string args)
+    {
+        // a window that never appears (search --sync) ends the wait after 30 s
+        var x = Process.Start("timeout", "30 xdotool " + args);
+        var ctx = new System.Windows.Forms.ApplicationContext();
+        var t = new System.Windows.Forms.Timer { Interval = 50 };
+        int after = 0;
+        t.Tick += delegate
+        {
+            if (!x.HasExited || ++after <= 8) return;
+            var open = new List<System.Windows.Forms.Form>();
+            foreach (System.Windows.Forms.Form d in System.Windows.Forms.Application.OpenForms) if (d != main) open.Add(d);
+            foreach (System.Windows.Forms.Form d in open) d.Close();
+            if (open.Count == 0) { t.Dispose(); ctx.ExitThread(); }
+        };
+        t.Start(); System.Windows.Forms.Application.Run(ctx);
+    }
+
     /// <summary>GET on the program's server; returns the status code and the body.</summary>
     public int Get(string route, string token, out byte[] body)
     {
