@@ -4,9 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using Xunit;
 
 /// <summary>
@@ -115,29 +113,5 @@ public class PrintTests : IClassFixture<ProgramRunner>
             Assert.Contains("4 spigoli aperti (buchi)", chk); Assert.Contains("1 problema da risolvere", chk);
         }
         finally { File.Delete(stl); File.Delete(mf); p.Cmd("printshow off; new"); }
-    }
-
-    [Fact]
-    public void PropertiesPanelShowsThePositionTheBedGave()
-    {
-        var f = ProgramRunner.Window();
-        try
-        {
-            f.Show(); Application.DoEvents();
-            const BindingFlags bf = BindingFlags.Instance | BindingFlags.NonPublic;
-            Func<string, string> run = c => (string)typeof(MainForm).GetMethod("RunCommand", bf).Invoke(f, new object[] { c });
-            var nums = (NumericUpDown[])typeof(MainForm).GetField("nums", bf).GetValue(f);
-            SceneObject cube = ((Viewport3D)typeof(MainForm).GetField("view", bf).GetValue(f)).Selected;
-            run("move -0.5 3 0.55");
-            Assert.StartsWith("Appoggiati al piano 1 pezzo", run("printdrop"));
-            Application.DoEvents();
-            Assert.Equal(1m, nums[1].Value);
-            // un clic sulla freccia di Z scrive i numeri del pannello: l'oggetto resta sul piano
-            nums[2].UpButton();
-            Assert.Equal(1, cube.Y);
-            run("printarrange"); Application.DoEvents();
-            Assert.Equal(new[] { cube.X, cube.Y, cube.Z }.Select(v => Math.Round((decimal)v, 2)), nums.Take(3).Select(n => Math.Round(n.Value, 2)));
-        }
-        finally { f.Dispose(); }
     }
 }

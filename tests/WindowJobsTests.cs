@@ -10,8 +10,8 @@ using Xunit;
 
 /// <summary>
 /// The window jobs run as a user runs them: project, duplicate/delete/undo, views, material,
-/// reference image, smooth surface. Remote control where a command reaches the job; the main
-/// window built in this process where only a dialog does.
+/// reference image, the properties panel after the print moves, smooth surface. Remote control
+/// where a command reaches the job; the main window built in this process where only a dialog does.
 /// </summary>
 public class WindowJobsTests : IClassFixture<ProgramRunner>
 {
@@ -239,6 +239,28 @@ public class WindowJobsTests : IClassFixture<ProgramRunner>
             Assert.True(back != null && back.Image == ri.Image && back.Size == 4);
         }
         finally { f.Dispose(); File.Delete(img); File.Delete(n3d); }
+    }
+
+    [Fact]
+    public void PropertiesPanelShowsThePositionTheBedGave()
+    {
+        var f = ProgramRunner.Window();
+        try
+        {
+            f.Show(); Application.DoEvents();
+            NumericUpDown[] nums = Field<NumericUpDown[]>(f, "nums");
+            SceneObject cube = Field<Viewport3D>(f, "view").Selected;
+            Run(f, "move -0.5 3 0.55");
+            Assert.StartsWith("Appoggiati al piano 1 pezzo", Run(f, "printdrop"));
+            Application.DoEvents();
+            Assert.Equal(1m, nums[1].Value);
+            // un clic sulla freccia di Z scrive i numeri del pannello: l'oggetto resta sul piano
+            nums[2].UpButton();
+            Assert.Equal(1, cube.Y);
+            Run(f, "printarrange"); Application.DoEvents();
+            Assert.Equal(new[] { cube.X, cube.Y, cube.Z }.Select(v => Math.Round((decimal)v, 2)), nums.Take(3).Select(n => Math.Round(n.Value, 2)));
+        }
+        finally { f.Dispose(); }
     }
 
     [Fact]
