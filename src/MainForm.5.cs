@@ -326,7 +326,7 @@ public partial class MainForm : Form
 
     bool EditingValue()
     {
-        return (nameBox != null && nameBox.ContainsFocus) || nums.Concat(rigNums).Concat(new[] { segBox, ringBox, subBox, animFps, animLen }).Any(n => n != null && n.ContainsFocus);
+        return (nameBox != null && nameBox.ContainsFocus) || nums.Concat(rigNums).Concat(new[] { segBox, ringBox, subBox, animFps, animLen, propNum, snapNum, paintNum, radNum, strNum, opNum, weldNum, morphNum, uvAngNum, wRadNum, wStrNum, ikLenNum }).Any(n => n != null && n.ContainsFocus);
     }
 
     void OnKeys(object sender, KeyEventArgs e)

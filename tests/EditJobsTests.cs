@@ -249,6 +249,12 @@ public class EditJobsTests
             Assert.Equal(2, w.View.Scene.Objects.Count);
             Assert.False(w.View.EditMode);
             Assert.Equal(8, w.View.Selected.Seg);
+            // Raggio % (Seleziona > Proporzionale) in modifica forma: 1 2 Canc Tab restano nel campo
+            w.Run("new; add cubo; edit on; elem face; selfaces 0");
+            type(Get<NumericUpDown>(w.F, "propNum"), "ctrl+a 1 2 Delete Tab");
+            Assert.True(w.View.EditMode);
+            Assert.Equal("1 faccia", w.View.SelSummary());
+            Assert.Equal(12, w.View.PropPct);
             w.Run("new; rig on; humanoid");
             w.Run("anim on; aframe 1; akey; aframe 5; akey; aframe 9; akey");
             foreach (Control c in new Control[] { Get<NumericUpDown[]>(w.F, "rigNums")[3], Get<NumericUpDown>(w.F, "animFps"), Get<NumericUpDown>(w.F, "animLen") })
