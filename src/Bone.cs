@@ -465,7 +465,12 @@ public static class Rig {
     // per l'app: si svolgono rispetto alla nuova posa base).
     public static void BakePose(SceneData sc) {
         // The current MV becomes the new rest shape. Skin must already reflect the current pose.
-        foreach (var o in sc.Objects) if (IsRigged(o)) o.RestMV = (double[])o.MV.Clone();
+        // The weighted morph deltas are taken back out of it, so the next skin adds them once.
+        foreach (var o in sc.Objects) if (IsRigged(o)) {
+            double[] m = MorphedRest(sc, o), r = (double[])o.MV.Clone();
+            if (m != o.RestMV) for (int i = 0; i < r.Length; i++) r[i] -= m[i] - o.RestMV[i];
+            o.RestMV = r;
+        }
         foreach (var b in sc.Bones) {
             b.RestT = new double[]{ b.RestT[0]+b.PoseT[0], b.RestT[1]+b.PoseT[1], b.RestT[2]+b.PoseT[2] };
             // Renormalized to stop drift accumulating over repeated bakes.

@@ -161,7 +161,7 @@ public static class FbxExport
             gs.Append("    Geometry: " + gid + ", \"Geometry::" + Q(o.Name) + "\", \"Mesh\" {\n");
             gs.Append("        Vertices: *" + verts.Count + " {\n            a: " + Arr(verts) + "\n        }\n");
             gs.Append("        PolygonVertexIndex: *" + pvi.Count + " {\n            a: "
-                + String.Join(",", pvi.Select(x => x.ToString()).ToArray()) + "\n        }\n");
+                + String.Join(",", pvi.Select(x => x.ToString(Inv)).ToArray()) + "\n        }\n");
             gs.Append("        GeometryVersion: 124\n");
             gs.Append("        LayerElementNormal: 0 {\n            Version: 101\n            Name: \"\"\n"
                 + "            MappingInformationType: \"ByVertice\"\n            ReferenceInformationType: \"Direct\"\n"

@@ -881,7 +881,7 @@ public static class GlRender {
             V3 sun = new V3(0.3, 0.8, -0.5).Unit();
             glEnable(LIGHTING);
             glEnable(NORMALIZE);
-            if (!realistic) { glEnable(LIGHT0); glEnable(LIGHT1); }
+            if (!realistic) { glEnable(LIGHT0); glEnable(LIGHT1); glDisable(LIGHT2); }
             if (!realistic) {
                 // Editor lighting: two opposite directional lights plus ambient.
                 glLightModeli(TWO_SIDE, 1);

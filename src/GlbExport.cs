@@ -391,8 +391,8 @@ public static class GlbExport
                     double dot = 0;
                     for (int k = 0; k < 4; k++) dot += rR[i][f * 4 + k] * bo.RestR[k];
                     // The absolute dot product is compared so that q and -q both count as the rest
-                    // rotation.
-                    if (Math.Abs(dot) < 0.999999999) movR = true;
+                    // rotation; the 1e-6 margin, as for translation and scale, covers float rounding.
+                    if (Math.Abs(dot) < 0.999999) movR = true;
                 }
                 if (movR) addCh(i, "rotation", rR[i], "VEC4", 4);
                 if (movT) addCh(i, "translation", rT[i], "VEC3", 3);

@@ -222,6 +222,8 @@ public static class Importers
                     texColor[tid] = AverageColor(m.Tex);
                     ++nTextured;
                 }
+                // An image met first as a normal map has no colour yet.
+                if (!texColor.ContainsKey(tid)) { texColor[tid] = AverageColor(m.Tex); ++nTextured; }
                 so.TexId = tid;
                 so.ColorArgb = texColor[tid];
             }
@@ -257,7 +259,7 @@ public static class Importers
     }
 
     // ===== hash SHA1 di una stringa, costante =====
-    private static string Hash(string s)
+    internal static string Hash(string s)
     {
         using (SHA1 sha = SHA1.Create())
         {
@@ -334,10 +336,10 @@ public static class Importers
                 LoadMtl(Path.Combine(Path.GetDirectoryName(path), string.Join(" ", t, 1, t.Length - 1)), matColors, matTex);
             else if (t[0] == "usemtl" && t.Length > 1)
             {
-                int mc;
-                curColor = matColors.TryGetValue(t[1], out mc) ? mc : 0;
+                int mc; string un = string.Join(" ", t, 1, t.Length - 1);
+                curColor = matColors.TryGetValue(un, out mc) ? mc : 0;
                 string mt;
-                curTex = matTex.TryGetValue(t[1], out mt) ? mt : null;
+                curTex = matTex.TryGetValue(un, out mt) ? mt : null;
                 cur = null;
             }
             else if (t[0] == "f" && t.Length >= 4)

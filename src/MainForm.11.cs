@@ -330,7 +330,7 @@ public partial class MainForm : Form {
             else if (k == 3) view.ShapeCancel();
             else if (k == 4) { view.MorphDelete(t[2]); dirty = true; UpdateTitle(); }
             else if (k == 5) { view.MorphRename(t[2], t[3]); dirty = true; UpdateTitle(); }
-            else if (k == 6) view.MorphZeroAll();
+            else if (k == 6) { view.MorphZeroAll(); dirty = true; UpdateTitle(); }
             else if (k == 7) { morphCombo.SelectedItem = t[2]; morphNum.Value = Math.Max(morphNum.Minimum, Math.Min(morphNum.Maximum, (decimal)Num(t[3]))); }
             RefreshMorphUi();
             var ms = view.ObjectMorphs();

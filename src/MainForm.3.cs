@@ -212,7 +212,7 @@ public partial class MainForm : Form {
             string old = morphCombo.SelectedItem.ToString();
             string nn = AskText("Rinomina forma", old);
             if (nn != null) { view.MorphRename(old, nn); dirty = true; UpdateTitle(); RefreshMorphUi(); } });
-        BarButton("Azzera valori", "Porta a zero il valore di tutte le forme", 92, delegate { view.MorphZeroAll(); RefreshMorphUi(); });
+        BarButton("Azzera valori", "Porta a zero il valore di tutte le forme", 92, delegate { view.MorphZeroAll(); dirty = true; UpdateTitle(); RefreshMorphUi(); });
         view.MorphsChanged += delegate { RefreshMorphUi(); };
 
         // UV: srotola la figura e le cuciture

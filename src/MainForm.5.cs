@@ -102,10 +102,9 @@ public partial class MainForm : Form
             {
                 string enc;
                 using (var src = Image.FromFile(d.FileName)) enc = Viewport3D.EncodeRef(src);
-                // The id comes from the encoded string's hash in hex plus its length, for example
-                // hash 255 and length 1024 give "ff_1024". Equal encodings get the same id, so the
-                // image is stored once in scene.Textures.
-                string id = Convert.ToString(enc.GetHashCode(), 16) + "_" + enc.Length;
+                // The id is the SHA-1 of the encoded string in hex. Equal encodings get the same id,
+                // so the image is stored once in scene.Textures.
+                string id = Importers.Hash(enc);
                 Touch();
                 if (scene.TexById(id) == null) scene.Textures.Add(new TexImg { Id = id, Data = enc });
                 o.TexId = id;
@@ -499,6 +498,8 @@ public partial class MainForm : Form
         // is dropped.
         BeginInvoke(new Action(() => { try { res = f(); } catch (Exception ex) { err = ex; } finally { done.Set(); } }));
         if (!done.WaitOne(ms)) throw new TimeoutException("il programma è occupato (una finestra aperta?)");
+        // Released once signalled; after a timeout it is left alone, since the late call still sets it.
+        done.Dispose();
         if (err != null) throw err;
         return res;
     }

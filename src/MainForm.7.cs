@@ -125,9 +125,12 @@ public partial class MainForm
         if (preview != null) preview.Location = new Point(10, Math.Max(10, viewHost.ClientSize.Height - preview.Height - 10));
     }
 
+    ContextMenuStrip srcMenu; // l'ultimo menu aperto: si libera quando se ne apre un altro
+
     void ShowSourceMenu()
     {
-        var m = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), BackColor = Th3.Bg2, ForeColor = Th3.Text, ShowImageMargin = false };
+        if (srcMenu != null) srcMenu.Dispose();
+        var m = srcMenu = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), BackColor = Th3.Bg2, ForeColor = Th3.Text, ShowImageMargin = false };
 
         Cursor = Cursors.WaitCursor;
         List<string> cams = VideoSource.ListCameras();
@@ -524,7 +527,7 @@ public partial class MainForm
     string MocapImage(string path, bool mirror, bool body, bool face)
     {
         SceneObject m = view.Selected;
-        if (!Rig.IsRigged(m) && scene.Bones.Count == 0) return "ERRORE: scegli prima un modello con scheletro";
+        if (!Rig.IsRigged(m) || scene.Bones.Count == 0) return "ERRORE: scegli prima un modello con scheletro";
         EnsureTrackers();
         Frame f = SelfTests.LoadFrame(path);
         if (mirror) Flip(f);

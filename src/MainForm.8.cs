@@ -348,6 +348,7 @@ public partial class MainForm : Form
             // to the control ranges first.
             wRadNum.Value = (decimal)Math.Max(8, Math.Min(400, view.BrushRadius));
             wStrNum.Value = (decimal)Math.Max(1, Math.Min(100, view.BrushStrength * 100));
+            ikLenNum.Value = Math.Max(1, Math.Min(6, view.IKLen));
             rigBarSync = false;
         };
         viewHost.Controls.Add(rigBar);
@@ -432,8 +433,8 @@ public partial class MainForm : Form
                 SetRigRest(t.Length < 2 || t[1] == "on");
                 return (view.RigRest == (t.Length < 2 || t[1] == "on") ? "ok modo " : "ERRORE: " + hint.Text + " · modo ") + (view.RigRest ? "scheletro" : "posa");
             case "ik":
-                view.SetIK(t.Length > 1 && t[1] == "on");
                 if (t.Length > 2) view.IKLen = (int)Num(t[2]);
+                view.SetIK(t.Length > 1 && t[1] == "on");
                 return "ok IK " + (view.RigIK ? "attiva" : "spenta") + " catena " + view.IKLen;
         }
         return null;

@@ -46,7 +46,7 @@ public partial class MainForm : Form {
 	Dictionary<string, IconButton> viewBtns = new Dictionary<string, IconButton>();
 	NumericUpDown segBox, ringBox, subBox;
 	Label[] shapeLbl = new Label[3];
-	static readonly bool QuietWindow = Environment.GetEnvironmentVariable("NICE_SHOW") != "1";
+	static readonly bool QuietWindow = Environment.GetEnvironmentVariable("NICE_SHOW") == "1";
 	NumericUpDown[] nums = new NumericUpDown[9];
 	TextBox nameBox;
 	Button colorBtn; // colore dell'oggetto selezionato
@@ -263,6 +263,7 @@ public partial class MainForm : Form {
 			view.DrawToBitmap(bmp, new Rectangle(0, 0, view.Width, view.Height)); // il primo fotogramma costruisce la scheda
 			sw.Restart();
 			for (int i = 0; i < 5; i++) view.DrawToBitmap(bmp, new Rectangle(0, 0, view.Width, view.Height));
+			sw.Stop();
 		}
 		string png = Environment.GetEnvironmentVariable("NICE_PNG");
 		if (!string.IsNullOrEmpty(png)) using (Bitmap sv = new Bitmap(view.Width, view.Height)) { view.DrawToBitmap(sv, new Rectangle(0, 0, view.Width, view.Height)); sv.Save(png); }

@@ -161,12 +161,14 @@ public partial class MainForm {
         if (curAnim == null || curAnim.Length <= 1) return;
         Touch();
         AnimKey k = curAnim.KeyAt(curFrame);
-        // The only remaining key is kept even when its frame is deleted. It stays on curFrame.
+        // The only remaining key is kept even when its frame is deleted. It stays on curFrame,
+        // and is pulled back inside the new length with it.
         if (k != null && curAnim.Keys.Count > 1) curAnim.Keys.Remove(k);
         foreach (var k2 in curAnim.Keys) if (k2.Frame > curFrame) k2.Frame = k2.Frame - 1;
         curAnim.Length = curAnim.Length - 1;
         // After shrinking, the current frame is pulled back inside the new length.
         if (curFrame >= curAnim.Length) curFrame = curAnim.Length - 1;
+        if (k != null && k.Frame > curFrame) k.Frame = curFrame;
         AnimRefreshUi();
         AnimApplyFrame();
     }

@@ -23,6 +23,7 @@ public sealed class OnnxModel : IDisposable {
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr SetIntD(IntPtr o, int v);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr GetAllocD(out IntPtr a);
     [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr GetMsgD(IntPtr st);
+    [UnmanagedFunctionPointer(CallingConvention.StdCall)] delegate IntPtr FreeD(IntPtr alloc, IntPtr p);
 
     /// <summary>
     /// GetApi returns zero when the DLL does not provide this interface version, which InitApi
@@ -145,6 +146,11 @@ public sealed class OnnxModel : IDisposable {
 
     public void Dispose() {
         // Zeroing the session makes a second Dispose do nothing.
-        if (session != IntPtr.Zero) { Fn<ReleaseD>(95)(session); session = IntPtr.Zero; }
+        if (session != IntPtr.Zero) {
+            Fn<ReleaseD>(95)(session); session = IntPtr.Zero;
+            // The name strings came from the default allocator and go back to it.
+            foreach (IntPtr p in inNames) Fn<FreeD>(76)(alloc, p);
+            foreach (IntPtr p in outNames) Fn<FreeD>(76)(alloc, p);
+        }
     }
 }

@@ -132,9 +132,9 @@ public partial class Viewport3D : Control
         using (var pen = new Pen(Color.FromArgb(90, Th3.Line), 1f))
             g.DrawEllipse(pen, c.X - GzR, c.Y - GzR, 2 * GzR, 2 * GzR);
         int[] idx = { 0, 1, 2 };
-        // Axes are drawn in ascending depth, so later ones paint over earlier ones. All lines are
-        // drawn before any disc, so the discs sit over every line.
-        Array.Sort(idx, (a, b) => depth[a].CompareTo(depth[b]));
+        // Axes are drawn farthest first (descending depth), so nearer ones paint over them, as the
+        // click picks the nearest. All lines are drawn before any disc, so the discs sit over every line.
+        Array.Sort(idx, (a, b) => depth[b].CompareTo(depth[a]));
         foreach (int i in idx)
         {
             using (var pen = new Pen(gzCol[i], 2f))

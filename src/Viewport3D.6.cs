@@ -411,7 +411,7 @@ public partial class Viewport3D : Control
     {
         string enc;
         using (var ms = new MemoryStream()) { bmp.Save(ms, ImageFormat.Png); enc = Convert.ToBase64String(ms.ToArray()); }
-        string id = Convert.ToString(enc.GetHashCode(), 16) + "_" + enc.Length;
+        string id = Importers.Hash(enc);
         TexImg ti = Scene.TexById(id);
         if (ti == null) { ti = new TexImg { Id = id, Data = enc }; Scene.Textures.Add(ti); }
         o.TexId = id;

@@ -323,15 +323,16 @@ public partial class Viewport3D : Control
     {
         PointF o, x, y, z; double d;
         if (!Project(new V3(), out o, out d)) return;
-        Project(new V3(2, 0, 0), out x, out d);
-        Project(new V3(0, 2, 0), out y, out d);
-        Project(new V3(0, 0, 2), out z, out d);
-        using (var p = new Pen(Color.FromArgb(230, 224, 70, 70), 2f)) g.DrawLine(p, o, x);
-        using (var p = new Pen(Color.FromArgb(230, 75, 205, 110), 2f)) g.DrawLine(p, o, y);
-        using (var p = new Pen(Color.FromArgb(230, 70, 130, 245), 2f)) g.DrawLine(p, o, z);
-        g.DrawString("X", axis, Brushes.IndianRed, x);
-        g.DrawString("Y", axis, Brushes.LightGreen, y);
-        g.DrawString("Z", axis, Brushes.CornflowerBlue, z);
+        // An axis whose tip is behind the near plane is not drawn.
+        bool hx = Project(new V3(2, 0, 0), out x, out d);
+        bool hy = Project(new V3(0, 2, 0), out y, out d);
+        bool hz = Project(new V3(0, 0, 2), out z, out d);
+        if (hx) using (var p = new Pen(Color.FromArgb(230, 224, 70, 70), 2f)) g.DrawLine(p, o, x);
+        if (hy) using (var p = new Pen(Color.FromArgb(230, 75, 205, 110), 2f)) g.DrawLine(p, o, y);
+        if (hz) using (var p = new Pen(Color.FromArgb(230, 70, 130, 245), 2f)) g.DrawLine(p, o, z);
+        if (hx) g.DrawString("X", axis, Brushes.IndianRed, x);
+        if (hy) g.DrawString("Y", axis, Brushes.LightGreen, y);
+        if (hz) g.DrawString("Z", axis, Brushes.CornflowerBlue, z);
     }
 
     void DrawOverlay(Graphics g)

@@ -159,9 +159,10 @@ public partial class MainForm : Form {
                 // SetSelection triggers. The finally block clears it even if SetSelection throws.
                 treeDriven = true;
                 try {
-                    // The last selected row becomes the active object, which the boolean
-                    // subtraction keeps. With nothing selected it is null.
-                    view.SetSelection(sel, sel.Count > 0 ? sel[sel.Count - 1] : null);
+                    // The row just added (the last clicked) becomes the active object, which the
+                    // boolean subtraction keeps; with none added the active one stays if still chosen.
+                    var added = sel.Where(o => !view.Multi.Contains(o)).ToList();
+                    view.SetSelection(sel, added.Count > 0 ? added[added.Count - 1] : view.Selected);
                 } finally { treeDriven = false; }
                 RefreshProps();
                 view.Invalidate();

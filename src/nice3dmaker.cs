@@ -79,9 +79,9 @@ public class MaterialForm : ToolForm
                 string data;
                 // The image is disposed right after encoding, so the file is not kept open.
                 using (var img = Image.FromFile(dlg.FileName)) data = Viewport3D.EncodeRef(img);
-                // The ID comes from the encoded data, e.g. hash 0x1A2B and length 5000 give
-                // "1a2b_5000", so reloading the same image reuses one entry.
-                var id = Convert.ToString(data.GetHashCode(), 16) + "_" + data.Length;
+                // The ID is the SHA-1 of the encoded data, so reloading the same image reuses one
+                // entry, in any session, and another image never gets it.
+                var id = Importers.Hash(data);
                 var sc = sceneF();
                 if (sc.TexById(id) == null) sc.Textures.Add(new TexImg { Id = id, Data = data });
                 apply(delegate(SceneObject t) { t.NormalTexId = id; });

@@ -50,6 +50,9 @@ public class ControlsTests
             // Choosing a row selects its object.
             tree.ClearSelected(); tree.SetSelected(3, true);
             Assert.Same(scene.Objects[3], view.Selected);
+            // Ctrl+clic su una riga piu' in alto: l'ultima scelta diventa l'oggetto attivo, che la sottrazione tiene
+            tree.SetSelected(1, true);
+            Assert.Same(scene.Objects[1], view.Selected);
         }
         finally { f.Dispose(); }
     }

@@ -60,6 +60,10 @@ public class EditJobsTests
             Assert.Equal(new[] { 7, 1 }, w.View.Scene.Objects.Select(o => Meshes.For(o).F.Length).ToArray());
             w.Run("undo");
             Assert.Equal(new[] { 8 }, w.View.Scene.Objects.Select(o => Meshes.For(o).F.Length).ToArray());
+            // senza facce scelte «Duplica» non incolla le facce copiate prima
+            w.Run("elem face; selfaces 0; copy; elem vertex; selverts 0");
+            Assert.Equal("ok Copia: scegli delle facce.", w.Run("duppart"));
+            Assert.Equal(8, Meshes.For(w.View.Selected).F.Length);
         }
     }
 
@@ -115,6 +119,14 @@ public class EditJobsTests
             Assert.EndsWith("forme: nessuna", w.Run("morph delete Giu"));
             Assert.Equal("ERRORE: forma non trovata: Giu", w.Run("morph value Giu 10"));
             Assert.EndsWith("forme: Giu 0%", w.Run("undo; morph"));
+            // «Applica posa» con una forma dosata sulla figura con scheletro: la figura resta com'è,
+            // anche dopo che la pelle si ricalcola
+            w.Run("new; rig on"); w.Run("humanoid"); w.Run("autoweights");
+            w.Run("rig off; edit on; morph new Su; selverts " + string.Join(",", top) + "; grow; morph save; morph value Su 100; edit off; rig on");
+            double[] dosed = (double[])w.View.Selected.MV.Clone();
+            Get<FlowLayoutPanel>(w.F, "top").Controls.OfType<IconButton>().First(b => b.Text == "Applica posa").PerformClick();
+            w.Run("rig off; edit on; morph value Su 100");
+            for (int i = 0; i < dosed.Length; i++) Assert.Equal(dosed[i], w.View.Selected.MV[i], 9);
         }
     }
 

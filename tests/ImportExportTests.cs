@@ -205,9 +205,16 @@ public class ImportExportTests : IClassFixture<ProgramRunner>, IClassFixture<Ble
         Assert.Contains(": 2 oggetti, 2 ossa, 1 animazioni", Ok("glbexport " + F("e.glb")));
         Assert.Equal("ok 2 oggetti, 1 texture", Ok("objexport " + F("e.obj")));
         Assert.StartsWith("ok 2 oggetti, 2 ossa, 1 animazioni", Ok("fbxexport " + F("e.fbx")));
+        // lo stesso FBX da una macchina il cui segno meno non e' il trattino ASCII (U+2212)
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        var minus = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        minus.NumberFormat.NegativeSign = "\u2212";
+        System.Threading.Thread.CurrentThread.CurrentCulture = minus;
+        try { FbxExport.Export(F("m.fbx"), src, src.Anims); }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
         Assert.Contains("map_Kd e_tex1.png", File.ReadAllText(F("e.mtl")));
         using (var bm = new System.Drawing.Bitmap(F("e_tex1.png"))) Assert.Equal(4, bm.Width);
-        foreach (string f in new[] { "e.glb", "e.obj", "e.fbx" })
+        foreach (string f in new[] { "e.glb", "e.obj", "e.fbx", "m.fbx" })
         {
             Ok("new; delete; import " + F(f));
             SceneData s = Saved("r");

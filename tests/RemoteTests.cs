@@ -61,6 +61,16 @@ public class RemoteTests : IClassFixture<ProgramRunner>
         double[] vp = ((object[])p.State()["viewport"]).Select(Convert.ToDouble).ToArray();
         using (var v = new Bitmap(new MemoryStream(p.Screenshot(true))))
             Assert.Equal(new Size((int)vp[0], (int)vp[1]), v.Size);
+        // la finestra principale e' una finestra normale, non di strumenti (che non prende i tasti)
+        var psi = new System.Diagnostics.ProcessStartInfo("sh", "-c \"for w in $(xdotool search --name 'Nice 3D Maker'); do xprop -id $w _NET_WM_WINDOW_TYPE; done\"")
+        { UseShellExecute = false, RedirectStandardOutput = true };
+        // il display di xvfb-run e la sua chiave, dall'ambiente del programma
+        foreach (string e in File.ReadAllText("/proc/" + p.Pid + "/environ").Split('\0').Where(e => e.StartsWith("DISPLAY=") || e.StartsWith("XAUTHORITY=")))
+            psi.EnvironmentVariables[e.Split('=')[0]] = e.Substring(e.IndexOf('=') + 1);
+        string types;
+        using (var x = System.Diagnostics.Process.Start(psi)) types = x.StandardOutput.ReadToEnd();
+        Assert.Contains("_NET_WM_WINDOW_TYPE_NORMAL", types);
+        Assert.DoesNotContain("UTILITY", types);
     }
 
     [Fact]

@@ -172,9 +172,9 @@ public partial class Viewport3D : Control
         EMesh em = EMesh.From(Selected);
         var faces = SelectedFaceSet(em);
         if (faces.Count == 0) { Say("Inset: scegli delle facce (tasto 3)."); return; }
-        Start();
         int done = em.Inset(faces, OpAmount(em));
         if (done == 0) { Say("Inset: non e' stato possibile."); return; }
+        Start();
         em.To(Selected);
         selV.Clear(); selE.Clear();
         // The same face indices stay selected in face mode, ready for extrusion.
@@ -324,8 +324,10 @@ public partial class Viewport3D : Control
     /// <summary>Copia le facce scelte e le incolla subito (Ctrl+D).</summary>
     public void EditDuplicatePart()
     {
+        // Only a copy made now is pasted: with no faces chosen the earlier clipboard stays unused.
+        var before = clip;
         EditCopy();
-        if (clip != null) EditPaste();
+        if (clip != null && clip != before) EditPaste();
     }
     /// <summary>Porta le facce scelte in un oggetto a parte, con la stessa materia e la stessa posa.</summary>
     public void EditSeparate()
