@@ -19,11 +19,11 @@ public partial class MainForm : Form {
     // Pose values can only be edited for a valid bone and while not in skeleton mode.
     foreach (NumericUpDown n in rigNums) n.Enabled = ok && !view.RigRest;
     if (ok) {
-      double[] r; double sx,sy,sz,len; view.GetBonePose(b, out r, out sx, out sy, out sz, out len);
+      double[] t; double rx,ry,rz,scale; view.GetBonePose(b, out t, out rx, out ry, out rz, out scale);
       rigName.Text = scene.Bones[b].Name;
-      double[] v = new double[] { r[0], r[1], r[2], sx, sy, sz, len };
+      double[] v = new double[] { t[0], t[1], t[2], rx, ry, rz, scale };
       // NumericUpDown.Value throws when set outside Minimum..Maximum, so each pose value is
-      // clamped first. The order is three rotations, three scales, then length.
+      // clamped first. The order is three positions, three rotations, then scale.
       for (int i = 0; i < 7; i++) rigNums[i].Value = Math.Max(rigNums[i].Minimum, Math.Min(rigNums[i].Maximum, (decimal)v[i]));
     } else rigName.Text = scene.Bones.Count + " ossa: scegline una nella vista o nell'elenco";
     rigSync = false;
