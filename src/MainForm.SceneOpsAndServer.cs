@@ -469,7 +469,7 @@ public partial class MainForm : Form
         {
             HttpListenerContext ctx;
             try { ctx = l.GetContext(); } catch { return; }
-            try { Handle(ctx); }
+            try { HandleRequest(ctx); }
             catch (Exception ex) { try { Reply(ctx, 500, "text/plain", Encoding.UTF8.GetBytes("errore: " + ex.Message)); } catch { } }
         }
     }
@@ -504,7 +504,7 @@ public partial class MainForm : Form
         return res;
     }
 
-    void Handle(HttpListenerContext c)
+    void HandleRequest(HttpListenerContext c)
     {
         string host = c.Request.Headers["Host"] ?? "";
         if (!host.StartsWith("127.0.0.1:") && !host.StartsWith("localhost:")) { Reply(c, 403, "text/plain", Encoding.UTF8.GetBytes("no")); return; }
