@@ -486,7 +486,7 @@ public partial class MainForm : Form
     /// <summary>
     /// A missing key reads as an empty string.
     /// </summary>
-    static string Q(HttpListenerRequest r, string k) { return r.QueryString[k] ?? ""; }
+    static string QueryArg(HttpListenerRequest r, string k) { return r.QueryString[k] ?? ""; }
 
     // esegue sul thread dell'interfaccia e aspetta al massimo ms millisecondi
     T OnUi<T>(Func<T> f, int ms)
@@ -509,13 +509,13 @@ public partial class MainForm : Form
         string host = c.Request.Headers["Host"] ?? "";
         if (!host.StartsWith("127.0.0.1:") && !host.StartsWith("localhost:")) { Reply(c, 403, "text/plain", Encoding.UTF8.GetBytes("no")); return; }
         // The X-Token header takes precedence over the token query parameter.
-        string token = c.Request.Headers["X-Token"] ?? Q(c.Request, "token");
+        string token = c.Request.Headers["X-Token"] ?? QueryArg(c.Request, "token");
         if (token != remoteToken) { Reply(c, 401, "text/plain", Encoding.UTF8.GetBytes("chiave non valida")); return; }
         // The trailing slash is trimmed, so "/state/" matches "/state".
         string route = c.Request.Url.AbsolutePath.TrimEnd('/');
         if (route == "/screenshot")
         {
-            bool onlyView = Q(c.Request, "view") == "1", pw = Q(c.Request, "pw") == "1";
+            bool onlyView = QueryArg(c.Request, "view") == "1", pw = QueryArg(c.Request, "pw") == "1";
             byte[] png = OnUi(() => Screenshot(onlyView, pw), 15000);
             Reply(c, 200, "image/png", png);
         }
@@ -526,7 +526,7 @@ public partial class MainForm : Form
         }
         else if (route == "/cmd")
         {
-            string cmd = Q(c.Request, "c");
+            string cmd = QueryArg(c.Request, "c");
             // The request body is read only when the query has no c.
             if (cmd.Length == 0 && c.Request.HasEntityBody)
                 using (var rd = new StreamReader(c.Request.InputStream, Encoding.UTF8)) cmd = rd.ReadToEnd();
