@@ -343,7 +343,7 @@ public partial class MainForm : Form {
   /// </summary>
   void BeginPropEdit(object sender, EventArgs e) { if (syncing || propEditActive) return; Touch(); propEditActive = true; }
   void EndPropEdit(object sender, EventArgs e) { propEditActive = false; }
-  NumericUpDown Num(int x, int y) {
+  NumericUpDown NumAt(int x, int y) {
     // Fields accept -9999 to 9999 with two decimals and step by 0.1.
     NumericUpDown n = new NumericUpDown { Left = x, Top = y, Width = 54, Height = 24, Minimum = -9999, Maximum = 9999, DecimalPlaces = 2,
       Increment = 0.1m, BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle };
@@ -364,7 +364,7 @@ public partial class MainForm : Form {
       props.Controls.Add(sec);
       for (int a = 0; a < 3; a++) {
         int idx = s * 3 + a;
-        nums[idx] = Num(84 + a * 59, yy + 25); props.Controls.Add(nums[idx]);
+        nums[idx] = NumAt(84 + a * 59, yy + 25); props.Controls.Add(nums[idx]);
         Label lab = new Label { Text = a == 0 ? "X" : a == 1 ? "Y" : "Z", Left = 86 + a * 59, Top = yy + 52, Width = 48,
           ForeColor = a == 0 ? Color.IndianRed : a == 1 ? Color.LightGreen : Color.CornflowerBlue };
         props.Controls.Add(lab);
