@@ -49,13 +49,13 @@ public partial class MainForm : Form
             colorBtn.BackColor = Color.FromArgb(o.ColorArgb);
             segBox.Value = Math.Max(segBox.Minimum, Math.Min(segBox.Maximum, o.Seg));
             // Rings of 0 or less means the kind's default ring count.
-            int rr = o.Rings > 0 ? o.Rings : Meshes.DefaultRings(o.Kind);
-            ringBox.Value = Math.Max(ringBox.Minimum, Math.Min(ringBox.Maximum, rr));
+            int rings = o.Rings > 0 ? o.Rings : Meshes.DefaultRings(o.Kind);
+            ringBox.Value = Math.Max(ringBox.Minimum, Math.Min(ringBox.Maximum, rings));
             subBox.Value = Math.Max(subBox.Minimum, Math.Min(subBox.Maximum, o.Sub));
-            bool round = o.Kind == PrimitiveKind.Sfera || o.Kind == PrimitiveKind.Cilindro, cu = !o.Custom;
+            bool round = o.Kind == PrimitiveKind.Sfera || o.Kind == PrimitiveKind.Cilindro, primitive = !o.Custom;
             // Round kinds use segments and rings, the others use subdivision; edited meshes use
             // neither. ShapeChanged writes the same fields.
-            segBox.Enabled = cu && round; ringBox.Enabled = cu && round; subBox.Enabled = cu && !round;
+            segBox.Enabled = primitive && round; ringBox.Enabled = primitive && round; subBox.Enabled = primitive && !round;
             shapeLbl[0].Text = o.Custom ? "Modificata" : "Segmenti";
             // Runs after the enable loop above, so rigged objects always end with their transform
             // fields locked.

@@ -177,11 +177,11 @@ public partial class MainForm : Form {
             // The scrollbar value is in pixels, so it is divided by the 22 px row height to get
             // the first visible row. For example, 110 gives row 5. The result is clamped to the
             // range 0 to count-1, and it stays 0 when the list is empty.
-            int t2 = Math.Max(0, Math.Min(Math.Max(0, tree.Items.Count - 1),
+            int firstRow = Math.Max(0, Math.Min(Math.Max(0, tree.Items.Count - 1),
                                           treeScroll.Value / tree.ItemHeight));
             // TopIndex is assigned only when it differs, so unchanged values cause no extra
             // scrolling.
-            if (tree.TopIndex != t2) tree.TopIndex = t2;
+            if (tree.TopIndex != firstRow) tree.TopIndex = firstRow;
         };
         tree.ViewChanged += (s, e) => UpdateTreeScroll();
         treeHost.Resize += (s, e) => UpdateTreeScroll();
