@@ -91,7 +91,7 @@ public partial class MainForm : Form {
         snapCombo.SelectedIndexChanged += delegate { if (!barSync) view.SetSnap(snapCombo.SelectedIndex); };
         curSec.Controls.Add(BarLabel("Passo %"));
         // Range 0.1..50 percent with one decimal; the starting value is 5.
-        snapNum = new NumericUpDown { Width = 56, Minimum = (decimal)0.1, Maximum = 50, Value = (decimal)5,
+        snapNum = new NumericUpDown { Width = 56, Minimum = (decimal)0.1, Maximum = 50, Value = 5,
             DecimalPlaces = 1, Increment = (decimal)0.5, BackColor = Th3.Bg3, ForeColor = Th3.Text,
             BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2, 5, 2, 3) };
         // Unlike the snap mode, the step has no barSync check and ToolsChanged does not refresh
@@ -158,7 +158,7 @@ public partial class MainForm : Form {
         BarButton("Inset", "Restringe le facce scelte lasciando attorno una fila di facce", 52, delegate { view.EditInset(); dirty = true; UpdateTitle(); });
         curSec.Controls.Add(BarLabel("Quantita' %"));
         // Bevel and inset amount in percent of the object size, 0.1..50; it starts at 3.
-        opNum = new NumericUpDown { Width = 56, Minimum = (decimal)0.1, Maximum = 50, Value = (decimal)3, DecimalPlaces = 1, Increment = (decimal)0.5, BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2, 5, 2, 3) };
+        opNum = new NumericUpDown { Width = 56, Minimum = (decimal)0.1, Maximum = 50, Value = 3, DecimalPlaces = 1, Increment = (decimal)0.5, BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2, 5, 2, 3) };
         tips.SetToolTip(opNum, "Quantita' di smussatura e inset in % della dimensione dell'oggetto");
         opNum.ValueChanged += delegate { view.OpPct = (double)opNum.Value; };
         curSec.Controls.Add(opNum);
@@ -298,8 +298,8 @@ public partial class MainForm : Form {
                 Width = 250, Height = 22, ForeColor = Th3.Sel, Font = Th3.FB });
             for (int ax = 0; ax < 3; ax++) {
                 NumericUpDown num = new NumericUpDown { Left = 84 + ax * 59 - 60 + 60, Top = gy + 26, Width = 54,
-                    Minimum = (decimal)(g == 0 ? -99999 : -360), Maximum = (decimal)(g == 0 ? 99999 : 360),
-                    DecimalPlaces = g == 0 ? 3 : 1, Increment = g == 0 ? (decimal)0.01 : (decimal)1,
+                    Minimum = g == 0 ? -99999 : -360, Maximum = g == 0 ? 99999 : 360,
+                    DecimalPlaces = g == 0 ? 3 : 1, Increment = g == 0 ? (decimal)0.01 : 1,
                     BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle };
                 // Columns sit 62 px apart, at x 14, 76 and 138.
                 num.Left = 14 + ax * 62;
