@@ -220,8 +220,7 @@ public partial class MainForm : Form
     {
         // Numbering counts existing objects of the same kind, so with two cubes the name ends in
         // 3. Planes sit at Y 0 and are scaled 3 in X and Z.
-        var o = new SceneObject { Kind = k, Name = k + " " + (scene.Objects.Count(x => x.Kind == k) + 1), Y = k == PrimitiveKind.Piano ? 0 : 1, SX = k == PrimitiveKind.Piano ? 3 : 1, SZ = k == PrimitiveKind.Piano ? 3 : 1, ColorArgb = (k == PrimitiveKind.Piano ? Color.FromArgb(74, 79, 88) : Th3.Accent).ToArgb() };
-        return o;
+        return new SceneObject { Kind = k, Name = k + " " + (scene.Objects.Count(x => x.Kind == k) + 1), Y = k == PrimitiveKind.Piano ? 0 : 1, SX = k == PrimitiveKind.Piano ? 3 : 1, SZ = k == PrimitiveKind.Piano ? 3 : 1, ColorArgb = (k == PrimitiveKind.Piano ? Color.FromArgb(74, 79, 88) : Th3.Accent).ToArgb() };
     }
 
     void Add(PrimitiveKind k)
