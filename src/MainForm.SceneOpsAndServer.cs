@@ -12,7 +12,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
-// App.cs ////////////////////////////////////////////////////////////////////
 public partial class MainForm : Form
 {
     void RefreshProps()
