@@ -67,16 +67,16 @@ public partial class MainForm {
     /// An empty pair "" yields no token, and an unclosed quote runs to the end.
     /// </summary>
     static string[] Tokens(string s) {
-        List<string> o = new List<string>();
+        List<string> tokens = new List<string>();
         var cur = new System.Text.StringBuilder();
         bool q = false;
         foreach (char c in s) {
             if (c == '"') q = !q;
-            else if (!q && (c == ' ' || c == '\t')) { if (cur.Length > 0) { o.Add(cur.ToString()); cur.Length = 0; } }
+            else if (!q && (c == ' ' || c == '\t')) { if (cur.Length > 0) { tokens.Add(cur.ToString()); cur.Length = 0; } }
             else cur.Append(c);
         }
-        if (cur.Length > 0) o.Add(cur.ToString());
-        return o.ToArray();
+        if (cur.Length > 0) tokens.Add(cur.ToString());
+        return tokens.ToArray();
     }
 
     /// <summary>
