@@ -373,7 +373,7 @@ public partial class MainForm {
             m.Items.Add(new ToolStripSeparator());
             var del = new ToolStripMenuItem("Elimina posa");
             foreach (var ps in scene.Poses) { PoseSnap p = ps;
-                del.DropDownItems.Add(p.Name, null, new dr { pp = p, agj = this }.agk); }
+                del.DropDownItems.Add(p.Name, null, new PoseDeleter { Pose = p, Form = this }.OnClick); }
             m.Items.Add(del);
         }
         return m;

@@ -5,173 +5,173 @@ using System.Windows.Forms;
 
 public partial class MainForm : Form
 {
-    private sealed partial class dm
+    private sealed partial class AnimAppender
     {
-        public MainForm agb;
-        public Anim oo;
+        public MainForm Form;
+        public Anim Other;
         /// <summary>
-        /// Appends the keys of oo after the end of the current animation, shifting each one by the
+        /// Appends the keys of Other after the end of the current animation, shifting each one by the
         /// current length. With a length of 120, a key at frame 10 lands on frame 130.
         /// </summary>
-        public void agd(object sender, System.EventArgs e)
+        public void OnClick(object sender, System.EventArgs e)
         {
             // Playback is stopped before the key list changes under it.
-            agb.AnimStop();
-            agb.Touch();
-            int offset = agb.curAnim.Length;
+            Form.AnimStop();
+            Form.Touch();
+            int offset = Form.curAnim.Length;
             AnimKey copy;
-            foreach (AnimKey key in oo.Keys)
+            foreach (AnimKey key in Other.Keys)
             {
                 copy = key.Clone();
                 copy.Frame = key.Frame + offset;
                 // Keys whose pose does not fit the scene are dropped, but the length below still
-                // grows by the full length of oo.
-                if (AnimUtil.Fits(agb.scene, copy.P)) agb.curAnim.Keys.Add(copy);
+                // grows by the full length of Other.
+                if (AnimUtil.Fits(Form.scene, copy.P)) Form.curAnim.Keys.Add(copy);
             }
-            agb.curAnim.Length = offset + oo.Length;
-            // The sort keeps the list in frame order even when the keys in oo are not.
-            agb.curAnim.Keys.Sort(new System.Comparison<AnimKey>((AnimKey x, AnimKey y) => x.Frame.CompareTo(y.Frame)));
+            Form.curAnim.Length = offset + Other.Length;
+            // The sort keeps the list in frame order even when the keys in Other are not.
+            Form.curAnim.Keys.Sort(new System.Comparison<AnimKey>((AnimKey x, AnimKey y) => x.Frame.CompareTo(y.Frame)));
             // Cached thumbnails show the old key set, so they are cleared before the refresh.
-            if (agb.animStrip != null) agb.animStrip.ClearThumbs();
-            agb.AnimRefreshUi();
+            if (Form.animStrip != null) Form.animStrip.ClearThumbs();
+            Form.AnimRefreshUi();
         }
 
-        private static int age(AnimKey x, AnimKey y)
+        private static int CompareFrames(AnimKey x, AnimKey y)
         {
             return x.Frame.CompareTo(y.Frame);
         }
     }
 
-    private sealed class dn
+    private sealed class PresetApplier
     {
-        public string nm;
-        public MainForm agf;
-        public dn()
+        public string Preset;
+        public MainForm Form;
+        public PresetApplier()
         {
         }
 
-        public void agg(object sender, System.EventArgs e)
+        public void OnClick(object sender, System.EventArgs e)
         {
-            agf.ApplyPreset(nm);
+            Form.ApplyPreset(Preset);
         }
     }
 
-    private sealed class dq
+    private sealed class PoseApplier
     {
-        public PoseSnap pp;
-        public MainForm agh;
-        public dq()
+        public PoseSnap Pose;
+        public MainForm Form;
+        public PoseApplier()
         {
         }
 
-        public void agi(object sender, System.EventArgs e)
+        public void OnClick(object sender, System.EventArgs e)
         {
-            agh.ApplyPose(pp);
+            Form.ApplyPose(Pose);
         }
     }
 
-    private sealed class dr
+    private sealed class PoseDeleter
     {
-        public PoseSnap pp;
-        public MainForm agj;
-        public dr()
+        public PoseSnap Pose;
+        public MainForm Form;
+        public PoseDeleter()
         {
         }
 
-        public void agk(object sender, System.EventArgs e)
+        public void OnClick(object sender, System.EventArgs e)
         {
-            agj.Touch();
-            agj.scene.Poses.Remove(pp);
+            Form.Touch();
+            Form.scene.Poses.Remove(Pose);
         }
     }
 
-    private sealed class ds
+    private sealed class SmoothLevelSetter
     {
-        public int lv;
-        public MainForm agl;
-        public ds()
+        public int Level;
+        public MainForm Form;
+        public SmoothLevelSetter()
         {
         }
 
-        public void agm(object sender, System.EventArgs e)
+        public void OnClick(object sender, System.EventArgs e)
         {
-            agl.view.SetSmooth(lv);
+            Form.view.SetSmooth(Level);
             // A smoothing change counts as an edit, so the title and the button are refreshed with
             // the dirty state.
-            agl.dirty = true;
-            agl.UpdateTitle();
-            agl.UpdateSmoothBtn();
+            Form.dirty = true;
+            Form.UpdateTitle();
+            Form.UpdateSmoothBtn();
         }
     }
 
-    private sealed class du
+    private sealed class AnimNameMatch
     {
-        public Anim a;
-        public du()
+        public Anim Anim;
+        public AnimNameMatch()
         {
         }
 
-        public bool agn(Anim x)
+        public bool Matches(Anim x)
         {
-            return x.Name == a.Name;
+            return x.Name == Anim.Name;
         }
     }
 
-    private sealed class dv
+    private sealed class ImportedAnimNameMatch
     {
-        public Anim a;
-        public dv()
+        public Anim Imported;
+        public ImportedAnimNameMatch()
         {
         }
 
-        public bool ago(Anim x)
+        public bool Matches(Anim x)
         {
-            return x.Name == a.Name;
+            return x.Name == Imported.Name;
         }
     }
 
-    private sealed class dx
+    private sealed class PoseNameMatch
     {
-        public string[] t;
-        public dx()
+        public string[] Tokens;
+        public PoseNameMatch()
         {
         }
 
-        public bool agp(PoseSnap x)
+        public bool Matches(PoseSnap x)
         {
-            // Compares against the second entry of t, so t must hold at least two entries.
-            return x.Name == t[1];
+            // Compares against the second entry of Tokens, so Tokens must hold at least two entries.
+            return x.Name == Tokens[1];
         }
     }
 
-    private sealed class dy
+    private sealed class DirtyingAction
     {
-        public MainForm agq;
-        public System.Action a;
-        public dy()
+        public MainForm Form;
+        public System.Action Action;
+        public DirtyingAction()
         {
         }
 
-        public void agr(object sender, System.EventArgs e)
+        public void OnClick(object sender, System.EventArgs e)
         {
             // The action runs first. If it throws, the document is not marked dirty.
-            a();
-            agq.dirty = true;
-            agq.UpdateTitle();
+            Action();
+            Form.dirty = true;
+            Form.UpdateTitle();
         }
     }
 
-    private sealed class dz
+    private sealed class RigTabShower
     {
-        public int k;
-        public MainForm ags;
-        public dz()
+        public int Tab;
+        public MainForm Form;
+        public RigTabShower()
         {
         }
 
-        public void agt(object sender, System.EventArgs e)
+        public void OnClick(object sender, System.EventArgs e)
         {
-            ags.ShowRigTab(k);
+            Form.ShowRigTab(Tab);
         }
     }
 }
