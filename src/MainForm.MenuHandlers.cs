@@ -30,7 +30,7 @@ public partial class MainForm : Form
             }
             Form.curAnim.Length = offset + Other.Length;
             // The sort keeps the list in frame order even when the keys in Other are not.
-            Form.curAnim.Keys.Sort(new System.Comparison<AnimKey>((AnimKey x, AnimKey y) => x.Frame.CompareTo(y.Frame)));
+            Form.curAnim.Keys.Sort((x, y) => x.Frame.CompareTo(y.Frame));
             // Cached thumbnails show the old key set, so they are cleared before the refresh.
             if (Form.animStrip != null) Form.animStrip.ClearThumbs();
             Form.AnimRefreshUi();
