@@ -33,7 +33,7 @@ public partial class MainForm : Form
             g.DrawImage(bmp, r);
             // Landmark coordinates are in a 640×480 image space and are scaled to the drawn
             // rectangle. For example, a 648-pixel-wide control gives r.Width 640, so sx is 1.
-            float sx = r.Width / 640f, sy = r.Height / 480f;
+            float sx = r.Width / (float)Frame_W, sy = r.Height / (float)Frame_H;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             if (pr != null && pr.Ok) using (var pen = new Pen(Color.FromArgb(220, 80, 255, 140), 2f))
             {
