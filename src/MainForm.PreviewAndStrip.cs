@@ -43,9 +43,9 @@ public partial class MainForm : Form
                         g.DrawLine(pen, r.X + (float)pr.Screen[pair[0] * 2] * sx, r.Y + (float)pr.Screen[pair[0] * 2 + 1] * sy,
                                           r.X + (float)pr.Screen[pair[1] * 2] * sx, r.Y + (float)pr.Screen[pair[1] * 2 + 1] * sy);
             }
-            if (hh != null) using (var br = new SolidBrush(Color.FromArgb(230, 90, 200, 255)))
+            if (hands != null) using (var br = new SolidBrush(Color.FromArgb(230, 90, 200, 255)))
             {
-                foreach (var h in hh) if (h != null && h.Ok)
+                foreach (var h in hands) if (h != null && h.Ok)
                     for (int i = 0; i < 21; i++) g.FillEllipse(br, r.X + (float)h.Screen[i * 2] * sx - 2, r.Y + (float)h.Screen[i * 2 + 1] * sy - 2, 4, 4);
             }
             if (fr != null && fr.Ok) using (var br = new SolidBrush(Color.FromArgb(200, 255, 210, 60)))

@@ -494,7 +494,7 @@ public partial class MainForm : Form
         private Bitmap bmp;
         private PoseResult pr;
         private FaceResult fr;
-        private HandResult[] hh;
+        private HandResult[] hands;
         private double fps;
 
         private static readonly int[][] Lines =
@@ -548,7 +548,7 @@ public partial class MainForm : Form
             finally { bmp.UnlockBits(d); }
             // Results are stored after the bitmap is filled; Invalidate only schedules the
             // repaint.
-            pr = p; fr = fa; hh = hs; fps = fp; label = lb;
+            pr = p; fr = fa; hands = hs; fps = fp; label = lb;
             Invalidate();
         }
     }
