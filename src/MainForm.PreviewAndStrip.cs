@@ -150,12 +150,12 @@ public partial class MainForm : Form
             g.Clear(Th3.Bg1);
             if (An == null) return;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            int top2 = 16; int h = Height - top2 - 5;
+            int cellTop = 16; int h = Height - cellTop - 5;
             // Only the cells that overlap the visible area are drawn.
             int a = Math.Max(0, scroll / CellW), b = Math.Min(An.Length - 1, (scroll + Width) / CellW);
             for (int i = a; i <= b; i++)
             {
-                int x = i * CellW - scroll; Rectangle cell = new Rectangle(x + 1, top2, CellW - 2, h);
+                int x = i * CellW - scroll; Rectangle cell = new Rectangle(x + 1, cellTop, CellW - 2, h);
                 AnimKey key = An.KeyAt(i);
                 bool sel = i == Frame;
                 using (var bg = new SolidBrush(key != null ? Th3.Bg3 : Th3.Bg2)) g.FillRectangle(bg, cell);
@@ -177,10 +177,10 @@ public partial class MainForm : Form
                 // When cells are narrower than 30, only every fifth number and the current frame
                 // are labelled.
                 bool showNum = CellW >= 30 || i % 5 == 0 || i == Frame;
-                if (showNum) TextRenderer.DrawText(g, (i + 1).ToString(), Th3.F, new Rectangle(x, 0, CellW, top2), sel ? Th3.Sel : Th3.Dim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                if (showNum) TextRenderer.DrawText(g, (i + 1).ToString(), Th3.F, new Rectangle(x, 0, CellW, cellTop), sel ? Th3.Sel : Th3.Dim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 // Marchio dei fotogrammi chiave: diamante in alto se il fotogramma ha una posa chiave.
                 if (key != null) using (var mk = new SolidBrush(Th3.Sel))
-                    g.FillPolygon(mk, new[] { new PointF(x + CellW / 2f, top2 + 1), new PointF(x + CellW / 2f + 4, top2 + 5), new PointF(x + CellW / 2f, top2 + 9), new PointF(x + CellW / 2f - 4, top2 + 5) });
+                    g.FillPolygon(mk, new[] { new PointF(x + CellW / 2f, cellTop + 1), new PointF(x + CellW / 2f + 4, cellTop + 5), new PointF(x + CellW / 2f, cellTop + 9), new PointF(x + CellW / 2f - 4, cellTop + 5) });
             }
             int total = An.Length * CellW;
             if (total > Width)
