@@ -71,7 +71,7 @@ public partial class MainForm : Form
         return null;
     }
 
-    private static bool Minor(string n)
+    private static bool IsMinorBone(string n)
     {
         string[] m = { "Thumb", "Index", "Mid", "Ring", "Pinky", "Toe", "Twist", "Share",
                        "Tongue", "Teeth", "Eye", "Jaw", "Facial", "Breast", "Ribs" };
@@ -113,7 +113,7 @@ public partial class MainForm : Form
             int p = bones[i].Parent;
             // Root bones have no parent segment. A segment is dropped if either end is a minor
             // bone, so a hand bone still draws but its fingers do not.
-            if (p < 0 || Minor(bones[i].Name) || Minor(bones[p].Name)) continue;
+            if (p < 0 || IsMinorBone(bones[i].Name) || IsMinorBone(bones[p].Name)) continue;
             // Each kept bone adds two consecutive points, parent then child, so the array is read
             // in pairs as segments. Y is flipped for screen space: with the example numbers, a
             // joint at Y 1.8 maps to 0.5 - 0.9/1.8 = 0 (top), and X 0.5 maps to about 0.78. Posed
