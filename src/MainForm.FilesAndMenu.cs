@@ -13,8 +13,8 @@ public partial class MainForm : Form {
       Cursor = Cursors.WaitCursor; hint.Text = "Importo " + Path.GetFileName(p) + "…";
       // Lets the wait cursor and hint repaint before the blocking load.
       Application.DoEvents();
-      List<TexImg> texj = null;
-      try { objs = Importers.Load(p, out note, out texj); }
+      List<TexImg> texs = null;
+      try { objs = Importers.Load(p, out note, out texs); }
       catch (Exception ex) { hint.Text = "Impossibile importare " + Path.GetFileName(p) + ": " + ex.Message; if (!remoteBusy) MessageBox.Show(this, ex.Message, "Impossibile importare " + Path.GetFileName(p), MessageBoxButtons.OK, MessageBoxIcon.Error); }
       finally { Cursor = Cursors.Default; }
       // Load threw and its error was already shown, so this file is skipped.
@@ -24,7 +24,7 @@ public partial class MainForm : Form {
       if (n > 60000 && remoteBusy) note += " · Il modello ha " + n + " facce: la vista potrebbe diventare lenta.";
       else if (n > 60000 && MessageBox.Show(this, "Il modello ha " + n + " facce: la vista potrebbe diventare lenta. Importarlo comunque?",
         "Nice 3D Maker", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) continue;
-      AddImported(objs, texj, p, note);
+      AddImported(objs, texs, p, note);
     }
   }
   void AddImported(List<SceneObject> objs, List<TexImg> texs, string p, string note) {
@@ -50,10 +50,10 @@ public partial class MainForm : Form {
     // Expects the importer to return at least one object; an empty list would throw here.
     view.Selected = objs[0]; RefreshTree(); RefreshProps(); UpdateStats(); view.Invalidate();
     hint.Text = "Importato " + Path.GetFileName(p) + ": " + note;
-    string xe = Path.GetExtension(p).ToLowerInvariant();
+    string ext = Path.GetExtension(p).ToLowerInvariant();
     // Animations are read only from glTF, only when the scene has bones, and only while it has
     // none yet. Any failure is swallowed so the import still stands.
-    if ((xe == ".glb" || xe == ".gltf") && scene.Bones.Count > 0 && scene.Anims.Count == 0) {
+    if ((ext == ".glb" || ext == ".gltf") && scene.Bones.Count > 0 && scene.Anims.Count == 0) {
       try { string rep; var ms = Importers.ReadGltfAnimations(p, scene, out rep);
         if (ms.Count > 0) { foreach (var m in ms) scene.Anims.Add(m); hint.Text += " · " + ms.Count + (ms.Count == 1 ? " animazione importata" : " animazioni importate") + " (pulsante pellicola)"; } }
       catch {}
@@ -64,8 +64,8 @@ public partial class MainForm : Form {
       // Command-line switches and paths that do not exist are ignored. The first file that opens
       // or imports ends the loop.
       if (a.StartsWith("--") || !File.Exists(a)) continue;
-      string xe = Path.GetExtension(a).ToLowerInvariant();
-      try { if (xe == ".n3d") { OpenProject(a); return; } if (Importers.IsModel(a)) { ImportFiles(new string[] { a }); return; } }
+      string ext = Path.GetExtension(a).ToLowerInvariant();
+      try { if (ext == ".n3d") { OpenProject(a); return; } if (Importers.IsModel(a)) { ImportFiles(new string[] { a }); return; } }
       catch (Exception ex) { MessageBox.Show(this, ex.Message, "Impossibile aprire " + Path.GetFileName(a), MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
   }
