@@ -84,9 +84,9 @@ public partial class Viewport3D : Control {
         foreach (KeyValuePair<int, V3> kv in moved) if (kv.Key < m.V.Count) m.V[kv.Key] = eBase.V[kv.Key] + kv.Value;
         if (PropOn) eInfo = eInfo + "   ·   raggio " + PropPct.ToString("0") + "%";
         m.ToPositions(Selected);
-        Invalidate(); Update(); EditChanged2();
+        Invalidate(); Update(); SayDragInfo();
     }
-    void EditChanged2() {
+    void SayDragInfo() {
         int eff = eEff > 0 ? eEff : eLock;
         Say(eInfo + (eff <= 0 ? "   ·   Ctrl = solo Y, Alt = solo X, Ctrl+Alt = solo Z, oppure X / Y / Z" : ("   (bloccato su " + (eff == 1 ? "X" : eff == 2 ? "Y" : "Z") + ")")));
     }
