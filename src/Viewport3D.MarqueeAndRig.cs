@@ -376,7 +376,7 @@ public partial class Viewport3D : Control {
         // The angle is measured from the press angle rigRingA0, so it is the total turn since the
         // drag began. Wrapping it keeps the value from jumping by 2π when the cursor crosses the
         // Atan2 seam behind the pivot. A single drag therefore spans at most ±180°.
-        double ang = Vision_NormAngle(Math.Atan2(pt.Y - rigPivot.Y, pt.X - rigPivot.X) - rigRingA0)
+        double ang = NormAngle(Math.Atan2(pt.Y - rigPivot.Y, pt.X - rigPivot.X) - rigRingA0)
                    * rigRingSign;
         // il giro e' scelto in SPAZIO DEL MONDO attorno al nodo: si porta nel locale
         // del genitore e si compone, cosi' l'asse X resta X anche su ossa inclinate.
@@ -402,7 +402,7 @@ public partial class Viewport3D : Control {
         Invalidate(); Update();
         RigNotify();
     }
-    static double Vision_NormAngle(double a)
+    static double NormAngle(double a)
     {
         // Wraps an angle into [-π, π). For example, a = 3π/2 gives floor((3π/2 + π) / 2π) = 1, so
         // the result is 3π/2 - 2π = -π/2.
