@@ -7,12 +7,12 @@ using System.Windows.Forms;
 public partial class Viewport3D : Control
 {
 	/// <summary>
-	/// Camera basis and scale are set once per frame; P returns false for points in front of the
+	/// Camera basis and scale are set once per frame; Project returns false for points in front of the
 	/// near plane.
 	/// </summary>
 	public sealed class FastProj { public V3 Cam,R,U,F; public double Near,Scale,W2,H2,Dist; public bool Ortho;
 		// i numeri si preparano una volta sola, poi si usano per ogni punto
-		public bool P(V3 w,out float x,out float y,out double z)
+		public bool Project(V3 w,out float x,out float y,out double z)
 		{ var ww=w-Cam; z=ww.Dot(F); if(z<Near){ x=y=0; return false; }
 			// Orthographic uses the fixed camera distance, so size does not shrink with depth;
 			// perspective divides by depth z.
@@ -112,7 +112,7 @@ public partial class Viewport3D : Control
 	  int parent = Scene.Bones[SelBone].Parent;
 	  for(int v=0;v<n;v++)
 	  { var w=xf.Apply(new V3(o.MV[v*3],o.MV[v*3+1],o.MV[v*3+2]));
-	    float sx,sy; double z; if(!proj.P(w,out sx,out sy,out z)) continue;
+	    float sx,sy; double z; if(!proj.Project(w,out sx,out sy,out z)) continue;
 	    // A squared distance avoids a square root; only points strictly inside the brush circle
 	    // are painted.
 	    double d2=(sx-p.X)*(sx-p.X)+(sy-p.Y)*(sy-p.Y); if(d2>=r2) continue;
@@ -138,7 +138,7 @@ public partial class Viewport3D : Control
 	  for(int v=0;v<n;v++)
 	  { double w=RigTools.WeightOf(o,v,SelBone); if(w<0.02) continue;
 	    var q=xf.Apply(new V3(o.MV[v*3],o.MV[v*3+1],o.MV[v*3+2]));
-	    float sx,sy; double z; if(!proj.P(q,out sx,out sy,out z)) continue;
+	    float sx,sy; double z; if(!proj.Project(q,out sx,out sy,out z)) continue;
 	    // Colour ramp: weight 0 is blue, 0.5 is yellow, 1 is red; 0.25 gives grey 127,127,127.
 	    int red=(int)(255*Math.Min(1,w*2)), grn=(int)(255*(w<0.5? w*2 : (1-w)*2)), blu=(int)(255*Math.Max(0,1-w*2));
 	    using(var b=new SolidBrush(Color.FromArgb(200,red,grn,blu))) g.FillRectangle(b,sx-2,sy-2,4,4); } }

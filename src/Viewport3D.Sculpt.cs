@@ -240,7 +240,7 @@ public partial class Viewport3D : Control
         foreach (V3 v in bMesh.V)
         {
             float x, y; double z;
-            if (fp.P(xf.Apply(v), out x, out y, out z) && (x - p.X) * (x - p.X) + (y - p.Y) * (y - p.Y) < BrushRadius * BrushRadius) { sum += z; n++; }
+            if (fp.Project(xf.Apply(v), out x, out y, out z) && (x - p.X) * (x - p.X) + (y - p.Y) * (y - p.Y) < BrushRadius * BrushRadius) { sum += z; n++; }
         }
         PointF c; double zc;
         double depth = n > 0 ? sum / n : Project(new V3(Selected.X, Selected.Y, Selected.Z), out c, out zc) ? zc : distance;
@@ -311,7 +311,7 @@ public partial class Viewport3D : Control
         {
             V3 w = xf.Apply(bMesh.V[i]);
             float x, y; double z;
-            if (!fp.P(w, out x, out y, out z)) continue;
+            if (!fp.Project(w, out x, out y, out z)) continue;
             sp[i] = new PointF(x, y);
             double d = Math.Sqrt((x - at.X) * (x - at.X) + (y - at.Y) * (y - at.Y));
             if (d >= BrushRadius) continue;
@@ -490,7 +490,7 @@ public partial class Viewport3D : Control
         if (m.UV == null || paintBmp == null) return;
         FastProj fp = MakeProj();
         var sx = new float[paintW.Length]; var sy = new float[paintW.Length]; var sz = new double[paintW.Length]; var ok = new bool[paintW.Length];
-        for (int i = 0; i < paintW.Length; i++) ok[i] = fp.P(paintW[i], out sx[i], out sy[i], out sz[i]);
+        for (int i = 0; i < paintW.Length; i++) ok[i] = fp.Project(paintW[i], out sx[i], out sy[i], out sz[i]);
         float[] mask = MaskOf(Selected);
         double bz = double.MaxValue, bu = 0, bv = 0, bm = 0;
         for (int fi = 0; fi < m.F.Length; fi++)

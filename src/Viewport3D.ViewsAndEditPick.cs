@@ -485,7 +485,7 @@ public partial class Viewport3D : Control
         for (int i = 0; i < m.V.Length; i++)
         {
             float x, y; double d;
-            ok[i] = fp.P(xf.Apply(m.V[i]), out x, out y, out d);
+            ok[i] = fp.Project(xf.Apply(m.V[i]), out x, out y, out d);
             p[i] = new PointF(x, y);
             z[i] = d;
         }
