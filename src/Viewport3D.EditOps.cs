@@ -22,7 +22,7 @@ public partial class Viewport3D : Control {
         int eff = eLock > 0 ? eLock : (eKind == 0 ? (CtrlDown() ? ((ModifierKeys & Keys.Alt) == Keys.Alt ? 3 : 2) : ((ModifierKeys & Keys.Alt) == Keys.Alt ? 1 : 0)) : 0);
         eEff = eff;
         V3 axW = eff == 1 ? new V3(1, 0, 0) : (eff == 2 ? new V3(0, 1, 0) : new V3(0, 0, 1));
-        Func<V3, V3> tf; V3 dbg;
+        Func<V3, V3> tf; V3 dLocal;
         if (eKind == 0) {
             // This gives world units per pixel at the drag depth, based on 92% of the shorter
             // side.
@@ -43,8 +43,8 @@ public partial class Viewport3D : Control {
             d = SnapDelta(d, pt);
             // d is a world offset. InverseLinear turns it into the object's own space, because
             // eBase holds untransformed points that are shown through Meshes.Transform.
-            eDelta = d; dbg = Meshes.InverseLinear(d, Selected);
-            tf = v => v + dbg;
+            eDelta = d; dLocal = Meshes.InverseLinear(d, Selected);
+            tf = v => v + dLocal;
             eInfo = "ΔX " + d.X.ToString("0.00") + "   ΔY " + d.Y.ToString("0.00") + "   ΔZ " + d.Z.ToString("0.00");
         } else if (eKind == 1) {
             V3 c = LocalCentroid(eBase, eAff);
@@ -164,22 +164,22 @@ public partial class Viewport3D : Control {
             for (int j = 0; j < idx.Length; j++) { if (!vis[idx[j]]) { ok = false; break; } pts[j] = sp[idx[j]]; }
             if (ok) using (SolidBrush b = new SolidBrush(Color.FromArgb(120, Th3.Sel))) g.FillPolygon(b, pts);
         }
-        HashSet<long> done = new HashSet<long>(); HashSet<long> seam = SeamSet(Selected); using (Pen egc = new Pen(Color.FromArgb(150, 255, 255, 255), 1)) using (Pen egs = new Pen(Th3.Sel, 2.6f)) using (Pen egu = new Pen(Color.FromArgb(230, 235, 70, 70), 2.4f))
+        HashSet<long> done = new HashSet<long>(); HashSet<long> seam = SeamSet(Selected); using (Pen edgePen = new Pen(Color.FromArgb(150, 255, 255, 255), 1)) using (Pen selEdgePen = new Pen(Th3.Sel, 2.6f)) using (Pen seamPen = new Pen(Color.FromArgb(230, 235, 70, 70), 2.4f))
         foreach (Face f in M.F) for (int j = 0; j < f.I.Length; j++) {
             // done skips edge keys that have already been drawn.
             int a = f.I[j], b2 = f.I[(j + 1) % f.I.Length]; long key = EMesh.EK(a, b2);
             if (!done.Add(key)) continue; if (!vis[a] || !vis[b2]) continue;
-            g.DrawLine(Elem == EditElem.Edge && selE.Contains(key) ? egs : (seam.Contains(key) ? egu : egc), sp[a], sp[b2]);
+            g.DrawLine(Elem == EditElem.Edge && selE.Contains(key) ? selEdgePen : (seam.Contains(key) ? seamPen : edgePen), sp[a], sp[b2]);
         }
         if (eDrag && eMoved && eBase != null) { // anteprima della destinazione
             using (Pen dp = new Pen(Color.FromArgb(200, Th3.Accent), 1.4f) { DashStyle = DashStyle.Dash })
                 foreach (int idx in eAff) { int i = idx; if (i >= eBase.V.Count || i >= sp.Length || !vis[i]) continue; PointF q; double z; if (Project(Meshes.Transform(eBase.V[i], Selected), out q, out z)) { g.DrawLine(dp, q, sp[i]); g.DrawEllipse(dp, q.X - 4, q.Y - 4, 8, 8); } }
             // The axis guide is 100 units long and centred on eCenterW.
             if (eLock > 0) { V3 ax = eLock == 1 ? new V3(1, 0, 0) : (eLock == 2 ? new V3(0, 1, 0) : new V3(0, 0, 1)); Color cc = eLock == 1 ? Color.FromArgb(224, 70, 70) : (eLock == 2 ? Color.FromArgb(75, 205, 110) : Color.FromArgb(70, 130, 245)); PointF p1, p2; double z; if (Project(eCenterW - ax * 50.0, out p1, out z) && Project(eCenterW + ax * 50.0, out p2, out z)) using (Pen ap = new Pen(Color.FromArgb(200, cc), 1.6f)) g.DrawLine(ap, p1, p2); }
-            string info = eInfo; SizeF is2 = g.MeasureString(info, Th3.FB);
+            string info = eInfo; SizeF infoSize = g.MeasureString(info, Th3.FB);
             // The label is kept 16 px from the right edge and at least 8 px from the top.
-            float ix = (float)Math.Min(Width - is2.Width - 16, eLast.X + 16); float iy = (float)Math.Max(8, eLast.Y - 34);
-            using (SolidBrush ib = new SolidBrush(Color.FromArgb(225, 34, 37, 44))) g.FillRectangle(ib, ix - 6, iy - 3, is2.Width + 12, is2.Height + 6);
+            float ix = (float)Math.Min(Width - infoSize.Width - 16, eLast.X + 16); float iy = (float)Math.Max(8, eLast.Y - 34);
+            using (SolidBrush ib = new SolidBrush(Color.FromArgb(225, 34, 37, 44))) g.FillRectangle(ib, ix - 6, iy - 3, infoSize.Width + 12, infoSize.Height + 6);
             g.DrawString(info, Th3.FB, Brushes.White, ix, iy);
         }
         HashSet<int> aff = Affected();
