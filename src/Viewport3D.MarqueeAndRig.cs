@@ -220,19 +220,19 @@ public partial class Viewport3D : Control {
             // The highlighted segments are the ones leading to the selected bone's non-auxiliary
             // children. If it has none, any children are used. Failing that, its own segment from
             // its parent is used.
-            HashSet<int> hk = new HashSet<int>();
+            HashSet<int> lit = new HashSet<int>();
             if (SelBone >= 0 && SelBone < n) {
                 for (int i = 0; i < n; i++)
                     if (bones[i].Parent == SelBone && !Aux(bones[i].Name))
-                        hk.Add(i);
-                if (hk.Count == 0) for (int i = 0; i < n; i++)
-                        if (bones[i].Parent == SelBone) hk.Add(i);
-                if (hk.Count == 0) hk.Add(SelBone);
+                        lit.Add(i);
+                if (lit.Count == 0) for (int i = 0; i < n; i++)
+                        if (bones[i].Parent == SelBone) lit.Add(i);
+                if (lit.Count == 0) lit.Add(SelBone);
             }
             for (int i = 0; i < n; i++) {
                 int p = bones[i].Parent;
                 if (p < 0 || p >= n || !ok[i] || !ok[p]) continue;
-                g.DrawLine(hk.Contains(i) ? boneSel : bone, hp[p], hp[i]);
+                g.DrawLine(lit.Contains(i) ? boneSel : bone, hp[p], hp[i]);
             }
         }
         for (int i = 0; i < n; i++) {
@@ -383,9 +383,9 @@ public partial class Viewport3D : Control {
         Bone bone = Scene.Bones[rigBone];
         Bone st = rigStart;
         V3 axis = RingAxis(rigRing - 1);
-        double[] tailW = (bone.Parent >= 0) ? rigWorldStart[bone.Parent] : Rig.MId;
+        double[] parentW = (bone.Parent >= 0) ? rigWorldStart[bone.Parent] : Rig.MId;
         double[] qp = Rig.QId;
-        if (bone.Parent >= 0) { double[] ss; double[] tt; Rig.Decompose(tailW, out ss, out qp, out tt); }
+        if (bone.Parent >= 0) { double[] ss; double[] tt; Rig.Decompose(parentW, out ss, out qp, out tt); }
         // The world-space turn is conjugated by the parent's rotation, captured when the drag
         // started. This expresses it in the parent's local frame. The root uses identity, so its
         // axes are the world axes.
@@ -507,7 +507,7 @@ public partial class Viewport3D : Control {
         // points down.
         double per = ScaleAt(rigDepth) / (Math.Min(Width, Height) * 0.92);
         V3 drag = right * (dx * per) + up * (-dy * per);
-        double[] tailW = (bone.Parent >= 0) ? rigWorldStart[bone.Parent] : Rig.MId;
+        double[] parentW = (bone.Parent >= 0) ? rigWorldStart[bone.Parent] : Rig.MId;
         string verb = "";
         if (Mode == ToolMode.Rotate) {
             V3 leva = rigTip - rigHeadW;
@@ -523,7 +523,7 @@ public partial class Viewport3D : Control {
                 V3 axis = leva.Cross(drag) * (1.0 / l2);
                 double ang = Math.Sqrt(axis.Dot(axis));
                 double[] qp = Rig.QId, qd = Rig.QId;
-                if (bone.Parent >= 0) { double[] ss; double[] tt; Rig.Decompose(tailW, out ss, out qp, out tt); }
+                if (bone.Parent >= 0) { double[] ss; double[] tt; Rig.Decompose(parentW, out ss, out qp, out tt); }
                 if (ang > 1e-12) qd = Rig.QMul(Rig.QInv(qp), Rig.QMul(Rig.QAxis(axis, ang), qp));
                 if (!RigRest)
                     bone.PoseR = Rig.QNorm(Rig.QMul(Rig.QInv(st.RestR), Rig.QMul(qd, Rig.QMul(st.RestR, st.PoseR))));
@@ -543,7 +543,7 @@ public partial class Viewport3D : Control {
         } else {
             // Only the direction part of the parent's inverse is applied. The screen drag becomes
             // an offset in the parent's local axes.
-            V3 lt = Rig.ApplyDir(Rig.InvAffine(tailW), drag);
+            V3 lt = Rig.ApplyDir(Rig.InvAffine(parentW), drag);
             if (!RigRest) bone.PoseT = new double[] { st.PoseT[0] + lt.X, st.PoseT[1] + lt.Y, st.PoseT[2] + lt.Z };
             else bone.RestT = new double[] { st.RestT[0] + lt.X, st.RestT[1] + lt.Y, st.RestT[2] + lt.Z };
             verb = "Spostamento " + drag.X.ToString("0.00") + "  " + drag.Y.ToString("0.00") + "  " + drag.Z.ToString("0.00");
