@@ -153,13 +153,13 @@ public partial class Viewport3D : Control
         // Indices past the current face count are dropped.
         if (Elem == EditElem.Face) { foreach (int f in selF) { int ff = f; if (ff < em.F.Count) r.Add(ff); } return r; }
         // Punti o spigoli: le facce tutte dentro.
-        var A = Affected();
+        var aff = Affected();
         // In point or edge mode, a face counts only when all of its vertices are affected. A face
         // touching the selection at one corner is left out.
         for (int i = 0; i < em.F.Count; i++)
         {
             bool all = true;
-            foreach (int v in em.F[i]) if (!A.Contains(v)) { all = false; break; }
+            foreach (int v in em.F[i]) if (!aff.Contains(v)) { all = false; break; }
             if (all) r.Add(i);
         }
         return r;
