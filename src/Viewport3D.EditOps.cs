@@ -178,7 +178,7 @@ public partial class Viewport3D : Control {
             if (eLock > 0) { V3 ax = eLock == 1 ? new V3(1, 0, 0) : (eLock == 2 ? new V3(0, 1, 0) : new V3(0, 0, 1)); Color cc = eLock == 1 ? Color.FromArgb(224, 70, 70) : (eLock == 2 ? Color.FromArgb(75, 205, 110) : Color.FromArgb(70, 130, 245)); PointF p1, p2; double z; if (Project(eCenterW - ax * 50.0, out p1, out z) && Project(eCenterW + ax * 50.0, out p2, out z)) using (Pen ap = new Pen(Color.FromArgb(200, cc), 1.6f)) g.DrawLine(ap, p1, p2); }
             string info = eInfo; SizeF infoSize = g.MeasureString(info, Th3.FB);
             // The label is kept 16 px from the right edge and at least 8 px from the top.
-            float ix = (float)Math.Min(Width - infoSize.Width - 16, eLast.X + 16); float iy = (float)Math.Max(8, eLast.Y - 34);
+            float ix = Math.Min(Width - infoSize.Width - 16, eLast.X + 16); float iy = Math.Max(8, eLast.Y - 34);
             using (SolidBrush ib = new SolidBrush(Color.FromArgb(225, 34, 37, 44))) g.FillRectangle(ib, ix - 6, iy - 3, infoSize.Width + 12, infoSize.Height + 6);
             g.DrawString(info, Th3.FB, Brushes.White, ix, iy);
         }

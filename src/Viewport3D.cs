@@ -346,7 +346,7 @@ public partial class Viewport3D : Control
         // The arm is 18 px long. Screen Y is inverted relative to up.
         float ex = (float)(cx + dir.Dot(r) * 18);
         float ey = (float)(cy - dir.Dot(u) * 18);
-        using (var p = new Pen(c, 2f)) g.DrawLine(p, (float)cx, (float)cy, ex, ey);
+        using (var p = new Pen(c, 2f)) g.DrawLine(p, cx, cy, ex, ey);
         using (var b = new SolidBrush(c)) g.DrawString(label, axis, b, ex - 4f, ey - 7f);
     }
 
