@@ -173,7 +173,7 @@ public partial class Viewport3D : Control {
         }
         if (eDrag && eMoved && eBase != null) { // anteprima della destinazione
             using (Pen dp = new Pen(Color.FromArgb(200, Th3.Accent), 1.4f) { DashStyle = DashStyle.Dash })
-                foreach (int idx in eAff) { int i = idx; if (i >= eBase.V.Count || i >= sp.Length || !vis[i]) continue; PointF q; double z; if (Project(Meshes.Transform(eBase.V[i], Selected), out q, out z)) { g.DrawLine(dp, q, sp[i]); g.DrawEllipse(dp, q.X - 4, q.Y - 4, 8, 8); } }
+                foreach (int i in eAff) { if (i >= eBase.V.Count || i >= sp.Length || !vis[i]) continue; PointF q; double z; if (Project(Meshes.Transform(eBase.V[i], Selected), out q, out z)) { g.DrawLine(dp, q, sp[i]); g.DrawEllipse(dp, q.X - 4, q.Y - 4, 8, 8); } }
             // The axis guide is 100 units long and centred on eCenterW.
             if (eLock > 0) { V3 ax = eLock == 1 ? new V3(1, 0, 0) : (eLock == 2 ? new V3(0, 1, 0) : new V3(0, 0, 1)); Color cc = eLock == 1 ? Color.FromArgb(224, 70, 70) : (eLock == 2 ? Color.FromArgb(75, 205, 110) : Color.FromArgb(70, 130, 245)); PointF p1, p2; double z; if (Project(eCenterW - ax * 50.0, out p1, out z) && Project(eCenterW + ax * 50.0, out p2, out z)) using (Pen ap = new Pen(Color.FromArgb(200, cc), 1.6f)) g.DrawLine(ap, p1, p2); }
             string info = eInfo; SizeF infoSize = g.MeasureString(info, Th3.FB);

@@ -151,7 +151,7 @@ public partial class Viewport3D : Control
     {
         var r = new HashSet<int>();
         // Indices past the current face count are dropped.
-        if (Elem == EditElem.Face) { foreach (int f in selF) { int ff = f; if (ff < em.F.Count) r.Add(ff); } return r; }
+        if (Elem == EditElem.Face) { foreach (int f in selF) { if (f < em.F.Count) r.Add(f); } return r; }
         // Punti o spigoli: le facce tutte dentro.
         var aff = Affected();
         // In point or edge mode, a face counts only when all of its vertices are affected. A face
