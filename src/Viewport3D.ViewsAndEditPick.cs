@@ -118,7 +118,7 @@ public partial class Viewport3D : Control
         {
             // Screen Y grows downward, hence the minus on the up component. Each axis is 22 px
             // long on screen.
-            pts[i] = new PointF((float)(c.X + ax[i].Dot(R) * 22), (float)(c.Y - ax[i].Dot(U) * 22));
+            pts[i] = new PointF((float)(c.X + ax[i].Dot(R) * GzL), (float)(c.Y - ax[i].Dot(U) * GzL));
             depth[i] = ax[i].Dot(F);
         }
     }
@@ -142,7 +142,7 @@ public partial class Viewport3D : Control
         }
         foreach (int i in idx)
         {
-            float rr = 8;
+            float rr = GzDot;
             using (var b = new SolidBrush(gzCol[i]))
                 g.FillEllipse(b, p[i].X - rr, p[i].Y - rr, 2 * rr, 2 * rr);
             using (var pen = new Pen(Color.FromArgb(160, 14, 15, 18), 1f))
