@@ -93,10 +93,10 @@ public static class Csg
         public Poly(IList<Vx> v, int tag)
         {
             V = new Vx[v.Count]; v.CopyTo(V, 0);
-            Pl = Pl_From(V);
+            Pl = NewellPlane(V);
             Tag = tag;
         }
-        static Pl Pl_From(Vx[] v)
+        static Pl NewellPlane(Vx[] v)
         {
             // normale di Newell, robusta per poligoni quasi piani
             double nx = 0, ny = 0, nz = 0;
@@ -472,10 +472,10 @@ public static class Csg
             return null;
         }
         if (err != null) { note = err; return null; }
-        bool aColorDiff = false;
-        foreach (var o in others) if (o.ColorArgb != active.ColorArgb || o.TexId != active.TexId) aColorDiff = true;
+        bool colorDiff = false;
+        foreach (var o in others) if (o.ColorArgb != active.ColorArgb || o.TexId != active.TexId) colorDiff = true;
         // The colour warning is skipped for subtraction.
-        note = warn + (op == 0 ? "Unione" : op == 1 ? "Sottrazione" : "Intersezione") + " eseguita: " + Meshes.For(result).F.Length + " facce" + (aColorDiff && op != 1 ? "; colori e texture diversi: resta quello di " + active.Name : "");
+        note = warn + (op == 0 ? "Unione" : op == 1 ? "Sottrazione" : "Intersezione") + " eseguita: " + Meshes.For(result).F.Length + " facce" + (colorDiff && op != 1 ? "; colori e texture diversi: resta quello di " + active.Name : "");
         return result;
     }
 

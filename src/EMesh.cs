@@ -697,9 +697,9 @@ public class EMesh {
                 newV.Add(A[idx]);
                 if (uA != null) { newU.Add(uA[idx*2]); newU.Add(uA[idx*2+1]); }
             }
-            int fromU = (bi + 2) % lb, midtailn = lb - 2;
-            for (int i = 0; i < midtailn; i++) {
-                int idx = (fromU + i) % lb;
+            int fromB = (bi + 2) % lb, tailCount = lb - 2;
+            for (int i = 0; i < tailCount; i++) {
+                int idx = (fromB + i) % lb;
                 newV.Add(B[idx]);
                 if (uB != null) { newU.Add(uB[idx*2]); newU.Add(uB[idx*2+1]); }
             }
@@ -881,7 +881,7 @@ public class EMesh {
         // and cells of 0.004. A match must be closer than 2·eps, which the 3×3×3 cell search fully
         // covers.
         double diag = Math.Sqrt((mx - mn).Dot(mx - mn)); double eps = Math.Max(1e-7, diag * 2e-4);
-        Func<V3,int,double> cc = (V3 p, int a) => a == 0 ? p.X : (a == 1 ? p.Y : p.Z);
+        Func<V3,int,double> coord = (V3 p, int a) => a == 0 ? p.X : (a == 1 ? p.Y : p.Z);
         double cell = eps * 2;
         Func<double,long> gi = c => (long)Math.Floor(c / cell);
         Func<long,long,long,long> hk = (a,b,c) => a * 73856093L ^ b * 19349663L ^ c * 83492791L;
@@ -910,7 +910,7 @@ public class EMesh {
                 foreach (int j in lst) { double dd = (V[j] - mp).Dot(V[j] - mp); if (dd < best) { best = dd; m[i] = j; } }
             }
             // A vertex on the plane maps to itself even if a closer candidate was found.
-            if (Math.Abs(cc(p, axis)) < eps) m[i] = i;
+            if (Math.Abs(coord(p, axis)) < eps) m[i] = i;
         }
         return m;
     }
@@ -943,10 +943,10 @@ public class EMesh {
         foreach (var s in kept) {
             var f = F[s[0]];
             var fn = Normal(f);
-            var nml = (V[s[3]] - V[s[2]]).Unit();
+            var edgeDir = (V[s[3]] - V[s[2]]).Unit();
             // For a CCW face, normal × edge direction points into the face. Example: normal +Z and
             // an edge along +X give +Y, so positive amounts move the copies inward.
-            V3 c = fn.Cross(nml).Unit();
+            V3 c = fn.Cross(edgeDir).Unit();
             foreach (int i in new[] { s[2], s[3] }) {
                 vn[i] = vn.TryGetValue(i, out var t) ? t + c : c;
                 if (!vnn.ContainsKey(i)) vnn[i] = c;

@@ -37,12 +37,12 @@ public static class Meshes {
             // mesh is returned.
             if (f0 * Math.Pow(4, lv) > 2000000) return raw0;       // troppi vertici: inutilizzabile
             if (o.Custom) {
-                Dictionary<int, Mesh> dm;
+                Dictionary<int, Mesh> levels;
                 // ConditionalWeakTable.Add throws on an existing key, which is why the lookup
                 // comes first.
-                if (!smoothCustom.TryGetValue(o.MV, out dm)) { dm = new Dictionary<int, Mesh>(); smoothCustom.Add(o.MV, dm); }
+                if (!smoothCustom.TryGetValue(o.MV, out levels)) { levels = new Dictionary<int, Mesh>(); smoothCustom.Add(o.MV, levels); }
                 Mesh sm;
-                if (!dm.TryGetValue(lv, out sm)) { sm = SmoothMesh(o, lv); dm[lv] = sm; }
+                if (!levels.TryGetValue(lv, out sm)) { sm = SmoothMesh(o, lv); levels[lv] = sm; }
                 return sm;
             } else {
                 // This key is built from the unclamped settings, unlike the ForRaw key, so values
