@@ -36,17 +36,17 @@ public class UvForm : Form {
     view=v; sceneF=sc;
     Text="Editor UV"; BackColor=Th3.Bg1;ForeColor=Th3.Text;Font=Th3.F;StartPosition=FormStartPosition.Manual;Width=760;Height=640;MinimumSize=new Size(520,420);KeyPreview=true;
     var bar=new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,BackColor=Th3.Bg1,Padding=new Padding(4,3,4,0)};
-    Func<string,string,int,Action,Button> mode=(t,tip,w,a)=>{var b=new IconButton(t,tip,new ToolTip()){Width=w,Height=28,Margin=new Padding(2)};b.Font=Th3.F;b.Click+=(s,e)=>a();bar.Controls.Add(b);return b;};
-    mode("Ruota 90°","Ruota i punti scelti di 90° attorno al loro centro",74,()=>Transform(0,90,1,1));
-    mode("Ruota -15°","Ruota di -15°",72,()=>Transform(0,-15,1,1));
-    mode("Ruota +15°","Ruota di +15°",72,()=>Transform(0,15,1,1));
-    mode("Ingrandisci","Ingrandisce del 10%",80,()=>Transform(0,0,1.10,1.10));
-    mode("Riduci","Riduce del 10%",56,()=>Transform(0,0,0.90,0.90));
-    mode("Specchia U","Specchia orizzontalmente",78,()=>Transform(0,0,-1,1));
-    mode("Specchia V","Specchia verticalmente",78,()=>Transform(0,0,1,-1));
-    mode("In 0-1","Porta i punti scelti (tutti se non c'e' scelta) dentro lo spazio 0-1 mantenendo le proporzioni",58,()=>FitToUnit());
-    mode("Tutto","Sceglie tutti i punti",50,()=>SelectAll());
-    mode("Ricarica","Rilegge le UV dell'oggetto",70,()=>Reload());
+    Func<string,string,int,Action,Button> addButton=(t,tip,w,a)=>{var b=new IconButton(t,tip,new ToolTip()){Width=w,Height=28,Margin=new Padding(2)};b.Font=Th3.F;b.Click+=(s,e)=>a();bar.Controls.Add(b);return b;};
+    addButton("Ruota 90°","Ruota i punti scelti di 90° attorno al loro centro",74,()=>Transform(0,90,1,1));
+    addButton("Ruota -15°","Ruota di -15°",72,()=>Transform(0,-15,1,1));
+    addButton("Ruota +15°","Ruota di +15°",72,()=>Transform(0,15,1,1));
+    addButton("Ingrandisci","Ingrandisce del 10%",80,()=>Transform(0,0,1.10,1.10));
+    addButton("Riduci","Riduce del 10%",56,()=>Transform(0,0,0.90,0.90));
+    addButton("Specchia U","Specchia orizzontalmente",78,()=>Transform(0,0,-1,1));
+    addButton("Specchia V","Specchia verticalmente",78,()=>Transform(0,0,1,-1));
+    addButton("In 0-1","Porta i punti scelti (tutti se non c'e' scelta) dentro lo spazio 0-1 mantenendo le proporzioni",58,()=>FitToUnit());
+    addButton("Tutto","Sceglie tutti i punti",50,()=>SelectAll());
+    addButton("Ricarica","Rilegge le UV dell'oggetto",70,()=>Reload());
     info=new Label{AutoSize=true,ForeColor=Th3.Dim,Margin=new Padding(10,9,0,0),Text=""};bar.Controls.Add(info);
     canvas=new Panel{Dock=DockStyle.Fill,BackColor=Th3.Bg0};
     // DoubleBuffered is protected on Panel and is set through reflection to stop flicker on

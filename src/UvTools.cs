@@ -170,8 +170,8 @@ public static class UvTools {
             // face it touches and the running normal sum of the island. This stops a smooth curve
             // from drifting into one island. With seams, only seam edges split islands and the
             // angle is ignored.
-            bool compD = !useSeams && (nrm[fi].Dot(nrm[nb]) < cos || nrm[nb].Dot(refN.Unit()) < cos);
-            if (compD) continue;
+            bool crease = !useSeams && (nrm[fi].Dot(nrm[nb]) < cos || nrm[nb].Dot(refN.Unit()) < cos);
+            if (crease) continue;
             refN += nrm[nb]; visited.Add(nb); q.Enqueue(nb);
           }
         }
@@ -183,8 +183,8 @@ public static class UvTools {
       // Fan-triangulate each face for its area, so larger faces weigh more in the island normal.
       foreach (int fi in isl.Faces) { int[] f = e.F[fi]; V3 n = e.Normal(f); double ar = 0; for (int k = 1; k + 1 < f.Length; k++) ar += (e.V[f[k]] - e.V[f[0]]).Cross(e.V[f[k + 1]] - e.V[f[0]]).Dot(n) * 0.5; avg += n * Math.Abs(ar); }
       // Fall back to +Y when the normals cancel out.
-      V3 out_n = avg.Dot(avg) < 1e-18 ? new V3(0, 1, 0) : avg.Unit();
-      V3 u, v; Basis(out_n, out u, out v);
+      V3 islandN = avg.Dot(avg) < 1e-18 ? new V3(0, 1, 0) : avg.Unit();
+      V3 u, v; Basis(islandN, out u, out v);
       double lo0 = double.MaxValue, lo1 = double.MaxValue, hi0 = double.MinValue, hi1 = double.MinValue;
       foreach (int fi in isl.Faces) { int[] f = e.F[fi]; double[] uv = e.FUV[fi]; for (int k = 0; k < f.Length; k++) { V3 p = e.V[f[k]]; double a = p.Dot(u), b = p.Dot(v); uv[k * 2] = a; uv[k * 2 + 1] = b; lo0 = Math.Min(lo0, a); hi0 = Math.Max(hi0, a); lo1 = Math.Min(lo1, b); hi1 = Math.Max(hi1, b); } }
       // Shift each island to its origin, so Pack only has to scale and offset.
