@@ -8,7 +8,7 @@ public static class SceneIO {
     /// <summary>
     /// Projects embed images as strings, so the default length limit would reject them.
     /// </summary>
-    static JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+    static JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     public static void Save(string path, SceneData scene) {
         // Salva solo le texture ancora usate dagli oggetti.
         var used = new HashSet<string>();
