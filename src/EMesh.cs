@@ -1411,7 +1411,7 @@ public class EMesh {
                 eAvg *= 1.0 / Math.Max(1, adj[i].Count);
                 // n counts faces, not edges: (F + 2R + (n−3)·v) / n. For a regular valence-4
                 // vertex this is (F + 2R + v) / 4.
-                vpos[i] = (fAvg + eAvg * 2.0 + V[i] * (double)(n - 3)) * (1.0 / n);
+                vpos[i] = (fAvg + eAvg * 2.0 + V[i] * (n - 3)) * (1.0 / n);
             }
         }
         // The original vertices keep their indices 0..nv−1 in the new mesh. Face points follow,
