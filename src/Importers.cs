@@ -445,7 +445,7 @@ public static class Importers
             throw new InvalidDataException("Questo FBX è in formato testo, non supportato. Riesportalo come FBX binario.");
         uint fver = BitConverter.ToUInt32(data, 23);
         bool wide = fver >= 7500;
-        List<FNode> world = new List<FNode>();
+        List<FNode> topNodes = new List<FNode>();
         using (BinaryReader rd = new BinaryReader(new MemoryStream(data)))
         {
             rd.BaseStream.Position = 27;
@@ -453,11 +453,11 @@ public static class Importers
             {
                 FNode nd = ReadFbxNode(rd, wide);
                 if (nd == null) break;
-                world.Add(nd);
+                topNodes.Add(nd);
             }
         }
         FNode objects = null, conns = null;
-        foreach (FNode w in world)
+        foreach (FNode w in topNodes)
         {
             if (w.Name == "Objects") objects = w;
             else if (w.Name == "Connections") conns = w;
@@ -596,7 +596,7 @@ public static class Importers
                 fsk.RestPos[i] = new V3(restW[i][12], restW[i][13], restW[i][14]);
             }
             double[][] pw = new double[nm][];
-            AnimIO.SrcPoseAt fatF = delegate(int f, double[][] wq, V3[] wp)
+            AnimIO.SrcPoseAt poseAt = delegate(int f, double[][] wq, V3[] wp)
             {
                 double t2 = (double)f / fps;
                 for (int i = 0; i < nm; i++)
@@ -620,7 +620,7 @@ public static class Importers
             string aname = FbxName(st.Value.P.Count > 1 ? st.Value.P[1] : null);
             if (string.IsNullOrEmpty(aname)) aname = Path.GetFileNameWithoutExtension(path);
             int matched;
-            Anim an2 = AnimIO.RetargetDelta(sc, fsk, fatF, len, fps, aname, out matched);
+            Anim an2 = AnimIO.RetargetDelta(sc, fsk, poseAt, len, fps, aname, out matched);
             if (matched == 0) continue;
             outAnims.Add(an2);
             note = (note.Length > 0 ? note + "; " : "") + aname + ": " + matched + " ossa riconosciute su " + nm;
@@ -655,7 +655,7 @@ public static class Importers
     {
         int n = k.T.Length;
         int stride = k.Cubic ? 3 : 1;
-        Func<int, double[]> Sk = delegate(int idx)
+        Func<int, double[]> keyValue = delegate(int idx)
         {
             double[] v = new double[k.N];
             int o = (idx * stride + (k.Cubic ? 1 : 0)) * k.N;
@@ -672,9 +672,9 @@ public static class Importers
             while (hi - lo > 1) { int mid = (lo + hi) / 2; if (k.T[mid] <= t) lo = mid; else hi = mid; }
             i = lo;
         }
-        double[] a = Sk(i);
+        double[] a = keyValue(i);
         if (i >= n - 1 || t <= k.T[0] || k.Step) return a;
-        double[] b = Sk(i + 1);
+        double[] b = keyValue(i + 1);
         double f = (t - k.T[i]) / Math.Max(1e-12, k.T[i + 1] - k.T[i]);
         if (k.N == 4) return Retargeter.Slerp(Rig.QNorm(a), Rig.QNorm(b), f);
         double[] res = new double[k.N];
@@ -719,13 +719,13 @@ public static class Importers
         Dictionary<string, int> exact, loose;
         AnimIO.NameMaps(sc, out exact, out loose);
         string baseName = Path.GetFileNameWithoutExtension(path);
-        int qq = 0;
-        foreach (object O in anims)
+        int animNo = 0;
+        foreach (object animO in anims)
         {
-            Dictionary<string, object> anim = Obj(O);
-            qq++;
+            Dictionary<string, object> anim = Obj(animO);
+            animNo++;
             string aname = (string)Get(anim, "name");
-            if (string.IsNullOrEmpty(aname)) aname = baseName + (anims.Count > 1 ? " " + qq : "");
+            if (string.IsNullOrEmpty(aname)) aname = baseName + (anims.Count > 1 ? " " + animNo : "");
             List<object> samplers = Lst(Get(anim, "samplers"));
             Dictionary<int, Track>[] tr = new Dictionary<int, Track>[] { new Dictionary<int, Track>(), new Dictionary<int, Track>(), new Dictionary<int, Track>() };
             double period = 0;
@@ -811,7 +811,7 @@ public static class Importers
                 fsk.RestQ[i] = Rig.QNorm(Rig.QMul(pq, rR[i]));
                 fsk.RestPos[i] = pp + Rig.QRot(pq, new V3(rT[i][0] * (par[i] >= 0 ? 1 : 1), rT[i][1], rT[i][2]));
             }
-            AnimIO.SrcPoseAt fa2 = delegate(int f, double[][] wq, V3[] wp)
+            AnimIO.SrcPoseAt poseAt = delegate(int f, double[][] wq, V3[] wp)
             {
                 double t = (double)f / fps;
                 foreach (int i in order) {
@@ -819,14 +819,14 @@ public static class Importers
                 Track k;
                 if (tr[1].TryGetValue(i, out k)) rq = Rig.QNorm(SampleTrack(k, t));
                 if (tr[0].TryGetValue(i, out k)) tt = SampleTrack(k, t);
-                double[] ten = par[i] >= 0 ? wq[par[i]] : Rig.QId;
-                V3 tep = par[i] >= 0 ? wp[par[i]] : new V3();
-                wq[i] = Rig.QNorm(Rig.QMul(ten, rq));
-                wp[i] = tep + Rig.QRot(ten, new V3(tt[0], tt[1], tt[2]));
+                double[] parentQ = par[i] >= 0 ? wq[par[i]] : Rig.QId;
+                V3 parentPos = par[i] >= 0 ? wp[par[i]] : new V3();
+                wq[i] = Rig.QNorm(Rig.QMul(parentQ, rq));
+                wp[i] = parentPos + Rig.QRot(parentQ, new V3(tt[0], tt[1], tt[2]));
                 }
             };
             int matched;
-            Anim an2 = AnimIO.RetargetDelta(sc, fsk, fa2, len, fps, aname, out matched);
+            Anim an2 = AnimIO.RetargetDelta(sc, fsk, poseAt, len, fps, aname, out matched);
             if (matched == 0) continue;
             outAnims.Add(an2);
             note = (note.Length > 0 ? note + "; " : "") + aname + ": " + matched + " ossa riconosciute (adattata per differenza di rotazione)";
@@ -1578,7 +1578,7 @@ public static class Importers
             fbxTexCache[tid] = res;
             return res;
         };
-        Dictionary<long, FNode> nodes = new Dictionary<long, FNode>(); // Deformer Skin
+        Dictionary<long, FNode> skins = new Dictionary<long, FNode>(); // Deformer Skin
         Dictionary<long, FNode> fbxclusters = new Dictionary<long, FNode>(); // Deformer Cluster
         Dictionary<long, long> clusterToModel = new Dictionary<long, long>(); // Cluster -> Model dell'osso
         Dictionary<long, long> clusterToSkin = new Dictionary<long, long>();
@@ -1588,7 +1588,7 @@ public static class Importers
             if (o.Name != "Deformer") continue;
             long id = FbxId(o);
             string stype = o.P.Count > 2 ? o.P[2] as string : null;
-            if (stype == "Skin") nodes[id] = o;
+            if (stype == "Skin") skins[id] = o;
             else if (stype == "Cluster") fbxclusters[id] = o;
         }
         Dictionary<long, long> parentOf = new Dictionary<long, long>(); // Model -> Model padre (0 = radice)
@@ -1601,8 +1601,8 @@ public static class Importers
                 if (c.Name != "C" || c.P.Count < 3 || !(c.P[1] is long) || !(c.P[2] is long)) continue;
                 long child = (long)c.P[1], par = (long)c.P[2];
                 if (fbxclusters.ContainsKey(par) && models.ContainsKey(child)) { clusterToModel[par] = child; continue; }
-                if (nodes.ContainsKey(par) && fbxclusters.ContainsKey(child)) { clusterToSkin[child] = par; continue; }
-                if (geoms.ContainsKey(par) && nodes.ContainsKey(child)) { skinToGeom[child] = par; continue; }
+                if (skins.ContainsKey(par) && fbxclusters.ContainsKey(child)) { clusterToSkin[child] = par; continue; }
+                if (geoms.ContainsKey(par) && skins.ContainsKey(child)) { skinToGeom[child] = par; continue; }
                 if (models.ContainsKey(child) && (models.ContainsKey(par) || par == 0)) parentOf[child] = par;
                 else if (geoms.ContainsKey(child) && models.ContainsKey(par)) geomModel[child] = par;
                 else if (mats.ContainsKey(child) && models.ContainsKey(par)) matOf[par] = child;
