@@ -126,8 +126,8 @@ public static class AnimIO {
         }
         // Scale for root travel: the vertical spread of the mapped model bones' rest world Y over
         // the spread of the matching source rest Y. A source spanning 0..170 mapped onto a model
-        // spanning 0..1.7 gives sc2 = 0.01. A flat source (spread at most 1e-9) keeps 1.0.
-        double sc2 = (maxY - minY) > 1e-9 ? (maxYd - minYd) / (maxY - minY) : 1.0;
+        // spanning 0..1.7 gives travelScale = 0.01. A flat source (spread at most 1e-9) keeps 1.0.
+        double travelScale = (maxY - minY) > 1e-9 ? (maxYd - minYd) / (maxY - minY) : 1.0;
         // ordine dall'alto
         List<int> order = new List<int>(); bool[] done = new bool[n];
         // Parents come before children, with at most n+1 passes. A bone whose parent chain never
@@ -143,15 +143,15 @@ public static class AnimIO {
         // Only this shallowest mapped bone receives translation. On equal depth the first key in
         // dictionary enumeration wins.
         foreach (int osDest in used.Keys) { int depth = Rig.Depth(sc.Bones, osDest); if (depth < rootDepth) { rootDepth = depth; root = osDest; } }
-        int[] carico = new int[n];    // per ogni osso mappato, il figlio della catena di stessa sorgente
+        int[] chainChild = new int[n];    // per ogni osso mappato, il figlio della catena di stessa sorgente
         for (int i = 0; i < n; i++) {
-            carico[i] = -1;
+            chainChild[i] = -1;
             if (!used.ContainsKey(i)) continue;
             int s = used[i];
             // Picks the first child, by index, that is mapped, whose source is a direct child of
             // this bone's source, and whose name lacks "Twist". Its positions give the bone's
             // pointing direction.
-            for (int c = 0; c < n; c++) if (sc.Bones[c].Parent == i && used.ContainsKey(c) && src.Parent[used[c]] == s && !sc.Bones[c].Name.Contains("Twist")) { carico[i] = c; break; }
+            for (int c = 0; c < n; c++) if (sc.Bones[c].Parent == i && used.ContainsKey(c) && src.Parent[used[c]] == s && !sc.Bones[c].Name.Contains("Twist")) { chainChild[i] = c; break; }
         }
         double[][] ssw = new double[sn][]; V3[] sspos = new V3[sn];
         double[][] wr = new double[n][];
@@ -169,20 +169,20 @@ public static class AnimIO {
                     // this is the raw source world rotation.
                     double[] delta = Rig.QMul(ssw[s], Rig.QInv(src.RestQ[s]));
                     wq = Rig.QNorm(Rig.QMul(delta, rrq[i]));
-                    int c = carico[i];
+                    int c = chainChild[i];
                     if (c >= 0) {
                         int cs = used[c];
                         // se la direzione di riposo della sorgente si discosta da quella del modello oltre 8 gradi, l'osso punta direttamente sulla direzione misurata
-                        V3 lordoMappa = src.RestPos[cs] - src.RestPos[s];
-                        V3 netto = new V3(rworld[c][12], rworld[c][13], rworld[c][14]) - new V3(rworld[i][12], rworld[i][13], rworld[i][14]);
-                        V3 lordoMis = sspos[cs] - sspos[s];
+                        V3 srcRestDir = src.RestPos[cs] - src.RestPos[s];
+                        V3 modelRestDir = new V3(rworld[c][12], rworld[c][13], rworld[c][14]) - new V3(rworld[i][12], rworld[i][13], rworld[i][14]);
+                        V3 srcDir = sspos[cs] - sspos[s];
                         // Correction applies only when all three vectors are non-zero and the
                         // source rest direction is more than 8 degrees from the model's (cos 8° ≈
                         // 0.990). The result then replaces the delta rotation, so roll about the
                         // bone axis is not taken from the source.
-                        if (lordoMappa.Dot(lordoMappa) > 1e-12 && netto.Dot(netto) > 1e-12 && lordoMis.Dot(lordoMis) > 1e-12 &&
-                            lordoMappa.Unit().Dot(netto.Unit()) < Math.Cos(8.0 * Math.PI / 180.0))
-                            wq = Rig.QNorm(Rig.QMul(Rig.QFromTo(netto.Unit(), lordoMis.Unit()), rrq[i]));
+                        if (srcRestDir.Dot(srcRestDir) > 1e-12 && modelRestDir.Dot(modelRestDir) > 1e-12 && srcDir.Dot(srcDir) > 1e-12 &&
+                            srcRestDir.Unit().Dot(modelRestDir.Unit()) < Math.Cos(8.0 * Math.PI / 180.0))
+                            wq = Rig.QNorm(Rig.QMul(Rig.QFromTo(modelRestDir.Unit(), srcDir.Unit()), rrq[i]));
                     }
                 } else wq = Rig.QNorm(Rig.QMul(prq, b.RestR));
                 // World rotation to parent-local, then expressed relative to RestR, which is what
@@ -196,7 +196,7 @@ public static class AnimIO {
                 pk[id + 3] = lrot[0]; pk[id + 4] = lrot[1]; pk[id + 5] = lrot[2]; pk[id + 6] = lrot[3]; pk[id + 7] = 1.0;
                 if (i == root) {
                     int s = used[i];
-                    V3 d = (sspos[s] - src.RestPos[s]) * sc2;
+                    V3 d = (sspos[s] - src.RestPos[s]) * travelScale;
                     // Root displacement is moved into the parent's frame and divided by the
                     // parent's rest world scale (X component), clamped to at least 1e-9. A root
                     // without a parent uses 1.
