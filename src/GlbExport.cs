@@ -118,7 +118,7 @@ public static class GlbExport
             skinIdx = 0;
         }
 
-        var texAcc = new Dictionary<string, int>();
+        var texIndex = new Dictionary<string, int>();
         var sceneNodes = new List<object>(roots);
         int exported = 0;
 
@@ -127,12 +127,12 @@ public static class GlbExport
             if (o.Hidden) continue;
             var m = Meshes.For(o);
             bool rigged = Rig.IsRigged(o) && nb > 0;
-            int nb2 = m.V.Length;
-            var pos = new V3[nb2];
-            for (int i = 0; i < nb2; i++)
+            int nv = m.V.Length;
+            var pos = new V3[nv];
+            for (int i = 0; i < nv; i++)
                 pos[i] = rigged ? new V3(o.RestMV[i * 3], o.RestMV[i * 3 + 1], o.RestMV[i * 3 + 2]) : Meshes.Transform(m.V[i], o);
 
-            var nrm = new V3[nb2];
+            var nrm = new V3[nv];
             // Unnormalised cross products are summed, so larger triangles weigh more in each
             // vertex normal.
             foreach (var f in m.F)
@@ -225,9 +225,9 @@ public static class GlbExport
                 // Senza UV la normal map e' senza senso: si esporta solo se la mesh li ha.
                 if (uv)
                 {
-                    // texAcc is keyed by texture Id, so one image is stored once even when several
+                    // texIndex is keyed by texture Id, so one image is stored once even when several
                     // objects, or both normal and base colour slots, use it.
-                    if (!texAcc.TryGetValue(normTex.Id, out int ni))
+                    if (!texIndex.TryGetValue(normTex.Id, out int ni))
                     {
                         var data = Convert.FromBase64String(normTex.Data);
                         // A leading FF D8 marks JPEG; any other data is labelled PNG.
@@ -236,7 +236,7 @@ public static class GlbExport
                         images.Add(new Dictionary<string, object> { { "bufferView", bv }, { "mimeType", mime } });
                         textures.Add(new Dictionary<string, object> { { "source", images.Count - 1 } });
                         ni = textures.Count - 1;
-                        texAcc[normTex.Id] = ni;
+                        texIndex[normTex.Id] = ni;
                     }
                     mat["normalTexture"] = new Dictionary<string, object> { { "index", ni } };
                 }
@@ -248,7 +248,7 @@ public static class GlbExport
             {
                 if (uv)
                 {
-                    if (!texAcc.TryGetValue(tex.Id, out int ti))
+                    if (!texIndex.TryGetValue(tex.Id, out int ti))
                     {
                         var data = Convert.FromBase64String(tex.Data);
                         string mime = data.Length > 3 && data[0] == 0xFF && data[1] == 0xD8 ? "image/jpeg" : "image/png";
@@ -256,7 +256,7 @@ public static class GlbExport
                         images.Add(new Dictionary<string, object> { { "bufferView", bv }, { "mimeType", mime } });
                         textures.Add(new Dictionary<string, object> { { "source", images.Count - 1 } });
                         ti = textures.Count - 1;
-                        texAcc[tex.Id] = ti;
+                        texIndex[tex.Id] = ti;
                     }
                     pbr["baseColorTexture"] = new Dictionary<string, object> { { "index", ti } };
                     // With a texture the factor is white, so the object colour does not tint it.
@@ -286,8 +286,8 @@ public static class GlbExport
                     if (!Rig.MorphDeltas(o, name, out int[] vids, out float[] d)) continue;
                     // Deltas are indexed by source vertex; vertices not listed stay at zero, and
                     // ids beyond the vertex count are dropped.
-                    var del = new float[nb2 * 3];
-                    for (int k = 0; k < vids.Length; k++) if (vids[k] < nb2)
+                    var del = new float[nv * 3];
+                    for (int k = 0; k < vids.Length; k++) if (vids[k] < nv)
                     { del[vids[k] * 3] = d[k * 3]; del[vids[k] * 3 + 1] = d[k * 3 + 1]; del[vids[k] * 3 + 2] = d[k * 3 + 2]; }
                     var arr = new float[cnt * 3];
                     var tmn = new double[] { 1e18, 1e18, 1e18 }; var tmx = new double[] { -1e18, -1e18, -1e18 };
