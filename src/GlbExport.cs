@@ -113,7 +113,7 @@ public static class GlbExport
             {
                 { "name", "Scheletro" }, { "inverseBindMatrices", ibm },
                 { "joints", Enumerable.Range(0, nb).Cast<object>().ToArray() },
-                { "skeleton", roots.Count > 0 ? roots[0] : (object)0 }
+                { "skeleton", roots.Count > 0 ? roots[0] : 0 }
             });
             skinIdx = 0;
         }

@@ -1376,7 +1376,7 @@ public static class Importers
                     int mesh = GetInt(Obj(nodes[ni]), "mesh", -1);
                     string r = refOf(mesh, GetInt(b, "index", -1));
                     if (r == null) continue;
-                    targets.Add(new KeyValuePair<string, double>(r, Convert.ToDouble(Get(b, "weight") ?? (object)1.0, Inv)));
+                    targets.Add(new KeyValuePair<string, double>(r, Convert.ToDouble(Get(b, "weight") ?? 1.0, Inv)));
                 }
                 if (targets.Count > 0) res[kv.Key] = targets;
             }
@@ -1399,7 +1399,7 @@ public static class Importers
                     int mesh = GetInt(b, "mesh", -1);
                     string r = refOf(mesh, GetInt(b, "index", -1));
                     if (r == null) continue;
-                    targets.Add(new KeyValuePair<string, double>(r, Convert.ToDouble(Get(b, "weight") ?? (object)100.0, Inv) / 100.0));
+                    targets.Add(new KeyValuePair<string, double>(r, Convert.ToDouble(Get(b, "weight") ?? 100.0, Inv) / 100.0));
                 }
                 if (targets.Count > 0) res[nm] = targets;
             }
@@ -1422,12 +1422,12 @@ public static class Importers
             char t = (char)r.ReadByte();
             switch (t)
             {
-                case 'Y': n.P.Add((object)(long)r.ReadInt16()); break;
-                case 'C': n.P.Add((object)(long)r.ReadByte()); break;
-                case 'I': n.P.Add((object)(long)r.ReadInt32()); break;
-                case 'L': n.P.Add((object)r.ReadInt64()); break;
-                case 'F': n.P.Add((object)(double)r.ReadSingle()); break;
-                case 'D': n.P.Add((object)r.ReadDouble()); break;
+                case 'Y': n.P.Add((long)r.ReadInt16()); break;
+                case 'C': n.P.Add((long)r.ReadByte()); break;
+                case 'I': n.P.Add((long)r.ReadInt32()); break;
+                case 'L': n.P.Add(r.ReadInt64()); break;
+                case 'F': n.P.Add((double)r.ReadSingle()); break;
+                case 'D': n.P.Add(r.ReadDouble()); break;
                 case 'd': case 'f': case 'i': case 'l': case 'b':
                 {
                     int cnt = r.ReadInt32(), enc = r.ReadInt32(), clen = r.ReadInt32();
@@ -1436,15 +1436,15 @@ public static class Importers
                         using (MemoryStream ms = new MemoryStream(bytes, 2, bytes.Length - 2))
                         using (DeflateStream ds = new DeflateStream(ms, CompressionMode.Decompress))
                         using (MemoryStream o = new MemoryStream()) { ds.CopyTo(o); bytes = o.ToArray(); }
-                    if (t == 'd') { double[] a = new double[cnt]; for (int k = 0; k < cnt; k++) a[k] = BitConverter.ToDouble(bytes, k * 8); n.P.Add((object)a); }
-                    else if (t == 'f') { double[] a = new double[cnt]; for (int k = 0; k < cnt; k++) a[k] = BitConverter.ToSingle(bytes, k * 4); n.P.Add((object)a); }
-                    else if (t == 'i') { int[] a = new int[cnt]; for (int k = 0; k < cnt; k++) a[k] = BitConverter.ToInt32(bytes, k * 4); n.P.Add((object)a); }
-                    else if (t == 'l') { long[] a = new long[cnt]; for (int k = 0; k < cnt; k++) a[k] = BitConverter.ToInt64(bytes, k * 8); n.P.Add((object)a); }
-                    else n.P.Add((object)bytes);
+                    if (t == 'd') { double[] a = new double[cnt]; for (int k = 0; k < cnt; k++) a[k] = BitConverter.ToDouble(bytes, k * 8); n.P.Add(a); }
+                    else if (t == 'f') { double[] a = new double[cnt]; for (int k = 0; k < cnt; k++) a[k] = BitConverter.ToSingle(bytes, k * 4); n.P.Add(a); }
+                    else if (t == 'i') { int[] a = new int[cnt]; for (int k = 0; k < cnt; k++) a[k] = BitConverter.ToInt32(bytes, k * 4); n.P.Add(a); }
+                    else if (t == 'l') { long[] a = new long[cnt]; for (int k = 0; k < cnt; k++) a[k] = BitConverter.ToInt64(bytes, k * 8); n.P.Add(a); }
+                    else n.P.Add(bytes);
                     break;
                 }
-                case 'S': { int l = r.ReadInt32(); n.P.Add((object)Encoding.UTF8.GetString(r.ReadBytes(l))); break; }
-                case 'R': { int l = r.ReadInt32(); n.P.Add((object)r.ReadBytes(l)); break; }
+                case 'S': { int l = r.ReadInt32(); n.P.Add(Encoding.UTF8.GetString(r.ReadBytes(l))); break; }
+                case 'R': { int l = r.ReadInt32(); n.P.Add(r.ReadBytes(l)); break; }
                 default: throw new InvalidDataException("FBX: tipo di dato sconosciuto.");
             }
         }
