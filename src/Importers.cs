@@ -72,9 +72,8 @@ public static class Importers
         double tClose = size * 1e-6;
         int totalFaces = 0, n = 0;
         int nTextured = 0;
-        foreach (RawMesh raw in raws)
+        foreach (RawMesh m in raws)
         {
-            RawMesh m = raw;
             bool rigged = m.SkJ != null && m.SkW != null && PendingRig != null;
             List<int[]> knJ = rigged ? new List<int[]>() : null;
             List<double[]> knW = rigged ? new List<double[]>() : null;
@@ -809,7 +808,7 @@ public static class Importers
                 double[] pq = par[i] >= 0 ? fsk.RestQ[par[i]] : Rig.QId;
                 V3 pp = par[i] >= 0 ? fsk.RestPos[par[i]] : new V3();
                 fsk.RestQ[i] = Rig.QNorm(Rig.QMul(pq, rR[i]));
-                fsk.RestPos[i] = pp + Rig.QRot(pq, new V3(rT[i][0] * (par[i] >= 0 ? 1 : 1), rT[i][1], rT[i][2]));
+                fsk.RestPos[i] = pp + Rig.QRot(pq, new V3(rT[i][0], rT[i][1], rT[i][2]));
             }
             AnimIO.SrcPoseAt poseAt = delegate(int f, double[][] wq, V3[] wp)
             {
@@ -1925,7 +1924,7 @@ public static class Importers
         if (scenes.Count > 0)
         {
             Dictionary<string, object> sc = Obj(scenes[Math.Min(scenes.Count - 1, GetInt(G.J, "scene", 0))]);
-            foreach (object o in Lst(Get(sc, "nodes"))) { object rr = o; roots.Add(Convert.ToInt32(rr, Inv)); }
+            foreach (object o in Lst(Get(sc, "nodes"))) roots.Add(Convert.ToInt32(o, Inv));
         }
         else
         {
@@ -1933,20 +1932,17 @@ public static class Importers
             HashSet<int> kids = new HashSet<int>();
             foreach (object o in nodes)
             {
-                object rr = o;
-                foreach (object c in Lst(Get(Obj(rr), "children"))) kids.Add(Convert.ToInt32(c, Inv));
+                foreach (object c in Lst(Get(Obj(o), "children"))) kids.Add(Convert.ToInt32(c, Inv));
             }
             for (int i = 0; i < nodes.Count; i++) if (!kids.Contains(i)) roots.Add(i);
         }
         foreach (int ri in roots)
         {
-            int j = ri;
-            G.ComputeWorlds(j, Ident, 0);
+            G.ComputeWorlds(ri, Ident, 0);
         }
         foreach (int ri in roots)
         {
-            int j2 = ri;
-            G.Visit(j2, Ident);
+            G.Visit(ri, Ident);
         }
         if (G.RigSkin >= 0) PendingRig = G.BuildRig(G.RigSkin);
         try { PendingExpr = ReadVrmExpressions(G.J); } catch { PendingExpr = null; }
