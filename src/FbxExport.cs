@@ -398,7 +398,7 @@ public static class FbxExport
     {
         public string Name;
         public List<object> P = new List<object>();     // int|long|double|string|byte(bool)|array
-        public List<BNode> K = new List<BNode>();
+        public List<BNode> Kids = new List<BNode>();
     }
 
     static readonly HashSet<string> IdNodes = new HashSet<string>
@@ -495,7 +495,7 @@ public static class FbxExport
                 continue;
             }
             var node = new BNode { Name = name };
-            stk.Peek().K.Add(node);
+            stk.Peek().Kids.Add(node);
             var vals = Split(rest);
             // The binary array length comes from the values on the "a:" line, so the *N marker is
             // dropped.
@@ -530,7 +530,7 @@ public static class FbxExport
         // These bytes finish the magic header, followed by the version 7400 as a 32-bit integer.
         w.Write((byte)0); w.Write((byte)0x1A); w.Write((byte)0);
         w.Write(7400);
-        foreach (var tn in root.K) WriteNode(w, tn);
+        foreach (var tn in root.Kids) WriteNode(w, tn);
         w.Write(new byte[13]); // null record to close top level
         w.Write(new byte[160]); // footer code + padding
         w.Flush();
@@ -588,7 +588,7 @@ public static class FbxExport
         w.BaseStream.Position = plEnd;
         // A 13-byte null record closes the child list. It is written only when the node has
         // children.
-        if (n.K.Count > 0) { foreach (var c in n.K) WriteNode(w, c); w.Write(new byte[13]); }
+        if (n.Kids.Count > 0) { foreach (var c in n.Kids) WriteNode(w, c); w.Write(new byte[13]); }
         long here = w.BaseStream.Position;
         // EndOffset is the absolute stream position just past this node and its children, stored
         // as 32 bits as FBX 7.4 requires.

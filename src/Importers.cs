@@ -468,7 +468,7 @@ public static class Importers
         Dictionary<long, FNode> fbxcurves = new Dictionary<long, FNode>();
         Dictionary<long, FNode> layers = new Dictionary<long, FNode>();
         Dictionary<long, FNode> stacks = new Dictionary<long, FNode>();
-        foreach (FNode o in objects.K)
+        foreach (FNode o in objects.Kids)
         {
             long id = FbxId(o);
             if (o.Name == "Model") models[id] = o;
@@ -484,7 +484,7 @@ public static class Importers
         Dictionary<long, Dictionary<string, long>> nodeParams = new Dictionary<long, Dictionary<string, long>>();
         Dictionary<long, long> layerStack = new Dictionary<long, long>();
         Dictionary<long, long> nodeLayer = new Dictionary<long, long>();
-        foreach (FNode cc in conns.K)
+        foreach (FNode cc in conns.Kids)
         {
             if (cc.Name != "C" || cc.P.Count < 3 || !(cc.P[1] is long) || !(cc.P[2] is long)) continue;
             string prop = cc.P.Count > 3 ? cc.P[3] as string : null;
@@ -1336,8 +1336,8 @@ public static class Importers
     {
         public string Name;
         public List<object> P = new List<object>();
-        public List<FNode> K = new List<FNode>();
-        public FNode Kid(string n) { foreach (FNode k in K) if (k.Name == n) return k; return null; }
+        public List<FNode> Kids = new List<FNode>();
+        public FNode Kid(string n) { foreach (FNode k in Kids) if (k.Name == n) return k; return null; }
     }
 
     private static Dictionary<string, List<KeyValuePair<string, double>>> ReadVrmExpressions(Dictionary<string,object> J)
@@ -1452,7 +1452,7 @@ public static class Importers
         {
             FNode c = ReadFbxNode(r, wide);
             if (c == null) break; // sentinella del blocco
-            n.K.Add(c);
+            n.Kids.Add(c);
         }
         r.BaseStream.Position = end;
         return n;
@@ -1463,7 +1463,7 @@ public static class Importers
     private static double[] FbxVec(FNode props, string name, double[] def)
     {
         if (props == null) return def;
-        foreach (FNode q in props.K)
+        foreach (FNode q in props.Kids)
             if (q.Name == "P" && q.P.Count >= 7 && (q.P[0] as string) == name)
                 return new double[] { Convert.ToDouble(q.P[4], Inv), Convert.ToDouble(q.P[5], Inv), Convert.ToDouble(q.P[6], Inv) };
         return def;
@@ -1511,13 +1511,13 @@ public static class Importers
         if (global != null)
         {
             FNode ps = global.Kid("Properties70");
-            if (ps != null) foreach (FNode p in ps.K) if (p.Name == "P" && p.P.Count >= 5 && (p.P[0] as string) == "UpAxis") upAxis = Convert.ToInt32(p.P[4], Inv);
+            if (ps != null) foreach (FNode p in ps.Kids) if (p.Name == "P" && p.P.Count >= 5 && (p.P[0] as string) == "UpAxis") upAxis = Convert.ToInt32(p.P[4], Inv);
         }
 
         Dictionary<long, FNode> models = new Dictionary<long, FNode>();
         Dictionary<long, FNode> geoms = new Dictionary<long, FNode>();
         Dictionary<long, FNode> mats = new Dictionary<long, FNode>();
-        foreach (FNode o in objects.K)
+        foreach (FNode o in objects.Kids)
         {
             long id = FbxId(o);
             if (o.Name == "Model") models[id] = o;
@@ -1527,7 +1527,7 @@ public static class Importers
         Dictionary<long, FNode> textures = new Dictionary<long, FNode>();
         Dictionary<long, FNode> videos = new Dictionary<long, FNode>();
         Dictionary<long, long> texVideo = new Dictionary<long, long>();
-        foreach (FNode o in objects.K)
+        foreach (FNode o in objects.Kids)
         {
             long id = FbxId(o);
             if (o.Name == "Texture") textures[id] = o;
@@ -1582,7 +1582,7 @@ public static class Importers
         Dictionary<long, long> clusterToModel = new Dictionary<long, long>(); // Cluster -> Model dell'osso
         Dictionary<long, long> clusterToSkin = new Dictionary<long, long>();
         Dictionary<long, long> skinToGeom = new Dictionary<long, long>();
-        foreach (FNode o in objects.K)
+        foreach (FNode o in objects.Kids)
         {
             if (o.Name != "Deformer") continue;
             long id = FbxId(o);
@@ -1595,7 +1595,7 @@ public static class Importers
         Dictionary<long, long> matOf = new Dictionary<long, long>(); // Model -> Material
         Dictionary<long, long> diffOf = new Dictionary<long, long>(); // Material -> Texture
         if (conns != null)
-            foreach (FNode c in conns.K)
+            foreach (FNode c in conns.Kids)
             {
                 if (c.Name != "C" || c.P.Count < 3 || !(c.P[1] is long) || !(c.P[2] is long)) continue;
                 long child = (long)c.P[1], par = (long)c.P[2];
