@@ -464,7 +464,7 @@ public static class Importers
         if (objects == null || conns == null) { note = "il file FBX non ha animazioni"; return outAnims; }
 
         Dictionary<long, FNode> models = new Dictionary<long, FNode>();
-        Dictionary<long, FNode> nodes = new Dictionary<long, FNode>();
+        Dictionary<long, FNode> curveNodes = new Dictionary<long, FNode>();
         Dictionary<long, FNode> fbxcurves = new Dictionary<long, FNode>();
         Dictionary<long, FNode> layers = new Dictionary<long, FNode>();
         Dictionary<long, FNode> stacks = new Dictionary<long, FNode>();
@@ -472,12 +472,12 @@ public static class Importers
         {
             long id = FbxId(o);
             if (o.Name == "Model") models[id] = o;
-            else if (o.Name == "AnimationCurveNode") nodes[id] = o;
+            else if (o.Name == "AnimationCurveNode") curveNodes[id] = o;
             else if (o.Name == "AnimationCurve") fbxcurves[id] = o;
             else if (o.Name == "AnimationLayer") layers[id] = o;
             else if (o.Name == "AnimationStack") stacks[id] = o;
         }
-        if (stacks.Count == 0 || nodes.Count == 0) { note = "il file FBX non contiene animazioni"; return outAnims; }
+        if (stacks.Count == 0 || curveNodes.Count == 0) { note = "il file FBX non contiene animazioni"; return outAnims; }
 
         Dictionary<long, long> parentOf = new Dictionary<long, long>();
         Dictionary<long, KeyValuePair<long, string>> nodeToTrack = new Dictionary<long, KeyValuePair<long, string>>();
@@ -490,14 +490,14 @@ public static class Importers
             string prop = cc.P.Count > 3 ? cc.P[3] as string : null;
             long sub = (long)cc.P[1], outer = (long)cc.P[2];
             if (models.ContainsKey(sub) && (models.ContainsKey(outer) || outer == 0)) parentOf[sub] = outer;
-            else if (nodes.ContainsKey(sub) && models.ContainsKey(outer) && prop != null) nodeToTrack[sub] = new KeyValuePair<long, string>(outer, prop);
-            else if (fbxcurves.ContainsKey(sub) && nodes.ContainsKey(outer) && prop != null)
+            else if (curveNodes.ContainsKey(sub) && models.ContainsKey(outer) && prop != null) nodeToTrack[sub] = new KeyValuePair<long, string>(outer, prop);
+            else if (fbxcurves.ContainsKey(sub) && curveNodes.ContainsKey(outer) && prop != null)
             {
                 Dictionary<string, long> byParam;
                 if (!nodeParams.TryGetValue(outer, out byParam)) { byParam = new Dictionary<string, long>(); nodeParams[outer] = byParam; }
                 byParam[prop] = sub;
             }
-            else if (nodes.ContainsKey(sub) && layers.ContainsKey(outer)) nodeLayer[sub] = outer;
+            else if (curveNodes.ContainsKey(sub) && layers.ContainsKey(outer)) nodeLayer[sub] = outer;
             else if (layers.ContainsKey(sub) && stacks.ContainsKey(outer)) layerStack[sub] = outer;
         }
 
@@ -538,7 +538,7 @@ public static class Importers
         {
             Dictionary<int, Dictionary<string, FbxCurve[]>> perModel = new Dictionary<int, Dictionary<string, FbxCurve[]>>();
             double dur = 0;
-            foreach (KeyValuePair<long, FNode> nl in nodes)
+            foreach (KeyValuePair<long, FNode> nl in curveNodes)
             {
                 long lid;
                 if (!nodeLayer.TryGetValue(nl.Key, out lid)) continue;
