@@ -322,13 +322,13 @@ public static class GlbExport
         var animations = new List<object>();
         int nAnimOut = 0;
         if (nb > 0 && anims != null)
-            foreach (var A in anims)
+            foreach (var an in anims)
             {
             // At least one frame is written. Times are frame/Fps with Fps below 1 treated as 1,
             // e.g. 30 fps puts frame 15 at 0.5 s.
-            int frames = Math.Max(1, A.Length);
+            int frames = Math.Max(1, an.Length);
             var times = new float[frames];
-            for (int f = 0; f < frames; f++) times[f] = (float)f / Math.Max(1, A.Fps);
+            for (int f = 0; f < frames; f++) times[f] = (float)f / Math.Max(1, an.Fps);
             var rT = new float[nb][]; var rR = new float[nb][]; var rS = new float[nb][];
             for (int i = 0; i < nb; i++) { rT[i] = new float[frames * 3]; rR[i] = new float[frames * 4]; rS[i] = new float[frames * 3]; }
             bool ok = true;
@@ -336,7 +336,7 @@ public static class GlbExport
             {
                 // One frame that fails to evaluate or does not fit the scene drops the whole
                 // animation, which is then not counted.
-                if (!AnimUtil.Evaluate(A, f, A.Loop, out var pb, out var mw) || !AnimUtil.Fits(sc, pb)) { ok = false; break; }
+                if (!AnimUtil.Evaluate(an, f, an.Loop, out var pb, out var mw) || !AnimUtil.Fits(sc, pb)) { ok = false; break; }
                 for (int i = 0; i < nb; i++)
                 {
                     // Each bone has 8 pose values: 3 translation offsets, 4 quaternion components
@@ -403,7 +403,7 @@ public static class GlbExport
             {
                 animations.Add(new Dictionary<string, object>
                 {
-                    { "name", A.Name }, { "samplers", samplers.ToArray() }, { "channels", channels.ToArray() }
+                    { "name", an.Name }, { "samplers", samplers.ToArray() }, { "channels", channels.ToArray() }
                 });
                 nAnimOut++;
             }
