@@ -38,7 +38,7 @@ public class Retargeter {
     // MANI: base canonica del riposo per lato (polso->medio, indice->mignolo)
     // piu le ossa delle dita ordinate per (dito,falange) per l'applicazione.
     int[] iHandB = { -1, -1 }; V3[] restHandF = new V3[2]; V3[] restHandS = new V3[2]; bool[] handOk = new bool[2];
-    OneEuro[] lh = new OneEuro[2 * 21 * 3];          // una istanza per coordinata dei 21 landmark di ciascuna mano
+    OneEuro[] handFilter = new OneEuro[2 * 21 * 3];  // una istanza per coordinata dei 21 landmark di ciascuna mano
     class FSeg { public int Bone_i, Hand, A, B; public V3 RestDir; }
     List<FSeg> fsegs = new List<FSeg>();
     HashSet<int> fingerBones = new HashSet<int>();
@@ -48,7 +48,7 @@ public class Retargeter {
     double[][] smooth;                               // ultime rotazioni world smussate per osso
     // FILTRO 1-EURO per landmark (solo nel retarget): lega l'esitazione alla velocita,
     // lento al fermo (niente tremolio) e reattivo sul movimento (niente effetto "sott'acqua").
-    OneEuro[] lm = new OneEuro[33 * 3];              // una istanza per coordinata di ciascuno dei 33 landmark (indice = lm*3+c)
+    OneEuro[] bodyFilter = new OneEuro[33 * 3];      // una istanza per coordinata di ciascuno dei 33 landmark (indice = landmark*3+c)
     double[] lastWorld = new double[33 * 3];
     Dictionary<string, double> morphSmooth = new Dictionary<string, double>();
     float[] neutralBlend;                            // neutro auto-calibrabile per blendshape (null = non calibrato)
@@ -80,12 +80,12 @@ public class Retargeter {
         int rootAnchor = 0;
         if (sel != null && Rig.IsRigged(sel)) { int skr = sel.SkJ[0]; if (skr >= 0 && skr < bones.Count) rootAnchor = skr; }
         // The 500-step cap stops a parent cycle from hanging the walk to the top ancestor.
-        int iArm = rootAnchor, gg = 0; while (bones[iArm].Parent >= 0 && gg++ < 500) iArm = bones[iArm].Parent;
+        int iTop = rootAnchor, hops = 0; while (bones[iTop].Parent >= 0 && hops++ < 500) iTop = bones[iTop].Parent;
         var compSet = new List<int>();
         // compSet holds only bones sharing that top ancestor, so other skeletons in the scene are
         // ignored.
-        for (int i = 0; i < bones.Count; i++) { int k = i, h = 0; while (bones[k].Parent >= 0 && h++ < 500) k = bones[k].Parent; if (k == iArm) compSet.Add(i); }
-        var visited = new HashSet<int>(); var q = new Queue<int>(); q.Enqueue(iArm);
+        for (int i = 0; i < bones.Count; i++) { int k = i, h = 0; while (bones[k].Parent >= 0 && h++ < 500) k = bones[k].Parent; if (k == iTop) compSet.Add(i); }
+        var visited = new HashSet<int>(); var q = new Queue<int>(); q.Enqueue(iTop);
         var kids = new Dictionary<int, List<int>>();
         foreach (var i in compSet) { int p = bones[i].Parent; if (p < 0) continue; List<int> kc; if (!kids.TryGetValue(p, out kc)) { kc = new List<int>(); kids[p] = kc; } kc.Add(i); }
         while (q.Count > 0) {
@@ -101,9 +101,9 @@ public class Retargeter {
         restW = Rig.Worlds(bones, false);
         restRot = new double[bones.Count][];
         restPos = new V3[bones.Count];
-        for (int i = 0; i < bones.Count; i++) { double[] tt, ss, kk; Rig.Decompose(restW[i], out tt, out ss, out kk); restRot[i] = ss; restPos[i] = new V3(restW[i][12], restW[i][13], restW[i][14]); }
+        for (int i = 0; i < bones.Count; i++) { double[] t, r, s; Rig.Decompose(restW[i], out t, out r, out s); restRot[i] = r; restPos[i] = new V3(restW[i][12], restW[i][13], restW[i][14]); }
         smooth = new double[bones.Count][];
-        iRoot = iArm; groundOff = 0;
+        iRoot = iTop; groundOff = 0;
         Func<string, int> F = n => { int v2; return byName.TryGetValue(n, out v2) ? v2 : -1; };
         iPelvis = F("Pelvis"); iWaist = F("Waist"); iSpine1 = F("Spine01"); iSpine2 = F("Spine02"); iHead = F("Head");
         iThighL = F("L_Thigh"); iThighR = F("R_Thigh"); iUpL = F("L_Upperarm"); iUpR = F("R_Upperarm"); iHip = F("Hip");
@@ -132,14 +132,14 @@ public class Retargeter {
                 restHandF[hand] = restPos[mid1] - restPos[hi];
                 restHandS[hand] = restPos[idx1] - restPos[pin1];
             } else { iHandB[hand] = -1; }
-            string[] F3 = { "Thumb", "Index", "Mid", "Ring", "Pinky" };
+            string[] fingers = { "Thumb", "Index", "Mid", "Ring", "Pinky" };
             int[] BASE = { 1, 5, 9, 13, 17 };
             for (int fgr = 0; fgr < 5; fgr++) {
                 for (int j = 1; j <= 3; j++) {
-                    int ji; if (!byName.TryGetValue(pfx + F3[fgr] + j, out ji)) continue;
+                    int ji; if (!byName.TryGetValue(pfx + fingers[fgr] + j, out ji)) continue;
                     // The last phalanx, or one without a next bone, takes its direction from its
                     // parent.
-                    V3 rd; if (j < 3 && byName.TryGetValue(pfx + F3[fgr] + (j + 1), out mm)) rd = restPos[mm] - restPos[ji];
+                    V3 rd; if (j < 3 && byName.TryGetValue(pfx + fingers[fgr] + (j + 1), out mm)) rd = restPos[mm] - restPos[ji];
                     else { int p = scene.Bones[ji].Parent; if (p < 0) continue; rd = restPos[ji] - restPos[p]; }
                     if (rd.Dot(rd) < 1e-14) continue;
                     // Landmarks follow BASE plus the phalanx: Index2 (BASE 5, j 2) aims from 6 to
@@ -149,7 +149,7 @@ public class Retargeter {
                 }
             }
         }
-        for (int i = 0; i < lh.Length; i++) lh[i] = new OneEuro(1.5, 0.10);
+        for (int i = 0; i < handFilter.Length; i++) handFilter[i] = new OneEuro(1.5, 0.10);
         iNeck1 = F("NeckTwist01"); iNeck2 = F("NeckTwist02");
         // base torso del riposo: X = da spalla (o anca) dx a sx, su = dal bacino al centro delle spalle
         V3 restMid = Norm(Mid(restPos[iUpL], restPos[iUpR]) - restPos[iPelvis]);
@@ -160,7 +160,7 @@ public class Retargeter {
         // The lowest rest foot height is the floor reference that Ground compares against.
         restFootMin = double.MaxValue; foreach (var f in footBones) restFootMin = Math.Min(restFootMin, restW[f][13]);
         if (footBones.Length == 0) restFootMin = 0;
-        for (int i = 0; i < lm.Length; i++) lm[i] = new OneEuro(1.2, 0.08);
+        for (int i = 0; i < bodyFilter.Length; i++) bodyFilter[i] = new OneEuro(1.2, 0.08);
         Bound = true; Info = "Scheletro collegato (" + compSet.Count + " ossa).";
         return true;
     }
@@ -177,7 +177,7 @@ public class Retargeter {
         // up is taken as already unit length; only x is orthogonalized.
         V3 X = (x - up * x.Dot(up)).Unit(), Y = up, Z = X.Cross(Y).Unit();
         double[] m = { X.X,X.Y,X.Z,0, Y.X,Y.Y,Y.Z,0, Z.X,Z.Y,Z.Z,0, 0,0,0,1 };
-        double[] t, s, k; Rig.Decompose(m, out t, out s, out k); return s;
+        double[] t, q, s; Rig.Decompose(m, out t, out q, out s); return q;
     }
     /// <summary>
     /// Landmark Y and Z are negated into the scene frame here; anything written back into a
@@ -200,7 +200,7 @@ static double[] TriadQ(V3 f, V3 s) {
         // SMOOTHING 1-EURO per landmark PRIMA di torso/IK: il parser NON smussa. Visibilita NON toccata dal filtro:
         // sono le soglie (BodyVisibleMin) a decidere quali ossa guidare.
         var sm = new double[33 * 3];
-        for (int i = 0; i < 33 * 3; i++) sm[i] = lm[i].Filter(pr.World[i], dt);
+        for (int i = 0; i < 33 * 3; i++) sm[i] = bodyFilter[i].Filter(pr.World[i], dt);
         var pd = new double[bones.Count][];                                 // rotazione desiderata per osso (null = non guidato)
         // TORSO (Pelvis/Waist/Spine01/Spine02): funziona se le spalle sono VISIBILI, anche senza
         // bacino visibile — se l'anca non si vede il bacino resta al riposo.
@@ -214,14 +214,14 @@ static double[] TriadQ(V3 f, V3 s) {
         // on that.
         double[] pelvisQ = Rig.QId, chestQ = null;
         if (shoOk) {
-            V3 sc = Mid(W(sm, 23), W(sm, 24)), shC = Mid(W(sm, 11), W(sm, 12));
+            V3 hipC = Mid(W(sm, 23), W(sm, 24)), shC = Mid(W(sm, 11), W(sm, 12));
             V3 right = Norm(W(sm, 11) - W(sm, 12));                         // destra (R - L) del soggetto nel frame della scena
-            V3 fwdPred = shC - sc;
-            V3 fwd = fwdPred - right * fwdPred.Dot(right);                  // asse del busto ortogonale a right
+            V3 torsoRaw = shC - hipC;
+            V3 torso = torsoRaw - right * torsoRaw.Dot(right);            // asse del busto ortogonale a right
             // Straightening only runs when the torso axis is within 60 degrees of vertical (dot
             // with up above 0.5), so lying or bent-over poses keep their raw tilt.
-            if (hipOk && fwd.Dot(fwd) > 1e-6 && fwd.Unit().Dot(up) > 0.5) {    // busto quasi verticale: raddrizza tutti i landmark attorno al bacino
-                V3 f0 = fwd.Unit(), u0 = new V3(0, 1, 0);
+            if (hipOk && torso.Dot(torso) > 1e-6 && torso.Unit().Dot(up) > 0.5) { // busto quasi verticale: raddrizza tutti i landmark attorno al bacino
+                V3 f0 = torso.Unit(), u0 = new V3(0, 1, 0);
                 // The target is world up with its shoulder-line component removed, so the
                 // correction pivots about the shoulder line and leaves that line's direction
                 // unchanged.
@@ -229,7 +229,7 @@ static double[] TriadQ(V3 f, V3 s) {
                 // Points go back into sm with Y and Z negated again, because W flips them on every
                 // read; skipping the negation would mirror the straightened pose on the next
                 // lookup.
-                for (int i = 0; i < 33; i++) { V3 v = sc + Rig.QRot(dq, W(sm, i) - sc); sm[i * 3] = v.X; sm[i * 3 + 1] = -v.Y; sm[i * 3 + 2] = -v.Z; }
+                for (int i = 0; i < 33; i++) { V3 v = hipC + Rig.QRot(dq, W(sm, i) - hipC); sm[i * 3] = v.X; sm[i * 3 + 1] = -v.Y; sm[i * 3 + 2] = -v.Z; }
             }
             V3 ax = new V3(0, 1, 0); double[] qc = FrameQ(Norm(W(sm, 11) - W(sm, 12)), ax);   // CHEST: asse delle spalle
             // Delta equals current frame times inverse rest frame, so a subject standing like the
@@ -248,7 +248,7 @@ static double[] TriadQ(V3 f, V3 s) {
         // che la insegue lentamente, nel frame del chest.
         bool shCanShrug = chestOk && (iClavL >= 0 || iClavR >= 0);
         if (shCanShrug) {
-            V3 sc = Mid(W(sm, 23), W(sm, 24)); V3 shL = W(sm, 11), shR = W(sm, 12);
+            V3 hipC = Mid(W(sm, 23), W(sm, 24)); V3 shL = W(sm, 11), shR = W(sm, 12);
             // Frame di riferimento: ax = su (verticale), bf = destra orizzontale delle spalle, bx = bf x ax.
             V3 ax = new V3(0, 1, 0), rt = Norm(shL - shR);
             V3 bf = Norm(rt - ax * rt.Dot(ax)); V3 bx = bf.Cross(ax).Unit();
@@ -257,7 +257,7 @@ static double[] TriadQ(V3 f, V3 s) {
             // capture.
             double halfW = Math.Max(baseWd, (shL - shR).Dot(bf) * 0.5);
             // Posizione di ciascuna spalla rispetto al bacino (su, avanti); la baseline la segue con costante di 4 s.
-            var segP = new double[] { ((shL - sc).Dot(ax)), ((shL - sc).Dot(bx)), ((shR - sc).Dot(ax)), ((shR - sc).Dot(bx)) };
+            var segP = new double[] { ((shL - hipC).Dot(ax)), ((shL - hipC).Dot(bx)), ((shR - hipC).Dot(ax)), ((shR - hipC).Dot(bx)) };
             // The first frame seeds the baseline, so offsets start at zero; ResetAll clears shInit
             // to reseed.
             if (!shInit) { for (int k = 0; k < 4; k++) shBase[k] = segP[k]; shInit = true; }
@@ -289,12 +289,12 @@ static double[] TriadQ(V3 f, V3 s) {
                 int iUpA = side == 0 ? iUpL : iUpR;
                 int iFore, iHand;
                 if (!byName.TryGetValue(sd + "Forearm", out iFore) || !byName.TryGetValue(sd + "Hand", out iHand)) continue;
-                bool vis1 = pr.Vis[si] > BodyVisibleMin;
-                bool vis2 = pr.Vis[wi] > BodyVisibleMin;
-                bool vis3 = pr.Vis[ei] > BodyVisibleMin;
+                bool shoVis = pr.Vis[si] > BodyVisibleMin;
+                bool wristVis = pr.Vis[wi] > BodyVisibleMin;
+                bool elbowVis = pr.Vis[ei] > BodyVisibleMin;
                 // IK runs only when the elbow is NOT visible; with a visible elbow the arm falls
                 // through to the per-segment loop below.
-                if (!vis1 || !vis2 || vis3) continue;
+                if (!shoVis || !wristVis || elbowVis) continue;
                 double len = Math.Sqrt((restPos[iFore] - restPos[iUpA]).Dot(restPos[iFore] - restPos[iUpA]));
                 double fl = Math.Sqrt((restPos[iHand] - restPos[iFore]).Dot(restPos[iHand] - restPos[iFore]));
                 double bw = Math.Max(0.05, Math.Sqrt((W(sm, 11) - W(sm, 12)).Dot(W(sm, 11) - W(sm, 12))));
@@ -316,9 +316,9 @@ static double[] TriadQ(V3 f, V3 s) {
                 // Law of cosines: cs is the elbow's projection along s, hs its offset toward the
                 // pole. Example len 0.3, fl 0.25, ss 0.4 gives cs about 0.234 and hs about 0.187.
                 double cs = (len * len - fl * fl + ss * ss) / (2 * ss), hs = Math.Sqrt(Math.Max(0, len * len - cs * cs));
-                var hErr = (s.Unit() * cs + pole * hs).Unit(); var tt = (s - (s.Unit() * cs + pole * hs)).Unit();
+                var upperDir = (s.Unit() * cs + pole * hs).Unit(); var foreDir = (s - (s.Unit() * cs + pole * hs)).Unit();
                 var uR = (restPos[iFore] - restPos[iUpA]).Unit(); var vR = (restPos[iHand] - restPos[iFore]).Unit();
-                pd[iUpA] = Rig.QMul(Rig.QFromTo(uR, hErr), restRot[iUpA]); pd[iFore] = Rig.QMul(Rig.QFromTo(vR, tt), restRot[iFore]);
+                pd[iUpA] = Rig.QMul(Rig.QFromTo(uR, upperDir), restRot[iUpA]); pd[iFore] = Rig.QMul(Rig.QFromTo(vR, foreDir), restRot[iFore]);
                 // Claimed bones are skipped by the segment loop, so the IK result is not
                 // overwritten.
                 claimed.Add(iUpA); claimed.Add(iFore);
@@ -330,7 +330,7 @@ static double[] TriadQ(V3 f, V3 s) {
             var hw = hands == null || hands.Length <= side ? null : hands[side];
             if (hw == null || !hw.Ok || iHandB[side] < 0) { handOk[side] = false; continue; }
             // Each hand owns 63 filters (21 landmarks by 3) starting at side*63.
-            var flm = new double[63]; for (int i = 0; i < 63; i++) flm[i] = lh[side * 63 + i].Filter(hw.World[i], dt);
+            var flm = new double[63]; for (int i = 0; i < 63; i++) flm[i] = handFilter[side * 63 + i].Filter(hw.World[i], dt);
             handLm[side] = flm; handSeen[side] = true;
             double[] sq = TriadQ(WH(flm, 9) - WH(flm, 0), WH(flm, 5) - WH(flm, 17));
             double[] rq = TriadQ(restHandF[side], restHandS[side]);
