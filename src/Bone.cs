@@ -307,12 +307,12 @@ public static class Rig {
             var ds = new System.IO.Compression.DeflateStream(
                 new System.IO.MemoryStream(Convert.FromBase64String(o.MorphData[i])), System.IO.Compression.CompressionMode.Decompress);
             using (ds)
-            using (var bw = new System.IO.BinaryReader(ds)) {
-                int k = bw.ReadInt32();
+            using (var br = new System.IO.BinaryReader(ds)) {
+                int k = br.ReadInt32();
                 // D holds three floats (x, y, z) per index.
                 set.Idx[i] = new int[k]; set.D[i] = new float[k * 3];
-                for (int a = 0; a < k; a++) set.Idx[i][a] = bw.ReadInt32();
-                for (int a = 0; a < k * 3; a++) set.D[i][a] = bw.ReadSingle();
+                for (int a = 0; a < k; a++) set.Idx[i][a] = br.ReadInt32();
+                for (int a = 0; a < k * 3; a++) set.D[i][a] = br.ReadSingle();
             }
         }
         morphCache.Add(o.MorphData, set);

@@ -76,7 +76,7 @@ public static class RigTools {
             sc.Bones[c].RestT = t; sc.Bones[c].RestR = r; sc.Bones[c].RestS = s;
         }
         // riassegna i vertex group ai figli a monte del rimosso (collasso in radice se manca il genitore)
-        int par2 = par >= 0 ? par : (sc.Bones.Count > 1 ? (idx == 0 ? 1 : 0) : -1);
+        int heir = par >= 0 ? par : (sc.Bones.Count > 1 ? (idx == 0 ? 1 : 0) : -1);
         foreach (var o in sc.Objects) {
             if (!Rig.IsRigged(o)) continue;
             int vc = o.MV.Length / 3;
@@ -86,10 +86,10 @@ public static class RigTools {
                     double w = o.SkW[v * 4 + k];
                     if (w <= 0) continue;
                     int j = o.SkJ[v * 4 + k];
-                    if (j == idx) j = par2;
+                    if (j == idx) j = heir;
                     if (j < 0) continue;                 // si collassa nella radice: equivalente a peso assente
                     // Compacts indices to match the RemoveAt below. This runs before removal, so
-                    // par2 is still an old index.
+                    // heir is still an old index.
                     if (j > idx) j--;
                     double cur; acc[j] = acc.TryGetValue(j, out cur) ? cur + w : w;
                 }
@@ -216,11 +216,11 @@ public static class RigTools {
                 }
             }
             double[] tf = { 0.012, 0.028, 0.040 }, tl = { 0.020, 0.036, 0.048 };
-            string p2 = sn + "Hand";
+            string thumbParent = sn + "Hand";
             for (int k = 1; k <= 3; k++) {
                 string nm = sn + "Thumb" + k;
-                add(nm, p2, sx * (palm + tf[k - 1]), 0.80, -0.005 + tl[k - 1]);
-                p2 = nm;
+                add(nm, thumbParent, sx * (palm + tf[k - 1]), 0.80, -0.005 + tl[k - 1]);
+                thumbParent = nm;
             }
             add(sn + "Thigh", "Pelvis", sx * 0.055, 0.52, 0);
             add(sn + "Calf", sn + "Thigh", sx * 0.050, 0.285, 0.010);
