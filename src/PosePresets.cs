@@ -176,11 +176,11 @@ public static class PosePresets
         cache.rest = new Func<int, double[]>(cache.Get);
         // Slots 3 to 6 hold the bone's rotation in the component order Rig returns. Every bone
         // starts with 1 in slots 6 and 7.
-        pose = new double[count * 8];
+        pose = new double[count * AnimUtil.Stride];
         idx = 0;
         for (; idx < count; idx++)
         {
-            off = idx * 8;
+            off = idx * AnimUtil.Stride;
             pose[off + 6] = 1d;
             pose[off + 7] = 1d;
         }
@@ -217,7 +217,7 @@ public static class PosePresets
                 // axes into the bone's rest frame. This way the same numbers give the same motion
                 // on every bone.
                 delta = Rig.QNorm(Rig.QMul(Rig.QInv(rest), Rig.QMul(local, rest)));
-                off = boneIndex * 8;
+                off = boneIndex * AnimUtil.Stride;
                 current = new double[] { pose[off + 3], pose[off + 4], pose[off + 5], pose[off + 6] };
                 // Composing onto the current value lets repeated lines for one bone add up.
                 // "Corre" turns Spine01 by x8 and then by y6.

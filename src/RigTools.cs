@@ -106,13 +106,13 @@ public static class RigTools {
         return true;
     }
     private static double[] DropBone(double[] p, int idx, int oldCount) {
-        if (p == null || p.Length != oldCount * 8) return p;
-        var n = new double[p.Length - 8];
+        if (p == null || p.Length != oldCount * AnimUtil.Stride) return p;
+        var n = new double[p.Length - AnimUtil.Stride];
         int d = 0;
         for (int i = 0; i < oldCount; i++) {
             if (i == idx) continue;
-            Array.Copy(p, i * 8, n, d, 8);
-            d += 8;
+            Array.Copy(p, i * AnimUtil.Stride, n, d, AnimUtil.Stride);
+            d += AnimUtil.Stride;
         }
         return n;
     }
