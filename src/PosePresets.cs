@@ -98,7 +98,7 @@ public static class PosePresets
     private static double[] Ops(string ops, bool mirror)
     {
         double[] result = Rig.QId;
-        string raw, token;
+        string token;
         char axisChar;
         double degrees;
         V3 axis;
@@ -106,8 +106,7 @@ public static class PosePresets
         int idx = 0;
         while (idx < tokens.Length)
         {
-            raw = tokens[idx];
-            token = raw.Trim();
+            token = tokens[idx].Trim();
             // Empty or one-character tokens, such as the one left by a trailing comma, are
             // skipped.
             if (token.Length < 2)
@@ -120,11 +119,9 @@ public static class PosePresets
                 // locale.
                 degrees = double.Parse(token.Substring(1), CultureInfo.InvariantCulture);
                 if (mirror && (axisChar == 'y' || axisChar == 'z')) degrees = -degrees;
-                V3 unit;
-                if (axisChar == 'x') unit = new V3(1d, 0d, 0d);
-                else if (axisChar == 'y') unit = new V3(0d, 1d, 0d);
-                else unit = new V3(0d, 0d, 1d);
-                axis = unit;
+                if (axisChar == 'x') axis = new V3(1d, 0d, 0d);
+                else if (axisChar == 'y') axis = new V3(0d, 1d, 0d);
+                else axis = new V3(0d, 0d, 1d);
                 result = Rig.QMul(Rig.QAxis(axis, degrees * Math.PI / 180d), result);
             }
             idx++;
@@ -171,7 +168,6 @@ public static class PosePresets
         }
         cache.wr = new double[count][];
         cache.done = new bool[count];
-        cache.rest = null;
         // Get reaches parents through rest, so the delegate must be set before any lookup.
         cache.rest = new Func<int, double[]>(cache.Get);
         // Slots 3 to 6 hold the bone's rotation in the component order Rig returns. Every bone
