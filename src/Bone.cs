@@ -75,15 +75,15 @@ public static class Rig {
     public static void ToEuler(double[] q, out double xd, out double yd, out double zd) {
         double x=q[0], y=q[1], z=q[2], w=q[3];
         double m20 = 2*(x*z - y*w);
-        double r20 = 2*(y*z + x*w), r22 = 1-2*(x*x+y*y);
-        double r10 = 2*(x*y + z*w), r11 = 1-2*(y*y+z*z);
-        double r12 = 2*(x*y - z*w);
+        double r21 = 2*(y*z + x*w), r22 = 1-2*(x*x+y*y);
+        double r10 = 2*(x*y + z*w), r00 = 1-2*(y*y+z*z);
+        double r01 = 2*(x*y - z*w);
         // Rounding can push -m20 slightly past ±1. Clamping keeps Asin from returning NaN.
         double ys = Math.Asin(Math.Max(-1, Math.Min(1, -m20)));
         double xr, zr;
         // Near ±90° pitch, X and Z rotate about the same axis (gimbal lock). Roll is then set to 0
         // and the whole turn is put into X.
-        if (Math.Abs(m20) < 0.99999) { xr = Math.Atan2(r20, r22); zr = Math.Atan2(r10, r11); }
+        if (Math.Abs(m20) < 0.99999) { xr = Math.Atan2(r21, r22); zr = Math.Atan2(r10, r00); }
         else                       { xr = Math.Atan2(-2*(y*z - x*w), 1-2*(x*x+z*z)); zr = 0; }
         xd = xr*180/Math.PI; yd = ys*180/Math.PI; zd = zr*180/Math.PI;
     }
