@@ -71,7 +71,7 @@ public sealed class OnnxModel : IDisposable {
             // Logging level 3 keeps only errors.
             Check(Fn<CreateEnvD>(3)(3 /* ERROR */, "nice3d", out env));
             // CPU memory info, used in Run to wrap caller arrays as tensors without copying.
-            Check(Fn<CreateMemD>(69)(1 /* ArenaAllocator */, 0 /* CPU device */, out memInfo));
+            Check(Fn<CreateMemD>(69)(1 /* OrtArenaAllocator */, 0 /* OrtMemTypeDefault */, out memInfo));
             // The default allocator owns the input and output name strings read in the
             // constructor.
             Check(Fn<GetAllocD>(78)(out alloc));
