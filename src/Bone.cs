@@ -414,8 +414,7 @@ public static class Rig {
             // are handled in the skinning loop below.
             if (IsRigged(o) || !HasMorphs(o) || o.RestMV == null || o.MV == null
                 || o.RestMV.Length != o.MV.Length) continue;
-            var m = MorphedRest(sc, o);
-            o.MV = (double[])m.Clone();
+            o.MV = (double[])MorphedRest(sc, o).Clone();
         }
         if (sc.Bones.Count == 0) return;
         var wp = Worlds(sc.Bones, true); var wr = Worlds(sc.Bones, false);
