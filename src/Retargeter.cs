@@ -104,10 +104,10 @@ public class Retargeter {
         for (int i = 0; i < bones.Count; i++) { double[] t, r, s; Rig.Decompose(restW[i], out t, out r, out s); restRot[i] = r; restPos[i] = new V3(restW[i][12], restW[i][13], restW[i][14]); }
         smooth = new double[bones.Count][];
         iRoot = iTop; groundOff = 0;
-        Func<string, int> F = n => { int v2; return byName.TryGetValue(n, out v2) ? v2 : -1; };
-        iPelvis = F("Pelvis"); iWaist = F("Waist"); iSpine1 = F("Spine01"); iSpine2 = F("Spine02"); iHead = F("Head");
-        iThighL = F("L_Thigh"); iThighR = F("R_Thigh"); iUpL = F("L_Upperarm"); iUpR = F("R_Upperarm"); iHip = F("Hip");
-        iClavL = F("L_Clavicle"); iClavR = F("R_Clavicle");
+        Func<string, int> find = n => { int v2; return byName.TryGetValue(n, out v2) ? v2 : -1; };
+        iPelvis = find("Pelvis"); iWaist = find("Waist"); iSpine1 = find("Spine01"); iSpine2 = find("Spine02"); iHead = find("Head");
+        iThighL = find("L_Thigh"); iThighR = find("R_Thigh"); iUpL = find("L_Upperarm"); iUpR = find("R_Upperarm"); iHip = find("Hip");
+        iClavL = find("L_Clavicle"); iClavR = find("R_Clavicle");
         shInit = false;
         // Only these bones are required; Waist, spines, neck and clavicles are optional and
         // checked for >= 0 where used.
@@ -150,7 +150,7 @@ public class Retargeter {
             }
         }
         for (int i = 0; i < handFilter.Length; i++) handFilter[i] = new OneEuro(1.5, 0.10);
-        iNeck1 = F("NeckTwist01"); iNeck2 = F("NeckTwist02");
+        iNeck1 = find("NeckTwist01"); iNeck2 = find("NeckTwist02");
         // base torso del riposo: X = da spalla (o anca) dx a sx, su = dal bacino al centro delle spalle
         V3 restMid = Norm(Mid(restPos[iUpL], restPos[iUpR]) - restPos[iPelvis]);
         restChestQ = FrameQ(Norm(restPos[iUpL] - restPos[iUpR]), restMid);
