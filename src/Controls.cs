@@ -90,17 +90,17 @@ public class IconButton : Button {
         FlatAppearance.BorderSize = 0;
         UseVisualStyleBackColor = false;
         Cursor = Cursors.Hand;
-        Paint3();
+        ApplyColors();
         if (tips != null && !string.IsNullOrEmpty(tip)) tips.SetToolTip(this, tip);
     }
 
     /// <summary>Pressed look: accent background and white text.</summary>
     public bool Active {
         get { return active; }
-        set { if (active == value) return; active = value; Paint3(); }
+        set { if (active == value) return; active = value; ApplyColors(); }
     }
 
-    void Paint3() {
+    void ApplyColors() {
         BackColor = active ? Th3.Accent : Th3.Bg2;
         ForeColor = active ? Color.White : Th3.Text;
         FlatAppearance.MouseOverBackColor = active ? ControlPaint.Light(Th3.Accent, 0.2f) : Th3.Bg3;
