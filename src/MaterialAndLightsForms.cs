@@ -54,13 +54,13 @@ public class MaterialForm : ToolForm
         Controls.Add(new Label { Text = "Mappa normali", Left = 14, Top = y + 5, Width = 110, Height = 20, ForeColor = Th3.Dim });
         Controls.Add(normLbl);
         Btn("Carica…", 230, 70, delegate { LoadNormal(Apply); }).Top = y;
-        Btn("Togli", 304, 60, delegate { Apply(delegate(SceneObject t) { t.NormalTexId = null; }); Refresh2(); }).Top = y;
+        Btn("Togli", 304, 60, delegate { Apply(delegate(SceneObject t) { t.NormalTexId = null; }); UpdateMapLabels(); }).Top = y;
         y += 34;
         Controls.Add(new Label { Text = "La mappa delle normali si conserva e si esporta nel GLB; nella vista non cambia ancora l'illuminazione.", Left = 14, Top = y, Width = 360, Height = 34, ForeColor = Th3.Dim });
-        Refresh2();
+        UpdateMapLabels();
     }
 
-    void Refresh2()
+    void UpdateMapLabels()
     {
         // The labels reflect only the primary selection; with none they keep their previous text.
         var o = view.Selected;
@@ -85,7 +85,7 @@ public class MaterialForm : ToolForm
                 var sc = sceneF();
                 if (sc.TexById(id) == null) sc.Textures.Add(new TexImg { Id = id, Data = data });
                 apply(delegate(SceneObject t) { t.NormalTexId = id; });
-                Refresh2();
+                UpdateMapLabels();
             }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "Impossibile aprire l'immagine", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
