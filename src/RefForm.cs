@@ -16,7 +16,7 @@ public class RefForm : Form {
     CheckBox show;
     Label state;
     /// <summary>
-    /// Set while Load2 copies values into the controls, so that the ValueChanged events this raises
+    /// Set while LoadControls copies values into the controls, so that the ValueChanged events this raises
     /// do not write half-loaded values back into r.
     /// </summary>
     bool sync;
@@ -71,10 +71,10 @@ public class RefForm : Form {
 
         Button close = B("Chiudi", 256, 232, 90); close.Click += (o, e) => Close(); Controls.Add(close);
 
-        Load2();
+        LoadControls();
     }
 
-    void Load2() {
+    void LoadControls() {
         sync = true;
         // NumericUpDown throws if Value is outside Minimum..Maximum, so stored values are clamped
         // first. For example, a size of 0.05 shows as 0.1 and 800 shows as 500.
@@ -113,10 +113,10 @@ public class RefForm : Form {
                 // The loaded Image is disposed once it has been encoded, and only the encoded form
                 // is kept in r. If loading or encoding throws, r.Image keeps its old value.
                 using (Image im = Image.FromFile(d.FileName)) r.Image = Viewport3D.EncodeRef(im);
-                // A newly picked image is always shown, even if the previous one was hidden. Load2
+                // A newly picked image is always shown, even if the previous one was hidden. LoadControls
                 // then re-enables the controls.
                 r.Show = true;
-                Load2(); view.Invalidate(); if (changed != null) changed();
+                LoadControls(); view.Invalidate(); if (changed != null) changed();
             } catch (Exception ex) {
                 MessageBox.Show(this, ex.Message, "Impossibile aprire l'immagine", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -126,6 +126,6 @@ public class RefForm : Form {
     void Remove() {
         // Size, position and opacity are kept, so a later image reopens with the same placement.
         r.Image = null;        // disegno di nuovo schematico: niente più immagine
-        Load2(); view.Invalidate(); if (changed != null) changed();
+        LoadControls(); view.Invalidate(); if (changed != null) changed();
     }
 }
