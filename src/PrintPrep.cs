@@ -77,14 +77,14 @@ public static class PrintPrep {
     }
 
     public static void Bounds(PrintPiece pc) {
-        bool first = false;
+        bool seeded = false;
         V3 mn = new V3(0, 0, 0), mx = new V3(0, 0, 0);
         foreach (SceneObject o in pc.Objs) {
             Mesh m; V3[] w = World(o, out m);
             foreach (V3 v in w) {
                 // The first vertex seeds both corners. A piece without vertices keeps Min = Max =
                 // 0.
-                if (!first) { mn = mx = v; first = true; }
+                if (!seeded) { mn = mx = v; seeded = true; }
                 else {
                     mn = new V3(Math.Min(mn.X, v.X), Math.Min(mn.Y, v.Y), Math.Min(mn.Z, v.Z));
                     mx = new V3(Math.Max(mx.X, v.X), Math.Max(mx.Y, v.Y), Math.Max(mx.Z, v.Z));
@@ -382,21 +382,21 @@ public static class PrintPrep {
         // Union-find with path halving. Roots are joined on every edge, so each connected group of
         // triangles ends with one root.
         find = a => { while (parent[a] != a) { parent[a] = parent[parent[a]]; a = parent[a]; } return a; };
-        double vol = 0, area = 0, up = 0;
-        // ibr is the piece's lowest Y. Faces whose centroid is within 0.2 mm of it rest on the
+        double vol = 0, area = 0, overhang = 0;
+        // baseY is the piece's lowest Y. Faces whose centroid is within 0.2 mm of it rest on the
         // plate and are not counted as overhangs. 0.2/f turns millimetres into scene units: with f
         // = 10 the margin is 0.02 units.
-        double ibr = pc.Min.Y;
+        double baseY = pc.Min.Y;
         const double cos45 = -0.70710678;
-        double w2 = f * f;
-        double w3 = f * f * f;
+        double f2 = f * f;
+        double f3 = f * f * f;
         foreach (int[] t in F) {
             V3 a = V[t[0]], b = V[t[1]], c = V[t[2]];
             V3 n = (b - a).Cross(c - a);
             double ar = Math.Sqrt(n.Dot(n)) / 2;
             // Triangles that collapse after welding, or whose area in mm² is under 1e-9, are
             // counted as degenerate and left out of volume, edge and shell counts.
-            if (t[0] == t[1] || t[1] == t[2] || t[0] == t[2] || ar * w2 < 1e-9) { R.Degenerate++; continue; }
+            if (t[0] == t[1] || t[1] == t[2] || t[0] == t[2] || ar * f2 < 1e-9) { R.Degenerate++; continue; }
             R.Triangles++;
             // Signed tetrahedron volume against the origin. Summed over a closed mesh it gives the
             // enclosed volume whatever the origin, positive when faces wind outward.
@@ -405,8 +405,8 @@ public static class PrintPrep {
             // cy is the up component of the unit normal, since the cross product's length is twice
             // the area. Below -0.7071 the face points within 45 degrees of straight down.
             double cy = n.Y / (2 * ar); double my = (a.Y + b.Y + c.Y) / 3;
-            bool sotto = my - ibr > 0.2 / f;   // 0,2 mm di margine alla base
-            if (cy < cos45 && sotto) up += ar;
+            bool offPlate = my - baseY > 0.2 / f;   // 0,2 mm di margine alla base
+            if (cy < cos45 && offPlate) overhang += ar;
             for (int e = 0; e < 3; e++) {
                 int p1 = t[e], p2 = t[(e + 1) % 3];
                 // Undirected edge key: the smaller index goes in the high 32 bits, so both
@@ -433,8 +433,8 @@ public static class PrintPrep {
         R.Shells = Math.Max(1, comp.Count);
         // Volume scales with f cubed: 8 cubic units at f = 10 is 8000 mm³. Both area sums stay in
         // scene units, since only their ratio is used.
-        R.VolumeMm3 = vol * w3;
-        R.OverhangPct = area > 0 ? 100.0 * up / area : 0;
+        R.VolumeMm3 = vol * f3;
+        R.OverhangPct = area > 0 ? 100.0 * overhang / area : 0;
         return R;
     }
 
