@@ -138,12 +138,12 @@ public class PrintForm : ToolForm {
             PrinterDef hit = PrintPrep.Find(ps.Printer);
             // A bed size that no longer matches the selected preset turns the printer into
             // "Personalizzata", so the preset name never claims dimensions it does not have.
-            if (hit == null || (hit.Name != "Personalizzata"
+            if (hit == null || (hit.Name != PrintPrep.CustomName
                     && (hit.X != ps.BedX || hit.Y != ps.BedY || hit.Z != ps.BedZ))) {
-                ps.Printer = "Personalizzata";
+                ps.Printer = PrintPrep.CustomName;
                 // Raised with sync set so the printer handler does not call SetPrinter, which
                 // would overwrite the dimensions just typed.
-                sync = true; printer.SelectedItem = "Personalizzata"; sync = false;
+                sync = true; printer.SelectedItem = PrintPrep.CustomName; sync = false;
             }
             ops.Refresh();
         };
@@ -177,7 +177,7 @@ public class PrintForm : ToolForm {
             printer.SelectedItem = ps.Printer;
             // A printer name not in the list leaves SelectedIndex at -1; the custom entry is shown
             // instead.
-            if (printer.SelectedIndex < 0) printer.SelectedItem = "Personalizzata";
+            if (printer.SelectedIndex < 0) printer.SelectedItem = PrintPrep.CustomName;
             nx.Value = (decimal)ps.BedX; ny.Value = (decimal)ps.BedY; nz.Value = (decimal)ps.BedZ;
             // NumericUpDown throws when Value is outside Minimum..Maximum, so a scale from Fit or
             // the settings is clamped, e.g. 8000 shows as 5000.

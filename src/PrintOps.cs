@@ -102,7 +102,7 @@ public class PrintOps
         var ps = Ps;
         ps.Printer = def.Name;
         // A custom printer keeps the bed sizes already set and only takes the name.
-        if (def.Name != "Personalizzata")
+        if (def.Name != PrintPrep.CustomName)
         { ps.BedX = def.X; ps.BedY = def.Y; ps.BedZ = def.Z; }
         Refresh();
     }

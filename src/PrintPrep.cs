@@ -45,7 +45,7 @@ public static class PrintPrep {
         new PrinterDef("Elegoo Centauri Carbon", 256, 256, 256),
         new PrinterDef("Anycubic Kobra 3", 250, 250, 260),
         new PrinterDef("Voron 2.4 (300)", 300, 300, 300),
-        new PrinterDef("Personalizzata", 200, 200, 200),
+        new PrinterDef(CustomName, 200, 200, 200),
     };
 
     /// <summary>
