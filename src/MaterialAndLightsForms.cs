@@ -15,7 +15,7 @@ public class MaterialForm : ToolForm
     /// The multi-selection takes precedence over `Selected`. This is re-read on every change, and
     /// an empty list makes `Apply` change nothing.
     /// </summary>
-    IEnumerable<SceneObject> Targets { get { var l = view.Multi.Count > 0 ? view.Multi.ToList() : (view.Selected != null ? new List<SceneObject> { view.Selected } : new List<SceneObject>()); return l; } }
+    IEnumerable<SceneObject> Targets { get { return view.Multi.Count > 0 ? view.Multi.ToList() : (view.Selected != null ? new List<SceneObject> { view.Selected } : new List<SceneObject>()); } }
 
     public MaterialForm(Viewport3D v, Func<SceneData> sc, Action touchAction)
         : base("Materiale", 390, 340)
