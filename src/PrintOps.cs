@@ -20,66 +20,66 @@ public class PrintOps
 
     public List<PrintPiece> Pieces()
     {
-        var ps = PrintPrep.Pieces(sceneF(), view.Multi, Ps);
-        PrintPrep.MarkOutside(ps, Ps);
-        return ps;
+        var pieces = PrintPrep.Pieces(sceneF(), view.Multi, Ps);
+        PrintPrep.MarkOutside(pieces, Ps);
+        return pieces;
     }
 
     public List<PrintPiece> Refresh()
     {
-        var ps = Pieces();
-        view.SetPrintPieces(ps);
-        return ps;
+        var pieces = Pieces();
+        view.SetPrintPieces(pieces);
+        return pieces;
     }
 
     public string Drop()
     {
-        var ps = Pieces();
+        var pieces = Pieces();
         // With no pieces it returns before touch(), so nothing is recorded as changed.
-        if (ps.Count == 0) return "Nessun oggetto da appoggiare.";
+        if (pieces.Count == 0) return "Nessun oggetto da appoggiare.";
         touch();
-        PrintPrep.DropToPlate(sceneF(), ps);
+        PrintPrep.DropToPlate(sceneF(), pieces);
         // Dropping moves the pieces, so the outside-the-bed flags are computed again.
-        PrintPrep.MarkOutside(ps, Ps);
-        view.SetPrintPieces(ps);
-        return "Appoggiati al piano " + ps.Count + (ps.Count == 1 ? " pezzo." : " pezzi.");
+        PrintPrep.MarkOutside(pieces, Ps);
+        view.SetPrintPieces(pieces);
+        return "Appoggiati al piano " + pieces.Count + (pieces.Count == 1 ? " pezzo." : " pezzi.");
     }
 
     public string Arrange()
     {
-        var ps = Pieces();
-        if (ps.Count == 0) return "Nessun oggetto da disporre.";
+        var pieces = Pieces();
+        if (pieces.Count == 0) return "Nessun oggetto da disporre.";
         touch();
-        string msg = PrintPrep.Arrange(sceneF(), ps, Ps);
-        view.SetPrintPieces(ps);
+        string msg = PrintPrep.Arrange(sceneF(), pieces, Ps);
+        view.SetPrintPieces(pieces);
         return msg;
     }
 
     public string Fit()
     {
-        var ps = Pieces();
-        if (ps.Count == 0) return "Nessun oggetto.";
+        var pieces = Pieces();
+        if (pieces.Count == 0) return "Nessun oggetto.";
         // Only the scale changes here; positions stay as they are until Arrange runs.
-        double s = PrintPrep.FitScale(ps, Ps);
+        double s = PrintPrep.FitScale(pieces, Ps);
         Ps.UnitMm = s;
-        PrintPrep.MarkOutside(ps, Ps);
-        view.SetPrintPieces(ps);
+        PrintPrep.MarkOutside(pieces, Ps);
+        view.SetPrintPieces(pieces);
         return "Scala adattata al piano: 1 unita' = " + s.ToString("0.##", CultureInfo.InvariantCulture)
              + " mm. Premi Disponi sul piano per sistemare i pezzi.";
     }
 
     public string Check()
     {
-        var ps = Refresh();
-        return PrintPrep.Check(sceneF(), ps, Ps);
+        var pieces = Refresh();
+        return PrintPrep.Check(sceneF(), pieces, Ps);
     }
 
     public string FixNormals()
     {
-        var ps = Pieces();
-        if (ps.Count == 0) return "Nessun oggetto.";
+        var pieces = Pieces();
+        if (pieces.Count == 0) return "Nessun oggetto.";
         touch();
-        int n = PrintPrep.FixNormals(sceneF(), ps, Ps.UnitMm);
+        int n = PrintPrep.FixNormals(sceneF(), pieces, Ps.UnitMm);
         view.Invalidate();
         Refresh();
         return n == 0 ? "Nessuna faccia da rovesciare." : ("Corretto l'orientamento di " + n + (n == 1 ? " oggetto." : " oggetti."));
@@ -87,12 +87,12 @@ public class PrintOps
 
     public string Export(string path)
     {
-        var ps = Pieces();
-        if (ps.Count == 0) throw new InvalidOperationException("Nessun oggetto visibile da esportare.");
+        var pieces = Pieces();
+        if (pieces.Count == 0) throw new InvalidOperationException("Nessun oggetto visibile da esportare.");
         // The extension is lowercased so ".STL" also matches; any other extension is written as
         // 3MF.
         string ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
-        return ext == ".stl" ? PrintPrep.ExportStl(path, ps, Ps) : PrintPrep.Export3mf(path, ps, Ps);
+        return ext == ".stl" ? PrintPrep.ExportStl(path, pieces, Ps) : PrintPrep.Export3mf(path, pieces, Ps);
     }
 
     public void SetPrinter(string name)
