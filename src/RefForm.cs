@@ -6,18 +6,18 @@ using System.Windows.Forms;
 // schizzo 2D, l'immagine caricata appare SOLO nella vista in cui l'hai
 // caricata. È salvata nel progetto, così riapre dove l'hai messa.
 public class RefForm : Form {
-    private SceneData s;
+    private SceneData scene;
     private Viewport3D view;
     private Action changed;
     private int plane;
-    private RefImg r;        // la richiesta di immagine della vista aperta
+    private RefImg refImg;        // la richiesta di immagine della vista aperta
     NumericUpDown size, ox, oy;
     TrackBar op;
     CheckBox show;
     Label state;
     /// <summary>
     /// Set while LoadControls copies values into the controls, so that the ValueChanged events this raises
-    /// do not write half-loaded values back into r.
+    /// do not write half-loaded values back into refImg.
     /// </summary>
     bool sync;
 
@@ -32,7 +32,7 @@ public class RefForm : Form {
         return b;
     }
     /// <summary>
-    /// Every spinner calls Apply on change, so each step edits r and repaints at once.
+    /// Every spinner calls Apply on change, so each step edits refImg and repaints at once.
     /// </summary>
     NumericUpDown N(int x, int y, decimal min, decimal max, decimal val) {
         NumericUpDown n = new NumericUpDown() { Left = x, Top = y, Width = 80, Minimum = min, Maximum = max,
@@ -42,7 +42,7 @@ public class RefForm : Form {
     }
 
     public RefForm(SceneData scene, Viewport3D v, int viewPlane, Action onChanged) {
-        s = scene; view = v; plane = viewPlane; changed = onChanged; r = s.RefFor(plane, true);
+        this.scene = scene; view = v; plane = viewPlane; changed = onChanged; refImg = scene.RefFor(plane, true);
         // Planes 0 to 4 have their own names; any other value is labelled as the bottom view.
         string vista = plane==0?"di fronte":plane==1?"di lato (destra)":plane==2?"dall'alto"
                      : plane==3?"da dietro":plane==4?"di lato (sinistra)":"dal basso";
@@ -78,19 +78,19 @@ public class RefForm : Form {
         sync = true;
         // NumericUpDown throws if Value is outside Minimum..Maximum, so stored values are clamped
         // first. For example, a size of 0.05 shows as 0.1 and 800 shows as 500.
-        size.Value = (decimal)Math.Max(0.1, Math.Min(500, r.Size));
-        ox.Value = (decimal)Math.Max(-500, Math.Min(500, r.X));
-        oy.Value = (decimal)Math.Max(-500, Math.Min(500, r.Y));
+        size.Value = (decimal)Math.Max(0.1, Math.Min(500, refImg.Size));
+        ox.Value = (decimal)Math.Max(-500, Math.Min(500, refImg.X));
+        oy.Value = (decimal)Math.Max(-500, Math.Min(500, refImg.Y));
         // Stored opacity is 0..1 and the slider is 5..100. For example, 0.333 becomes 33 and 0.01
         // becomes 5.
-        op.Value = (int)Math.Max(5, Math.Min(100, Math.Round(r.Opacity * 100)));
-        show.Checked = r.Show;
+        op.Value = (int)Math.Max(5, Math.Min(100, Math.Round(refImg.Opacity * 100)));
+        show.Checked = refImg.Show;
         sync = false;
         UpdateState();
     }
 
     void UpdateState() {
-        bool has = !string.IsNullOrEmpty(r.Image);
+        bool has = !string.IsNullOrEmpty(refImg.Image);
         state.Text = has ? "Immagine caricata per questa vista (salvata dentro il progetto). Si vede solo in questa vista."
                          : "Nessuna immagine per questa vista: scegline una da ricalcare. Si vedrà solo in questa vista.";
         // Without an image, the layout controls stay disabled but keep their values.
@@ -99,8 +99,8 @@ public class RefForm : Form {
 
     void Apply() {
         if (sync) return;
-        r.Size = (double)size.Value; r.X = (double)ox.Value; r.Y = (double)oy.Value;
-        r.Opacity = op.Value / 100.0; r.Show = show.Checked;
+        refImg.Size = (double)size.Value; refImg.X = (double)ox.Value; refImg.Y = (double)oy.Value;
+        refImg.Opacity = op.Value / 100.0; refImg.Show = show.Checked;
         // Update after Invalidate repaints straight away, so dragging the slider shows the result
         // live.
         view.Invalidate(); view.Update(); if (changed != null) changed();
@@ -111,11 +111,11 @@ public class RefForm : Form {
             if (d.ShowDialog(this) != DialogResult.OK) return;
             try {
                 // The loaded Image is disposed once it has been encoded, and only the encoded form
-                // is kept in r. If loading or encoding throws, r.Image keeps its old value.
-                using (Image im = Image.FromFile(d.FileName)) r.Image = Viewport3D.EncodeRef(im);
+                // is kept in refImg. If loading or encoding throws, refImg.Image keeps its old value.
+                using (Image im = Image.FromFile(d.FileName)) refImg.Image = Viewport3D.EncodeRef(im);
                 // A newly picked image is always shown, even if the previous one was hidden. LoadControls
                 // then re-enables the controls.
-                r.Show = true;
+                refImg.Show = true;
                 LoadControls(); view.Invalidate(); if (changed != null) changed();
             } catch (Exception ex) {
                 MessageBox.Show(this, ex.Message, "Impossibile aprire l'immagine", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -125,7 +125,7 @@ public class RefForm : Form {
 
     void Remove() {
         // Size, position and opacity are kept, so a later image reopens with the same placement.
-        r.Image = null;        // disegno di nuovo schematico: niente più immagine
+        refImg.Image = null;        // disegno di nuovo schematico: niente più immagine
         LoadControls(); view.Invalidate(); if (changed != null) changed();
     }
 }
