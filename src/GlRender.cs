@@ -347,10 +347,10 @@ public static class GlRender {
     //    or a single plain FBO with its own depth when MSAA is unavailable ──
     static int fw, fh;
     /// <summary>
-    /// rbDepMs holds the depth buffer on both paths. It is multisampled on the first path and plain
+    /// rbDep holds the depth buffer on both paths. It is multisampled on the first path and plain
     /// on the fallback.
     /// </summary>
-    static uint fboMs, fboRes, rbColMs, rbDepMs, rbColRes;
+    static uint fboMs, fboRes, rbColMs, rbDep, rbColRes;
     static bool useMs;
 
     static void FreeTargets() {
@@ -358,7 +358,7 @@ public static class GlRender {
         if (fboMs != 0) { bindFb(FRAMEBUFFER, 0); delFb(1, ref fboMs); fboMs = 0; }
         if (fboRes != 0) { delFb(1, ref fboRes); fboRes = 0; }
         if (rbColMs != 0) { delRb(1, ref rbColMs); rbColMs = 0; }
-        if (rbDepMs != 0) { delRb(1, ref rbDepMs); rbDepMs = 0; }
+        if (rbDep != 0) { delRb(1, ref rbDep); rbDep = 0; }
         if (rbColRes != 0) { delRb(1, ref rbColRes); rbColRes = 0; }
     }
 
@@ -371,16 +371,16 @@ public static class GlRender {
         if (wantMs && rbStorageMs != null && blit != null) {
             genFb(1, out fboMs);
             genRb(1, out rbColMs);
-            genRb(1, out rbDepMs);
+            genRb(1, out rbDep);
             bindRb(RENDERBUFFER, rbColMs);
             // Four samples per pixel for colour and depth. The counts must match for the
             // framebuffer to be complete.
             rbStorageMs(RENDERBUFFER, 4, RGBA8, w, h);
-            bindRb(RENDERBUFFER, rbDepMs);
+            bindRb(RENDERBUFFER, rbDep);
             rbStorageMs(RENDERBUFFER, 4, DEPTH24, w, h);
             bindFb(FRAMEBUFFER, fboMs);
             fbRb(FRAMEBUFFER, COLOR_ATT0, RENDERBUFFER, rbColMs);
-            fbRb(FRAMEBUFFER, DEPTH_ATT, RENDERBUFFER, rbDepMs);
+            fbRb(FRAMEBUFFER, DEPTH_ATT, RENDERBUFFER, rbDep);
             genFb(1, out fboRes);
             genRb(1, out rbColRes);
             bindRb(RENDERBUFFER, rbColRes);
@@ -401,14 +401,14 @@ public static class GlRender {
         }
         genFb(1, out fboRes);
         genRb(1, out rbColRes);
-        genRb(1, out rbDepMs);
+        genRb(1, out rbDep);
         bindRb(RENDERBUFFER, rbColRes);
         rbStorage(RENDERBUFFER, RGBA8, w, h);
-        bindRb(RENDERBUFFER, rbDepMs);
+        bindRb(RENDERBUFFER, rbDep);
         rbStorage(RENDERBUFFER, DEPTH24, w, h);
         bindFb(FRAMEBUFFER, fboRes);
         fbRb(FRAMEBUFFER, COLOR_ATT0, RENDERBUFFER, rbColRes);
-        fbRb(FRAMEBUFFER, DEPTH_ATT, RENDERBUFFER, rbDepMs);
+        fbRb(FRAMEBUFFER, DEPTH_ATT, RENDERBUFFER, rbDep);
         if (check(FRAMEBUFFER) != FB_COMPLETE) {
             FreeTargets();
             // Zeroing the size makes the next call retry instead of reusing a failed state.
