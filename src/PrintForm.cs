@@ -40,7 +40,7 @@ public class PrintForm : ToolForm {
                 BackColor = Th3.Bg3, ForeColor = Th3.Text, UseVisualStyleBackColor = false };
             b.FlatAppearance.BorderSize = 0;
             b.Click += delegate { a(); };
-            if (tip != null) tt.SetToolTip(b, tip);
+            if (tip != null) tips.SetToolTip(b, tip);
             Controls.Add(b);
             return b; };
 

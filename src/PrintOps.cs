@@ -116,7 +116,7 @@ public abstract class ToolForm : Form
     /// Top of the next row. Each helper that adds a row moves it down by 34 px.
     /// </summary>
     protected int y = 12;
-    protected readonly ToolTip tt = new ToolTip();
+    protected readonly ToolTip tips = new ToolTip();
 
     // schermata silenziosa: niente focus-stealing top-level
     private static readonly bool Quiet = Environment.GetEnvironmentVariable("NICE_OFFSCREEN") == "1";
@@ -145,7 +145,7 @@ public abstract class ToolForm : Form
         // This runs on every Value change, including ones set from code, and keeps the number
         // label in step.
         tb.ValueChanged += delegate { lbl.Text = tb.Value.ToString(); onChange(tb.Value); };
-        if (tip != null) tt.SetToolTip(tb, tip);
+        if (tip != null) tips.SetToolTip(tb, tip);
         Controls.Add(tb); Controls.Add(lbl);
         y += 34;
         return tb;
