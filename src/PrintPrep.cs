@@ -188,7 +188,7 @@ public static class PrintPrep {
         // leaves 246 mm.
         double availX = ps.BedX - 2 * ps.Margin, availY = ps.BedY - 2 * ps.Margin;
         double x = 0, y = 0, rowDepth = 0;
-        int left = 0; usedW = 0; usedD = 0;
+        int misfits = 0; usedW = 0; usedD = 0;
         for (int i = 0; i < order.Count; i++) {
             double ww = w[i] * f, dd = d[i] * f;
             // A new row starts only when the current row already holds something. A piece wider
@@ -197,14 +197,14 @@ public static class PrintPrep {
             if (outSlots != null) outSlots[i] = new Slot { X = x, Y = y };
             // A piece that does not fit still gets a slot and packing goes on, so the result is
             // the number of misfits.
-            if (x + ww > availX + 1e-6 || y + dd > availY + 1e-6) left++;
+            if (x + ww > availX + 1e-6 || y + dd > availY + 1e-6) misfits++;
             x += ww + ps.Gap;
             rowDepth = Math.Max(rowDepth, dd);
             // x already includes the trailing gap, hence the subtraction.
             usedW = Math.Max(usedW, x - ps.Gap);
             usedD = Math.Max(usedD, y + dd);
         }
-        return left;
+        return misfits;
     }
 
     // Ordine per fila: dal piu' profondo al meno profondo. Usato sia per
@@ -257,12 +257,12 @@ public static class PrintPrep {
         double[] dd = order.Select(i => d[i]).ToArray();
         Slot[] slots = new Slot[ord.Count];
         double gw, gd;
-        int left = Pack(ord, f, ps, slots, ww, dd, out gw, out gd);
+        int misfits = Pack(ord, f, ps, slots, ww, dd, out gw, out gd);
 
         double availX = ps.BedX - 2 * ps.Margin, availY = ps.BedY - 2 * ps.Margin;
         // When everything fits, the whole group is centred in the usable area. Otherwise it starts
         // from the margin corner.
-        double offX = left == 0 ? (availX - gw) / 2.0 : 0, offY = left == 0 ? (availY - gd) / 2.0 : 0;
+        double offX = misfits == 0 ? (availX - gw) / 2.0 : 0, offY = misfits == 0 ? (availY - gd) / 2.0 : 0;
         for (int i = 0; i < ord.Count; i++) {
             PrintPiece pc = ord[i];
             double cx = ps.Margin + offX + slots[i].X;
@@ -278,9 +278,9 @@ public static class PrintPrep {
             Translate(sc, pc, target);
         }
         MarkOutside(pieces, ps);
-        return left == 0
+        return misfits == 0
             ? "Disposti " + pieces.Count + (pieces.Count == 1 ? " pezzo" : " pezzi") + " sul piano."
-            : left + (left == 1 ? " pezzo non entra" : " pezzi non entrano") + " sul piano: riduci la scala (Adatta al piano) o cambia stampante.";
+            : misfits + (misfits == 1 ? " pezzo non entra" : " pezzi non entrano") + " sul piano: riduci la scala (Adatta al piano) o cambia stampante.";
     }
 
     public static void MarkOutside(List<PrintPiece> pieces, PrintSettings ps) {
