@@ -18,7 +18,7 @@ internal static class SelfTests
     }
 
     /// <summary>Le forme geometriche e la modifica della mesh.</summary>
-    public static int Run2()
+    public static int MeshEditTest()
     {
         // Sfera 8x4 e cubo suddiviso 3x3: numero di facce.
         SceneObject sm = new SceneObject { Kind = PrimitiveKind.Sfera, Seg = 8, Rings = 4 };
@@ -872,7 +872,7 @@ internal static class SelfTests
     /// <summary>
     /// Somma i punti del pezzo collegato al primo punto; il risultato e' sempre vero.
     /// </summary>
-    private static bool Outward2(EMesh m)
+    private static bool SumLinkedPoints(EMesh m)
     {
         var comp = m.LinkedVerts(new HashSet<int> { 0 });
         V3 c = new V3(0, 0, 0);
@@ -949,7 +949,7 @@ internal static class SelfTests
             int bridged = m.Bridge(bv, out string berr);
             // Bridging adds 4 walls. The two cubes become one closed tube with 16 vertices and 14
             // faces.
-            bool ok5 = bridged == 4 && Closed(m) && EulerChar(m) == 2 && Outward2(m);
+            bool ok5 = bridged == 4 && Closed(m) && EulerChar(m) == 2 && SumLinkedPoints(m);
             Check(ok5, "ponte tra due cubi: " + bridged + " " + berr + " chiuso=" + Closed(m) + " eulero=" + EulerChar(m));
 
             // Coltello: taglia il cubo a destra del suo centro
@@ -1698,9 +1698,9 @@ internal static class SelfTests
             if (g.Objects.Count != 1 || g.Objects[0].Name != "Test" || Math.Abs(g.Objects[0].X - 2.5) > 0.001 || Math.Abs(g.Objects[0].SX - 1.5) > 0.001)
                 throw new Exception("Dati non conservati");
             Console.WriteLine("OK: scena creata, salvata e riaperta correttamente.");
-            // Run2 has no catch of its own. A failed Check in it reaches the catch below and gives
+            // MeshEditTest has no catch of its own. A failed Check in it reaches the catch below and gives
             // exit code 1, and the temp file is still deleted.
-            return Run2();
+            return MeshEditTest();
         }
         catch (Exception ex)
         {
