@@ -746,9 +746,9 @@ internal static class SelfTests
                 HashSet<int> v = new HashSet<int>(hole2.F[big]);
                 int faces0 = hole2.F.Count;
                 hole2.DeleteFaces(new HashSet<int> { big });
-                int want = hole2.Fill(v);
+                int filled = hole2.Fill(v);
                 // The 12-point cap comes back as 12 triangles: 14 - 1 + 12 = 25 faces.
-                Check(want == v.Count && hole2.F.Count == faces0 - 1 + want, "riempi un buco grande con triangoli: " + want);
+                Check(filled == v.Count && hole2.F.Count == faces0 - 1 + filled, "riempi un buco grande con triangoli: " + filled);
             }
 
             // Dissolvi spigolo: le due facce che lo condividono diventano una.
@@ -898,8 +898,8 @@ internal static class SelfTests
 
             // Smussatura di uno spigolo: il cubo resta chiuso
             m = Cube(1);
-            int smoothed = m.Bevel(new HashSet<long> { EMesh.EK(m.F[0][0], m.F[0][1]) }, 0.1, out int nend);
-            bool ok2 = smoothed == 1 && Closed(m) && EulerChar(m) == 2;
+            int beveled = m.Bevel(new HashSet<long> { EMesh.EK(m.F[0][0], m.F[0][1]) }, 0.1, out int nend);
+            bool ok2 = beveled == 1 && Closed(m) && EulerChar(m) == 2;
             Check(ok2, "smussa uno spigolo del cubo: " + m.F.Count + " facce, " + m.V.Count + " punti, chiuso="
                 + Closed(m) + " eulero=" + EulerChar(m));
 
@@ -907,17 +907,17 @@ internal static class SelfTests
             m = Cube(1);
             HashSet<long> four = new HashSet<long>();
             for (int i = 0; i < 4; i++) four.Add(EMesh.EK(m.F[0][i], m.F[0][(i + 1) % 4]));
-            smoothed = m.Bevel(four, 0.08, out nend);
-            bool ok3 = smoothed == 4 && Closed(m) && EulerChar(m) == 2;
+            beveled = m.Bevel(four, 0.08, out nend);
+            bool ok3 = beveled == 4 && Closed(m) && EulerChar(m) == 2;
             Check(ok3, "smussa i quattro spigoli di una faccia: chiuso=" + Closed(m) + " eulero=" + EulerChar(m)
                 + " facce " + m.F.Count);
 
             // Smussa tutto: sei facce, dodici faccine sugli spigoli e otto sugli angoli
             m = Cube(1);
-            smoothed = m.Bevel(m.AllEdges(), 0.08, out nend);
+            beveled = m.Bevel(m.AllEdges(), 0.08, out nend);
             // Beveling every edge gives 6 faces + 12 edge strips + 8 corner triangles = 26. Each
             // corner splits into 3 points: 24. Euler 2 then needs 48 edges.
-            bool ok4 = smoothed == 12 && m.F.Count == 26 && m.V.Count == 24 && Closed(m) && EulerChar(m) == 2;
+            bool ok4 = beveled == 12 && m.F.Count == 26 && m.V.Count == 24 && Closed(m) && EulerChar(m) == 2;
             Check(ok4, "smussa tutti gli spigoli: " + m.F.Count + " facce, " + m.V.Count + " punti, chiuso="
                 + Closed(m));
             Check(Outward(m), "facce smussate verso l'esterno");
@@ -933,19 +933,19 @@ internal static class SelfTests
                 for (int i = 0; i < f.Length; i++) g[i] = f[i] + first;
                 m.F.Add(g);
             }
-            int wrong = -1, right = -1;
+            int left = -1, right = -1;
             for (int i = 0; i < m.F.Count; i++)
             {
                 V3 n = m.Normal(m.F[i]);
                 // Only the first cube has a +X face facing the second cube, and only the second
                 // has the -X face looking back. Those two are removed and bridged.
-                if (n.X > 0.9 && i < 6) wrong = i;
+                if (n.X > 0.9 && i < 6) left = i;
                 if (n.X < -0.9 && i >= 6) right = i;
             }
-            Check(wrong >= 0 && right >= 0, "facce che si guardano");
-            HashSet<int> bv = new HashSet<int>(m.F[wrong]);
+            Check(left >= 0 && right >= 0, "facce che si guardano");
+            HashSet<int> bv = new HashSet<int>(m.F[left]);
             foreach (int i in m.F[right]) bv.Add(i);
-            m.DeleteFaces(new HashSet<int> { wrong, right });
+            m.DeleteFaces(new HashSet<int> { left, right });
             int bridged = m.Bridge(bv, out string berr);
             // Bridging adds 4 walls. The two cubes become one closed tube with 16 vertices and 14
             // faces.
@@ -968,25 +968,25 @@ internal static class SelfTests
             // One smoothing step gives 8 + 12 + 6 = 26 points and 24 quads.
             bool ok7 = sm.V.Count == 26 && sm.F.Count == 24 && Closed(sm) && EulerChar(sm) == 2 && Outward(sm);
             Check(ok7, "suddivisione liscia del cubo: " + sm.V.Count + " punti, " + sm.F.Count + " facce");
-            double far = 0, near = 0;
-            foreach (V3 p in sm.V) { V3 c = p; far = Math.Max(far, Math.Sqrt(c.Dot(c))); }
-            foreach (V3 p in m.V) { V3 c = p; near = Math.Max(near, Math.Sqrt(c.Dot(c))); }
+            double roundR = 0, cubeR = 0;
+            foreach (V3 p in sm.V) { V3 c = p; roundR = Math.Max(roundR, Math.Sqrt(c.Dot(c))); }
+            foreach (V3 p in m.V) { V3 c = p; cubeR = Math.Max(cubeR, Math.Sqrt(c.Dot(c))); }
             // With corners at ±1 the farthest original point is √3 ≈ 1.73. Every smoothed point
             // must lie within 0.8 of that, about 1.39.
-            bool ok8 = far < near * 0.8;
-            Check(ok8, "il cubo liscio si arrotonda: " + far + " contro " + near);
+            bool ok8 = roundR < cubeR * 0.8;
+            Check(ok8, "il cubo liscio si arrotonda: " + roundR + " contro " + cubeR);
 
             // Estrai e incolla: due facce vicine si estraggono e si incollano spostate
             m = Cube(1);
-            int opp = 1;
+            int adj = 1;
             for (int i = 1; i < m.F.Count; i++)
             {
                 int shared = 0;
                 foreach (int q in m.F[i]) if (Array.IndexOf(m.F[0], q) >= 0) shared++;
                 // Sharing 2 vertices means the face is adjacent to face 0 along one edge.
-                if (shared == 2) { opp = i; break; }
+                if (shared == 2) { adj = i; break; }
             }
-            EMesh part = m.ExtractFaces(new HashSet<int> { 0, opp });
+            EMesh part = m.ExtractFaces(new HashSet<int> { 0, adj });
             // Two adjacent quads share an edge: 4 + 4 - 2 = 6 points.
             Check(part.F.Count == 2 && part.V.Count == 6, "estrai due facce: " + part.V.Count + " punti");
             HashSet<int> pasted = m.Append(part, new V3(2, 0, 0));
@@ -1017,19 +1017,19 @@ internal static class SelfTests
             // 1.557 and 0.783 below.
             int hn = RigTools.Humanoid(h, new V3(0, 0, 0), 0, 1.8);
             Check(hn == 55, "scheletro umanoide: " + hn + " ossa");
-            int Hi(string name)
+            int BoneIndex(string name)
             {
                 for (int i = 0; i < h.Bones.Count; i++) if (h.Bones[i].Name == name) return i;
                 return -1;
             }
             foreach (string nm in new[] { "Pelvis", "Head", "L_Upperarm", "R_Thigh", "L_Mid1", "R_Pinky3",
                                           "L_Thumb2", "L_ToeBase" })
-                Check(Hi(nm) >= 0, "osso " + nm);
+                Check(BoneIndex(nm) >= 0, "osso " + nm);
             double[][] hw = Rig.Worlds(h.Bones, false);
-            int head = Hi("Head"), rh = Hi("L_Hand");
+            int head = BoneIndex("Head"), lh = BoneIndex("L_Hand");
             // Indices 12, 13 and 14 of each world matrix are the x, y and z of the bone position.
             Check(Math.Abs(hw[head][13] - 1.557) < 1e-6, "altezza della testa");
-            Check(Math.Abs(hw[rh][12] - 0.783) < 1e-6, "posizione della mano");
+            Check(Math.Abs(hw[lh][12] - 0.783) < 1e-6, "posizione della mano");
             Retargeter hrt = new Retargeter();
             Check(hrt.Bind(h, null), "la cattura riconosce lo scheletro umanoide: " + hrt.Info);
             SceneData sc = new SceneData();
@@ -1157,9 +1157,9 @@ internal static class SelfTests
             bs.Objects.Add(cranio);
             // The test expects bone 1 (Mid, joint at 0.9, child at 1.8) for an object centred at y
             // = 1.7, with full weight on its first point.
-            int riggid = RigTools.AttachRigid(bs, cranio);
-            Check(riggid == 1 && Rig.IsRigged(cranio) && RigTools.WeightOf(cranio, 0, 1) == 1.0,
-                  "oggetto rigido legato all'osso piu' vicino: " + riggid);
+            int bone = RigTools.AttachRigid(bs, cranio);
+            Check(bone == 1 && Rig.IsRigged(cranio) && RigTools.WeightOf(cranio, 0, 1) == 1.0,
+                  "oggetto rigido legato all'osso piu' vicino: " + bone);
 
             Console.WriteLine("OK: scheletro umanoide, pesi automatici, ossa (estrudi, specchia, elimina), pesi dal corpo e oggetti rigidi, IK.");
             return 0;
@@ -1551,9 +1551,9 @@ internal static class SelfTests
             }
 
             // Il cubo 2x2x2 a 10 mm per unita' vale 8000 mm3
-            double unit = 8.0; // due per due per due
+            double volume = 8.0; // due per due per due
             PrintPrep.MeshReport rc = PrintPrep.Analyze(pieces[0], 10);
-            Check(Math.Abs(rc.VolumeMm3 - unit * 1000.0) < 1.0,
+            Check(Math.Abs(rc.VolumeMm3 - volume * 1000.0) < 1.0,
                   "volume del cubo a 10 mm/unita': " + rc.VolumeMm3);
 
             // Scala perche' stiano: ogni pezzo deve stare sul piano
