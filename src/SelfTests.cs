@@ -198,7 +198,7 @@ internal static class SelfTests
         // Uniforma: i vertici si avvicinano al centro.
         u = cube6();
         HashSet<int> all = new HashSet<int>();
-        for (int ar = 0; ar < u.V.Count; ar++) all.Add(ar);
+        for (int i = 0; i < u.V.Count; i++) all.Add(i);
         double ox = u.V[0].X;
         u.Relax(all, 3, 0.5);
         Check(Math.Abs(u.V[0].X) < Math.Abs(ox), "uniforma avvicina i vertici");
@@ -1493,22 +1493,22 @@ internal static class SelfTests
             sc.Bones[la].PoseR = Rig.QAxis(new V3(0, 0, 1), 0.7);
             sc.Bones[lf].PoseR = Rig.QAxis(new V3(0, 1, 0), 0.5);
             an.Keys.Add(new AnimKey { Frame = 5, P = AnimUtil.Capture(sc) });
-            double[][] sw = Rig.Worlds(sc.Bones, true);
-            V3 lpos = new V3(sw[lhand][12], sw[lhand][13], sw[lhand][14]);
+            double[][] posedW = Rig.Worlds(sc.Bones, true);
+            V3 lpos = new V3(posedW[lhand][12], posedW[lhand][13], posedW[lhand][14]);
             Rig.ResetPose(sc);
             Anim mir = AnimIO.Mirror(sc, an);
             Check(mir.Keys.Count == 2, "animazione specchiata");
             // Only the mirrored second key is applied. The right hand must land at the left hand's
             // posed spot with x negated, and the left hand must stay at rest.
             AnimUtil.Apply(sc, mir.Keys[1].P);
-            double[][] mw2 = Rig.Worlds(sc.Bones, true);
-            V3 rpos = new V3(mw2[rhand][12], mw2[rhand][13], mw2[rhand][14]);
-            V3 lpos2 = new V3(mw2[lhand][12], mw2[lhand][13], mw2[lhand][14]);
+            double[][] mirroredW = Rig.Worlds(sc.Bones, true);
+            V3 rpos = new V3(mirroredW[rhand][12], mirroredW[rhand][13], mirroredW[rhand][14]);
+            V3 lpos2 = new V3(mirroredW[lhand][12], mirroredW[lhand][13], mirroredW[lhand][14]);
             Check(Math.Abs(rpos.X + lpos.X) < 1e-4 && Math.Abs(rpos.Y - lpos.Y) < 1e-4 && Math.Abs(rpos.Z - lpos.Z) < 1e-4,
                   "la mano destra specchiata: " + rpos.X + "," + rpos.Y + "," + rpos.Z + " contro " + lpos.X + "," + lpos.Y + "," + lpos.Z);
             Rig.ResetPose(sc);
-            double[][] sw2 = Rig.Worlds(sc.Bones, true);
-            Check(Math.Abs(lpos2.X - sw2[lhand][12]) < 1e-4 && Math.Abs(lpos2.Y - sw2[lhand][13]) < 1e-4,
+            double[][] restW = Rig.Worlds(sc.Bones, true);
+            Check(Math.Abs(lpos2.X - restW[lhand][12]) < 1e-4 && Math.Abs(lpos2.Y - restW[lhand][13]) < 1e-4,
                   "la mano sinistra torna a riposo");
             Console.WriteLine("OK: interpolazioni per chiave e animazione specchiata.");
             return 0;
@@ -1674,20 +1674,20 @@ internal static class SelfTests
         if (ar != 0) return ar;
         int rp = RetargetPoseTest();
         if (rp != 0) return rp;
-        int pq = PrintTest();
-        if (pq != 0) return pq;
+        int pt = PrintTest();
+        if (pt != 0) return pt;
         int ad = AnimAdvTest();
         if (ad != 0) return ad;
-        int us = UvToolsTest();
-        if (us != 0) return us;
+        int uv = UvToolsTest();
+        if (uv != 0) return uv;
         int shp = ShapeTest();
         if (shp != 0) return shp;
         int rt = RigToolsTest();
         if (rt != 0) return rt;
         int mo = ModelOpsTest();
         if (mo != 0) return mo;
-        int em = EditOpsTest();
-        if (em != 0) return em;
+        int eo = EditOpsTest();
+        if (eo != 0) return eo;
         string path = Path.Combine(Path.GetTempPath(), "nice3d-selftest-" + Guid.NewGuid().ToString("N") + ".n3d");
         try
         {
