@@ -500,34 +500,34 @@ internal static class SelfTests
         // RestT is relative to the parent, so Upper sits at y = 1 and Fore at y = 2.
         s.Bones.Add(new Bone { Name = "Upper", Parent = 0, RestT = new double[] { 0, 1, 0 } });
         s.Bones.Add(new Bone { Name = "Fore", Parent = 1, RestT = new double[] { 0, 1, 0 } });
-        SceneObject cy = new SceneObject
+        SceneObject cube = new SceneObject
         {
             Name = "Cubo", Kind = PrimitiveKind.Cubo,
             Y = 1.0
         };
         // Il cubo diventa una mesh con i punti gia' nello spazio della scena.
-        EMesh.From(cy).To(cy);
-        int n = cy.MV.Length / 3;
-        double[] pts = new double[cy.MV.Length];
+        EMesh.From(cube).To(cube);
+        int n = cube.MV.Length / 3;
+        double[] pts = new double[cube.MV.Length];
         for (int i = 0; i < n; i++)
         {
-            V3 p = Meshes.Transform(new V3(cy.MV[i * 3], cy.MV[i * 3 + 1], cy.MV[i * 3 + 2]), cy);
+            V3 p = Meshes.Transform(new V3(cube.MV[i * 3], cube.MV[i * 3 + 1], cube.MV[i * 3 + 2]), cube);
             pts[i * 3] = p.X; pts[i * 3 + 1] = p.Y; pts[i * 3 + 2] = p.Z;
         }
         // Vertices are baked into scene space and the object transform is reset to zero. Without
         // the reset, Transform would be applied a second time when drawing or skinning.
-        cy.MV = pts; cy.X = cy.Y = cy.Z = 0;
+        cube.MV = pts; cube.X = cube.Y = cube.Z = 0;
         // RestMV is a separate copy, so skinning can rewrite MV while the rest shape stays intact.
-        cy.RestMV = (double[])pts.Clone();
-        cy.SkJ = new int[n * 4];
-        cy.SkW = new double[n * 4];
+        cube.RestMV = (double[])pts.Clone();
+        cube.SkJ = new int[n * 4];
+        cube.SkW = new double[n * 4];
         for (int i = 0; i < n; i++)
         {
             // Base sull'osso 0, punta sull'osso 2, al centro l'osso 1
-            cy.SkJ[i * 4] = pts[i * 3 + 1] < 0.5 ? 0 : pts[i * 3 + 1] < 1.2 ? 1 : 2;
-            cy.SkW[i * 4] = 1;
+            cube.SkJ[i * 4] = pts[i * 3 + 1] < 0.5 ? 0 : pts[i * 3 + 1] < 1.2 ? 1 : 2;
+            cube.SkW[i * 4] = 1;
         }
-        s.Objects.Add(cy);
+        s.Objects.Add(cube);
         return s;
     }
 
