@@ -168,10 +168,9 @@ internal static class SelfTests
 
         // Le UV seguono il taglio ad anello.
         u = cube6();
-        EMesh mp = u;
         HashSet<long> ring2 = new HashSet<long>();
         ring2.Add(EMesh.EK(u.F[0][0], u.F[0][1]));
-        Check(mp.LoopCut(ring2) && allUV(u), "UV dopo taglio");
+        Check(u.LoopCut(ring2) && allUV(u), "UV dopo taglio");
 
         // Lo stesso dopo estrudere e dopo eliminare.
         u = cube6();
@@ -969,8 +968,8 @@ internal static class SelfTests
             bool ok7 = sm.V.Count == 26 && sm.F.Count == 24 && Closed(sm) && EulerChar(sm) == 2 && Outward(sm);
             Check(ok7, "suddivisione liscia del cubo: " + sm.V.Count + " punti, " + sm.F.Count + " facce");
             double roundR = 0, cubeR = 0;
-            foreach (V3 p in sm.V) { V3 c = p; roundR = Math.Max(roundR, Math.Sqrt(c.Dot(c))); }
-            foreach (V3 p in m.V) { V3 c = p; cubeR = Math.Max(cubeR, Math.Sqrt(c.Dot(c))); }
+            foreach (V3 p in sm.V) roundR = Math.Max(roundR, Math.Sqrt(p.Dot(p)));
+            foreach (V3 p in m.V) cubeR = Math.Max(cubeR, Math.Sqrt(p.Dot(p)));
             // With corners at ±1 the farthest original point is √3 ≈ 1.73. Every smoothed point
             // must lie within 0.8 of that, about 1.39.
             bool ok8 = roundR < cubeR * 0.8;
