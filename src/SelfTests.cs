@@ -391,7 +391,7 @@ internal static class SelfTests
                 if (r.Ok)
                 {
                     List<int> order = new List<int>();
-                    for (int i = 0; i < 52; i++) order.Add(i);
+                    for (int i = 0; i < Mocap.BlendNames.Length; i++) order.Add(i);
                     // Comparing b with a sorts the 52 expression weights from largest to smallest,
                     // and the first 8 are printed.
                     order.Sort(delegate(int a, int b) { return r.Blend[b].CompareTo(r.Blend[a]); });
