@@ -563,15 +563,15 @@ internal static class SelfTests
             Check(AnimUtil.Evaluate(a1, 5, true, out g, out mw), "valutazione");
             // Captured poses hold 8 values per bone. Offsets 0-2 are the translation and 3-6 the
             // rotation quaternion. Bone 1 therefore starts at index 8.
-            double[] q = new double[] { g[1 * 8 + 3], g[1 * 8 + 4], g[1 * 8 + 5], g[1 * 8 + 6] };
+            double[] q = new double[] { g[1 * AnimUtil.Stride + 3], g[1 * AnimUtil.Stride + 4], g[1 * AnimUtil.Stride + 5], g[1 * AnimUtil.Stride + 6] };
             // Bone 1 turns 1 radian between frames 0 and 10, so frame 5 must give 0.5 radians and
             // frame 3 gives 0.3.
             Check(Math.Abs(AngleBetween(q, Rig.QId) - 0.5) < 1e-6, "rotazione a meta'");
             // Bone 2 moves 0.1 in y by frame 10. Index 2 * 8 + 1 is its y translation, so frame 5
             // must be 0.05.
-            Check(Math.Abs(g[2 * 8 + 1] - 0.05) < 1e-9, "spostamento a meta'");
+            Check(Math.Abs(g[2 * AnimUtil.Stride + 1] - 0.05) < 1e-9, "spostamento a meta'");
             AnimUtil.Evaluate(a1, 3, false, out g, out mw);
-            q = new double[] { g[1 * 8 + 3], g[1 * 8 + 4], g[1 * 8 + 5], g[1 * 8 + 6] };
+            q = new double[] { g[1 * AnimUtil.Stride + 3], g[1 * AnimUtil.Stride + 4], g[1 * AnimUtil.Stride + 5], g[1 * AnimUtil.Stride + 6] };
             Check(Math.Abs(AngleBetween(q, Rig.QId) - 0.3) < 1e-6, "rotazione a 30%");
 
             // File: tutto si conserva
@@ -583,7 +583,7 @@ internal static class SelfTests
                 Check(t.Anims.Count == 1 && t.Anims[0].Keys.Count == 2 && t.Anims[0].Length == 11 && t.Poses.Count == 1
                       && t.Bones.Count == 3, "salvataggio di animazioni e pose");
                 // A 1e-12 tolerance requires the file to keep key values at full double precision.
-                Check(Math.Abs(t.Anims[0].Keys[1].P[1 * 8 + 3] - a1.Keys[1].P[1 * 8 + 3]) < 1e-12, "valori delle chiavi");
+                Check(Math.Abs(t.Anims[0].Keys[1].P[1 * AnimUtil.Stride + 3] - a1.Keys[1].P[1 * AnimUtil.Stride + 3]) < 1e-12, "valori delle chiavi");
             }
             finally
             {
@@ -623,8 +623,8 @@ internal static class SelfTests
                 AnimUtil.Evaluate(a1, 5, true, out g3, out mw2);
                 for (int bi = 1; bi < 3; bi++)
                 {
-                    double[] qa = new double[] { g1[bi * 8 + 3], g1[bi * 8 + 4], g1[bi * 8 + 5], g1[bi * 8 + 6] };
-                    double[] qb = new double[] { g3[bi * 8 + 3], g3[bi * 8 + 4], g3[bi * 8 + 5], g3[bi * 8 + 6] };
+                    double[] qa = new double[] { g1[bi * AnimUtil.Stride + 3], g1[bi * AnimUtil.Stride + 4], g1[bi * AnimUtil.Stride + 5], g1[bi * AnimUtil.Stride + 6] };
+                    double[] qb = new double[] { g3[bi * AnimUtil.Stride + 3], g3[bi * AnimUtil.Stride + 4], g3[bi * AnimUtil.Stride + 5], g3[bi * AnimUtil.Stride + 6] };
                     double d = QDist(qa, qb);
                     Check(d < 0.002, "rotazione GLB osso " + bi);
                 }
@@ -657,8 +657,8 @@ internal static class SelfTests
                 AnimUtil.Evaluate(a1, 5, true, out g3, out mw2);
                 for (int bi = 1; bi < 3; bi++)
                 {
-                    double[] qa = new double[] { g1[bi * 8 + 3], g1[bi * 8 + 4], g1[bi * 8 + 5], g1[bi * 8 + 6] };
-                    double[] qb = new double[] { g3[bi * 8 + 3], g3[bi * 8 + 4], g3[bi * 8 + 5], g3[bi * 8 + 6] };
+                    double[] qa = new double[] { g1[bi * AnimUtil.Stride + 3], g1[bi * AnimUtil.Stride + 4], g1[bi * AnimUtil.Stride + 5], g1[bi * AnimUtil.Stride + 6] };
+                    double[] qb = new double[] { g3[bi * AnimUtil.Stride + 3], g3[bi * AnimUtil.Stride + 4], g3[bi * AnimUtil.Stride + 5], g3[bi * AnimUtil.Stride + 6] };
                     Check(QDist(qa, qb) < 0.002, "rotazione BVH osso " + bi);
                 }
             }
@@ -1464,19 +1464,19 @@ internal static class SelfTests
             // A gradini: resta ferma sulla prima posa fino alla seconda
             a.Keys[0].Interp = 1;
             AnimUtil.Evaluate(a, 5, true, out g, out mw);
-            double[] q = new double[] { g[8 + 3], g[8 + 4], g[8 + 5], g[8 + 6] };
+            double[] q = new double[] { g[AnimUtil.Stride + 3], g[AnimUtil.Stride + 4], g[AnimUtil.Stride + 5], g[AnimUtil.Stride + 6] };
             Check(Math.Abs(AngleBetween(q, Rig.QId)) < 1e-9, "a gradini: resta sulla prima chiave");
             // Morbida: al 20% segue la curva di Ease
             a.Keys[0].Interp = 2;
             // Frame 2 of 10 is t = 0.2.
             AnimUtil.Evaluate(a, 2, true, out g, out mw);
             double e2 = AnimUtil.Ease(0.2, 2);
-            q = new double[] { g[8 + 3], g[8 + 4], g[8 + 5], g[8 + 6] };
+            q = new double[] { g[AnimUtil.Stride + 3], g[AnimUtil.Stride + 4], g[AnimUtil.Stride + 5], g[AnimUtil.Stride + 6] };
             Check(Math.Abs(AngleBetween(q, Rig.QId) - e2) < 1e-6, "morbida: " + e2);
             // Entrata lenta: a meta' vale un quarto
             a.Keys[0].Interp = 3;
             AnimUtil.Evaluate(a, 5, true, out g, out mw);
-            q = new double[] { g[8 + 3], g[8 + 4], g[8 + 5], g[8 + 6] };
+            q = new double[] { g[AnimUtil.Stride + 3], g[AnimUtil.Stride + 4], g[AnimUtil.Stride + 5], g[AnimUtil.Stride + 6] };
             // Ease-in at t = 0.5 is expected to give 0.5 squared = 0.25 of the 1-radian turn.
             Check(Math.Abs(AngleBetween(q, Rig.QId) - 0.25) < 1e-6, "entrata lenta a meta' = un quarto");
 
