@@ -9,7 +9,7 @@ using System.Windows.Forms;
 /// <summary>
 /// Colours and fonts of the dark theme shared by every window.
 /// </summary>
-public static class Th3 {
+public static class Theme {
     // sfondi, dal più scuro (vista 3D) al più chiaro (campi e pulsanti)
     public static readonly Color Bg0 = Color.FromArgb(27, 29, 33);
     public static readonly Color Bg1 = Color.FromArgb(35, 38, 43);
@@ -21,8 +21,8 @@ public static class Th3 {
     // blu per scelte e oggetti nuovi, arancio per gli elementi scelti nella vista
     public static readonly Color Accent = Color.FromArgb(64, 132, 226);
     public static readonly Color Sel = Color.FromArgb(255, 172, 58);
-    public static readonly Font F = new Font("Segoe UI", 9f);
-    public static readonly Font FB = new Font("Segoe UI", 9f, FontStyle.Bold);
+    public static readonly Font Font = new Font("Segoe UI", 9f);
+    public static readonly Font BoldFont = new Font("Segoe UI", 9f, FontStyle.Bold);
     public static readonly Font Title = new Font("Segoe UI", 15f, FontStyle.Bold);
 }
 
@@ -101,10 +101,10 @@ public class IconButton : Button {
     }
 
     void ApplyColors() {
-        BackColor = active ? Th3.Accent : Th3.Bg2;
-        ForeColor = active ? Color.White : Th3.Text;
-        FlatAppearance.MouseOverBackColor = active ? ControlPaint.Light(Th3.Accent, 0.2f) : Th3.Bg3;
-        FlatAppearance.MouseDownBackColor = active ? ControlPaint.Dark(Th3.Accent, 0.1f) : Th3.Line;
+        BackColor = active ? Theme.Accent : Theme.Bg2;
+        ForeColor = active ? Color.White : Theme.Text;
+        FlatAppearance.MouseOverBackColor = active ? ControlPaint.Light(Theme.Accent, 0.2f) : Theme.Bg3;
+        FlatAppearance.MouseDownBackColor = active ? ControlPaint.Dark(Theme.Accent, 0.1f) : Theme.Line;
     }
 
     // niente rettangolo di focus sui pulsanti piatti
@@ -130,9 +130,9 @@ public class SectionLabel : Label {
         Dock = DockStyle.Top;
         AutoSize = false;
         Height = 30;
-        Font = Th3.FB;
-        ForeColor = Th3.Text;
-        BackColor = Th3.Bg2;
+        Font = Theme.BoldFont;
+        ForeColor = Theme.Text;
+        BackColor = Theme.Bg2;
         TextAlign = ContentAlignment.MiddleLeft;
         Padding = new Padding(10, 0, 0, 0);
     }
@@ -140,7 +140,7 @@ public class SectionLabel : Label {
     protected override void OnPaint(PaintEventArgs e) {
         base.OnPaint(e);
         // filo d'accento sotto il titolo
-        using (var b = new SolidBrush(Th3.Accent)) e.Graphics.FillRectangle(b, 0, Height - 2, Width, 2);
+        using (var b = new SolidBrush(Theme.Accent)) e.Graphics.FillRectangle(b, 0, Height - 2, Width, 2);
     }
 }
 
@@ -193,7 +193,7 @@ public class SlimVScroll : Control {
                  | ControlStyles.ResizeRedraw, true);
         SetStyle(ControlStyles.Selectable, false);
         Width = 10;
-        BackColor = Th3.Bg1;
+        BackColor = Theme.Bg1;
     }
 
     public int Value { get { return val; } }
@@ -237,7 +237,7 @@ public class SlimVScroll : Control {
         Rectangle t = Thumb();
         if (t.IsEmpty) return;
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-        using (var b = new SolidBrush(grab >= 0 ? Th3.Accent : hot ? Th3.Dim : Th3.Line))
+        using (var b = new SolidBrush(grab >= 0 ? Theme.Accent : hot ? Theme.Dim : Theme.Line))
         using (var p = new GraphicsPath()) {
             int d = Math.Min(t.Width, t.Height);
             p.AddArc(t.X, t.Y, d, d, 180, 180);
@@ -295,16 +295,16 @@ public class DarkMenuRenderer : ToolStripProfessionalRenderer {
     public DarkMenuRenderer() : base(new DarkColors()) { RoundedEdges = false; }
 
     protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs e) {
-        using (var b = new SolidBrush(Th3.Bg2)) e.Graphics.FillRectangle(b, e.AffectedBounds);
+        using (var b = new SolidBrush(Theme.Bg2)) e.Graphics.FillRectangle(b, e.AffectedBounds);
     }
 
     protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e) {
         if (e.ToolStrip is ToolStripDropDown)
-            using (var p = new Pen(Th3.Line)) e.Graphics.DrawRectangle(p, 0, 0, e.ToolStrip.Width - 1, e.ToolStrip.Height - 1);
+            using (var p = new Pen(Theme.Line)) e.Graphics.DrawRectangle(p, 0, 0, e.ToolStrip.Width - 1, e.ToolStrip.Height - 1);
     }
 
     protected override void OnRenderImageMargin(ToolStripRenderEventArgs e) {
-        using (var b = new SolidBrush(Th3.Bg2)) e.Graphics.FillRectangle(b, e.AffectedBounds);
+        using (var b = new SolidBrush(Theme.Bg2)) e.Graphics.FillRectangle(b, e.AffectedBounds);
     }
 
     protected override void OnRenderMenuItemBackground(ToolStripItemRenderEventArgs e) {
@@ -313,36 +313,36 @@ public class DarkMenuRenderer : ToolStripProfessionalRenderer {
         // i sottomenu usano lo stesso renderer (Mono non lo passa da solo alle tendine)
         var dd = it as ToolStripDropDownItem;
         if (dd != null && dd.HasDropDownItems && dd.DropDown.Renderer != this) dd.DropDown.Renderer = this;
-        Color c = top && (it.Pressed || it.Selected) ? Th3.Bg3 : it.Selected && it.Enabled ? Th3.Accent : Th3.Bg2;
+        Color c = top && (it.Pressed || it.Selected) ? Theme.Bg3 : it.Selected && it.Enabled ? Theme.Accent : Theme.Bg2;
         using (var b = new SolidBrush(c)) e.Graphics.FillRectangle(b, top ? new Rectangle(Point.Empty, it.Size) : new Rectangle(2, 0, it.Width - 4, it.Height));
     }
 
     protected override void OnRenderSeparator(ToolStripSeparatorRenderEventArgs e) {
         int y = e.Item.Height / 2;
-        using (var p = new Pen(Th3.Line)) e.Graphics.DrawLine(p, 4, y, e.Item.Width - 4, y);
+        using (var p = new Pen(Theme.Line)) e.Graphics.DrawLine(p, 4, y, e.Item.Width - 4, y);
     }
 
     protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e) {
-        e.TextColor = !e.Item.Enabled ? Th3.Dim : e.Item.Selected && !(e.Item.Owner is MenuStrip) ? Color.White : Th3.Text;
+        e.TextColor = !e.Item.Enabled ? Theme.Dim : e.Item.Selected && !(e.Item.Owner is MenuStrip) ? Color.White : Theme.Text;
         base.OnRenderItemText(e);
     }
 
     protected override void OnRenderArrow(ToolStripArrowRenderEventArgs e) {
-        e.ArrowColor = e.Item != null && !e.Item.Enabled ? Th3.Dim : Th3.Text;
+        e.ArrowColor = e.Item != null && !e.Item.Enabled ? Theme.Dim : Theme.Text;
         base.OnRenderArrow(e);
     }
 
     // colori delle spunte e dei bordi che il renderer di base prende dalla tabella
     class DarkColors : ProfessionalColorTable {
-        public override Color CheckBackground { get { return Th3.Bg3; } }
-        public override Color CheckSelectedBackground { get { return Th3.Accent; } }
-        public override Color CheckPressedBackground { get { return Th3.Accent; } }
-        public override Color MenuBorder { get { return Th3.Line; } }
-        public override Color MenuItemBorder { get { return Th3.Accent; } }
-        public override Color MenuItemSelected { get { return Th3.Accent; } }
-        public override Color ToolStripDropDownBackground { get { return Th3.Bg2; } }
-        public override Color SeparatorDark { get { return Th3.Line; } }
-        public override Color SeparatorLight { get { return Th3.Bg2; } }
+        public override Color CheckBackground { get { return Theme.Bg3; } }
+        public override Color CheckSelectedBackground { get { return Theme.Accent; } }
+        public override Color CheckPressedBackground { get { return Theme.Accent; } }
+        public override Color MenuBorder { get { return Theme.Line; } }
+        public override Color MenuItemBorder { get { return Theme.Accent; } }
+        public override Color MenuItemSelected { get { return Theme.Accent; } }
+        public override Color ToolStripDropDownBackground { get { return Theme.Bg2; } }
+        public override Color SeparatorDark { get { return Theme.Line; } }
+        public override Color SeparatorLight { get { return Theme.Bg2; } }
     }
 }
 
@@ -359,16 +359,16 @@ public class SplashForm : Form {
         ShowInTaskbar = false;
         TopMost = true;
         ClientSize = new Size(460, 240);
-        BackColor = Th3.Bg1;
+        BackColor = Theme.Bg1;
         DoubleBuffered = true;
         if (Res.AppIcon != null) Icon = Res.AppIcon;
     }
 
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
-        g.Clear(Th3.Bg1);
-        using (var p = new Pen(Th3.Line)) g.DrawRectangle(p, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
-        using (var b = new SolidBrush(Th3.Accent)) g.FillRectangle(b, 0, 0, ClientSize.Width, 4);
+        g.Clear(Theme.Bg1);
+        using (var p = new Pen(Theme.Line)) g.DrawRectangle(p, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
+        using (var b = new SolidBrush(Theme.Accent)) g.FillRectangle(b, 0, 0, ClientSize.Width, 4);
         var top = new Rectangle(20, 40, ClientSize.Width - 40, 120);
         if (logo != null) {
             // il logo entra nel riquadro senza deformarsi
@@ -376,10 +376,10 @@ public class SplashForm : Form {
             int w = (int)(logo.Width * k), h = (int)(logo.Height * k);
             g.DrawImage(logo, top.X + (top.Width - w) / 2, top.Y + (top.Height - h) / 2, w, h);
         } else {
-            TextRenderer.DrawText(g, Text, Th3.Title, top, Th3.Accent,
+            TextRenderer.DrawText(g, Text, Theme.Title, top, Theme.Accent,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
-        TextRenderer.DrawText(g, "Avvio in corso…", Th3.F, new Rectangle(0, 170, ClientSize.Width, 30), Th3.Dim,
+        TextRenderer.DrawText(g, "Avvio in corso…", Theme.Font, new Rectangle(0, 170, ClientSize.Width, 30), Theme.Dim,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
     }
 

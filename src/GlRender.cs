@@ -1043,11 +1043,11 @@ public static class GlRender {
         // instead of a full wireframe.
         if (sel && (faceCount > 8000 || realistic)) {
             glLineWidth(1.8f);
-            glColor4f(Th3.Sel.R / 255f, Th3.Sel.G / 255f, Th3.Sel.B / 255f, 0.9f);
+            glColor4f(Theme.Sel.R / 255f, Theme.Sel.G / 255f, Theme.Sel.B / 255f, 0.9f);
             Box(lo, hi);
         } else if (sel) {
             glLineWidth(1.6f);
-            glColor4f(Th3.Sel.R / 255f, Th3.Sel.G / 255f, Th3.Sel.B / 255f, 0.82f);
+            glColor4f(Theme.Sel.R / 255f, Theme.Sel.G / 255f, Theme.Sel.B / 255f, 0.82f);
             if (rigged) DrawDyn(d, true); else glCallList(e.Edge);
         } else if (edges && !realistic && !xray) {
             glLineWidth(1f);

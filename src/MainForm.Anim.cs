@@ -209,7 +209,7 @@ public partial class MainForm {
 
     ContextMenuStrip DarkMenu() {
         return new ContextMenuStrip { Renderer = new DarkMenuRenderer(),
-            BackColor = Th3.Bg2, ForeColor = Th3.Text, ShowImageMargin = false };
+            BackColor = Theme.Bg2, ForeColor = Theme.Text, ShowImageMargin = false };
     }
     void ShowAnimContext(Point p) { KeyMenu().Show(animStrip, p); }
     // menu della striscia dei fotogrammi (chiavi, interpolazione, fotogrammi)
@@ -415,15 +415,15 @@ public partial class MainForm {
         var f = new Form { Text = title, Width = 340, Height = 130,
             StartPosition = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,
-            ShowInTaskbar = false, BackColor = Th3.Bg1, ForeColor = Th3.Text };
+            ShowInTaskbar = false, BackColor = Theme.Bg1, ForeColor = Theme.Text };
         var t = new TextBox { Left = 12, Top = 14, Width = 300, Text = def,
-            BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle };
+            BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
         var ok = new Button { Text = "OK", Left = 156, Top = 48, Width = 76,
             DialogResult = DialogResult.OK, FlatStyle = FlatStyle.Flat,
-            BackColor = Th3.Accent, ForeColor = Color.White };
+            BackColor = Theme.Accent, ForeColor = Color.White };
         var ko = new Button { Text = "Annulla", Left = 238, Top = 48, Width = 76,
             DialogResult = DialogResult.Cancel, FlatStyle = FlatStyle.Flat,
-            BackColor = Th3.Bg2, ForeColor = Th3.Text };
+            BackColor = Theme.Bg2, ForeColor = Theme.Text };
         f.Controls.Add(t); f.Controls.Add(ok); f.Controls.Add(ko);
         f.AcceptButton = ok; f.CancelButton = ko;
         t.SelectAll();

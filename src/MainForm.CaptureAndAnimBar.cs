@@ -78,7 +78,7 @@ public partial class MainForm
         // StopCapture show or hide them all together.
         Func<string, string, int, bool, Action, IconButton> Add = delegate(string text, string tip, int w, bool active, Action a)
         {
-            var b = new IconButton(text, tip, tips) { Width = w, Font = Th3.F, Active = active, Visible = false };
+            var b = new IconButton(text, tip, tips) { Width = w, Font = Theme.Font, Active = active, Visible = false };
             b.Click += delegate { a(); };
             capCtrls.Add(b);
             top.Controls.Add(b);
@@ -130,7 +130,7 @@ public partial class MainForm
     void ShowSourceMenu()
     {
         if (srcMenu != null) srcMenu.Dispose();
-        var m = srcMenu = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), BackColor = Th3.Bg2, ForeColor = Th3.Text, ShowImageMargin = false };
+        var m = srcMenu = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), BackColor = Theme.Bg2, ForeColor = Theme.Text, ShowImageMargin = false };
 
         Cursor = Cursors.WaitCursor;
         List<string> cams = VideoSource.ListCameras();
@@ -464,7 +464,7 @@ public partial class MainForm
         // Without a control box the user cannot close the dialog. Only the download thread closes
         // it.
         var f = new Form { Text = "Scarico i modelli…", Width = 420, Height = 120, StartPosition = FormStartPosition.CenterParent,
-                           FormBorderStyle = FormBorderStyle.FixedDialog, ControlBox = false, BackColor = Th3.Bg1, ForeColor = Th3.Text };
+                           FormBorderStyle = FormBorderStyle.FixedDialog, ControlBox = false, BackColor = Theme.Bg1, ForeColor = Theme.Text };
         try
         {
             var lbl = new Label { Left = 14, Top = 14, Width = 380, Height = 20, Text = "Preparo…" };
@@ -576,7 +576,7 @@ public partial class MainForm
     IconButton AnimButton(Control parent, string text, string tip, int w, Action a, bool active = false)
     {
         var b = new IconButton(text, tip, tips) { Width = w, Height = 28 };
-        b.Font = Th3.F;
+        b.Font = Theme.Font;
         b.Margin = new Padding(2, 4, 2, 2);
         b.Active = active;
         b.Click += delegate { a(); };
@@ -586,14 +586,14 @@ public partial class MainForm
 
     void BuildAnimBar()
     {
-        animBar = new Panel { Dock = DockStyle.Bottom, Height = 150, BackColor = Th3.Bg1, Visible = false };
+        animBar = new Panel { Dock = DockStyle.Bottom, Height = 150, BackColor = Theme.Bg1, Visible = false };
         var animBarFl = new FlowLayoutPanel
         {
             Dock = DockStyle.Top,
             AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink,
             WrapContents = true,
-            BackColor = Th3.Bg1,
+            BackColor = Theme.Bg1,
             Padding = new Padding(6, 2, 4, 0)
         };
 
@@ -617,7 +617,7 @@ public partial class MainForm
         AnimButton(animBarFl, "▸|", "Ultimo fotogramma", 34, delegate { if (animPlaying) AnimStop(); SetFrame(curAnim == null ? 0 : curAnim.Length - 1); });
 
         animFrameLbl = new Label { AutoSize = false, Width = 150, Height = 28, Margin = new Padding(6, 4, 4, 2),
-                                   ForeColor = Th3.Text, Font = Th3.FB, TextAlign = ContentAlignment.MiddleLeft };
+                                   ForeColor = Theme.Text, Font = Theme.BoldFont, TextAlign = ContentAlignment.MiddleLeft };
         animBarFl.Controls.Add(animFrameLbl);
 
         AnimButton(animBarFl, "◆ Chiave", "Salva la posa attuale come chiave in questo fotogramma", 74, delegate { AnimSetKey(true); });
@@ -629,7 +629,7 @@ public partial class MainForm
             delegate { if (curAnim != null) { Touch(); curAnim.Loop = !curAnim.Loop; animLoopBtn.Active = curAnim.Loop; } }, true);
 
         animBarFl.Controls.Add(new Label { Text = "fps", AutoSize = false, Width = 28, Height = 28, Margin = new Padding(6, 4, 0, 2),
-                          ForeColor = Th3.Dim, Font = Th3.F, TextAlign = ContentAlignment.MiddleRight });
+                          ForeColor = Theme.Dim, Font = Theme.Font, TextAlign = ContentAlignment.MiddleRight });
         // Fps ranges from 1 to 60 (default 12); length from 1 to 2000 frames (default 24).
         animFps = AnimNum(animBarFl, 1, 60, 12);
         animFps.ValueChanged += delegate
@@ -642,7 +642,7 @@ public partial class MainForm
             if (animPlaying) { AnimStop(); AnimPlay(); }
         };
         animBarFl.Controls.Add(new Label { Text = "durata", AutoSize = false, Width = 48, Height = 28, Margin = new Padding(6, 4, 0, 2),
-                          ForeColor = Th3.Dim, Font = Th3.F, TextAlign = ContentAlignment.MiddleRight });
+                          ForeColor = Theme.Dim, Font = Theme.Font, TextAlign = ContentAlignment.MiddleRight });
         animLen = AnimNum(animBarFl, 1, 2000, 24);
         animLen.ValueChanged += delegate
         {
@@ -665,7 +665,7 @@ public partial class MainForm
     NumericUpDown AnimNum(Control parent, int min, int max, int val)
     {
         var n = new NumericUpDown { Width = 56, Minimum = min, Maximum = max, Value = val, Increment = 1, DecimalPlaces = 0,
-                                    BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2, 6, 2, 2) };
+                                    BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2, 6, 2, 2) };
         parent.Controls.Add(n);
         return n;
     }

@@ -10,7 +10,7 @@ public partial class MainForm : Form {
         // Starts hidden; Visible has to be set elsewhere before the bar shows.
         editBar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown,
-            WrapContents = false, BackColor = Th3.Bg1,
+            WrapContents = false, BackColor = Theme.Bg1,
             Padding = new Padding(6, 2, 4, 2), Visible = false };
 
         // schede delle categorie: il pennello ha raggio, forza e caduta e serve solo
@@ -19,7 +19,7 @@ public partial class MainForm : Form {
         string[] cat = { "Seleziona", "Scolpisci", "Forma", "Espressioni", "UV" };
         FlowLayoutPanel tabsRow = new FlowLayoutPanel { AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false,
-            BackColor = Th3.Bg1, Margin = Padding.Empty, Padding = new Padding(0, 0, 0, 2) };
+            BackColor = Theme.Bg1, Margin = Padding.Empty, Padding = new Padding(0, 0, 0, 2) };
         for (int ci = 0; ci < 5; ci++) {
             // Copy the loop index so each Click handler keeps its own tab number; the loop
             // variable of a for statement is shared by every closure.
@@ -34,14 +34,14 @@ public partial class MainForm : Form {
                          "Smussa, inset, ponte, coltello, unisci, parti", tips) {
                 Width = k == 3 ? 110 : (k == 4 ? 60 : 96), Height = 26,
                 Margin = new Padding(2, 2, 2, 1) };
-            editTabBtn[k].Font = Th3.FB;
+            editTabBtn[k].Font = Theme.BoldFont;
             editTabBtn[k].Click += delegate { ShowEditTab(k); };
             tabsRow.Controls.Add(editTabBtn[k]);
             // The cap of 900 holds only until viewHost first resizes. Only section 0 starts
             // visible.
             editSec[k] = new FlowLayoutPanel { AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true,
-                BackColor = Th3.Bg1, Margin = Padding.Empty, Padding = new Padding(0),
+                BackColor = Theme.Bg1, Margin = Padding.Empty, Padding = new Padding(0),
                 MaximumSize = new Size(900, 0), Visible = (k == 0) };
         }
         editBar.Controls.Add(tabsRow);
@@ -92,7 +92,7 @@ public partial class MainForm : Form {
         curSec.Controls.Add(BarLabel("Passo %"));
         // Range 0.1..50 percent with one decimal; the starting value is 5.
         snapNum = new NumericUpDown { Width = 56, Minimum = (decimal)0.1, Maximum = 50, Value = 5,
-            DecimalPlaces = 1, Increment = (decimal)0.5, BackColor = Th3.Bg3, ForeColor = Th3.Text,
+            DecimalPlaces = 1, Increment = (decimal)0.5, BackColor = Theme.Bg3, ForeColor = Theme.Text,
             BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2, 5, 2, 3) };
         // Unlike the snap mode, the step has no barSync check and ToolsChanged does not refresh
         // it.
@@ -158,7 +158,7 @@ public partial class MainForm : Form {
         BarButton("Inset", "Restringe le facce scelte lasciando attorno una fila di facce", 52, delegate { view.EditInset(); dirty = true; UpdateTitle(); });
         curSec.Controls.Add(BarLabel("Quantita' %"));
         // Bevel and inset amount in percent of the object size, 0.1..50; it starts at 3.
-        opNum = new NumericUpDown { Width = 56, Minimum = (decimal)0.1, Maximum = 50, Value = 3, DecimalPlaces = 1, Increment = (decimal)0.5, BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2, 5, 2, 3) };
+        opNum = new NumericUpDown { Width = 56, Minimum = (decimal)0.1, Maximum = 50, Value = 3, DecimalPlaces = 1, Increment = (decimal)0.5, BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2, 5, 2, 3) };
         tips.SetToolTip(opNum, "Quantita' di smussatura e inset in % della dimensione dell'oggetto");
         opNum.ValueChanged += delegate { view.OpPct = (double)opNum.Value; };
         curSec.Controls.Add(opNum);
@@ -167,7 +167,7 @@ public partial class MainForm : Form {
         BarButton("Unisci", "Unisce i punti scelti in uno solo, al centro", 56, delegate { view.EditMerge(); dirty = true; UpdateTitle(); });
         BarButton("Salda", "Salda i punti piu' vicini della distanza indicata (solo quelli scelti, tutti se non c'e' scelta)", 52, delegate { view.EditWeld(); dirty = true; UpdateTitle(); });
         // Weld distance in percent of the object size, 0.1..20; it starts at 0.5.
-        weldNum = new NumericUpDown { Width = 56, Minimum = (decimal)0.1, Maximum = 20, Value = (decimal)0.5, DecimalPlaces = 1, Increment = (decimal)0.1, BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2, 5, 2, 3) };
+        weldNum = new NumericUpDown { Width = 56, Minimum = (decimal)0.1, Maximum = 20, Value = (decimal)0.5, DecimalPlaces = 1, Increment = (decimal)0.1, BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle, Margin = new Padding(2, 5, 2, 3) };
         tips.SetToolTip(weldNum, "Distanza di saldatura in % della dimensione dell'oggetto");
         weldNum.ValueChanged += delegate { view.WeldPct = (double)weldNum.Value; };
         curSec.Controls.Add(weldNum);
@@ -284,10 +284,10 @@ public partial class MainForm : Form {
     }
 
     void BuildRigPanel(Panel right) {
-        rigPanel = new Panel { Dock = DockStyle.Fill, BackColor = Th3.Bg1, Visible = false };
+        rigPanel = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg1, Visible = false };
         rigPanel.Controls.Add(new SectionLabel("Osso"));
-        rigName = new Label { Left = 12, Top = 40, Width = 250, Height = 24, ForeColor = Th3.Text,
-            Font = Th3.FB, TextAlign = ContentAlignment.MiddleLeft, Text = "Nessun osso scelto" };
+        rigName = new Label { Left = 12, Top = 40, Width = 250, Height = 24, ForeColor = Theme.Text,
+            Font = Theme.BoldFont, TextAlign = ContentAlignment.MiddleLeft, Text = "Nessun osso scelto" };
         rigPanel.Controls.Add(rigName);
         string[] grp = { "Posizione (spostamento)", "Rotazione (gradi)" };
         for (int g = 0; g < 2; g++) {
@@ -295,12 +295,12 @@ public partial class MainForm : Form {
             // labels at gy+54.
             int gy = 74 + g * 88;
             rigPanel.Controls.Add(new Label { Text = grp[g].ToUpperInvariant(), Left = 12, Top = gy,
-                Width = 250, Height = 22, ForeColor = Th3.Sel, Font = Th3.FB });
+                Width = 250, Height = 22, ForeColor = Theme.Sel, Font = Theme.BoldFont });
             for (int ax = 0; ax < 3; ax++) {
                 NumericUpDown num = new NumericUpDown { Left = 84 + ax * 59 - 60 + 60, Top = gy + 26, Width = 54,
                     Minimum = g == 0 ? -99999 : -360, Maximum = g == 0 ? 99999 : 360,
                     DecimalPlaces = g == 0 ? 3 : 1, Increment = g == 0 ? (decimal)0.01 : 1,
-                    BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle };
+                    BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
                 // Columns sit 62 px apart, at x 14, 76 and 138.
                 num.Left = 14 + ax * 62;
                 // Touch runs on focus, before any value changes, so the edit can be undone. It is
@@ -315,17 +315,17 @@ public partial class MainForm : Form {
             }
         }
         rigPanel.Controls.Add(new Label { Text = "SCALA", Left = 12, Top = 250, Width = 250, Height = 22,
-            ForeColor = Th3.Sel, Font = Th3.FB });
+            ForeColor = Theme.Sel, Font = Theme.BoldFont });
         // Minimum 0.001 keeps the bone scale above zero.
         NumericUpDown scl = new NumericUpDown { Left = 14, Top = 276, Width = 70, Minimum = (decimal)0.001,
             Maximum = 1000, DecimalPlaces = 3, Increment = (decimal)0.05, Value = 1,
-            BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle };
+            BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
         scl.Enter += delegate { if (!rigSync) Touch(); };   // annullabile prima di cambiare
         scl.ValueChanged += delegate { ApplyRigNums(); };
         rigNums[6] = scl; rigPanel.Controls.Add(scl);
         rigPanel.Controls.Add(new Label { Text = "Trascina un osso: Ruota (E) fa seguire il mouse, Sposta (W) " +
             "lo muove, Scala (R) lo ingrandisce. «Scheletro» cambia lo scheletro di base.", Left = 12, Top = 314,
-            Width = 252, Height = 64, ForeColor = Th3.Dim, Font = new Font("Segoe UI", 8f) });
+            Width = 252, Height = 64, ForeColor = Theme.Dim, Font = new Font("Segoe UI", 8f) });
         right.Controls.Add(rigPanel);
     }
 

@@ -134,7 +134,7 @@ public partial class MainForm : Form {
   }
 
   void BuildMenu() {
-    MenuStrip ms = new MenuStrip() { Dock = DockStyle.Top, BackColor = Th3.Bg2, ForeColor = Th3.Text,
+    MenuStrip ms = new MenuStrip() { Dock = DockStyle.Top, BackColor = Theme.Bg2, ForeColor = Theme.Text,
       Renderer = new DarkMenuRenderer() };
     var file = new ToolStripMenuItem("File");
     file.DropDownItems.Add("Nuovo", null, (o, e) => NewScene());

@@ -60,32 +60,32 @@ public partial class MainForm : Form {
     // show or hide them together.
     Action<IconButton> add = b => { b.Visible = false; rigCtrls.Add(b); top.Controls.Add(b); };
     rigPoseBtn = new IconButton("Posa", "Cambia la posa: la figura si deforma, lo scheletro di base non cambia", tips) { Width = 54 };
-    rigPoseBtn.Font = Th3.F;
+    rigPoseBtn.Font = Theme.Font;
     rigPoseBtn.Click += (s, e) => SetRigRest(false);
     add(rigPoseBtn);
     rigRestBtn = new IconButton("Scheletro", "Cambia lo scheletro di base (serve la posa azzerata): le ossa e la pelle collegata si spostano insieme", tips) { Width = 82 };
-    rigRestBtn.Font = Th3.F;
+    rigRestBtn.Font = Theme.Font;
     rigRestBtn.Click += (s, e) => SetRigRest(true);
     add(rigRestBtn);
     rigXrayBtn = new IconButton("Trasparente", "Rende la figura trasparente per vedere le ossa", tips) { Width = 94 };
-    rigXrayBtn.Font = Th3.F;
+    rigXrayBtn.Font = Theme.Font;
     rigXrayBtn.Active = true;
     rigXrayBtn.Click += (s, e) => { view.RigXray = !view.RigXray; rigXrayBtn.Active = view.RigXray; view.Invalidate(); };
     add(rigXrayBtn);
     rigNamesBtn = new IconButton("Nomi", "Mostra il nome di tutte le ossa", tips) { Width = 50 };
-    rigNamesBtn.Font = Th3.F;
+    rigNamesBtn.Font = Theme.Font;
     rigNamesBtn.Click += (s, e) => { view.RigNames = !view.RigNames; rigNamesBtn.Active = view.RigNames; view.Invalidate(); };
     add(rigNamesBtn);
     IconButton rbone = new IconButton("Azzera osso", "Riporta l'osso scelto nella posa di base", tips) { Width = 86 };
-    rbone.Font = Th3.F;
+    rbone.Font = Theme.Font;
     rbone.Click += (s, e) => { view.RigResetBone(); dirty = true; UpdateTitle(); RefreshRigPanel(); };
     add(rbone);
     IconButton rall = new IconButton("Azzera posa", "Riporta tutte le ossa nella posa di base", tips) { Width = 86 };
-    rall.Font = Th3.F;
+    rall.Font = Theme.Font;
     rall.Click += (s, e) => { view.RigResetAll(); dirty = true; UpdateTitle(); RefreshRigPanel(); };
     add(rall);
     IconButton rbake = new IconButton("Applica posa", "La posa attuale diventa la nuova posa di base (il modello resta com'è)", tips) { Width = 92 };
-    rbake.Font = Th3.F;
+    rbake.Font = Theme.Font;
     rbake.Click += (s, e) => { view.RigBake(); dirty = true; UpdateTitle(); RefreshRigPanel(); };
     add(rbake);
     rigPoseBtn.Active = true;
@@ -224,7 +224,7 @@ public partial class MainForm : Form {
     if (view.RigMode) {
       modeLbl.Text = "RIG · " + (view.RigRest ? "SCHELETRO" : "POSA") + " · " +
         (view.Mode == ToolMode.Rotate ? "RUOTA" : view.Mode == ToolMode.Scale ? "SCALA" : "SPOSTA");
-      modeLbl.ForeColor = Th3.Accent; return;
+      modeLbl.ForeColor = Theme.Accent; return;
     }
     string m = view.Mode == ToolMode.Move ? "SPOSTA" : view.Mode == ToolMode.Rotate ? "RUOTA" : view.Mode == ToolMode.Scale ? "SCALA" : "SELEZIONA";
     // Any brush not listed here is shown as smooth.
@@ -235,7 +235,7 @@ public partial class MainForm : Form {
       : (view.Mode == ToolMode.Select ? "SELEZIONA" : view.Mode == ToolMode.Move ? "SPOSTA" : view.Mode == ToolMode.Rotate ? "RUOTA" : "SCALA");
     modeLbl.Text = t;
     // The accent colour marks every state except plain object selection.
-    modeLbl.ForeColor = (view.EditMode || view.Ortho || view.Mode != ToolMode.Select) ? Th3.Accent : Th3.Text;
+    modeLbl.ForeColor = (view.EditMode || view.Ortho || view.Mode != ToolMode.Select) ? Theme.Accent : Theme.Text;
   }
   /// <summary>
   /// i maps directly to EditElem and to the three element buttons.
@@ -300,7 +300,7 @@ public partial class MainForm : Form {
     b.Click += delegate { a(); };
     top.Controls.Add(b);
   }
-  void Sep(FlowLayoutPanel p) { p.Controls.Add(new Panel { Width = 1, Height = 25, BackColor = Th3.Line, Margin = new Padding(6, 4, 6, 0) }); }
+  void Sep(FlowLayoutPanel p) { p.Controls.Add(new Panel { Width = 1, Height = 25, BackColor = Theme.Line, Margin = new Padding(6, 4, 6, 0) }); }
 
   void RegisterMode(ToolMode m, IconButton b) {
     List<IconButton> lst;
@@ -335,7 +335,7 @@ public partial class MainForm : Form {
     UpdateModeLabel();
     view.Invalidate();
   }
-  Label LabelAt(string t, int y) { return new Label { Text = t, Left = 12, Top = y, Width = 70, Height = 24, ForeColor = Th3.Dim, TextAlign = ContentAlignment.MiddleLeft }; }
+  Label LabelAt(string t, int y) { return new Label { Text = t, Left = 12, Top = y, Width = 70, Height = 24, ForeColor = Theme.Dim, TextAlign = ContentAlignment.MiddleLeft }; }
 
   /// <summary>
   /// Touch runs once per focus session, not on every keystroke, and never for changes made while
@@ -346,21 +346,21 @@ public partial class MainForm : Form {
   NumericUpDown NumAt(int x, int y) {
     // Fields accept -9999 to 9999 with two decimals and step by 0.1.
     NumericUpDown n = new NumericUpDown { Left = x, Top = y, Width = 54, Height = 24, Minimum = -9999, Maximum = 9999, DecimalPlaces = 2,
-      Increment = 0.1m, BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle };
+      Increment = 0.1m, BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
     n.Enter += BeginPropEdit; n.Leave += EndPropEdit;
     n.ValueChanged += PropChanged; return n;
   }
   void BuildProps() {
     props.Controls.Clear();
     props.Controls.Add(new SectionLabel("Proprietà oggetto"));
-    nameBox = new TextBox { Left = 82, Top = 39, Width = 175, BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle };
+    nameBox = new TextBox { Left = 82, Top = 39, Width = 175, BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
     nameBox.Enter += BeginPropEdit; nameBox.Leave += EndPropEdit;
     nameBox.TextChanged += PropChanged;
     props.Controls.Add(LabelAt("Nome", 36)); props.Controls.Add(nameBox);
     string[] secs = { "Posizione", "Rotazione", "Scala" };
     for (int s = 0; s < 3; s++) {
       int yy = 74 + s * 82;
-      Label sec = new Label { Text = secs[s].ToUpperInvariant(), Left = 12, Top = yy, Width = 238, Height = 22, ForeColor = Th3.Sel, Font = Th3.FB };
+      Label sec = new Label { Text = secs[s].ToUpperInvariant(), Left = 12, Top = yy, Width = 238, Height = 22, ForeColor = Theme.Sel, Font = Theme.BoldFont };
       props.Controls.Add(sec);
       for (int a = 0; a < 3; a++) {
         int idx = s * 3 + a;
@@ -373,20 +373,20 @@ public partial class MainForm : Form {
     string[] sn = { "Segmenti", "Anelli", "Suddiv.." };
     for (int a = 0; a < 3; a++) {
       // Segments 3–64 (default 20), rings 1–48 (default 10), subdivisions 1–16 (default 1).
-      NumericUpDown n = new NumericUpDown { Left = 84 + a * 59, Top = 344, Width = 54, Height = 24, Minimum = a == 0 ? 3 : 1, Maximum = a == 0 ? 64 : (a == 1 ? 48 : 16), DecimalPlaces = 0, Increment = 1, Value = a == 0 ? 20 : (a == 1 ? 10 : 1), BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle };
+      NumericUpDown n = new NumericUpDown { Left = 84 + a * 59, Top = 344, Width = 54, Height = 24, Minimum = a == 0 ? 3 : 1, Maximum = a == 0 ? 64 : (a == 1 ? 48 : 16), DecimalPlaces = 0, Increment = 1, Value = a == 0 ? 20 : (a == 1 ? 10 : 1), BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
       n.Enter += BeginPropEdit; n.Leave += EndPropEdit;
       n.ValueChanged += ShapeChanged; props.Controls.Add(n);
       if (a == 0) segBox = n; else if (a == 1) ringBox = n; else subBox = n;
-      shapeLbl[a] = new Label { Text = sn[a].Replace("..", "."), Left = 86 + a * 59, Top = 374, Width = 56, ForeColor = Th3.Dim, Font = new Font("Segoe UI", 7.5f) };
+      shapeLbl[a] = new Label { Text = sn[a].Replace("..", "."), Left = 86 + a * 59, Top = 374, Width = 56, ForeColor = Theme.Dim, Font = new Font("Segoe UI", 7.5f) };
       props.Controls.Add(shapeLbl[a]);
     }
-    props.Controls.Add(new Label { Text = "FORMA", Left = 12, Top = 320, Width = 238, Height = 22, ForeColor = Th3.Sel, Font = Th3.FB });
+    props.Controls.Add(new Label { Text = "FORMA", Left = 12, Top = 320, Width = 238, Height = 22, ForeColor = Theme.Sel, Font = Theme.BoldFont });
     int cy = 404;
     props.Controls.Add(LabelAt("Colore", cy));
-    colorBtn = new Button { Left = 84, Top = cy, Width = 80, Height = 24, FlatStyle = FlatStyle.Flat, BackColor = Th3.Accent, Text = "", Cursor = Cursors.Hand };
+    colorBtn = new Button { Left = 84, Top = cy, Width = 80, Height = 24, FlatStyle = FlatStyle.Flat, BackColor = Theme.Accent, Text = "", Cursor = Cursors.Hand };
     colorBtn.Click += ChooseColor;
     props.Controls.Add(colorBtn);
-    Button del = new Button { Text = "Elimina oggetto", Left = 12, Top = 514, Width = 245, Height = 34, FlatStyle = FlatStyle.Flat, BackColor = Th3.Bg3, ForeColor = Th3.Text };
+    Button del = new Button { Text = "Elimina oggetto", Left = 12, Top = 514, Width = 245, Height = 34, FlatStyle = FlatStyle.Flat, BackColor = Theme.Bg3, ForeColor = Theme.Text };
     del.FlatAppearance.BorderSize = 0; del.Click += delegate { Delete(); };
     props.Controls.Add(del);
     BuildTexRow();

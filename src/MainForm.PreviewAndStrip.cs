@@ -25,7 +25,7 @@ public partial class MainForm : Form
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.Clear(Th3.Bg1);
+            g.Clear(Theme.Bg1);
             if (bmp == null) return;
             // The 4-pixel margin frames the image. The bottom 24 pixels are kept free for the
             // label drawn at Height - 24.
@@ -50,8 +50,8 @@ public partial class MainForm : Form
             }
             if (fr != null && fr.Ok) using (var br = new SolidBrush(Color.FromArgb(200, 255, 210, 60)))
                 for (int i = 0; i < 478; i += 3) g.FillRectangle(br, r.X + (float)fr.Pts[i * 3] * sx - 1, r.Y + (float)fr.Pts[i * 3 + 1] * sy - 1, 2, 2);
-            TextRenderer.DrawText(g, label + "   " + fps.ToString("0") + " fotogrammi/s", Th3.F,
-                new Rectangle(6, Height - 24, Width - 12, 20), Th3.Dim, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
+            TextRenderer.DrawText(g, label + "   " + fps.ToString("0") + " fotogrammi/s", Theme.Font,
+                new Rectangle(6, Height - 24, Width - 12, 20), Theme.Dim, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         }
     }
 
@@ -68,7 +68,7 @@ public partial class MainForm : Form
         public AnimStrip()
         {
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.Selectable, true);
-            BackColor = Th3.Bg1; Height = 80;
+            BackColor = Theme.Bg1; Height = 80;
         }
         public void ClearThumbs() { cache.Clear(); Invalidate(); }
         /// <summary>Svuota solo la miniatura del fotogramma <paramref name="k"/> (ricatturata o
@@ -147,7 +147,7 @@ public partial class MainForm : Form
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.Clear(Th3.Bg1);
+            g.Clear(Theme.Bg1);
             if (An == null) return;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             int cellTop = 16; int h = Height - cellTop - 5;
@@ -158,11 +158,11 @@ public partial class MainForm : Form
                 int x = i * CellW - scroll; Rectangle cell = new Rectangle(x + 1, cellTop, CellW - 2, h);
                 AnimKey key = An.KeyAt(i);
                 bool sel = i == Frame;
-                using (var bg = new SolidBrush(key != null ? Th3.Bg3 : Th3.Bg2)) g.FillRectangle(bg, cell);
+                using (var bg = new SolidBrush(key != null ? Theme.Bg3 : Theme.Bg2)) g.FillRectangle(bg, cell);
                 if (key != null)
                 {
                     PointF[] sk = Cached(key);
-                    if (sk != null) using (var pen = new Pen(Color.FromArgb(220, Th3.Accent), 1.4f))
+                    if (sk != null) using (var pen = new Pen(Color.FromArgb(220, Theme.Accent), 1.4f))
                         for (int p2 = 0; p2 + 1 < sk.Length; p2 += 2)
                         {
                             // Points come in pairs, one pair per line segment. They are normalized
@@ -173,13 +173,13 @@ public partial class MainForm : Form
                                              cell.X + 4 + sk[p2 + 1].X * (cell.Width - 8), cell.Y + 4 + sk[p2 + 1].Y * (cell.Height - 8));
                         }
                 }
-                if (sel) using (var pen = new Pen(Th3.Sel, 2)) g.DrawRectangle(pen, cell.X, cell.Y, cell.Width - 1, cell.Height - 1);
+                if (sel) using (var pen = new Pen(Theme.Sel, 2)) g.DrawRectangle(pen, cell.X, cell.Y, cell.Width - 1, cell.Height - 1);
                 // When cells are narrower than 30, only every fifth number and the current frame
                 // are labelled.
                 bool showNum = CellW >= 30 || i % 5 == 0 || i == Frame;
-                if (showNum) TextRenderer.DrawText(g, (i + 1).ToString(), Th3.F, new Rectangle(x, 0, CellW, cellTop), sel ? Th3.Sel : Th3.Dim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                if (showNum) TextRenderer.DrawText(g, (i + 1).ToString(), Theme.Font, new Rectangle(x, 0, CellW, cellTop), sel ? Theme.Sel : Theme.Dim, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 // Marchio dei fotogrammi chiave: diamante in alto se il fotogramma ha una posa chiave.
-                if (key != null) using (var mk = new SolidBrush(Th3.Sel))
+                if (key != null) using (var mk = new SolidBrush(Theme.Sel))
                     g.FillPolygon(mk, new[] { new PointF(x + CellW / 2f, cellTop + 1), new PointF(x + CellW / 2f + 4, cellTop + 5), new PointF(x + CellW / 2f, cellTop + 9), new PointF(x + CellW / 2f - 4, cellTop + 5) });
             }
             int total = An.Length * CellW;
@@ -189,7 +189,7 @@ public partial class MainForm : Form
                 // The long cast keeps the product from overflowing. For example, Width 540, total
                 // 2700 and scroll 1080 give bw 108 and bx 432 * 1080 / 2160 = 216.
                 int bw = Math.Max(30, Width * Width / total), bx = (int)((long)(Width - bw) * scroll / Math.Max(1, total - Width));
-                using (var b2 = new SolidBrush(Th3.Bg3)) g.FillRectangle(b2, bx, Height - 3, bw, 3);
+                using (var b2 = new SolidBrush(Theme.Bg3)) g.FillRectangle(b2, bx, Height - 3, bw, 3);
             }
         }
     }

@@ -384,10 +384,10 @@ public partial class MainForm : Form {
         // Index is -1 when an empty box is drawn.
         if (e.Index < 0) return;
         bool sel = (e.State & DrawItemState.Selected) != 0 && (e.State & DrawItemState.ComboBoxEdit) == 0;
-        using (var br = new SolidBrush(sel ? Th3.Accent : Th3.Bg3)) e.Graphics.FillRectangle(br, e.Bounds);
-        TextRenderer.DrawText(e.Graphics, c.Items[e.Index].ToString(), Th3.F,
+        using (var br = new SolidBrush(sel ? Theme.Accent : Theme.Bg3)) e.Graphics.FillRectangle(br, e.Bounds);
+        TextRenderer.DrawText(e.Graphics, c.Items[e.Index].ToString(), Theme.Font,
             new Rectangle(e.Bounds.X + 4, e.Bounds.Y, e.Bounds.Width - 4, e.Bounds.Height),
-            sel ? Color.White : Th3.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+            sel ? Color.White : Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
     }
 
     /// <summary>Imports one model file, as ImportFiles does for a list.</summary>

@@ -236,7 +236,7 @@ public partial class MainForm : Form
     private IconButton RigBtn(int sec, string text, string tip, int w, Action a)
     {
         var b = new IconButton(text, tip, tips) { Width = w, Height = 28 };
-        b.Font = Th3.F;
+        b.Font = Theme.Font;
         b.Margin = new Padding(2, 3, 2, 3);
         b.Click += (s, e) => a();
         rigSec[sec].Controls.Add(b);
@@ -246,8 +246,8 @@ public partial class MainForm : Form
     private NumericUpDown RigNum(int sec, int min, int max, int val, int inc)
     {
         var n = new NumericUpDown { Width = 52, Minimum = min, Maximum = max, Value = val,
-            Increment = inc, DecimalPlaces = 0, BackColor = Th3.Bg3,
-            ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle,
+            Increment = inc, DecimalPlaces = 0, BackColor = Theme.Bg3,
+            ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle,
             Margin = new Padding(2, 5, 2, 3) };
         rigSec[sec].Controls.Add(n);
         return n;
@@ -255,7 +255,7 @@ public partial class MainForm : Form
 
     private void RigLbl(int sec, string t)
     {
-        rigSec[sec].Controls.Add(new Label { Text = t, AutoSize = true, ForeColor = Th3.Dim,
+        rigSec[sec].Controls.Add(new Label { Text = t, AutoSize = true, ForeColor = Theme.Dim,
                                  Margin = new Padding(8, 8, 3, 0) });
     }
 
@@ -263,14 +263,14 @@ public partial class MainForm : Form
     {
         rigBar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true,
             AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown,
-            WrapContents = false, BackColor = Th3.Bg1, Padding = new Padding(6, 2, 4, 2),
+            WrapContents = false, BackColor = Theme.Bg1, Padding = new Padding(6, 2, 4, 2),
             Visible = false };
         rigSec = new FlowLayoutPanel[3];
         var fn = new[] { "Ossa", "Pesi", "IK" };
         // tabs as the Blender sidebar tabs: one thin line of buttons, each
         // group below only when chosen
         var tabs = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-            WrapContents = false, BackColor = Th3.Bg1, Margin = Padding.Empty,
+            WrapContents = false, BackColor = Theme.Bg1, Margin = Padding.Empty,
             Padding = new Padding(0, 0, 0, 2) };
         for (int k = 0; k < 3; k++)
         {
@@ -280,12 +280,12 @@ public partial class MainForm : Form
             rigTabBtn[k] = new IconButton(fn[k], k == 0 ? "Creare e modificare ossa" :
                 k == 1 ? "Pesi: quanto ogni osso muove ogni punto della figura" : "IK: l'estremo della catena segue il mouse",
                 tips) { Width = 80, Height = 26, Margin = new Padding(2, 2, 2, 1) };
-            rigTabBtn[k].Font = Th3.FB;
+            rigTabBtn[k].Font = Theme.BoldFont;
             rigTabBtn[k].Click += (s, e) => ShowRigTab(kk);
             tabs.Controls.Add(rigTabBtn[k]);
             rigSec[k] = new FlowLayoutPanel { AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true,
-                BackColor = Th3.Bg1, Margin = Padding.Empty,
+                BackColor = Theme.Bg1, Margin = Padding.Empty,
                 MaximumSize = new Size(900, 0), Visible = k == 0 };
         }
         rigBar.Controls.Add(tabs);
@@ -336,7 +336,7 @@ public partial class MainForm : Form
         ikLenNum.ValueChanged += (s, e) => { if (!rigBarSync) view.IKLen = (int)ikLenNum.Value; };
         rigSec[2].Controls.Add(new Label
         { Text = "Per un braccio: 2 (avambraccio e braccio). Per una gamba: 2. Con «Sposta» attivo trascina il pallino della mano o del piede.",
-          AutoSize = true, ForeColor = Th3.Dim, Margin = new Padding(10, 8, 3, 0) });
+          AutoSize = true, ForeColor = Theme.Dim, Margin = new Padding(10, 8, 3, 0) });
         view.ToolsChanged += (s, e) =>
         {
             // This flag stops the ValueChanged handlers from writing these programmatic updates
@@ -512,7 +512,7 @@ public partial class MainForm : Form
         public CapPreview()
         {
             Size = new Size(260, 195);
-            BackColor = Th3.Bg1;
+            BackColor = Theme.Bg1;
             // Double buffering with all painting in WM_PAINT keeps the frame redraws from
             // flickering.
             SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint

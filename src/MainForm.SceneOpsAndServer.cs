@@ -69,12 +69,12 @@ public partial class MainForm : Form
     void BuildTexRow()
     {
         props.Controls.Add(LabelAt("Texture", 444));
-        texLbl = new Label { Left = 84, Top = 444, Width = 170, Height = 24, ForeColor = Th3.Dim, TextAlign = ContentAlignment.MiddleLeft };
+        texLbl = new Label { Left = 84, Top = 444, Width = 170, Height = 24, ForeColor = Theme.Dim, TextAlign = ContentAlignment.MiddleLeft };
         props.Controls.Add(texLbl);
-        texLoad = new Button { Text = "Carica…", Left = 84, Top = 472, Width = 80, Height = 26, FlatStyle = FlatStyle.Flat, BackColor = Th3.Bg3, ForeColor = Th3.Text, Cursor = Cursors.Hand, UseVisualStyleBackColor = false };
+        texLoad = new Button { Text = "Carica…", Left = 84, Top = 472, Width = 80, Height = 26, FlatStyle = FlatStyle.Flat, BackColor = Theme.Bg3, ForeColor = Theme.Text, Cursor = Cursors.Hand, UseVisualStyleBackColor = false };
         texLoad.FlatAppearance.BorderSize = 0; texLoad.Click += (a, b) => LoadTexture();
         props.Controls.Add(texLoad);
-        texClear = new Button { Text = "Togli", Left = 170, Top = 472, Width = 80, Height = 26, FlatStyle = FlatStyle.Flat, BackColor = Th3.Bg3, ForeColor = Th3.Text, Cursor = Cursors.Hand, UseVisualStyleBackColor = false };
+        texClear = new Button { Text = "Togli", Left = 170, Top = 472, Width = 80, Height = 26, FlatStyle = FlatStyle.Flat, BackColor = Theme.Bg3, ForeColor = Theme.Text, Cursor = Cursors.Hand, UseVisualStyleBackColor = false };
         texClear.FlatAppearance.BorderSize = 0; texClear.Click += (a, b) => ClearTexture();
         props.Controls.Add(texClear);
     }
@@ -219,7 +219,7 @@ public partial class MainForm : Form
     {
         // Numbering counts existing objects of the same kind, so with two cubes the name ends in
         // 3. Planes sit at Y 0 and are scaled 3 in X and Z.
-        return new SceneObject { Kind = k, Name = k + " " + (scene.Objects.Count(x => x.Kind == k) + 1), Y = k == PrimitiveKind.Piano ? 0 : 1, SX = k == PrimitiveKind.Piano ? 3 : 1, SZ = k == PrimitiveKind.Piano ? 3 : 1, ColorArgb = (k == PrimitiveKind.Piano ? Color.FromArgb(74, 79, 88) : Th3.Accent).ToArgb() };
+        return new SceneObject { Kind = k, Name = k + " " + (scene.Objects.Count(x => x.Kind == k) + 1), Y = k == PrimitiveKind.Piano ? 0 : 1, SX = k == PrimitiveKind.Piano ? 3 : 1, SZ = k == PrimitiveKind.Piano ? 3 : 1, ColorArgb = (k == PrimitiveKind.Piano ? Color.FromArgb(74, 79, 88) : Theme.Accent).ToArgb() };
     }
 
     void Add(PrimitiveKind k)
@@ -297,7 +297,7 @@ public partial class MainForm : Form
         if (view != null && !ConfirmDiscard()) return;
         if (view != null) LeaveEdit();
         scene = new SceneData();
-        scene.Objects.Add(new SceneObject { Name = "Cubo", Kind = PrimitiveKind.Cubo, Y = 1, ColorArgb = Th3.Accent.ToArgb() });
+        scene.Objects.Add(new SceneObject { Name = "Cubo", Kind = PrimitiveKind.Cubo, Y = 1, ColorArgb = Theme.Accent.ToArgb() });
         // History is cleared so undo cannot reach into the previous scene.
         path = null; dirty = false; history.Clear();
         if (view != null) { SetScene(scene); UpdateTitle(); SetMode(ToolMode.Move); }
@@ -410,7 +410,7 @@ public partial class MainForm : Form
         remoteItem.CheckedChanged += (a, b) => { if (!remoteIniting) SaveRemoteWanted(remoteItem.Checked); SetRemote(remoteItem.Checked); };
         helpMenu.DropDownItems.Add(new ToolStripSeparator());
         helpMenu.DropDownItems.Add(remoteItem);
-        remoteLbl = new ToolStripStatusLabel("●  Controllo remoto attivo") { ForeColor = Th3.Accent, Visible = false };
+        remoteLbl = new ToolStripStatusLabel("●  Controllo remoto attivo") { ForeColor = Theme.Accent, Visible = false };
         status.Items.Insert(1, remoteLbl);
         // Stopping on close also deletes control.json.
         FormClosed += (a, b) => StopRemote();

@@ -13,7 +13,7 @@ public partial class MainForm : Form {
     void BuildShell() {
         // barra in alto (in due file se poco spazio)
         top = new FlowLayoutPanel {
-            Height = 43, BackColor = Th3.Bg1,
+            Height = 43, BackColor = Theme.Bg1,
             Padding = new Padding(8, 4, 4, 3), WrapContents = true,
             Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
         };
@@ -22,8 +22,8 @@ public partial class MainForm : Form {
         // modalità corrente: flat scuro, niente effetto 3D dei vecchi label
         modeLbl = new Label {
             AutoSize = false, Width = 190, Height = 34,
-            Margin = new Padding(2, 0, 6, 0), BackColor = Th3.Bg2, ForeColor = Th3.Text,
-            Font = Th3.FB, TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
+            Margin = new Padding(2, 0, 6, 0), BackColor = Theme.Bg2, ForeColor = Theme.Text,
+            Font = Theme.BoldFont, TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
             Padding = new Padding(10, 0, 0, 0)
         };
         top.Controls.Add(modeLbl);
@@ -52,7 +52,7 @@ public partial class MainForm : Form {
         AddEdit(0, "•", "Vertici (1)");
         AddEdit(1, "╱", "Spigoli (2)");
         AddEdit(2, "▰", "Facce (3)");
-        var esep = new Panel { Width = 1, Height = 25, BackColor = Th3.Line,
+        var esep = new Panel { Width = 1, Height = 25, BackColor = Theme.Line,
                                Margin = new Padding(6, 4, 6, 0), Visible = false };
         top.Controls.Add(esep); editCtrls.Add(esep);
         AddEditOp("⊞", "Suddividi le facce scelte (tutte se nessuna è scelta)",
@@ -80,7 +80,7 @@ public partial class MainForm : Form {
         Controls.Add(top);
 
         status = new StatusStrip {
-            Dock = DockStyle.Bottom, BackColor = Th3.Bg2, ForeColor = Th3.Dim, SizingGrip = false
+            Dock = DockStyle.Bottom, BackColor = Theme.Bg2, ForeColor = Theme.Dim, SizingGrip = false
         };
         hint = new ToolStripStatusLabel(
             "Destro: orbita · Centrale: pan · Rotella: zoom") {
@@ -93,7 +93,7 @@ public partial class MainForm : Form {
 
         // strumenti a sinistra (flusso verticale)
         left = new FlowLayoutPanel {
-            Dock = DockStyle.Fill, BackColor = Th3.Bg1,
+            Dock = DockStyle.Fill, BackColor = Theme.Bg1,
             Padding = new Padding(7, 8, 5, 5),
             FlowDirection = FlowDirection.TopDown, WrapContents = false
         };
@@ -101,7 +101,7 @@ public partial class MainForm : Form {
         AddLeft(ToolMode.Rotate, "⟳", "Ruota");
         AddLeft(ToolMode.Scale, "⇲", "Scala");
         // una riga più distanziata tra strumenti e primitive
-        var sep = new Panel { Width = 38, Height = 1, BackColor = Th3.Line,
+        var sep = new Panel { Width = 38, Height = 1, BackColor = Theme.Line,
                               Margin = new Padding(0, 7, 0, 7) };
         left.Controls.Add(sep);
         AddPrimitive("□", PrimitiveKind.Cubo, "Aggiungi cubo");
@@ -109,10 +109,10 @@ public partial class MainForm : Form {
         AddPrimitive("⬡", PrimitiveKind.Cilindro, "Aggiungi cilindro");
         AddPrimitive("▱", PrimitiveKind.Piano, "Aggiungi piano");
 
-        var workzone = new Panel { Dock = DockStyle.Fill, BackColor = Th3.Bg1, Padding = new Padding(1) };
+        var workzone = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg1, Padding = new Padding(1) };
         // scrollbar PROPRIA del pannello proprietà: via quella di Windows
-        propHost = new Panel { Dock = DockStyle.Fill, BackColor = Th3.Bg1 };
-        props = new Panel { BackColor = Th3.Bg1 };
+        propHost = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg1 };
+        props = new Panel { BackColor = Theme.Bg1 };
         propScroll = new SlimVScroll { Dock = DockStyle.Right };
         // The content is scrolled by moving the whole panel up by the scrollbar value.
         propScroll.Scrolled += (s, e) => { props.Top = -propScroll.Value; };
@@ -125,11 +125,11 @@ public partial class MainForm : Form {
         props.MouseWheel += ScrollProps;
         workzone.Controls.Add(propHost);
         BuildRigPanel(workzone);
-        scenePanel = new Panel { Dock = DockStyle.Top, Height = 190, BackColor = Th3.Bg1 };
+        scenePanel = new Panel { Dock = DockStyle.Top, Height = 190, BackColor = Theme.Bg1 };
         workzone.Controls.Add(scenePanel);
         tree = new SlimListBox {
-            BackColor = Th3.Bg1, ForeColor = Th3.Text, BorderStyle = BorderStyle.None,
-            Font = Th3.F, IntegralHeight = false,
+            BackColor = Theme.Bg1, ForeColor = Theme.Text, BorderStyle = BorderStyle.None,
+            Font = Theme.Font, IntegralHeight = false,
             SelectionMode = SelectionMode.MultiExtended, DrawMode = DrawMode.OwnerDrawFixed,
             ItemHeight = 22
         };
@@ -137,11 +137,11 @@ public partial class MainForm : Form {
             // Index is -1 when an empty list is drawn.
             if (e2.Index < 0) return;
             bool sel = (e2.State & DrawItemState.Selected) != 0;
-            using (var br = new SolidBrush(sel ? Th3.Accent : Th3.Bg1))
+            using (var br = new SolidBrush(sel ? Theme.Accent : Theme.Bg1))
                 e2.Graphics.FillRectangle(br, e2.Bounds);
-            TextRenderer.DrawText(e2.Graphics, tree.Items[e2.Index].ToString(), Th3.F,
+            TextRenderer.DrawText(e2.Graphics, tree.Items[e2.Index].ToString(), Theme.Font,
                 new Rectangle(e2.Bounds.X + 8, e2.Bounds.Y, e2.Bounds.Width - 8, e2.Bounds.Height),
-                sel ? Color.White : Th3.Text,
+                sel ? Color.White : Theme.Text,
                 TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
         };
         tree.SelectedIndexChanged += (s, e) => {
@@ -169,7 +169,7 @@ public partial class MainForm : Form {
             }
         };
         // lista e scrollbar dentro un contenitore: la lista non ha barre sue
-        treeHost = new Panel { Dock = DockStyle.Fill, BackColor = Th3.Bg1 };
+        treeHost = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg1 };
         treeScroll = new SlimVScroll { Dock = DockStyle.Right };
         treeHost.Controls.Add(tree);
         treeHost.Controls.Add(treeScroll);
@@ -211,7 +211,7 @@ public partial class MainForm : Form {
         // colonne fisse in pixel e una sola colonna percentuale, che prende
         // quel che resta - quindi la vista 3D è la zona che si allarga.
         var workspace = new TableLayoutPanel {
-            BackColor = Th3.Bg0, Margin = Padding.Empty, Padding = Padding.Empty,
+            BackColor = Theme.Bg0, Margin = Padding.Empty, Padding = Padding.Empty,
             ColumnCount = 3, RowCount = 1,
             Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right
         };
@@ -223,7 +223,7 @@ public partial class MainForm : Form {
         workspace.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
         workspace.Controls.Add(left, 0, 0);
-        viewHost = new Panel { Dock = DockStyle.Fill, BackColor = Th3.Bg0, Margin = Padding.Empty };
+        viewHost = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg0, Margin = Padding.Empty };
         viewHost.Controls.Add(view);
         BuildEditBar();
         viewHost.Controls.Add(editBar);
@@ -235,7 +235,7 @@ public partial class MainForm : Form {
         // un solo riquadro sotto la testata: il menu viene incastonato dentro la
         // testata stessa, senza linea di separazione
         MainMenuStrip.Dock = DockStyle.None;
-        var header = new Panel { BackColor = Th3.Bg2 };
+        var header = new Panel { BackColor = Theme.Bg2 };
         Controls.Add(header);
         int mx = 10;
         var logoImg = Res.Load("logo_scritta.png");
@@ -253,7 +253,7 @@ public partial class MainForm : Form {
         } else {
             header.Controls.Add(new Label {
                 Text = "Nice 3D Maker", Left = mx, Top = 8, Width = 200, Height = 30,
-                Font = Th3.Title, ForeColor = Th3.Accent
+                Font = Theme.Title, ForeColor = Theme.Accent
             });
             mx += 210;
         }
@@ -312,7 +312,7 @@ public partial class MainForm : Form {
     void AddView(string text, string name, string tip) {
         var b = new IconButton(text, tip, tips);
         b.Width = 52;  // nomi lunghi (Aggraz.) senza andare a capo nella label
-        b.Font = Th3.F;
+        b.Font = Theme.Font;
         b.Click += (s, e) => view.SetView(name);
         viewBtns[name] = b;
         top.Controls.Add(b);
@@ -410,7 +410,7 @@ public partial class MainForm : Form {
         if (k == 3) RefreshMorphUi();
     }
     static Label BarLabel(string t) {
-        return new Label { Text = t, AutoSize = true, ForeColor = Th3.Dim,
+        return new Label { Text = t, AutoSize = true, ForeColor = Theme.Dim,
                            Margin = new Padding(8, 8, 3, 0) };
     }
     /// <summary>
@@ -419,14 +419,14 @@ public partial class MainForm : Form {
     /// </summary>
     IconButton BarButton(string text, string tip, int w, Action a) {
         var b = new IconButton(text, tip, tips);
-        b.Width = w; b.Height = 28; b.Margin = new Padding(2, 3, 2, 3); b.Font = Th3.F;
+        b.Width = w; b.Height = 28; b.Margin = new Padding(2, 3, 2, 3); b.Font = Theme.Font;
         b.Click += (s, e) => a();
         curSec.Controls.Add(b); return b;
     }
     ComboBox BarCombo(int w, params string[] items) {
         var c = new ComboBox { Width = w, DropDownStyle = ComboBoxStyle.DropDownList,
-                               FlatStyle = FlatStyle.Flat, BackColor = Th3.Bg3,
-                               ForeColor = Th3.Text, Margin = new Padding(2, 5, 2, 3) };
+                               FlatStyle = FlatStyle.Flat, BackColor = Theme.Bg3,
+                               ForeColor = Theme.Text, Margin = new Padding(2, 5, 2, 3) };
         c.DrawMode = DrawMode.OwnerDrawFixed; c.ItemHeight = 20;
         // Setting SelectedIndex to 0 needs at least one item, and an empty list throws here.
         c.Items.AddRange(items); c.SelectedIndex = 0; c.DrawItem += (s, e) => DrawComboItem(s, e);
@@ -436,13 +436,13 @@ public partial class MainForm : Form {
         // Minimum and Maximum are set before Value in the initializer, so val must lie between min
         // and max or the assignment throws.
         var n = new NumericUpDown { Width = 52, Minimum = min, Maximum = max, Value = val,
-                                    Increment = inc, DecimalPlaces = 0, BackColor = Th3.Bg3,
-                                    ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle,
+                                    Increment = inc, DecimalPlaces = 0, BackColor = Theme.Bg3,
+                                    ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle,
                                     Margin = new Padding(2, 5, 2, 3) };
         curSec.Controls.Add(n); return n;
     }
     CheckBox BarCheck(string t, string tip) {
-        var c = new CheckBox { Text = t, AutoSize = true, ForeColor = Th3.Text,
+        var c = new CheckBox { Text = t, AutoSize = true, ForeColor = Theme.Text,
                                Margin = new Padding(6, 7, 2, 0) };
         tips.SetToolTip(c, tip); curSec.Controls.Add(c); return c;
     }

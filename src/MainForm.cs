@@ -230,9 +230,9 @@ public partial class MainForm : Form {
 			StartPosition = FormStartPosition.Manual;
 			Location = new Point(-5000, 0);
 		}
-		BackColor = Th3.Bg0;
-		ForeColor = Th3.Text;
-		Font = Th3.F;
+		BackColor = Theme.Bg0;
+		ForeColor = Theme.Text;
+		Font = Theme.Font;
 		KeyPreview = true;
 		if (Res.AppIcon != null) Icon = Res.AppIcon;
 		AllowDrop = true;

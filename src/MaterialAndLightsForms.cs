@@ -32,7 +32,7 @@ public class MaterialForm : ToolForm
             view.Invalidate();
         };
 
-        Controls.Add(new Label { Text = o == null ? "" : "Oggetto: " + o.Name + (view.Multi.Count > 1 ? " e altri " + (view.Multi.Count - 1) : ""), Left = 14, Top = y, Width = 360, Height = 20, ForeColor = Th3.Sel });
+        Controls.Add(new Label { Text = o == null ? "" : "Oggetto: " + o.Name + (view.Multi.Count > 1 ? " e altri " + (view.Multi.Count - 1) : ""), Left = 14, Top = y, Width = 360, Height = 20, ForeColor = Theme.Sel });
         y += 26;
 
         ColorButton("Colore", Color.FromArgb(o.ColorArgb), delegate(Color c) { Apply(delegate(SceneObject t) { t.ColorArgb = c.ToArgb(); }); });
@@ -46,17 +46,17 @@ public class MaterialForm : ToolForm
         // The slider shows 100 when strength is not positive, which matches the default set above.
         Slider("Forza emissione", 0, 300, (int)Math.Round((o.EmissiveStrength <= 0 ? 1.0 : o.EmissiveStrength) * 100), delegate(int x) { Apply(delegate(SceneObject t) { t.EmissiveStrength = x / 100.0; }); }, null);
 
-        colLbl = new Label { Left = 124, Top = y + 5, Width = 240, Height = 20, ForeColor = Th3.Dim };
-        Controls.Add(new Label { Text = "Mappa colore", Left = 14, Top = y + 5, Width = 110, Height = 20, ForeColor = Th3.Dim });
+        colLbl = new Label { Left = 124, Top = y + 5, Width = 240, Height = 20, ForeColor = Theme.Dim };
+        Controls.Add(new Label { Text = "Mappa colore", Left = 14, Top = y + 5, Width = 110, Height = 20, ForeColor = Theme.Dim });
         Controls.Add(colLbl);
         y += 30;
-        normLbl = new Label { Left = 124, Top = y + 5, Width = 100, Height = 20, ForeColor = Th3.Dim };
-        Controls.Add(new Label { Text = "Mappa normali", Left = 14, Top = y + 5, Width = 110, Height = 20, ForeColor = Th3.Dim });
+        normLbl = new Label { Left = 124, Top = y + 5, Width = 100, Height = 20, ForeColor = Theme.Dim };
+        Controls.Add(new Label { Text = "Mappa normali", Left = 14, Top = y + 5, Width = 110, Height = 20, ForeColor = Theme.Dim });
         Controls.Add(normLbl);
         Btn("Carica…", 230, 70, delegate { LoadNormal(Apply); }).Top = y;
         Btn("Togli", 304, 60, delegate { Apply(delegate(SceneObject t) { t.NormalTexId = null; }); UpdateMapLabels(); }).Top = y;
         y += 34;
-        Controls.Add(new Label { Text = "La mappa delle normali si conserva e si esporta nel GLB; nella vista non cambia ancora l'illuminazione.", Left = 14, Top = y, Width = 360, Height = 34, ForeColor = Th3.Dim });
+        Controls.Add(new Label { Text = "La mappa delle normali si conserva e si esporta nel GLB; nella vista non cambia ancora l'illuminazione.", Left = 14, Top = y, Width = 360, Height = 34, ForeColor = Theme.Dim });
         UpdateMapLabels();
     }
 
@@ -103,10 +103,10 @@ public class LightsForm : ToolForm
         var env = sc.Env;
         touch();
         Action redraw = delegate { view.Invalidate(); };
-        Controls.Add(new Label { Text = "Le luci agiscono nella vista realistica (V) e sono fisse rispetto allo schermo.", Left = 14, Top = y, Width = 360, Height = 34, ForeColor = Th3.Dim });
+        Controls.Add(new Label { Text = "Le luci agiscono nella vista realistica (V) e sono fisse rispetto allo schermo.", Left = 14, Top = y, Width = 360, Height = 34, ForeColor = Theme.Dim });
         y += 38;
         ColorButton("Luce ambiente", Color.FromArgb(env.AmbientArgb), delegate(Color c) { env.AmbientArgb = c.ToArgb(); redraw(); });
-        ColorButton("Sfondo", env.BgArgb == 0 ? Th3.Bg0 : Color.FromArgb(env.BgArgb), delegate(Color c) { env.BgArgb = c.ToArgb(); redraw(); });
+        ColorButton("Sfondo", env.BgArgb == 0 ? Theme.Bg0 : Color.FromArgb(env.BgArgb), delegate(Color c) { env.BgArgb = c.ToArgb(); redraw(); });
         for (int i = 0; i < 3; i++)
         {
             // Assumes `Lights` holds at least three entries.
@@ -114,7 +114,7 @@ public class LightsForm : ToolForm
             // Copy of the loop index for the handlers; C# shares one `for` variable across
             // iterations, so capturing `i` would make every handler use 3 and fail.
             int k = i;
-            var chk = new CheckBox { Text = "Luce " + (i + 1), Left = 14, Top = y, Width = 100, Checked = l.On, ForeColor = Th3.Sel, Font = Th3.FB };
+            var chk = new CheckBox { Text = "Luce " + (i + 1), Left = 14, Top = y, Width = 100, Checked = l.On, ForeColor = Theme.Sel, Font = Theme.BoldFont };
             chk.CheckedChanged += delegate { env.Lights[k].On = chk.Checked; redraw(); };
             Controls.Add(chk);
             y += 26;

@@ -22,7 +22,7 @@ public class PrintForm : ToolForm {
         ops = new PrintOps(v, sceneF, touch);
         ps = ops.Ps;
         Func<string, int, int, int, Label> L = (t, x, yy, w) => {
-            Label a = new Label { Text = t, Left = x, Top = yy + 4, Width = w, Height = 20, ForeColor = Th3.Dim };
+            Label a = new Label { Text = t, Left = x, Top = yy + 4, Width = w, Height = 20, ForeColor = Theme.Dim };
             Controls.Add(a);
             return a; };
         // Clamps the initial value into range, since NumericUpDown rejects an out-of-range Value;
@@ -31,13 +31,13 @@ public class PrintForm : ToolForm {
             NumericUpDown a = new NumericUpDown {
                 Left = x, Top = yy, Width = w, Minimum = min, Maximum = max, DecimalPlaces = dec,
                 Increment = dec > 0 ? 0.5m : 1, Value = Math.Max(min, Math.Min(max, val)),
-                BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle };
+                BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
             Controls.Add(a);
             return a; };
         Func<string, int, int, int, Action, string, Button> B = (t, x, w, yy, a, tip) => {
             Button b = new Button {
                 Text = t, Left = x, Top = yy, Width = w, Height = 28, FlatStyle = FlatStyle.Flat,
-                BackColor = Th3.Bg3, ForeColor = Th3.Text, UseVisualStyleBackColor = false };
+                BackColor = Theme.Bg3, ForeColor = Theme.Text, UseVisualStyleBackColor = false };
             b.FlatAppearance.BorderSize = 0;
             b.Click += delegate { a(); };
             if (tip != null) tips.SetToolTip(b, tip);
@@ -46,7 +46,7 @@ public class PrintForm : ToolForm {
 
         L("Stampante", 14, y, 90);
         printer = new ComboBox { Left = 108, Top = y, Width = 334, DropDownStyle = ComboBoxStyle.DropDownList,
-            FlatStyle = FlatStyle.Flat, BackColor = Th3.Bg3, ForeColor = Th3.Text };
+            FlatStyle = FlatStyle.Flat, BackColor = Theme.Bg3, ForeColor = Theme.Text };
         foreach (PrinterDef p in PrintPrep.Printers) printer.Items.Add(p.Name);
         Controls.Add(printer);
         y += 32;
@@ -56,7 +56,7 @@ public class PrintForm : ToolForm {
         ny = Nm(184, y, 70, 20, 1000, (decimal)ps.BedY, 0);
         nz = Nm(260, y, 70, 20, 1000, (decimal)ps.BedZ, 0);
         Controls.Add(new Label { Text = "larghezza × profondità × altezza", Left = 336, Top = y + 1,
-            Width = 120, Height = 28, ForeColor = Th3.Dim, Font = new Font("Segoe UI", 7.5f) });
+            Width = 120, Height = 28, ForeColor = Theme.Dim, Font = new Font("Segoe UI", 7.5f) });
         y += 34;
 
         L("Scala", 14, y, 90);
@@ -75,13 +75,13 @@ public class PrintForm : ToolForm {
         y += 34;
 
         CheckBox cbSel = new CheckBox { Text = "Solo gli oggetti scelti", Left = 14, Top = y, Width = 200,
-            ForeColor = Th3.Text, Checked = ps.OnlySelected };
+            ForeColor = Theme.Text, Checked = ps.OnlySelected };
         CheckBox cbTog = new CheckBox { Text = "Un solo pezzo (non separare)", Left = 220, Top = y, Width = 230,
-            ForeColor = Th3.Text, Checked = ps.Together };
+            ForeColor = Theme.Text, Checked = ps.Together };
         Controls.Add(cbSel); Controls.Add(cbTog);
         y += 26;
         CheckBox cbShow = new CheckBox { Text = "Mostra il piano nella vista", Left = 14, Top = y, Width = 260,
-            ForeColor = Th3.Text, Checked = ps.Show };
+            ForeColor = Theme.Text, Checked = ps.Show };
         Controls.Add(cbShow);
         y += 32;
 
@@ -99,7 +99,7 @@ public class PrintForm : ToolForm {
         y += 34;
         report = new TextBox {
             Left = 14, Top = y, Width = 428, Height = 250, Multiline = true, ReadOnly = true,
-            ScrollBars = ScrollBars.Vertical, BackColor = Th3.Bg2, ForeColor = Th3.Text,
+            ScrollBars = ScrollBars.Vertical, BackColor = Theme.Bg2, ForeColor = Theme.Text,
             BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 8.5f) };
         report.Text = "Scegli la stampante, imposta la scala (o «Adatta al piano»), poi «Disponi sul piano» e «Controlla…». Nella vista il piano è azzurro (il lato arancione è il davanti); i pezzi sono verdi se entrano, rossi se escono.";
         Controls.Add(report);
@@ -107,7 +107,7 @@ public class PrintForm : ToolForm {
 
         L("Apri con", 14, y, 90);
         openWith = new ComboBox { Left = 108, Top = y, Width = 334, DropDownStyle = ComboBoxStyle.DropDownList,
-            FlatStyle = FlatStyle.Flat, BackColor = Th3.Bg3, ForeColor = Th3.Text };
+            FlatStyle = FlatStyle.Flat, BackColor = Theme.Bg3, ForeColor = Theme.Text };
         openWith.Items.Add("(non aprire)");
         List<KeyValuePair<string, string>> slicers = PrintPrep.Slicers();
         foreach (var s in slicers) openWith.Items.Add(s.Key);
@@ -121,7 +121,7 @@ public class PrintForm : ToolForm {
             "File STL binario in millimetri con tutti i pezzi, con le posizioni sul piano");
         y += 34;
         status = new Label { Left = 14, Top = y + 2, Width = 428, Height = 36,
-            ForeColor = Th3.Sel };
+            ForeColor = Theme.Sel };
         Controls.Add(status);
 
         // Runs before the handlers are attached, so filling the controls triggers none of them.

@@ -127,7 +127,7 @@ public abstract class ToolForm : Form
     protected ToolForm(string title, int w, int h)
     {
         Text = title; Width = w; Height = h;
-        BackColor = Th3.Bg1; ForeColor = Th3.Text; Font = Th3.F;
+        BackColor = Theme.Bg1; ForeColor = Theme.Text; Font = Theme.Font;
         FormBorderStyle = FormBorderStyle.FixedToolWindow;
         StartPosition = FormStartPosition.Manual;
         ShowInTaskbar = false;
@@ -135,13 +135,13 @@ public abstract class ToolForm : Form
 
     protected TrackBar Slider(string label, int min, int max, int val, Action<int> onChange, string tip = null)
     {
-        Controls.Add(new Label { Text = label, Left = 14, Top = y + 4, Width = 110, Height = 20, ForeColor = Th3.Dim });
+        Controls.Add(new Label { Text = label, Left = 14, Top = y + 4, Width = 110, Height = 20, ForeColor = Theme.Dim });
         // TrackBar throws if Value lies outside Minimum..Maximum, so the start value is clamped
         // first. Setting it here, before the handler is attached, means onChange is not called
         // while the slider is built.
         var tb = new TrackBar { Left = 120, Top = y, Width = 200, Height = 30, Minimum = min, Maximum = max,
-            Value = Math.Max(min, Math.Min(max, val)), TickStyle = TickStyle.None, BackColor = Th3.Bg1 };
-        var lbl = new Label { Left = 324, Top = y + 4, Width = 44, Height = 20, ForeColor = Th3.Text, Text = tb.Value.ToString() };
+            Value = Math.Max(min, Math.Min(max, val)), TickStyle = TickStyle.None, BackColor = Theme.Bg1 };
+        var lbl = new Label { Left = 324, Top = y + 4, Width = 44, Height = 20, ForeColor = Theme.Text, Text = tb.Value.ToString() };
         // This runs on every Value change, including ones set from code, and keeps the number
         // label in step.
         tb.ValueChanged += delegate { lbl.Text = tb.Value.ToString(); onChange(tb.Value); };
@@ -153,10 +153,10 @@ public abstract class ToolForm : Form
 
     protected Button ColorButton(string label, Color c, Action<Color> onChange)
     {
-        Controls.Add(new Label { Text = label, Left = 14, Top = y + 5, Width = 110, Height = 20, ForeColor = Th3.Dim });
+        Controls.Add(new Label { Text = label, Left = 14, Top = y + 5, Width = 110, Height = 20, ForeColor = Theme.Dim });
         var b = new Button { Left = 124, Top = y, Width = 70, Height = 26, FlatStyle = FlatStyle.Flat,
             BackColor = c, UseVisualStyleBackColor = false };
-        b.FlatAppearance.BorderColor = Th3.Line;
+        b.FlatAppearance.BorderColor = Theme.Line;
         b.Click += delegate
         {
             // The dialog opens on the button's current colour; on cancel, nothing changes.
@@ -175,7 +175,7 @@ public abstract class ToolForm : Form
     protected Button Btn(string text, int left, int width, Action a)
     {
         var b = new Button { Text = text, Left = left, Top = y, Width = width, Height = 26, FlatStyle = FlatStyle.Flat,
-            BackColor = Th3.Bg3, ForeColor = Th3.Text, UseVisualStyleBackColor = false };
+            BackColor = Theme.Bg3, ForeColor = Theme.Text, UseVisualStyleBackColor = false };
         b.FlatAppearance.BorderSize = 0;
         b.Click += delegate { a(); };
         Controls.Add(b);

@@ -22,11 +22,11 @@ public class RefForm : Form {
     bool sync;
 
     static Label L(string t, int x, int y, int w) {
-        return new Label() { Text = t, Left = x, Top = y, Width = w, Height = 22, ForeColor = Th3.Dim, TextAlign = ContentAlignment.MiddleLeft };
+        return new Label() { Text = t, Left = x, Top = y, Width = w, Height = 22, ForeColor = Theme.Dim, TextAlign = ContentAlignment.MiddleLeft };
     }
     static Button B(string t, int x, int y, int w) {
         Button b = new Button() { Text = t, Left = x, Top = y, Width = w, Height = 30,
-            FlatStyle = FlatStyle.Flat, BackColor = Th3.Bg3, ForeColor = Th3.Text,
+            FlatStyle = FlatStyle.Flat, BackColor = Theme.Bg3, ForeColor = Theme.Text,
             Cursor = Cursors.Hand, UseVisualStyleBackColor = false };
         b.FlatAppearance.BorderSize = 0;
         return b;
@@ -36,7 +36,7 @@ public class RefForm : Form {
     /// </summary>
     NumericUpDown N(int x, int y, decimal min, decimal max, decimal val) {
         NumericUpDown n = new NumericUpDown() { Left = x, Top = y, Width = 80, Minimum = min, Maximum = max,
-            DecimalPlaces = 2, Increment = 0.25m, Value = val, BackColor = Th3.Bg3, ForeColor = Th3.Text, BorderStyle = BorderStyle.FixedSingle };
+            DecimalPlaces = 2, Increment = 0.25m, Value = val, BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };
         n.ValueChanged += (o, e) => Apply();
         return n;
     }
@@ -50,12 +50,12 @@ public class RefForm : Form {
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
         ShowInTaskbar = false; StartPosition = FormStartPosition.CenterParent;
         ClientSize = new Size(360, 270);
-        BackColor = Th3.Bg1; ForeColor = Th3.Text; Font = Th3.F;
+        BackColor = Theme.Bg1; ForeColor = Theme.Text; Font = Theme.Font;
 
         Button pick = B("Scegli immagine…", 14, 14, 160); pick.Click += (o, e) => Pick(); Controls.Add(pick);
         Button rm = B("Rimuovi", 184, 14, 90); rm.Click += (o, e) => Remove(); Controls.Add(rm);
 
-        state = new Label() { Left = 14, Top = 50, Width = 332, Height = 36, ForeColor = Th3.Dim };
+        state = new Label() { Left = 14, Top = 50, Width = 332, Height = 36, ForeColor = Theme.Dim };
         Controls.Add(state);
 
         Controls.Add(L("Larghezza", 14, 92, 100)); size = N(120, 92, 0.1m, 500, 10m); Controls.Add(size);
@@ -66,7 +66,7 @@ public class RefForm : Form {
         op = new TrackBar() { Left = 116, Top = 184, Width = 232, Minimum = 5, Maximum = 100, TickFrequency = 19, Value = 50 };
         op.ValueChanged += (o, e) => Apply(); Controls.Add(op);
 
-        show = new CheckBox() { Text = "Mostra l'immagine", Left = 14, Top = 228, Width = 200, ForeColor = Th3.Text, Checked = true };
+        show = new CheckBox() { Text = "Mostra l'immagine", Left = 14, Top = 228, Width = 200, ForeColor = Theme.Text, Checked = true };
         show.CheckedChanged += (o, e) => Apply(); Controls.Add(show);
 
         Button close = B("Chiudi", 256, 232, 90); close.Click += (o, e) => Close(); Controls.Add(close);

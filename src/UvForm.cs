@@ -34,9 +34,9 @@ public class UvForm : Form {
 
   public UvForm(Viewport3D v,Func<SceneData> sc){
     view=v; sceneF=sc;
-    Text="Editor UV"; BackColor=Th3.Bg1;ForeColor=Th3.Text;Font=Th3.F;StartPosition=FormStartPosition.Manual;Width=760;Height=640;MinimumSize=new Size(520,420);KeyPreview=true;
-    var bar=new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,BackColor=Th3.Bg1,Padding=new Padding(4,3,4,0)};
-    Func<string,string,int,Action,Button> addButton=(t,tip,w,a)=>{var b=new IconButton(t,tip,new ToolTip()){Width=w,Height=28,Margin=new Padding(2)};b.Font=Th3.F;b.Click+=(s,e)=>a();bar.Controls.Add(b);return b;};
+    Text="Editor UV"; BackColor=Theme.Bg1;ForeColor=Theme.Text;Font=Theme.Font;StartPosition=FormStartPosition.Manual;Width=760;Height=640;MinimumSize=new Size(520,420);KeyPreview=true;
+    var bar=new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,BackColor=Theme.Bg1,Padding=new Padding(4,3,4,0)};
+    Func<string,string,int,Action,Button> addButton=(t,tip,w,a)=>{var b=new IconButton(t,tip,new ToolTip()){Width=w,Height=28,Margin=new Padding(2)};b.Font=Theme.Font;b.Click+=(s,e)=>a();bar.Controls.Add(b);return b;};
     addButton("Ruota 90°","Ruota i punti scelti di 90° attorno al loro centro",74,()=>Transform(0,90,1,1));
     addButton("Ruota -15°","Ruota di -15°",72,()=>Transform(0,-15,1,1));
     addButton("Ruota +15°","Ruota di +15°",72,()=>Transform(0,15,1,1));
@@ -47,8 +47,8 @@ public class UvForm : Form {
     addButton("In 0-1","Porta i punti scelti (tutti se non c'e' scelta) dentro lo spazio 0-1 mantenendo le proporzioni",58,()=>FitToUnit());
     addButton("Tutto","Sceglie tutti i punti",50,()=>SelectAll());
     addButton("Ricarica","Rilegge le UV dell'oggetto",70,()=>Reload());
-    info=new Label{AutoSize=true,ForeColor=Th3.Dim,Margin=new Padding(10,9,0,0),Text=""};bar.Controls.Add(info);
-    canvas=new Panel{Dock=DockStyle.Fill,BackColor=Th3.Bg0};
+    info=new Label{AutoSize=true,ForeColor=Theme.Dim,Margin=new Padding(10,9,0,0),Text=""};bar.Controls.Add(info);
+    canvas=new Panel{Dock=DockStyle.Fill,BackColor=Theme.Bg0};
     // DoubleBuffered is protected on Panel and is set through reflection to stop flicker on
     // redraw.
     typeof(Panel).GetProperty("DoubleBuffered",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic).SetValue(canvas,true,null);
@@ -81,18 +81,18 @@ public class UvForm : Form {
     canvas.Invalidate();
   }
   void Draw(Graphics g){
-    g.Clear(Th3.Bg0);
+    g.Clear(Theme.Bg0);
     if(em==null || em.FUV==null) return;
     g.SmoothingMode=SmoothingMode.AntiAlias;
     var o=Origin;float s=Side;
     // texture (velata, cosi' i punti si leggono)
     if(tex!=null){g.DrawImage(tex,o.X,o.Y,s,s);using(var sh=new SolidBrush(Color.FromArgb(70,0,0,0)))g.FillRectangle(sh,o.X,o.Y,s,s);}
-    else { using(var b=new SolidBrush(Th3.Bg2))g.FillRectangle(b,o.X,o.Y,s,s); }
-    using(var p=new Pen(Th3.Line,1.2f))g.DrawRectangle(p,o.X,o.Y,s,s);
+    else { using(var b=new SolidBrush(Theme.Bg2))g.FillRectangle(b,o.X,o.Y,s,s); }
+    using(var p=new Pen(Theme.Line,1.2f))g.DrawRectangle(p,o.X,o.Y,s,s);
     var sf=view.UvSelectedFaces();
     var seams=view.SeamSet(obj);
     using(var edge=new Pen(Color.FromArgb(150,170,190,220),1))
-    using(var se=new Pen(Th3.Sel,1.6f))
+    using(var se=new Pen(Theme.Sel,1.6f))
     using(var sm=new Pen(Color.FromArgb(220,235,70,70),2f)){
       for(int fi=0;fi<em.F.Count;fi++){
         int[] f=em.F[fi];double[] u=em.FUV[fi]; bool fs=sf.Contains(fi);
@@ -106,7 +106,7 @@ public class UvForm : Form {
       }
     }
     // punti
-    using(var bs=new SolidBrush(Th3.Sel)){
+    using(var bs=new SolidBrush(Theme.Sel)){
       using(var bd=new SolidBrush(Color.FromArgb(200,230,235,245))){
         for(int fi=0;fi<em.F.Count;fi++){ double[] u=em.FUV[fi]; int nc=u.Length/2;
           for(int ci=0;ci<nc;ci++){ var pt=ToScreen(u[ci*2],u[ci*2+1]); bool s2=sel.Contains(Key(fi,ci));
@@ -115,7 +115,7 @@ public class UvForm : Form {
             g.FillRectangle(s2?bs:bd,pt.X-(s2?3:1.5f),pt.Y-(s2?3:1.5f),s2?6:3,s2?6:3);
           }}}}
     // marquee
-    if(marquee){using(var p=new Pen(Th3.Accent,1.4f){DashStyle=DashStyle.Dash})g.DrawRectangle(p,Math.Min(down.X,now.X),Math.Min(down.Y,now.Y),Math.Abs(now.X-down.X),Math.Abs(now.Y-down.Y));}
+    if(marquee){using(var p=new Pen(Theme.Accent,1.4f){DashStyle=DashStyle.Dash})g.DrawRectangle(p,Math.Min(down.X,now.X),Math.Min(down.Y,now.Y),Math.Abs(now.X-down.X),Math.Abs(now.Y-down.Y));}
   }
   // un punto coincide se stesso vertice e stesse coordinate UV (bordo tagliato)
   void AddLinked(int fi,int ci){

@@ -162,9 +162,9 @@ public partial class Viewport3D : Control {
             if (fi >= M.F.Length) continue;
             int[] idx = M.F[fi].I; PointF[] pts = new PointF[idx.Length]; bool ok = true;
             for (int j = 0; j < idx.Length; j++) { if (!vis[idx[j]]) { ok = false; break; } pts[j] = sp[idx[j]]; }
-            if (ok) using (SolidBrush b = new SolidBrush(Color.FromArgb(120, Th3.Sel))) g.FillPolygon(b, pts);
+            if (ok) using (SolidBrush b = new SolidBrush(Color.FromArgb(120, Theme.Sel))) g.FillPolygon(b, pts);
         }
-        HashSet<long> done = new HashSet<long>(); HashSet<long> seam = SeamSet(Selected); using (Pen edgePen = new Pen(Color.FromArgb(150, 255, 255, 255), 1)) using (Pen selEdgePen = new Pen(Th3.Sel, 2.6f)) using (Pen seamPen = new Pen(Color.FromArgb(230, 235, 70, 70), 2.4f))
+        HashSet<long> done = new HashSet<long>(); HashSet<long> seam = SeamSet(Selected); using (Pen edgePen = new Pen(Color.FromArgb(150, 255, 255, 255), 1)) using (Pen selEdgePen = new Pen(Theme.Sel, 2.6f)) using (Pen seamPen = new Pen(Color.FromArgb(230, 235, 70, 70), 2.4f))
         foreach (Face f in M.F) for (int j = 0; j < f.I.Length; j++) {
             // done skips edge keys that have already been drawn.
             int a = f.I[j], b2 = f.I[(j + 1) % f.I.Length]; long key = EMesh.EK(a, b2);
@@ -172,15 +172,15 @@ public partial class Viewport3D : Control {
             g.DrawLine(Elem == EditElem.Edge && selE.Contains(key) ? selEdgePen : (seam.Contains(key) ? seamPen : edgePen), sp[a], sp[b2]);
         }
         if (eDrag && eMoved && eBase != null) { // anteprima della destinazione
-            using (Pen dp = new Pen(Color.FromArgb(200, Th3.Accent), 1.4f) { DashStyle = DashStyle.Dash })
+            using (Pen dp = new Pen(Color.FromArgb(200, Theme.Accent), 1.4f) { DashStyle = DashStyle.Dash })
                 foreach (int i in eAff) { if (i >= eBase.V.Count || i >= sp.Length || !vis[i]) continue; PointF q; double z; if (Project(Meshes.Transform(eBase.V[i], Selected), out q, out z)) { g.DrawLine(dp, q, sp[i]); g.DrawEllipse(dp, q.X - 4, q.Y - 4, 8, 8); } }
             // The axis guide is 100 units long and centred on eCenterW.
             if (eLock > 0) { V3 ax = eLock == 1 ? new V3(1, 0, 0) : (eLock == 2 ? new V3(0, 1, 0) : new V3(0, 0, 1)); Color cc = eLock == 1 ? Color.FromArgb(224, 70, 70) : (eLock == 2 ? Color.FromArgb(75, 205, 110) : Color.FromArgb(70, 130, 245)); PointF p1, p2; double z; if (Project(eCenterW - ax * 50.0, out p1, out z) && Project(eCenterW + ax * 50.0, out p2, out z)) using (Pen ap = new Pen(Color.FromArgb(200, cc), 1.6f)) g.DrawLine(ap, p1, p2); }
-            string info = eInfo; SizeF infoSize = g.MeasureString(info, Th3.FB);
+            string info = eInfo; SizeF infoSize = g.MeasureString(info, Theme.BoldFont);
             // The label is kept 16 px from the right edge and at least 8 px from the top.
             float ix = Math.Min(Width - infoSize.Width - 16, eLast.X + 16); float iy = Math.Max(8, eLast.Y - 34);
             using (SolidBrush ib = new SolidBrush(Color.FromArgb(225, 34, 37, 44))) g.FillRectangle(ib, ix - 6, iy - 3, infoSize.Width + 12, infoSize.Height + 6);
-            g.DrawString(info, Th3.FB, Brushes.White, ix, iy);
+            g.DrawString(info, Theme.BoldFont, Brushes.White, ix, iy);
         }
         HashSet<int> aff = Affected();
         float[] mask = MaskOf(Selected);
@@ -191,9 +191,9 @@ public partial class Viewport3D : Control {
             if (!vis[i]) continue;
             bool hot = aff.Contains(i);
             // Falloff neighbours are tinted by weight, and only while a drag is moving.
-            double pw; if (!hot && eProp != null && eDrag && eMoved && eProp.TryGetValue(i, out pw)) { using (SolidBrush pb = new SolidBrush(Color.FromArgb((int)(60 + 195 * pw), Th3.Sel))) g.FillEllipse(pb, sp[i].X - 3.5f, sp[i].Y - 3.5f, 7, 7); continue; }
+            double pw; if (!hot && eProp != null && eDrag && eMoved && eProp.TryGetValue(i, out pw)) { using (SolidBrush pb = new SolidBrush(Color.FromArgb((int)(60 + 195 * pw), Theme.Sel))) g.FillEllipse(pb, sp[i].X - 3.5f, sp[i].Y - 3.5f, 7, 7); continue; }
             float r = hot ? 5 : (Elem == EditElem.Vertex ? 3.5f : 2f);
-            using (SolidBrush b = new SolidBrush(hot ? Th3.Sel : Color.FromArgb(230, 235, 240))) g.FillEllipse(b, sp[i].X - r, sp[i].Y - r, r * 2, r * 2);
+            using (SolidBrush b = new SolidBrush(hot ? Theme.Sel : Color.FromArgb(230, 235, 240))) g.FillEllipse(b, sp[i].X - r, sp[i].Y - r, r * 2, r * 2);
             using (Pen p = new Pen(Color.FromArgb(200, 14, 15, 18), 1)) g.DrawEllipse(p, sp[i].X - r, sp[i].Y - r, r * 2, r * 2);
         }
     }

@@ -138,8 +138,8 @@ public partial class Viewport3D : Control {
     {
         DrawKnifeAndSnap(g);
         if (marq && !KnifeOn) {
-            using (SolidBrush fill = new SolidBrush(Color.FromArgb(40, Th3.Accent)))
-            using (Pen pen = new Pen(Th3.Accent, 1.4f) { DashStyle = DashStyle.Dash }) {
+            using (SolidBrush fill = new SolidBrush(Color.FromArgb(40, Theme.Accent)))
+            using (Pen pen = new Pen(Theme.Accent, 1.4f) { DashStyle = DashStyle.Dash }) {
                 if (SelectStyle == SelStyle.Rect) {
                     Rectangle r = Rectangle.FromLTRB(Math.Min(marqStart.X, marqNow.X), Math.Min(marqStart.Y, marqNow.Y),
                                                      Math.Max(marqStart.X, marqNow.X), Math.Max(marqStart.Y, marqNow.Y));
@@ -160,13 +160,13 @@ public partial class Viewport3D : Control {
             // The inner ring is drawn at half the radius.
             Point c = brushing ? brushNow : hover;
             float r = (float)BrushRadius;
-            using (Pen p = new Pen(Color.FromArgb(230, Th3.Accent), 1.6f))
+            using (Pen p = new Pen(Color.FromArgb(230, Theme.Accent), 1.6f))
                 g.DrawEllipse(p, c.X - r, c.Y - r, r * 2, r * 2);
-            using (Pen p = new Pen(Color.FromArgb(110, Th3.Accent), 1f)) {
+            using (Pen p = new Pen(Color.FromArgb(110, Theme.Accent), 1f)) {
                 float h = r * 0.5f;
                 g.DrawEllipse(p, c.X - h, c.Y - h, h * 2, h * 2);
             }
-            using (SolidBrush b = new SolidBrush(Color.FromArgb(24, Th3.Accent)))
+            using (SolidBrush b = new SolidBrush(Color.FromArgb(24, Theme.Accent)))
                 g.FillEllipse(b, c.X - r, c.Y - r, r * 2, r * 2);
         }
     }
@@ -216,7 +216,7 @@ public partial class Viewport3D : Control {
             ok[i] = Project(HeadOf(w[i]), out hp[i], out d);
 
         using (Pen bone = new Pen(Color.FromArgb(210, 150, 205, 255), 1.8f))
-        using (Pen boneSel = new Pen(Th3.Sel, 3.0f)) {
+        using (Pen boneSel = new Pen(Theme.Sel, 3.0f)) {
             // The highlighted segments are the ones leading to the selected bone's non-auxiliary
             // children. If it has none, any children are used. Failing that, its own segment from
             // its parent is used.
@@ -239,20 +239,20 @@ public partial class Viewport3D : Control {
             if (!ok[i]) continue;
             bool sel = (i == SelBone);
             float r = sel ? 6.5f : 3.6f;
-            using (SolidBrush b = new SolidBrush(sel ? Th3.Sel : Color.FromArgb(235, 240, 248)))
+            using (SolidBrush b = new SolidBrush(sel ? Theme.Sel : Color.FromArgb(235, 240, 248)))
                 g.FillEllipse(b, hp[i].X - r, hp[i].Y - r, r * 2, r * 2);
             using (Pen ring = new Pen(Color.FromArgb(200, 14, 15, 18), 1f))
                 g.DrawEllipse(ring, hp[i].X - r, hp[i].Y - r, r * 2, r * 2);
         }
         if (SelBone >= 0 && SelBone < n && ok[SelBone]) {
             string txt = bones[SelBone].Name;
-            SizeF sz = g.MeasureString(txt, Th3.FB);
+            SizeF sz = g.MeasureString(txt, Theme.BoldFont);
             // The label is kept inside the right edge and at least 6 px below the top.
             float tx = Math.Min(Width - sz.Width - 12, hp[SelBone].X + 12);
             float ty = Math.Max(6, hp[SelBone].Y - 24);
             using (SolidBrush bg = new SolidBrush(Color.FromArgb(225, 34, 37, 44)))
                 g.FillRectangle(bg, tx - 5, ty - 2, sz.Width + 10, sz.Height + 4);
-            g.DrawString(txt, Th3.FB, Brushes.White, tx, ty);
+            g.DrawString(txt, Theme.BoldFont, Brushes.White, tx, ty);
         }
         DrawRigRings(g, w);
         DrawWeights(g);
@@ -260,7 +260,7 @@ public partial class Viewport3D : Control {
             using (SolidBrush bn = new SolidBrush(Color.FromArgb(190, 235, 240, 248)))
                 for (int i = 0; i < n; i++)
                     if (ok[i] && i != SelBone)
-                        g.DrawString(bones[i].Name, Th3.F, bn, hp[i].X + 6, hp[i].Y - 6);
+                        g.DrawString(bones[i].Name, Theme.Font, bn, hp[i].X + 6, hp[i].Y - 6);
         }
     }
 

@@ -95,7 +95,7 @@ public partial class Viewport3D : Control
                 // over the same min(Width, Height) × 0.92 span ScreenRay uses, so the circle
                 // matches the projection.
                 double r = rw / (ScaleAt(depth) / (Math.Min(Width, Height) * 0.92));
-                using (var pen = new Pen(Color.FromArgb(170, Th3.Sel), 1.4f) { DashStyle = DashStyle.Dot })
+                using (var pen = new Pen(Color.FromArgb(170, Theme.Sel), 1.4f) { DashStyle = DashStyle.Dot })
                     g.DrawEllipse(pen, (float)(c.X - r), (float)(c.Y - r), (float)(r * 2), (float)(r * 2));
             }
         }
@@ -487,7 +487,7 @@ public partial class Viewport3D : Control
     {
         if (marq && KnifeOn)
         {
-            using (var pen = new Pen(Th3.Sel, 2) { DashStyle = DashStyle.Dash }) g.DrawLine(pen, marqStart, marqNow);
+            using (var pen = new Pen(Theme.Sel, 2) { DashStyle = DashStyle.Dash }) g.DrawLine(pen, marqStart, marqNow);
         }
         if (snapHit >= 0 && eDrag && eBase != null && snapHit < eBase.V.Count)
         {

@@ -129,7 +129,7 @@ public partial class Viewport3D : Control
         PointF[] p; double[] depth; GizmoPoints(out p, out depth);
         using (var b = new SolidBrush(Color.FromArgb(220, 34, 37, 44)))
             g.FillEllipse(b, c.X - GzR, c.Y - GzR, 2 * GzR, 2 * GzR);
-        using (var pen = new Pen(Color.FromArgb(90, Th3.Line), 1f))
+        using (var pen = new Pen(Color.FromArgb(90, Theme.Line), 1f))
             g.DrawEllipse(pen, c.X - GzR, c.Y - GzR, 2 * GzR, 2 * GzR);
         int[] idx = { 0, 1, 2 };
         // Axes are drawn farthest first (descending depth), so nearer ones paint over them, as the
@@ -365,7 +365,7 @@ public partial class Viewport3D : Control
         bool all = true; double cz;
         for (int k = 0; k < 4; k++) all &= Project(corners[k], out cc[k], out cz);
         if (all)
-            using (var pen = new Pen(Color.FromArgb(120, Th3.Accent), 1f))
+            using (var pen = new Pen(Color.FromArgb(120, Theme.Accent), 1f))
                 g.DrawPolygon(pen, cc);
     }
 

@@ -174,7 +174,7 @@ public partial class Viewport3D : Control
     public Viewport3D()
     {
         Dock = DockStyle.Fill;
-        BackColor = Th3.Bg0;
+        BackColor = Theme.Bg0;
         // Projection depends on Width and Height, so a resize must repaint. Double buffering
         // avoids flicker while dragging.
         SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
@@ -220,7 +220,7 @@ public partial class Viewport3D : Control
         var g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         // A BgArgb of 0 means no custom background, and the theme colour is used.
-        g.Clear(Scene != null && Scene.Env != null && Scene.Env.BgArgb != 0 ? Color.FromArgb(Scene.Env.BgArgb) : Th3.Bg0);
+        g.Clear(Scene != null && Scene.Env != null && Scene.Env.BgArgb != 0 ? Color.FromArgb(Scene.Env.BgArgb) : Theme.Bg0);
         DrawGrid(g);
         DrawRef(g);
         // When DrawGl reports it has drawn the scene, the GDI+ painter path is skipped.
@@ -241,7 +241,7 @@ public partial class Viewport3D : Control
             Array.Sort(keys, arr);   // dal più lontano al più vicino
             using (var fill = new SolidBrush(Color.White))
             using (var edge = new Pen(Color.FromArgb(65, Color.White), 1f))
-            using (var selPen = new Pen(Color.FromArgb(210, Th3.Sel), 1.6f))
+            using (var selPen = new Pen(Color.FromArgb(210, Theme.Sel), 1.6f))
             {
                 foreach (var f in arr)
                 {
