@@ -149,7 +149,7 @@ public partial class MainForm
             using (var ofd = new OpenFileDialog { Filter = "Video (*.mp4;*.mov;*.avi;*.mkv;*.webm)|*.mp4;*.mov;*.avi;*.mkv;*.webm|Tutti i file (*.*)|*.*",
                                                   Title = "Video da cui prendere il movimento" })
             {
-                if (ofd.ShowDialog(this) == DialogResult.OK) RestartCapture(VideoSource.File_(ofd.FileName));
+                if (ofd.ShowDialog(this) == DialogResult.OK) RestartCapture(VideoSource.FromFile(ofd.FileName));
             }
         });
         m.Show(Cursor.Position);

@@ -150,7 +150,7 @@ public partial class MainForm : Form {
 				CultureInfo inv = CultureInfo.InvariantCulture;
 				bool custom = t.Length >= 4 && double.TryParse(t[1], NumberStyles.Float, inv, out x) && double.TryParse(t[2], NumberStyles.Float, inv, out y) && double.TryParse(t[3], NumberStyles.Float, inv, out z);
 				if (custom) {
-					ps.Printer = "Personalizzata"; ps.BedX = x; ps.BedY = y; ps.BedZ = z;
+					ps.Printer = PrintPrep.CustomName; ps.BedX = x; ps.BedY = y; ps.BedZ = z;
 				} else if (t.Length >= 2) {
 					string n = string.Join(" ", t.Skip(1).ToArray());
 					PrinterDef def = PrintPrep.Printers.FirstOrDefault(p => string.Equals(p.Name, n, StringComparison.OrdinalIgnoreCase));

@@ -82,7 +82,7 @@ public sealed class VideoSource : IDisposable {
     }
 
     /// <summary>A video file, read at its own speed (-re) like a live camera.</summary>
-    public static VideoSource File_(string path) { return new VideoSource("-re -i \"" + path + "\"", Path.GetFileName(path)); }
+    public static VideoSource FromFile(string path) { return new VideoSource("-re -i \"" + path + "\"", Path.GetFileName(path)); }
 
     /// <summary>
     /// Starts ffmpeg and waits up to 10 s for the first frame. False, with Error set, when ffmpeg is

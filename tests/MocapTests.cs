@@ -281,7 +281,7 @@ public class MocapTests
     {
         string dir = NewDir();
         // 16:9 → 640×360 con bande nere di 60 px sopra e sotto.
-        using (var v = VideoSource.File_(Clip(dir, "320x180")))
+        using (var v = VideoSource.FromFile(Clip(dir, "320x180")))
         {
             Assert.True(v.Start(), v.Error);
             long gen = 0; int n = 0; Frame last = null;
@@ -299,7 +299,7 @@ public class MocapTests
             Assert.NotEqual(0, mid);
             Assert.Equal("", v.Error);
         }
-        using (var bad = VideoSource.File_(Path.Combine(dir, "manca.mp4")))
+        using (var bad = VideoSource.FromFile(Path.Combine(dir, "manca.mp4")))
         {
             Assert.False(bad.Start());
             Assert.NotEqual("", bad.Error);
