@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 
-/// <summary>アニメ=ポーズキー列。各キーはボーンごとの姿勢(PoseT/PoseR/PoseS)を
-/// Stride 要素ずつ並べた配列。間のフレームはキー間を補間して評価する。</summary>
+/// <summary>An animation is a list of pose keys. Each key holds every bone's pose (PoseT/PoseR/PoseS)
+/// as Stride values in a row; frames between keys are evaluated by interpolating the keys.</summary>
 public static class AnimUtil
 {
     public const int Stride = 8; // tx,ty,tz, qx,qy,qz,qw, sc
 
-    // 現在のポーズをひと続きの配列に取り出す
+    // copia la posa attuale in un unico array
     public static double[] Capture(SceneData sc)
     {
         double[] p = new double[sc.Bones.Count * Stride];
@@ -35,7 +35,7 @@ public static class AnimUtil
         return p != null && p.Length == sc.Bones.Count * Stride;
     }
 
-    // ポーズ配列を姿勢として流し込む(形が合わないキーは無視)
+    // applica l'array di posa alle ossa (le chiavi di forma diversa sono ignorate)
     public static void Apply(SceneData sc, double[] p)
     {
         if (!Fits(sc, p)) return;
@@ -62,7 +62,7 @@ public static class AnimUtil
         foreach (MorphW m in target) sc.SetMorph(m.Name, m.W);
     }
 
-    // a→b の t 補間(回転は球面)
+    // interpola a→b in t (le rotazioni sulla sfera)
     public static double[] Blend(double[] a, double[] b, double t)
     {
         double[] r = new double[a.Length];
@@ -77,7 +77,7 @@ public static class AnimUtil
         return r;
     }
 
-    // 表情モーフ値を t 補間(名前で突き合わせ、片方に無ければ 0 扱い)
+    // interpola in t i valori delle espressioni (abbinati per nome; se mancano da una parte valgono 0)
     public static List<MorphW> BlendMorphs(List<MorphW> a, List<MorphW> b, double t)
     {
         List<string> names = new List<string>();
@@ -101,15 +101,15 @@ public static class AnimUtil
         switch (kind)
         {
             // Always 0, so the blend stays on prev until the next key's frame.
-            case 1: return 0;             // 停止(次のキーまで保持)
-            case 2: return t * t * (3 - 2 * t); // イーズ
-            case 3: return t * t;         // イン
-            case 4: return 1 - (1 - t) * (1 - t); // アウト
-            default: return t;            // 線形
+            case 1: return 0;             // a gradini (resta fino alla chiave seguente)
+            case 2: return t * t * (3 - 2 * t); // morbida
+            case 3: return t * t;         // entrata lenta
+            case 4: return 1 - (1 - t) * (1 - t); // uscita lenta
+            default: return t;            // lineare
         }
     }
 
-    // フレームでの姿勢を評価(前後キーを補間)。前のキーがなければ最初のキーをそのまま返す。
+    // valuta la posa al fotogramma (interpola le chiavi prima e dopo); senza una chiave prima dà la prima chiave così com'è
     public static bool Evaluate(Anim an, int frame, bool loop, out double[] p, out List<MorphW> morphs)
     {
         p = null; morphs = null;
@@ -126,7 +126,7 @@ public static class AnimUtil
         if (prev == null) { p = an.Keys[0].P; morphs = an.Keys[0].Morphs; return true; }
         if (next == null)
         {
-            // ループ再生なら、最後のキーの先(長さの終端)で先頭へ戻して補間する
+            // in ciclo, dopo l'ultima chiave (fino alla fine della durata) si torna interpolando verso la prima
             if (loop && an.Keys.Count > 1 && an.Length > prev.Frame)
             {
                 AnimKey first = an.Keys[0];
@@ -144,7 +144,7 @@ public static class AnimUtil
                 }
             }
             p = prev.P; morphs = prev.Morphs;
-            return true; // 以降は最後のキーで固定
+            return true; // da qui in poi resta l'ultima chiave
         }
         // prev equals next when a key sits exactly on frame. Equal frames or pose arrays of
         // different lengths hold prev, with no blend.
