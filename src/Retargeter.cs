@@ -26,11 +26,11 @@ public class Retargeter {
 
     class Seg {
         public string Bone, Child; public int A, B, B2 = -1;
-        public int Bone_i = -1, Child_i = -1;             // indici gia calcolati in Bind (niente lookup da stringhe nel loop caldo)
+        public int BoneIndex = -1, ChildIndex = -1;             // indici gia calcolati in Bind (niente lookup da stringhe nel loop caldo)
         public V3 RestDir; public bool Seen;
     }
 
-    // OSSA DELLE DITA: ossa vere dello scheletro (Mixamo/CC), NON morph-target. La mano e un catetere rigido,
+    // OSSA DELLE DITA: ossa vere dello scheletro (Mixamo/CC), NON morph-target. La mano e un corpo rigido,
     // la posa si calcola nella base POLSO, e ogni falange punta verso la propria successiva;
     // l'ultima falange prende la direzione dal proprio padre.
     int iPelvis = -1, iWaist = -1, iSpine1 = -1, iSpine2 = -1, iHead = -1;   // ossa del torso
@@ -39,7 +39,7 @@ public class Retargeter {
     // piu le ossa delle dita ordinate per (dito,falange) per l'applicazione.
     int[] iHandB = { -1, -1 }; V3[] restHandF = new V3[2]; V3[] restHandS = new V3[2]; bool[] handOk = new bool[2];
     OneEuro[] handFilter = new OneEuro[2 * 21 * 3];  // una istanza per coordinata dei 21 landmark di ciascuna mano
-    class FSeg { public int Bone_i, Hand, A, B; public V3 RestDir; }
+    class FSeg { public int BoneIndex, Hand, A, B; public V3 RestDir; }
     List<FSeg> fsegs = new List<FSeg>();
     HashSet<int> fingerBones = new HashSet<int>();
     int iHip = -1, iNeck1 = -1, iNeck2 = -1, iClavL = -1, iClavR = -1;
@@ -144,7 +144,7 @@ public class Retargeter {
                     if (rd.Dot(rd) < 1e-14) continue;
                     // Landmarks follow BASE plus the phalanx: Index2 (BASE 5, j 2) aims from 6 to
                     // 7.
-                    fsegs.Add(new FSeg{ Bone_i = ji, Hand = hand, A = BASE[fgr] + j - 1, B = BASE[fgr] + j, RestDir = rd.Unit() });
+                    fsegs.Add(new FSeg{ BoneIndex = ji, Hand = hand, A = BASE[fgr] + j - 1, B = BASE[fgr] + j, RestDir = rd.Unit() });
                     fingerBones.Add(ji);
                 }
             }
@@ -167,7 +167,7 @@ public class Retargeter {
     void AddSeg(string bone, string child, int a, int b, int b2 = -1) {
         int bi, ci; if (!byName.TryGetValue(bone, out bi) || !byName.TryGetValue(child, out ci)) return;
         V3 d = restPos[ci] - restPos[bi]; if (d.Dot(d) < 1e-14) return;
-        segs.Add(new Seg{ Bone = bone, Child = child, Bone_i = bi, Child_i = ci, A = a, B = b, B2 = b2, RestDir = d.Unit() });
+        segs.Add(new Seg{ Bone = bone, Child = child, BoneIndex = bi, ChildIndex = ci, A = a, B = b, B2 = b2, RestDir = d.Unit() });
     }
 
     static V3 Mid(V3 a, V3 b) { return (a + b) * 0.5; }
@@ -342,23 +342,23 @@ static double[] TriadQ(V3 f, V3 s) {
         foreach (var kf in fsegs) {
             if (handSeen[kf.Hand]) {
                 V3 dv = WH(handLm[kf.Hand], kf.B) - WH(handLm[kf.Hand], kf.A);
-                if (dv.Dot(dv) > 1e-10) { pd[kf.Bone_i] = Rig.QMul(Rig.QFromTo(kf.RestDir, dv.Unit()), restRot[kf.Bone_i]); continue; }
+                if (dv.Dot(dv) > 1e-10) { pd[kf.BoneIndex] = Rig.QMul(Rig.QFromTo(kf.RestDir, dv.Unit()), restRot[kf.BoneIndex]); continue; }
             }
             // An untracked finger eases its local pose back to rest with a 0.5 s time constant and
             // leaves pd null, so Pose keeps its PoseR. Clearing smooth stops a stale value being
             // blended in when tracking returns.
-            bones[kf.Bone_i].PoseR = Slerp(bones[kf.Bone_i].PoseR, Rig.QId, 1.0 - Math.Exp(-dt / 0.5));
-            smooth[kf.Bone_i] = null;
+            bones[kf.BoneIndex].PoseR = Slerp(bones[kf.BoneIndex].PoseR, Rig.QId, 1.0 - Math.Exp(-dt / 0.5));
+            smooth[kf.BoneIndex] = null;
         }
         foreach (var seg in segs) {
-            if (claimed.Contains(seg.Bone_i)) continue;         // gia guidato da IK braccio o mano
+            if (claimed.Contains(seg.BoneIndex)) continue;         // gia guidato da IK braccio o mano
             bool s1 = pr.Vis[seg.A] > BodyVisibleMin, s2 = pr.Vis[seg.B] > BodyVisibleMin, s3 = false;
             if (seg.B2 >= 0) s3 = pr.Vis[seg.B2] > BodyVisibleMin;
             if (!s1 || !s2 || (seg.B2 >= 0 && !s3)) continue;   // visibilita minima: niente last-known sotto soglia
             // Segments with B2 aim at the midpoint of B and B2.
             V3 tgt = seg.B2 >= 0 ? Mid(W(sm, seg.B), W(sm, seg.B2)) - W(sm, seg.A) : W(sm, seg.B) - W(sm, seg.A);
             if (tgt.Dot(tgt) < 1e-8) continue;
-            pd[seg.Bone_i] = Rig.QMul(Rig.QFromTo(seg.RestDir, tgt.Unit()), restRot[seg.Bone_i]);
+            pd[seg.BoneIndex] = Rig.QMul(Rig.QFromTo(seg.RestDir, tgt.Unit()), restRot[seg.BoneIndex]);
         }
         Pose(pd, bones);
         // Grounding runs after Pose because it measures the posed foot heights.
