@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 public partial class MainForm : Form
 {
-    private sealed partial class AnimAppender
+    private sealed class AnimAppender
     {
         public MainForm Form;
         public Anim Other;
@@ -46,9 +46,6 @@ public partial class MainForm : Form
     {
         public string Preset;
         public MainForm Form;
-        public PresetApplier()
-        {
-        }
 
         public void OnClick(object sender, System.EventArgs e)
         {
@@ -60,9 +57,6 @@ public partial class MainForm : Form
     {
         public PoseSnap Pose;
         public MainForm Form;
-        public PoseApplier()
-        {
-        }
 
         public void OnClick(object sender, System.EventArgs e)
         {
@@ -74,9 +68,6 @@ public partial class MainForm : Form
     {
         public PoseSnap Pose;
         public MainForm Form;
-        public PoseDeleter()
-        {
-        }
 
         public void OnClick(object sender, System.EventArgs e)
         {
@@ -89,9 +80,6 @@ public partial class MainForm : Form
     {
         public int Level;
         public MainForm Form;
-        public SmoothLevelSetter()
-        {
-        }
 
         public void OnClick(object sender, System.EventArgs e)
         {
@@ -107,9 +95,6 @@ public partial class MainForm : Form
     private sealed class AnimNameMatch
     {
         public Anim Anim;
-        public AnimNameMatch()
-        {
-        }
 
         public bool Matches(Anim x)
         {
@@ -120,9 +105,6 @@ public partial class MainForm : Form
     private sealed class ImportedAnimNameMatch
     {
         public Anim Imported;
-        public ImportedAnimNameMatch()
-        {
-        }
 
         public bool Matches(Anim x)
         {
@@ -133,9 +115,6 @@ public partial class MainForm : Form
     private sealed class PoseNameMatch
     {
         public string[] Tokens;
-        public PoseNameMatch()
-        {
-        }
 
         public bool Matches(PoseSnap x)
         {
@@ -148,9 +127,6 @@ public partial class MainForm : Form
     {
         public MainForm Form;
         public System.Action Action;
-        public DirtyingAction()
-        {
-        }
 
         public void OnClick(object sender, System.EventArgs e)
         {
@@ -165,9 +141,6 @@ public partial class MainForm : Form
     {
         public int Tab;
         public MainForm Form;
-        public RigTabShower()
-        {
-        }
 
         public void OnClick(object sender, System.EventArgs e)
         {

@@ -59,9 +59,6 @@ public static class PosePresets
         public bool[] done;
         public System.Func<int, double[]> rest;
         public SceneData sc;
-        public RestOrientations()
-        {
-        }
 
         public double[] Get(int boneIndex)
         {
