@@ -297,7 +297,7 @@ public partial class MainForm : Form {
             rigPanel.Controls.Add(new Label { Text = grp[g].ToUpperInvariant(), Left = 12, Top = gy,
                 Width = 250, Height = 22, ForeColor = Theme.Sel, Font = Theme.BoldFont });
             for (int ax = 0; ax < 3; ax++) {
-                NumericUpDown num = new NumericUpDown { Left = 84 + ax * 59 - 60 + 60, Top = gy + 26, Width = 54,
+                NumericUpDown num = new NumericUpDown { Left = 84 + ax * 59, Top = gy + 26, Width = 54,
                     Minimum = g == 0 ? -99999 : -360, Maximum = g == 0 ? 99999 : 360,
                     DecimalPlaces = g == 0 ? 3 : 1, Increment = g == 0 ? (decimal)0.01 : 1,
                     BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle };

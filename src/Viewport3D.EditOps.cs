@@ -91,8 +91,7 @@ public partial class Viewport3D : Control {
         Say(eInfo + (eff <= 0 ? "   ·   Ctrl = solo Y, Alt = solo X, Ctrl+Alt = solo Z, oppure X / Y / Z" : ("   (bloccato su " + (eff == 1 ? "X" : eff == 2 ? "Y" : "Z") + ")")));
     }
     protected override void OnKeyDown(KeyEventArgs e) {
-        // This reduces to eDrag alone.
-        if (eDrag && eMoved || eDrag) {
+        if (eDrag) {
             int axis = e.KeyCode == Keys.X ? 1 : e.KeyCode == Keys.Y ? 2 : e.KeyCode == Keys.Z ? 3 : 0;
             // Pressing Ctrl or Alt recomputes the move at the last position, so the new lock shows
             // without moving the mouse.
